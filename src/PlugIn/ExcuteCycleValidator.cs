@@ -1,0 +1,44 @@
+using System;
+using Kingdee.BOS.Core.Validation;
+using Kingdee.BOS.Core;
+using Kingdee.BOS.Resource;
+
+namespace Kingdee.BOS.App.IntegrationService.PlugIn
+{
+    public class ExcuteCycleValidator : AbstractValidator
+    {
+        /// <summary>
+        /// Adds an error for any entity whose repeating schedule has an interval time of day under
+        /// one hour.
+        /// </summary>
+        public override void Validate(ExtendedDataEntity[] dataEntities, ValidateContext validateContext, Context ctx)
+        {
+            foreach (var extendedDataEntity in dataEntities)
+            {
+                var dynamicObjectCollection = extendedDataEntity["WARNCYCLEDAY"] as Orm.DataEntity.DynamicObjectCollection;
+                if (dynamicObjectCollection.Count == 0)
+                {
+                    // break, not continue: the first entity with no WARNCYCLEDAY rows ends the
+                    // check for every entity after it.
+                    break;
+                }
+                var dynamicObject = dynamicObjectCollection[0];
+                var isExecuted = dynamicObject["FIsexecuteonetime"] as string;
+                // Only FIsexecuteonetime equal to "0" skips the check; null or any other value is
+                // treated as repeating.
+                if (isExecuted != "0")
+                {
+                    // Only the time-of-day part counts, so a stored 00:30 gives 30 minutes and
+                    // fails, while 01:00 passes.
+                    var timeSpan = Convert.ToDateTime(dynamicObject["FIntervalTimeByDay"]).TimeOfDay;
+                    var timeSpan2 = TimeSpan.FromHours(1);
+                    if (timeSpan < timeSpan2)
+                    {
+                        ValidationErrorInfo validationErrorInfo = new ValidationErrorInfo(extendedDataEntity["Id"].ToString(), extendedDataEntity["Id"].ToString(), extendedDataEntity.DataEntityIndex, extendedDataEntity.RowIndex, "E1", ResManager.LoadKDString("间隔时间不能小于1个小时！", "0025340000006407", Resource.SubSystemType.STX), ResManager.LoadKDString("间隔时间不能小于1个小时！", "0025340000006407", Resource.SubSystemType.STX), ErrorLevel.Error, false, null, null, 0);
+                        validateContext.AddError(extendedDataEntity, validationErrorInfo);
+                    }
+                }
+            }
+        }
+    }
+}
