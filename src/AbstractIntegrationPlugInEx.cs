@@ -36,6 +36,16 @@ namespace Kingdee.BOS.App.IntegrationService
         /// 映射关系单头数据包
         /// </summary>
         public DynamicObject BillMapDObj { get; set; }
+
+        /// <summary>
+        /// 当前上下文
+        /// </summary>
+        public Context CTX { get; set; }
+
+        /// <summary>
+        /// 目标表与临时表的对应
+        /// </summary>
+        public Dictionary<string, string> BillTempTableDic { get; set; }
     }
     /// <summary>
     /// Holds one base-data field's mapping state; BDInfoList nests further BDInfo items, so a

@@ -4,7 +4,6 @@ using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.App.IntegrationService.IntegrationInitServer;
-using Kingdee.BOS.App.IntegrationService.Replace;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;

@@ -1,10 +1,8 @@
-using Kingdee.BOS.App.Core;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.App.IntegrationService.IntegrationInitServer;
 using Kingdee.BOS.BusinessEntity;
 using Kingdee.BOS.BusinessEntity.Integration;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Context;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;

@@ -1,5 +1,4 @@
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.App.IntegrationService.DataSyncPlatform;
 using Kingdee.BOS.App.IntegrationService.IntegrationInitServer;
 using Kingdee.BOS.App.IntegrationService.SaveByMetadata;
 using Kingdee.BOS.BusinessEntity.IAPService;
@@ -555,7 +554,7 @@ namespace Kingdee.BOS.App.IntegrationService
             // 这里注意要顺带保存好源字段，下边处理基础资料会用到
             tableInfo.NeededAddColumns.Add(string.Format(" ALTER TABLE {0} alter column {1} int null ", tableInfo.TempTable, flexValueField.FieldName));
             flexFieldInfo.SourceField = sourceFieldKey;
-            string tableName = flexValueField.RelateFlexBusinessInfo.RootTable.Entity;
+            string tableName = flexValueField.RelateFlexBusinessInfo.RootTable.Entity.TableName;
             flexFieldInfo.TableTempName = IntegrationInitHelper.GetTempTableName(this._ctx, "D");
             flexFieldInfo.HasMap = false;
             tableInfo.FlexValueList.Add(flexFieldInfo);

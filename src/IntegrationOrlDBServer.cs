@@ -1,6 +1,6 @@
 using Kingdee.BOS.App.IntegrationService;
 using Kingdee.BOS.Util;
-using Oracle.DataAccess.Client;
+using Oracle.ManagedDataAccess.Client;
 using System;
 using System.Collections.Generic;
 using System.Data;

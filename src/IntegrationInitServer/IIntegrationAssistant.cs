@@ -13,7 +13,6 @@ using Kingdee.BOS;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.App;
 using Kingdee.BOS.Resource;
-using Kingdee.BOS.App.Core;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Orm.Metadata;
 using Kingdee.BOS.Core;

@@ -1,6 +1,5 @@
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.App.IntegrationService.IntegrationInitServer;
-using Kingdee.BOS.App.IntegrationService.IntegrationTaskServer;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
