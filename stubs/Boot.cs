@@ -1,6 +1,10 @@
 // Stand-in for the host platform: the boot that a host does before it calls the service: settings,
 // the host database (fresh when asked), its helpers, the services and a session context.
 using System;
+using System.IO;
+using System.Linq;
+using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Util;
 using Npgsql;
 
@@ -21,7 +25,43 @@ namespace Kingdee.BOS.StandIn
                 OracleConnectionStringPattern = settings.OracleConnectionStringPattern,
             };
             CacheUtil.Clear();
-            return new Context();
+            var ctx = new Context();
+            DBUtils.Execute(ctx, "create table if not exists t_standin_sequence (ftable varchar(255) primary key, fnext bigint)");
+            RegisterServices();
+            MetaDataService.LoadFolders(settings.FormFolders);
+            MetaDataService.Deploy(ctx);
+            RegisterObjectTypes(ctx);
+            foreach (var folder in settings.FormFolders.Where(Directory.Exists))
+                foreach (var file in Directory.GetFiles(folder, "*.sql").OrderBy(f => f, StringComparer.Ordinal))
+                    DBUtils.Execute(ctx, File.ReadAllText(file));
+            return ctx;
+        }
+
+        /// <summary>Each deployed form becomes a business object (BOS_ObjectType) that base-data fields can name.</summary>
+        private static void RegisterObjectTypes(Context ctx)
+        {
+            var objectType = MetaDataService.Definition("BOS_ObjectType");
+            if (objectType == null) return;
+            var type = objectType.Metadata.BusinessInfo.GetDynamicObjectType();
+            foreach (var id in MetaDataService.FormIds)
+            {
+                if (new ViewService().LoadSingle(ctx, id, type) != null) continue;
+                var obj = new Kingdee.BOS.Orm.DataEntity.DynamicObject(type);
+                obj["Id"] = id;
+                obj["Name"] = new LocaleValue(MetaDataService.Definition(id).Metadata.Name, ctx.UserLocale.LCID);
+                new SaveService().Save(ctx, obj);
+            }
+        }
+
+        /// <summary>The host's services, and the service this plug-in provides (loaded by its name, as the host loads a plug-in).</summary>
+        private static void RegisterServices()
+        {
+            ServiceFactory.Register<IMetaDataService>(() => new MetaDataService());
+            ServiceFactory.Register<IViewService>(() => new ViewService());
+            ServiceFactory.Register<ISaveService>(() => new SaveService());
+            ServiceFactory.Register<IDBService>(() => new DBService());
+            var service = Type.GetType("Kingdee.BOS.App.IntegrationService.IntegrationService, Kingdee.BOS.App.IntegrationService");
+            if (service != null) ServiceFactory.Register<IIntegrationService>(() => Activator.CreateInstance(service));
         }
 
         /// <summary>Makes the database of the connection string (renamed with the suffix, new and empty) and its helpers.</summary>

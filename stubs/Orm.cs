@@ -13,6 +13,8 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
         public DynamicProperty(string name, Type propertyType = null) { Name = name; PropertyType = propertyType ?? typeof(object); }
         public string Name { get; }
         public Type PropertyType { get; }
+        /// <summary>What a new object holds until the property is set.</summary>
+        public object DefaultValue { get; set; }
         /// <summary>For an entry collection: the type of its rows.</summary>
         public DynamicObjectType CollectionItemType { get; set; }
         public object GetValue(Kingdee.BOS.Orm.DataEntity.DynamicObject obj) { return obj[Name]; }
@@ -35,6 +37,8 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
             return property;
         }
         public DynamicProperty GetProperty(string name) { return _byName.TryGetValue(name, out var p) ? p : null; }
+        /// <summary>Another name for a property (a field key beside its property name).</summary>
+        public void Alias(string name, DynamicProperty property) { if (!_byName.ContainsKey(name)) _byName[name] = property; }
         public object CreateInstance() { return new Kingdee.BOS.Orm.DataEntity.DynamicObject(this); }
     }
 }
@@ -53,17 +57,18 @@ namespace Kingdee.BOS.Orm.DataEntity
         {
             get
             {
-                if (_values.TryGetValue(name, out var value)) return value;
                 var property = DynamicObjectType?.GetProperty(name);
+                if (property != null) name = property.Name;
+                if (_values.TryGetValue(name, out var value)) return value;
                 if (property?.CollectionItemType != null)
                 {
                     var rows = new DynamicObjectCollection(property.CollectionItemType, this);
                     _values[name] = rows;
                     return rows;
                 }
-                return null;
+                return property?.DefaultValue;
             }
-            set { _values[name] = value; }
+            set { _values[DynamicObjectType?.GetProperty(name)?.Name ?? name] = value; }
         }
 
         public object this[DynamicProperty property]

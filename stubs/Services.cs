@@ -134,9 +134,9 @@ namespace Kingdee.BOS.ServiceHelper
     public static class BusinessDataServiceHelper
     {
         public static IOperationResult Submit(Context ctx, BusinessInfo businessInfo, object[] pks, string operationNumber, Kingdee.BOS.Orm.OperateOption option)
-        { throw new NotSupportedException("operations: not yet stood in"); }
+        { return Kingdee.BOS.StandIn.OperationRunner.Run(ctx, businessInfo.GetForm().Id, operationNumber, pks); }
         public static IOperationResult Audit(Context ctx, BusinessInfo businessInfo, object[] pks, Kingdee.BOS.Orm.OperateOption option)
-        { throw new NotSupportedException("operations: not yet stood in"); }
+        { return Kingdee.BOS.StandIn.OperationRunner.Run(ctx, businessInfo.GetForm().Id, "Audit", pks); }
     }
 }
 

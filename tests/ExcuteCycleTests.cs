@@ -1,0 +1,26 @@
+using System.Linq;
+using Xunit;
+
+namespace IntegrationService.Tests
+{
+    public class ExcuteCycleTests : IClassFixture<StandInFixture>
+    {
+        private readonly StandInFixture _host;
+        public ExcuteCycleTests(StandInFixture host) { _host = host; }
+
+        private const string Cycle = @"{{ 'FNumber': '{0}', 'FName': 'cycle', 'FUnit': 'Hour', 'FInterval': 1,
+            'WARNCYCLEDAY': [ {{ 'FIsexecuteonetime': '{1}', 'FIntervalTimeByDay': '2026-01-01T{2}:00' }} ] }}";
+
+        [Fact]
+        public void SaveRefusesARepeatingIntervalUnderOneHour()
+        {
+            var refused = _host.Save("BAS_IntegrateCycle", string.Format(Cycle, "C1", "1", "00:30"));
+            Assert.False(refused.IsSuccess);
+            Assert.Equal("间隔时间不能小于1个小时！", refused.ValidationErrors.Single().Message);
+
+            Assert.True(_host.Save("BAS_IntegrateCycle", string.Format(Cycle, "C2", "1", "01:00")).IsSuccess);
+            // Run once: the interval is not checked.
+            Assert.True(_host.Save("BAS_IntegrateCycle", string.Format(Cycle, "C3", "0", "00:10")).IsSuccess);
+        }
+    }
+}
