@@ -13,12 +13,24 @@ namespace Kingdee.BOS.StandIn
     public static class Host
     {
         public static StandInSettings Settings { get; private set; }
+        /// <summary>Npgsql connection string of the source database behind the TDS endpoint.</summary>
+        public static string SourceDatabase { get; private set; }
+        private static TdsEndpoint _endpoint;
+        private static readonly System.Collections.Generic.List<string> _madeDatabases = new System.Collections.Generic.List<string>();
 
         /// <summary>Boots the stand-in; with a database suffix, on new, empty databases of that suffix.</summary>
         public static Context Boot(StandInSettings settings, string databaseSuffix = null)
         {
             Settings = settings;
             HostDatabase.ConnectionString = Prepare(settings.HostDatabase, databaseSuffix);
+            SourceDatabase = Prepare(settings.SourceDatabase, databaseSuffix);
+            using (var connection = new NpgsqlConnection(SourceDatabase))
+            {
+                connection.Open();
+                using (var cmd = new NpgsqlCommand(TdsEndpoint.Catalogue, connection)) cmd.ExecuteNonQuery();
+            }
+            _endpoint?.Dispose();
+            _endpoint = new TdsEndpoint(settings.TdsPort, SourceDatabase);
             KDConfiguration.Current = new KDConfiguration
             {
                 SqlServerConnectionStringPattern = settings.SqlServerConnectionStringPattern,
@@ -64,6 +76,25 @@ namespace Kingdee.BOS.StandIn
             if (service != null) ServiceFactory.Register<IIntegrationService>(() => Activator.CreateInstance(service));
         }
 
+        /// <summary>Stops the TDS endpoint and drops the databases that a boot with a suffix made.</summary>
+        public static void Shutdown()
+        {
+            _endpoint?.Dispose();
+            _endpoint = null;
+            NpgsqlConnection.ClearAllPools();
+            foreach (var connectionString in _madeDatabases)
+            {
+                var builder = new NpgsqlConnectionStringBuilder(connectionString);
+                var admin = new NpgsqlConnectionStringBuilder(connectionString) { Database = "postgres", Pooling = false };
+                using (var connection = new NpgsqlConnection(admin.ConnectionString))
+                {
+                    connection.Open();
+                    using (var cmd = new NpgsqlCommand("drop database if exists \"" + builder.Database + "\" with (force)", connection)) cmd.ExecuteNonQuery();
+                }
+            }
+            _madeDatabases.Clear();
+        }
+
         /// <summary>Makes the database of the connection string (renamed with the suffix, new and empty) and its helpers.</summary>
         public static string Prepare(string connectionString, string databaseSuffix)
         {
@@ -93,6 +124,7 @@ namespace Kingdee.BOS.StandIn
                 connection.Open();
                 using (var cmd = new NpgsqlCommand(SqlTranslator.Helpers, connection)) cmd.ExecuteNonQuery();
             }
+            if (databaseSuffix != null) _madeDatabases.Add(builder.ConnectionString);
             return builder.ConnectionString;
         }
     }

@@ -11,7 +11,7 @@ using Xunit;
 namespace IntegrationService.Tests
 {
     /// <summary>Boots the stand-in as the example does, on new databases for each test class.</summary>
-    public class StandInFixture
+    public class StandInFixture : IDisposable
     {
         public StandInFixture()
         {
@@ -19,6 +19,8 @@ namespace IntegrationService.Tests
             Settings.FormFolders.Add(System.IO.Path.Combine(AppContext.BaseDirectory, "Forms"));
             Ctx = Host.Boot(Settings, "t" + Environment.ProcessId + "_" + Guid.NewGuid().ToString("N").Substring(0, 6));
         }
+
+        public void Dispose() { Host.Shutdown(); }
 
         public StandInSettings Settings { get; }
         public Context Ctx { get; }
