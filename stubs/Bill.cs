@@ -1,10 +1,15 @@
-// Stand-in for the host platform: the bill view and its model (a bill opened without a screen).
+// Stand-in for the host platform: the bill view and its model (a bill opened without a screen),
+// on the stand-in's data objects, metadata and operation runner.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Kingdee.BOS.Core.Bill;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Core.Metadata.EntityElement;
+using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.StandIn;
 
 namespace Kingdee.BOS.Core.Bill
 {
@@ -54,6 +59,77 @@ namespace Kingdee.BOS.Core.Bill
     }
 }
 
+namespace Kingdee.BOS.StandIn
+{
+    public class BillModel : IBillModel
+    {
+        private readonly Context _ctx;
+        private readonly BusinessInfo _info;
+        private readonly Dictionary<string, int> _currentRows = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+
+        public BillModel(Context ctx, BusinessInfo info) { _ctx = ctx; _info = info; }
+        public DynamicObject DataObject { get; private set; }
+        public void BeginIniti() { }
+        public void EndIniti() { }
+        public void CreateNewData() { DataObject = new DynamicObject(_info.GetDynamicObjectType()); }
+        public void Load(object pkValue) { DataObject = new ViewService().LoadSingle(_ctx, pkValue, _info.GetDynamicObjectType()); }
+        public IOperationResult Save() { return OperationRunner.Run(_ctx, _info.GetForm().Id, "Save", new[] { DataObject }); }
+
+        /// <summary>Sets a field on the head, or on the row of the field's entry at the row index.</summary>
+        public void SetValue(string fieldKey, object value, int rowIndex)
+        {
+            var field = _info.GetField(fieldKey) ?? throw new ArgumentException("no field " + fieldKey);
+            var target = Row(field.Entity, rowIndex);
+            if (field is BaseDataField) target[field.PropertyName + "_Id"] = value;
+            else if (field is MultiLangTextField) target[field.PropertyName] = value == null ? null : new LocaleValue(value.ToString(), _ctx.UserLocale.LCID);
+            else target[field.PropertyName] = value;
+        }
+
+        private DynamicObject Row(Entity entity, int rowIndex)
+        {
+            if (entity == null || entity is HeadEntity) return DataObject;
+            var rows = Rows(entity);
+            return rows[rowIndex];
+        }
+
+        private DynamicObjectCollection Rows(Entity entity)
+        {
+            var def = MetaDataService.ByType(entity.DynamicObjectType);
+            var parent = def.Parents[entity.Key];
+            var owner = parent is HeadEntity ? DataObject : Row(parent, _currentRows.TryGetValue(parent.Key, out var i) ? i : 0);
+            return (DynamicObjectCollection)owner[entity.EntryName];
+        }
+
+        public void BatchCreateNewEntryRow(string entryKey, int count)
+        {
+            var entity = _info.GetEntity(entryKey);
+            var rows = Rows(entity);
+            for (int i = 0; i < count; i++) rows.Add(new DynamicObject(entity.DynamicObjectType));
+        }
+
+        public void SetEntryCurrentRowIndex(string entryKey, int rowIndex) { _currentRows[entryKey] = rowIndex; }
+
+        /// <summary>The host fills creator and dates here; the stand-in's forms have none.</summary>
+        public void SetSystemData() { }
+    }
+
+    /// <summary>The bill view of a form, as the form's service provider hands it out.</summary>
+    public class BillView : IBillView, IDynamicFormView, IDynamicFormViewService, IResourceServiceProvider
+    {
+        public BusinessInfo BillBusinessInfo { get; private set; }
+        public IBillModel Model { get; private set; }
+        public void Initialize(Kingdee.BOS.Core.Bill.BillOpenParameter openParameter, IResourceServiceProvider provider)
+        {
+            BillBusinessInfo = openParameter.FormMetaData.BusinessInfo;
+            Model = new BillModel(openParameter.Context, BillBusinessInfo);
+            Model.CreateNewData();
+        }
+        /// <summary>Field update rules (the host's value-changed services): the stand-in's forms define none.</summary>
+        public void InvokeFieldUpdateService(string fieldKey, int rowIndex) { }
+        public object GetService(Type serviceType) { return serviceType == typeof(IDynamicFormView) ? new BillView() : null; }
+    }
+}
+
 namespace Kingdee.BOS.Core.DynamicForm
 {
     public static class FormConst
@@ -65,7 +141,7 @@ namespace Kingdee.BOS.Core.DynamicForm
 
     public interface IDynamicFormViewService
     {
-        void Initialize(BillOpenParameter openParameter, IResourceServiceProvider provider);
+        void Initialize(Kingdee.BOS.Core.Bill.BillOpenParameter openParameter, IResourceServiceProvider provider);
     }
 
     public interface IResourceServiceProvider
@@ -78,9 +154,9 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
 {
     public class PreOpenFormEventArgs
     {
-        public PreOpenFormEventArgs(Context ctx, BillOpenParameter openParameter) { Context = ctx; OpenParameter = openParameter; }
+        public PreOpenFormEventArgs(Context ctx, Kingdee.BOS.Core.Bill.BillOpenParameter openParameter) { Context = ctx; OpenParameter = openParameter; }
         public Context Context { get; }
-        public BillOpenParameter OpenParameter { get; }
+        public Kingdee.BOS.Core.Bill.BillOpenParameter OpenParameter { get; }
         public bool Cancel { get; set; }
     }
 }

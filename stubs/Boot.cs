@@ -37,6 +37,8 @@ namespace Kingdee.BOS.StandIn
                 OracleConnectionStringPattern = settings.OracleConnectionStringPattern,
             };
             CacheUtil.Clear();
+            BackAppService.Tasks.Clear();
+            Kingdee.BOS.ServiceHelper.ScheduleBusinessServiceHelper.Statuses.Clear();
             var ctx = new Context();
             DBUtils.Execute(ctx, "create table if not exists t_standin_sequence (ftable varchar(255) primary key, fnext bigint)");
             RegisterServices();
@@ -72,6 +74,8 @@ namespace Kingdee.BOS.StandIn
             ServiceFactory.Register<IViewService>(() => new ViewService());
             ServiceFactory.Register<ISaveService>(() => new SaveService());
             ServiceFactory.Register<IDBService>(() => new DBService());
+            ServiceFactory.Register<IBackAppService>(() => new BackAppService());
+            ServiceFactory.Register<IBusinessDataService>(() => new BusinessDataService());
             var service = Type.GetType("Kingdee.BOS.App.IntegrationService.IntegrationService, Kingdee.BOS.App.IntegrationService");
             if (service != null) ServiceFactory.Register<IIntegrationService>(() => Activator.CreateInstance(service));
         }

@@ -92,7 +92,7 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
         public string FormIdFieldName { get; set; }
         public string FormServiceName { get; set; }
         public List<Kingdee.BOS.Core.DynamicForm.PlugIn.AbstractDynamicFormPlugIn> CreateFormPlugIns() { return new List<Kingdee.BOS.Core.DynamicForm.PlugIn.AbstractDynamicFormPlugIn>(); }
-        public Kingdee.BOS.Core.DynamicForm.IResourceServiceProvider GetFormServiceProvider(bool reload) { throw new NotSupportedException("bill view: not yet stood in"); }
+        public Kingdee.BOS.Core.DynamicForm.IResourceServiceProvider GetFormServiceProvider(bool reload) { return new Kingdee.BOS.StandIn.BillView(); }
     }
 }
 

@@ -175,7 +175,24 @@ namespace Kingdee.BOS.Util
 
     public static class ConfidentialDataSecurityUtil
     {
-        public static string CipherText(string plainText) { throw new NotSupportedException("cipher: not yet stood in"); }
+        /// <summary>
+        /// The stored form of a confidential text: each byte pair of its big-endian UTF-16 text
+        /// becomes two characters of U+4E00..U+4EFF whose low bytes carry the pair's nibbles
+        /// crosswise. The service's DoProclaimText reads it back.
+        /// </summary>
+        public static string CipherText(string plainText)
+        {
+            if (string.IsNullOrEmpty(plainText)) return plainText;
+            var bytes = System.Text.Encoding.BigEndianUnicode.GetBytes(plainText);
+            var sb = new System.Text.StringBuilder();
+            for (int i = 0; i < bytes.Length; i += 2)
+            {
+                int p0 = bytes[i], p1 = bytes[i + 1];
+                sb.Append((char)(0x4E00 | (p1 & 0xF0) | (p0 >> 4)));
+                sb.Append((char)(0x4E00 | ((p0 & 0x0F) << 4) | (p1 & 0x0F)));
+            }
+            return sb.ToString();
+        }
     }
 }
 
@@ -183,12 +200,34 @@ namespace Kingdee.BOS.Core.Warn.Time
 {
     public enum ExecuteIntervalUnit { Minute, Hour, Day, Week, Month }
 
-    /// <summary>Next run time of an execution cycle.</summary>
+    /// <summary>Next run time of an execution cycle: its start time moved on by whole intervals past now.</summary>
     public class WarnScheduleTime
     {
-        public static WarnScheduleTime GetInstance(ExecuteIntervalUnit unit) { throw new NotSupportedException("schedule: not yet stood in"); }
-        public void LoadData(DynamicObject cycle) { throw new NotSupportedException("schedule: not yet stood in"); }
-        public DateTime GetNextDateTime(DateTime executeTime, DateTime now) { throw new NotSupportedException("schedule: not yet stood in"); }
+        private readonly ExecuteIntervalUnit _unit;
+        private int _interval = 1;
+        private WarnScheduleTime(ExecuteIntervalUnit unit) { _unit = unit; }
+        public static WarnScheduleTime GetInstance(ExecuteIntervalUnit unit) { return new WarnScheduleTime(unit); }
+        public void LoadData(DynamicObject cycle)
+        {
+            var interval = cycle["INTERVAL"];
+            _interval = interval == null || Convert.ToInt32(interval) < 1 ? 1 : Convert.ToInt32(interval);
+        }
+        public DateTime GetNextDateTime(DateTime executeTime, DateTime now)
+        {
+            var next = executeTime;
+            while (next <= now)
+            {
+                switch (_unit)
+                {
+                    case ExecuteIntervalUnit.Minute: next = next.AddMinutes(_interval); break;
+                    case ExecuteIntervalUnit.Hour: next = next.AddHours(_interval); break;
+                    case ExecuteIntervalUnit.Day: next = next.AddDays(_interval); break;
+                    case ExecuteIntervalUnit.Week: next = next.AddDays(7 * _interval); break;
+                    default: next = next.AddMonths(_interval); break;
+                }
+            }
+            return next;
+        }
     }
 }
 
