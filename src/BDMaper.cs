@@ -29,7 +29,7 @@ namespace Kingdee.BOS.App.IntegrationService
     /// </summary>
     class BDMaper : ISync
     {
-        private const string _insertTempTableTemplate = "insert into {0} ({1}) values (@{1})";
+        private const string _insertTempTableTemplate = "insert into {0} ({1}) values (@{2})";
         private const string _insertMapTableTemplate = "/*dialect*/insert into  {0}({1}) select {2} from {3} group by {4}";
         /// <summary>
         /// 临时表名

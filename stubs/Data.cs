@@ -139,6 +139,7 @@ namespace Kingdee.BOS.App.Data
         private static void Prepare(NpgsqlCommand cmd, string sql, List<SqlParam> parameters)
         {
             cmd.CommandText = SqlTranslator.Translate(sql);
+            if (Environment.GetEnvironmentVariable("INTEGRATION_SQL_LOG") == "1") Console.Error.WriteLine("[SQL] " + cmd.CommandText);
             foreach (var p in parameters ?? new List<SqlParam>())
             {
                 var name = p.Name.TrimStart('@');

@@ -36,7 +36,13 @@ namespace Kingdee.BOS.StandIn
                     ?? throw new ArgumentException(def.Id + "." + entity.Key + " has no field " + p.Name);
                 var value = p.Value.Type == JTokenType.Null ? null : ((JValue)p.Value).Value;
                 if (field is MultiLangTextField) obj[field.PropertyName] = value == null ? null : new LocaleValue(value.ToString(), ctx.UserLocale.LCID);
-                else if (field is BaseDataField) obj[field.PropertyName + "_Id"] = value;
+                else if (field is BaseDataField bd)
+                {
+                    // As on the form's screen: the reference is shown (loaded) along with its id.
+                    obj[field.PropertyName + "_Id"] = value;
+                    var lookup = MetaDataService.Definition(bd.LookUpObject.FormId);
+                    if (value != null && lookup != null) obj[field.PropertyName] = new ViewService().LoadSingle(ctx, value, lookup.Metadata.BusinessInfo.GetDynamicObjectType());
+                }
                 else if (field is CheckBoxField) obj[field.PropertyName] = value != null && (value is bool b ? b : value.ToString() == "1" || value.ToString().Equals("true", StringComparison.OrdinalIgnoreCase));
                 else obj[field.PropertyName] = value is string s && p.Value.Type == JTokenType.Date ? DateTime.Parse(s) : value;
             }

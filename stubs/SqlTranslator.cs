@@ -37,6 +37,7 @@ end $$;";
 
             text = Regex.Replace(text, @"TABLE\s*\(\s*fn_StrSplit\s*\(\s*(@\w+)\s*,\s*\u0001\d+\u0001\s*,\s*\d+\s*\)\s*\)", "(select unnest($1) as FID)", I);
             text = RewriteConvert(text);
+            text = RewriteStuff(text);
             text = Regex.Replace(text, @"\bnvarchar\b", "varchar", I);
             text = Regex.Replace(text, @"\bdatetime\b", "timestamp", I);
             text = Regex.Replace(text, @"\bntext\b", "text", I);
@@ -70,6 +71,43 @@ end $$;";
                     text = text.Substring(0, m.Index) + "cast(" + args[1].Trim() + " as " + args[0].Trim() + ")" + text.Substring(close + 1);
             }
             return text;
+        }
+
+        /// <summary>
+        /// stuff((select X from ... for xml path('')), 1, n, '') becomes substr((select string_agg(X, '') from ...), n + 1);
+        /// a T-SQL column alias "name = stuff(...)" becomes "... as name".
+        /// </summary>
+        private static string RewriteStuff(string text)
+        {
+            var stuff = new Regex(@"(?:(?<=(?:select|,)\s*)(\w+)\s*=\s*)?\bstuff\s*\(", I);
+            for (var m = stuff.Match(text); m.Success; m = stuff.Match(text))
+            {
+                int open = m.Index + m.Length - 1;
+                int close = MatchingParen(text, open);
+                var args = SplitTopLevel(text.Substring(open + 1, close - open - 1));
+                var inner = args[0].Trim();
+                var forXml = Regex.Match(inner, @"^\(\s*select\s+(.*)\s+for\s+xml\s+path\s*\(\s*\u0001\d+\u0001\s*\)\s*\)$", I);
+                if (args.Count != 4 || !forXml.Success) throw new NotSupportedException("stuff() is translated only over for xml path(''): " + text);
+                var body = forXml.Groups[1].Value;
+                int from = TopLevelFrom(body);
+                var replacement = "substr((select string_agg(" + body.Substring(0, from).Trim() + ", '') " + body.Substring(from) + "), " + args[2].Trim() + " + 1)";
+                if (m.Groups[1].Success) replacement += " as " + m.Groups[1].Value;
+                text = text.Substring(0, m.Index) + replacement + text.Substring(close + 1);
+            }
+            return text;
+        }
+
+        /// <summary>The position of the FROM of a select list at parenthesis depth 0.</summary>
+        private static int TopLevelFrom(string body)
+        {
+            int depth = 0;
+            for (int i = 0; i < body.Length; i++)
+            {
+                if (body[i] == '(') depth++;
+                else if (body[i] == ')') depth--;
+                else if (depth == 0 && Regex.IsMatch(body.Substring(i), @"^\bfrom\b", I) && (i == 0 || !char.IsLetterOrDigit(body[i - 1]) && body[i - 1] != '_')) return i;
+            }
+            throw new NotSupportedException("no FROM in " + body);
         }
 
         internal static int MatchingParen(string text, int open)
