@@ -287,6 +287,9 @@ namespace Kingdee.BOS.App.IntegrationService
                                 FillHeadResult(string.Format(ResManager.LoadKDString("自定义SQL（{0}）没有设置内容！", "0022882000001767", SubSystemType.IAService), String.Join("，", wannings)));
                                 return;
                             }
+                            // The plug-ins share one dictionary: it now gets this batch's temp
+                            // table of each target table.
+                            foreach (AbstractIntegrationPlugInEx plugIn in _plugIns.Take(1)) { plugIn.BillTempTableDic.Clear(); GetTableDic(_rootEntryInfo, plugIn.BillTempTableDic); }
                             // Order matters: source rows must be staged before base data can be
                             // mapped, messages recorded and unusable rows removed, and only the
                             // remaining rows reach the save step.

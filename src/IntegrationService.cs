@@ -161,8 +161,8 @@ namespace Kingdee.BOS.App.IntegrationService
                     {
                         itemBillMapResult.IsSuccess = true;
                         itemBillMapResult.EdiTable = ediTable;
-                        itemBillMapResult.SourceMapFieldDic = IntegrationInitHelper.GetFieldMap(ctx, ediTable, "0");
-                        itemBillMapResult.DestMapFieldDic = IntegrationInitHelper.GetFieldMap(ctx, ediTable, "1");
+                        itemBillMapResult.SourceMapFieldDic = IntegrationInitHelper.GetFieldMap(ctx, ediTable, "1");
+                        itemBillMapResult.DestMapFieldDic = IntegrationInitHelper.GetFieldMap(ctx, ediTable, "2");
                         GoOnGetFieldMap(ctx, connectId, dctBDMapFieldDic[fieldKey], itemBillMapResult);
                     }
                     billMapResult.BaseDataFieldDic = dctBDMapInfo;
@@ -411,7 +411,7 @@ namespace Kingdee.BOS.App.IntegrationService
             try
             {
                 var editable = dt.TableName;
-                var dctFieldMap = IntegrationInitHelper.GetFieldMap(ctx, editable, "1");
+                var dctFieldMap = IntegrationInitHelper.GetFieldMap(ctx, editable, "2");
                 DBUtils.Execute(ctx, $@" select * into {tempTable} from {dt.TableName} where 1<>1 ");
                 dt.TableName = tempTable;
                 var selectFields = new List<string>();
@@ -522,7 +522,7 @@ namespace Kingdee.BOS.App.IntegrationService
             try
             {
                 var editable = dt.TableName;
-                var dctFieldMap = IntegrationInitHelper.GetFieldMap(ctx, editable, "1");
+                var dctFieldMap = IntegrationInitHelper.GetFieldMap(ctx, editable, "2");
                 DBUtils.Execute(ctx, $@" select * into {tempTable} from {dt.TableName} where 1<>1 ");
                 dt.TableName = tempTable;
                 var selectFields = new List<string>();

@@ -57,12 +57,7 @@ namespace Kingdee.BOS.App.Data
         public static DataSet ExecuteDataSet(Context ctx, string sql, SqlParam param) { return ExecuteDataSet(ctx, sql, new List<SqlParam> { param }); }
         public static DataSet ExecuteDataSet(Context ctx, string sql, List<SqlParam> parameters)
         {
-            var ds = new DataSet();
-            using (var reader = ExecuteReader(ctx, sql, parameters))
-            {
-                do { var table = new DataTable(); table.Load(reader); ds.Tables.Add(table); } while (!reader.IsClosed && reader.NextResult());
-            }
-            return ds;
+            return HostDatabase.Run(ctx, cmd => { Prepare(cmd, sql, parameters); return HostDatabase.Fetch(cmd, null); });
         }
 
         public static void ExecuteBatch(Context ctx, List<string> sqls, int batchSize)
@@ -277,13 +272,19 @@ namespace Kingdee.BOS.StandIn
         /// <summary>Reads all result sets into memory, so the connection is free again; column names in upper case.</summary>
         public static IDataReader Buffer(System.Data.Common.DbCommand cmd)
         {
-            var ds = new DataSet();
             var schemas = new List<DataTable>();
+            return new BufferedReader(Fetch(cmd, schemas), schemas);
+        }
+
+        /// <summary>All result sets of the command, column names in upper case, with each set's schema when asked.</summary>
+        public static DataSet Fetch(System.Data.Common.DbCommand cmd, List<DataTable> schemas)
+        {
+            var ds = new DataSet();
             using (var reader = cmd.ExecuteReader())
             {
                 do
                 {
-                    var schema = reader.FieldCount > 0 ? reader.GetSchemaTable() : null;
+                    var schema = schemas != null && reader.FieldCount > 0 ? reader.GetSchemaTable() : null;
                     var table = new DataTable();
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
@@ -303,11 +304,10 @@ namespace Kingdee.BOS.StandIn
                         schema = schema.Copy();
                         for (int i = 0; i < schema.Rows.Count; i++) schema.Rows[i]["ColumnName"] = table.Columns[i].ColumnName;
                     }
-                    ds.Tables.Add(table);
-                    schemas.Add(schema);
+                    if (reader.FieldCount > 0 || ds.Tables.Count == 0) { ds.Tables.Add(table); schemas?.Add(schema); }
                 } while (reader.NextResult());
             }
-            return new BufferedReader(ds, schemas);
+            return ds;
         }
 
         private class BufferedReader : System.Data.Common.DbDataReader

@@ -16,6 +16,8 @@ namespace Kingdee.BOS.Core.Metadata
     {
         public string Key { get; set; }
         public LocaleValue Name { get; set; } = new LocaleValue();
+        /// <summary>An element reads as its name.</summary>
+        public override string ToString() { return (string)Name; }
     }
 
     /// <summary>The referenced form of a base-data field.</summary>

@@ -38,6 +38,7 @@ end $$;";
             text = Regex.Replace(text, @"TABLE\s*\(\s*fn_StrSplit\s*\(\s*(@\w+)\s*,\s*\u0001\d+\u0001\s*,\s*\d+\s*\)\s*\)", "(select unnest($1) as FID)", I);
             text = RewriteConvert(text);
             text = RewriteStuff(text);
+            text = RewriteRowValueUpdate(text);
             text = Regex.Replace(text, @"\bnvarchar\b", "varchar", I);
             text = Regex.Replace(text, @"\bdatetime\b", "timestamp", I);
             text = Regex.Replace(text, @"\bntext\b", "text", I);
@@ -95,6 +96,24 @@ end $$;";
                 text = text.Substring(0, m.Index) + replacement + text.Substring(close + 1);
             }
             return text;
+        }
+
+        /// <summary>
+        /// update T set (a, b) = (select ... from S where ...) with no WHERE of its own changes, as the host runs
+        /// it on SQL Server, only the rows that the subquery finds: such rows get "where exists (select 1 from S where ...)".
+        /// </summary>
+        private static string RewriteRowValueUpdate(string text)
+        {
+            var m = Regex.Match(text, @"^\s*update\s+\w+\s+set\s*\([^()]*\)\s*=\s*\(", I);
+            if (!m.Success) return text;
+            int open = m.Index + m.Length - 1;
+            int close = MatchingParen(text, open);
+            if (text.Substring(close + 1).Trim().TrimEnd(';').Trim().Length > 0) return text;
+            var select = text.Substring(open + 1, close - open - 1);
+            var body = Regex.Match(select, @"^\s*select\s+(.*)$", I);
+            if (!body.Success) return text;
+            int from = TopLevelFrom(body.Groups[1].Value);
+            return text.Substring(0, close + 1) + " where exists (select 1 " + body.Groups[1].Value.Substring(from) + ")";
         }
 
         /// <summary>The position of the FROM of a select list at parenthesis depth 0.</summary>

@@ -361,6 +361,10 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
         public static string GetEDITableFromCache(Context ctx, EDIMapTableInfo ediMapTableInfo)
         {
             var mapTable = GetEDITableForCheckFromCache(ctx, ediMapTableInfo);
+            if (!string.IsNullOrEmpty(mapTable))
+            {
+                AddMapField(ctx, ediMapTableInfo, mapTable);
+            }
             return mapTable;
         }
 
@@ -610,7 +614,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
         /// </summary>
         /// <param name="ctx"></param>
         /// <param name="mapTable"></param>
-        /// <param name="fieldType">字段类型，0为来源，1为目标</param>
+        /// <param name="fieldType">字段类型，1为来源单据主键，2为目标单据主键（0～4同映射关系设置的关键字段类型）</param>
         /// <returns></returns>
         public static Dictionary<string, string> GetFieldMap(Context ctx, string mapTable, string fieldType)
         {
@@ -648,7 +652,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
         /// <summary>
         /// This adds a generated column to the mapping table for every source, destination or
         /// base-data field that has no column yet. It records each new column in
-        /// T_BAS_BILLKEYFIELDEDIMAP, where key type 0 means source and 1 means destination, and
+        /// T_BAS_BILLKEYFIELDEDIMAP, where key type 1 means source and 2 means destination, and
         /// then refreshes both field-map caches.
         /// </summary>
         private static void AddMapField(Context ctx, EDIMapTableInfo ediMapTableInfo, string mapTable)
@@ -657,8 +661,8 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             {
                 return;
             }
-            var sourceMapField = GetFieldMap(ctx, mapTable, "0");
-            var destMapField = GetFieldMap(ctx, mapTable, "1");
+            var sourceMapField = GetFieldMap(ctx, mapTable, "1");
+            var destMapField = GetFieldMap(ctx, mapTable, "2");
 
             // This relies on GetEDITable having filled the table-id cache and the map-field cache
             // first. If mapTable is missing from either, this throws.
@@ -733,7 +737,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                     var dataRow = dt.NewRow();
                     dataRow["FPKID"] = fieldIds[row];
                     dataRow["FID"] = tableID;
-                    dataRow["FKEYTYPE"] = "1";
+                    dataRow["FKEYTYPE"] = "2";
                     dataRow["FKEYFIELD"] = field;
                     var fieldRadomStr = IntegrationInitHelper.GetRandomString(fields);
                     existFieldRandom.Add(fieldRadomStr);
@@ -775,7 +779,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                     var dataRow = dt.NewRow();
                     dataRow["FPKID"] = fieldIds[row];
                     dataRow["FID"] = tableID;
-                    dataRow["FKEYTYPE"] = "0";
+                    dataRow["FKEYTYPE"] = "1";
                     dataRow["FKEYFIELD"] = field;
                     var fieldRadomStr = IntegrationInitHelper.GetRandomString(fields);
                     existFieldRandom.Add(fieldRadomStr);
@@ -795,7 +799,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                     var dataRow = dt.NewRow();
                     dataRow["FPKID"] = fieldIds[row];
                     dataRow["FID"] = tableID;
-                    dataRow["FKEYTYPE"] = "0";
+                    dataRow["FKEYTYPE"] = "1";
                     dataRow["FKEYFIELD"] = field;
                     var fieldRadomStr = IntegrationInitHelper.GetRandomString(fields);
                     existFieldRandom.Add(fieldRadomStr);
@@ -865,8 +869,8 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 DBUtils.BulkInserts(ctx, dt);
             }
             // Both caches are reloaded from the database so that later calls see the new columns.
-            ReflashFieldMapCache(ctx, mapTable, "0");
             ReflashFieldMapCache(ctx, mapTable, "1");
+            ReflashFieldMapCache(ctx, mapTable, "2");
         }
 
         /// <summary>

@@ -122,7 +122,7 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
         {
             BillSyncEntity rootEntry = new BillSyncEntity();
             rootEntry.CurEntry = entryInfo.CurEntry;
-            rootEntry.ForeingKeys.AddRange(entryInfo.SourcePKFields);
+            rootEntry.ForeingKeys.AddRange(entryInfo.SourceFKFields.Keys);
             rootEntry.SourcePKFields.AddRange(entryInfo.SourcePKFields);
             rootEntry.OrderedFields.AddRange(entryInfo.TargetBillFields);
             rootEntry.MainTable = DBUtils.ExecuteDataSet
