@@ -1,0 +1,38 @@
+using System;
+using System.Linq;
+using Kingdee.BOS.App.IntegrationService;
+using Xunit;
+
+namespace IntegrationService.Tests
+{
+    public class BillSyncTests : IClassFixture<StandInFixture>
+    {
+        private readonly StandInFixture _host;
+        public BillSyncTests(StandInFixture host) { _host = host; }
+
+        [Fact]
+        public void SqlModeWritesBillsEntriesMapAndRunLogOnce()
+        {
+            var (_, orderMap, solution) = Scenario.Orders(_host);
+            var service = new Kingdee.BOS.App.IntegrationService.IntegrationService();
+
+            var result = service.SyncBusiData2Cloud(_host.Ctx, Scenario.Load(_host, "BAS_BsBillMap", solution), "tbManualExcute");
+
+            Assert.Equal("\"orders\"部分同步成功，合计3条，成功同步2条，失败1条。", result.FormTitle);
+            var orders = Scenario.Query(_host, "select o.FBILLNO, c.FNUMBER as CUST, l.FNOTE from T_SAL_ORDER o join T_BD_CUSTOMER c on c.FCUSTID = o.FCUSTOMERID join T_SAL_ORDER_L l on l.FID = o.FID order by o.FBILLNO");
+            Assert.Equal(new[] { "SO-1|C001|first", "SO-2|C002|second" }, orders.Rows.Cast<System.Data.DataRow>().Select(r => string.Join("|", r.ItemArray)));
+            var lines = Scenario.Query(_host, "select o.FBILLNO, e.FSEQ, m.FNUMBER, e.FQTY from T_SAL_ORDERENTRY e join T_SAL_ORDER o on o.FID = e.FID join T_BD_MATERIAL m on m.FMATERIALID = e.FMATERIALID order by o.FBILLNO, e.FSEQ");
+            Assert.Equal(new[] { "SO-1|1|M001|5", "SO-1|2|M002|7", "SO-2|1|M002|1" }, lines.Rows.Cast<System.Data.DataRow>().Select(r => $"{r[0]}|{r[1]}|{r[2]}|{Convert.ToDecimal(r[3]):0.##}"));
+            Assert.Equal(2L, Convert.ToInt64(Scenario.Scalar(_host, $"select count(*) from T_EDI_H{orderMap} e join T_SAL_ORDER o on o.FID = e.FEDIH{orderMap}")));
+            var log = Scenario.Query(_host, "select FSOURCEID, FSTATUS, FMESSAGE from T_BAS_ExcuteStatusEntry order by FSOURCEID");
+            Assert.Equal(new[] { "SO-1|1", "SO-2|1", "SO-3|0" }, log.Rows.Cast<System.Data.DataRow>().Select(r => r[0] + "|" + r[1]));
+            Assert.Contains("M009", (string)log.Rows[2][2]);
+            Assert.Contains("物料", (string)log.Rows[2][2]);
+
+            var again = service.SyncBusiData2Cloud(_host.Ctx, Scenario.Load(_host, "BAS_BsBillMap", solution), "tbManualExcute");
+            Assert.False(again.IsSuccess);
+            Assert.Equal(2L, Convert.ToInt64(Scenario.Scalar(_host, "select count(*) from T_SAL_ORDER")));
+            Assert.Equal(3L, Convert.ToInt64(Scenario.Scalar(_host, "select count(*) from T_SAL_ORDERENTRY")));
+        }
+    }
+}
