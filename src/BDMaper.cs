@@ -354,6 +354,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 // the insert.
                 CreateTempTable();
                 FillToTempTable(sourceTable);
+                _totleCount = sourceTable.Rows.Count;
                 DeleteUselessRecord();
                 if (!BillOperationResult.IsSuccess)
                 {
@@ -647,7 +648,6 @@ namespace Kingdee.BOS.App.IntegrationService
                     totleCount = Convert.ToInt32(ir[0]);
                 }
             }
-            _totleCount = totleCount;
 
             int errorCount = 0;
             // Failures are the inserted rows, joined on their reserved ID, whose target key
@@ -734,7 +734,7 @@ namespace Kingdee.BOS.App.IntegrationService
             bool isMultiLang = false;
 
             //联合主键
-            foreach (string key in bdInfo.SourceDestDic.Values)
+            foreach (string key in bdInfo.SourceDestDic.Keys)
             {
                 string destCloudKey = bdInfo.SourceDestDic[key];
                 string destField = bdInfo.MapDestField[destCloudKey];

@@ -338,7 +338,7 @@ namespace Kingdee.BOS.App.IntegrationService
             // Status "0" means the whole save succeeded and "1" means it did not, even when only
             // part of the save failed.
             jsl["ExcuteStatus"] = saveRet.IsSuccess ? "0" : "1";
-            string src = _billMapDObj["FFormId"] as string;
+            string src = BillMapDobj["FFormId"] as string;
             // Runs started from the two base-data sync forms write their log under the base-data
             // status form id. All other runs use the general status form id.
             if (src == "BAS_WiseBaseDataSync" || src == "BAS_BsBaseDataSync")

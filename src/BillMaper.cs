@@ -168,6 +168,19 @@ namespace Kingdee.BOS.App.IntegrationService
             InnerInitSyncInfo(ctx, billMapDObj);
         }
 
+        /// <summary>
+        /// 按单据映射参数初始化（保存单据数据到数据库）
+        /// </summary>
+        public BillMaper(Context ctx, IIntergationDBServer dbServer, Kingdee.BOS.BusinessEntity.Integration.BillMaperInitArgs billMaperInitArgs)
+        {
+            _ctx = ctx;
+            _dbIntergationDBServer = dbServer;
+            _destFormId = billMaperInitArgs.BaseDataId;
+            _sourceSql = billMaperInitArgs.BDSqlStr;
+            _dctEntityFieldsCache = billMaperInitArgs.DctEntityFieldsCache;
+            _entityDic = billMaperInitArgs.EntityDic;
+        }
+
         public BillMaper()
         {
         }
@@ -228,10 +241,9 @@ namespace Kingdee.BOS.App.IntegrationService
                     string excuteType = _billMapDObj["FExcuteType"] as string;
                     if (!string.IsNullOrWhiteSpace(excuteType))
                     {
-                        // TryParse leaves _excuteType at its default of ExcuteInSQL when the
-                        // stored text is not a valid enum name; on failure TryParse writes the
-                        // enum's default, so that default must stay ExcuteInSQL.
-                        Enum.TryParse(excuteType, out _excuteType);
+                        // Text that is not a valid enum name keeps ExcuteInSQL: on failure
+                        // TryParse writes 0, which is no ExcuteType.
+                        if (!Enum.TryParse(excuteType, out _excuteType)) _excuteType = ExcuteType.ExcuteInSQL;
                     }
                     // Counters and the map row key are reset before validation, so a rejected plan
                     // still reports zero successes and zero failures instead of figures from an

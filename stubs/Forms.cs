@@ -26,6 +26,8 @@ namespace Kingdee.BOS.StandIn
         /// <summary>entity key → the column that links its rows to the parent row.</summary>
         public Dictionary<string, string> ParentColumns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, Entity> Parents = new Dictionary<string, Entity>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Fields that a save refuses to leave empty ("mustInput").</summary>
+        public List<Field> MustInput = new List<Field>();
         public JObject Operation(string number)
         {
             var ops = (JObject)Json["operations"];
@@ -172,6 +174,7 @@ namespace Kingdee.BOS.StandIn
                     };
                 }
                 if (field is OrgField org) org.MainOrg = (bool?)f["mainOrg"] ?? false;
+                if ((bool?)f["mustInput"] == true) def.MustInput.Add(field);
                 entity.Fields.Add(field);
                 info.Elements.Add(field);
             }

@@ -51,10 +51,20 @@ namespace Kingdee.BOS.StandIn
 
     public class SaveService : ISaveService
     {
+        /// <summary>The business save: objects with an empty must-input field are refused with a validation error, the others saved.</summary>
         public IOperationResult Save(Context ctx, BusinessInfo businessInfo, DynamicObject[] dataEntities)
         {
             var result = new OperationResult();
-            var saved = Save(ctx, dataEntities);
+            var def = MetaDataService.Definition(businessInfo.GetForm().Id);
+            var valid = new List<DynamicObject>();
+            for (int i = 0; i < dataEntities.Length; i++)
+            {
+                var errors = ObjectStore.Validate(ctx, def, dataEntities[i], i);
+                result.ValidationErrors.AddRange(errors);
+                if (errors.Count == 0) valid.Add(dataEntities[i]);
+            }
+            result.IsSuccess = result.ValidationErrors.Count == 0;
+            var saved = Save(ctx, valid.ToArray());
             foreach (var obj in saved)
             {
                 result.OperateResult.Add(new OperateResult { SuccessStatus = true, PKValue = obj["Id"], Number = Convert.ToString(obj["Number"] ?? obj["FNumber"]) });
@@ -75,6 +85,33 @@ namespace Kingdee.BOS.StandIn
 
     public static class ObjectStore
     {
+        /// <summary>An error for each must-input field left empty on the object or its entry rows; the object gets its id first, as a save gives it.</summary>
+        internal static List<Kingdee.BOS.Core.Validation.ValidationErrorInfo> Validate(Context ctx, FormDefinition def, DynamicObject obj, int index)
+        {
+            var head = def.Metadata.BusinessInfo.Entrys[0];
+            if (Empty(obj["Id"])) obj["Id"] = new DBService().GetSequenceInt64(ctx, head.TableName, 1).First();
+            foreach (var entity in def.Metadata.BusinessInfo.Entrys.Where(e => !(e is HeadEntity)))
+                foreach (var row in Rows(def, obj, entity).Where(r => Empty(r["Id"])))
+                    row["Id"] = new DBService().GetSequenceInt64(ctx, entity.TableName, 1).First();
+            var errors = new List<Kingdee.BOS.Core.Validation.ValidationErrorInfo>();
+            foreach (var field in def.MustInput)
+            {
+                var rows = field.Entity is HeadEntity ? new List<DynamicObject> { obj } : Rows(def, obj, field.Entity);
+                for (int r = 0; r < rows.Count; r++)
+                    if (Empty(field is BaseDataField ? rows[r][field.PropertyName + "_Id"] : rows[r][field.PropertyName]))
+                        errors.Add(new Kingdee.BOS.Core.Validation.ValidationErrorInfo(field.Key, obj["Id"].ToString(), index, r, "MustInput",
+                            "“" + field.Name + "”是必录项", def.Metadata.Name, Kingdee.BOS.Core.Validation.ErrorLevel.Error));
+            }
+            return errors;
+        }
+
+        private static List<DynamicObject> Rows(FormDefinition def, DynamicObject obj, Entity entity)
+        {
+            var parent = def.Parents[entity.Key];
+            var owners = parent is HeadEntity ? new List<DynamicObject> { obj } : Rows(def, obj, parent);
+            return owners.SelectMany(o => (DynamicObjectCollection)o[entity.EntryName]).ToList();
+        }
+
         private const int ReferenceDepth = 3;
 
         private static bool Empty(object id) { return id == null || id is DBNull || string.IsNullOrWhiteSpace(id.ToString()) || id.ToString() == "0"; }

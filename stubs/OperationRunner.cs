@@ -48,6 +48,7 @@ namespace Kingdee.BOS.StandIn
                 validator.Context = ctx;
                 validator.Validate(selected, validateContext, ctx);
             }
+            for (int i = 0; i < objects.Length; i++) validateContext.Errors.AddRange(ObjectStore.Validate(ctx, def, objects[i], i));
             if (validateContext.HaveError())
             {
                 result.IsSuccess = false;

@@ -183,9 +183,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
         public static BillMaper InitBillMaper(Context ctx, Kingdee.BOS.BusinessEntity.Integration.IntegrationConnection integrationConnection, Kingdee.BOS.BusinessEntity.Integration.BillMaperInitArgs billMaperInitArgs, IIntegrationAssistant integrationAssistant)
         {
             var dbServer = GetIntegrationDBServer(integrationConnection);
-            // Only the base-data map is loaded here. The source connection is opened but not
-            // attached to the result.
-            return new BillMaper(ctx, null) { DBDic = LoadBDDatas(ctx, billMaperInitArgs.Connection, billMaperInitArgs.UseOrgId, integrationAssistant) };
+            return new BillMaper(ctx, dbServer, billMaperInitArgs) { DBDic = LoadBDDatas(ctx, billMaperInitArgs.Connection, billMaperInitArgs.UseOrgId, integrationAssistant) };
         }
 
 

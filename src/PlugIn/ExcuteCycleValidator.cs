@@ -18,9 +18,8 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                 var dynamicObjectCollection = extendedDataEntity["WARNCYCLEDAY"] as Orm.DataEntity.DynamicObjectCollection;
                 if (dynamicObjectCollection.Count == 0)
                 {
-                    // break, not continue: the first entity with no WARNCYCLEDAY rows ends the
-                    // check for every entity after it.
-                    break;
+                    // An entity with no WARNCYCLEDAY rows has nothing to check.
+                    continue;
                 }
                 var dynamicObject = dynamicObjectCollection[0];
                 var isExecuted = dynamicObject["FIsexecuteonetime"] as string;
