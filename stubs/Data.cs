@@ -302,12 +302,33 @@ namespace Kingdee.BOS.StandIn
                     if (schema != null)
                     {
                         schema = schema.Copy();
-                        for (int i = 0; i < schema.Rows.Count; i++) schema.Rows[i]["ColumnName"] = table.Columns[i].ColumnName;
+                        for (int i = 0; i < schema.Rows.Count; i++)
+                        {
+                            schema.Rows[i]["ColumnName"] = table.Columns[i].ColumnName;
+                            schema.Rows[i]["DataTypeName"] = SqlServerTypeName(schema.Rows[i]["DataTypeName"] as string);
+                        }
                     }
                     if (reader.FieldCount > 0 || ds.Tables.Count == 0) { ds.Tables.Add(table); schemas?.Add(schema); }
                 } while (reader.NextResult());
             }
             return ds;
+        }
+
+        /// <summary>The host reports column types by their SQL Server names, as on the database that Context.DatabaseType names.</summary>
+        private static string SqlServerTypeName(string name)
+        {
+            switch (name)
+            {
+                case "character varying": return "varchar";
+                case "character": return "char";
+                case "integer": return "int";
+                case "numeric": return "decimal";
+                case "timestamp without time zone": return "datetime";
+                case "boolean": return "bit";
+                case "double precision": return "float";
+                case "real": return "real";
+                default: return name;
+            }
         }
 
         private class BufferedReader : System.Data.Common.DbDataReader

@@ -5,10 +5,11 @@ using Xunit;
 
 namespace IntegrationService.Tests
 {
-    public class BillSyncTests : IClassFixture<StandInFixture>
+    /// <summary>Each test on new databases: the scenario's records would clash.</summary>
+    public class BillSyncTests : IDisposable
     {
-        private readonly StandInFixture _host;
-        public BillSyncTests(StandInFixture host) { _host = host; }
+        private readonly StandInFixture _host = new StandInFixture();
+        public void Dispose() { _host.Dispose(); }
 
         [Fact]
         public void SqlModeWritesBillsEntriesMapAndRunLogOnce()
@@ -34,5 +35,51 @@ namespace IntegrationService.Tests
             Assert.Equal(2L, Convert.ToInt64(Scenario.Scalar(_host, "select count(*) from T_SAL_ORDER")));
             Assert.Equal(3L, Convert.ToInt64(Scenario.Scalar(_host, "select count(*) from T_SAL_ORDERENTRY")));
         }
+    
+        [Fact]
+        public void ApiModeSavesSubmitsAndAuditsTheBillsThroughTheSaveApi()
+        {
+            var (_, orderMap, solution) = Scenario.Orders(_host, "ExcuteInAPI");
+
+            var result = new Kingdee.BOS.App.IntegrationService.IntegrationService().SyncBusiData2Cloud(_host.Ctx, Scenario.Load(_host, "BAS_BsBillMap", solution), "tbManualExcute");
+
+            Assert.Equal("\"orders\"部分同步成功，合计3条，成功同步2条，失败1条。", result.FormTitle);
+            Assert.Equal(new[] { "SO-1|C", "SO-2|C" }, Scenario.Query(_host, "select FBILLNO, FDOCUMENTSTATUS from T_SAL_ORDER order by FBILLNO").Rows.Cast<System.Data.DataRow>().Select(r => r[0] + "|" + r[1]));
+            Assert.Equal(3L, Convert.ToInt64(Scenario.Scalar(_host, "select count(*) from T_SAL_ORDERENTRY e join T_SAL_ORDER o on o.FID = e.FID")));
+            Assert.Equal(2L, Convert.ToInt64(Scenario.Scalar(_host, $"select count(*) from T_EDI_H{orderMap} e join T_SAL_ORDER o on o.FID = e.FEDIH{orderMap}")));
+        }
+
+        [Fact]
+        public void IntegrationPlugInIsCalledAroundTheSyncAndTheIdUpdateWithTheTempTables()
+        {
+            var (_, _, solution) = Scenario.Orders(_host);
+            Scenario.Query(_host, "insert into T_BAS_INTEGRATIONPLUGIN (FID, FPLUGIN, FStatus, FObjectTypeId) values (1, 'IntegrationService.Tests.RecordingPlugIn', '1', 'SAL_Order')");
+            RecordingPlugIn.Calls.Clear();
+
+            new Kingdee.BOS.App.IntegrationService.IntegrationService().SyncBusiData2Cloud(_host.Ctx, Scenario.Load(_host, "BAS_BsBillMap", solution), "tbManualExcute");
+
+            Assert.Equal(new[] { "BeforeSynToBill", "BeforeUpdateIds", "AfterUpdateIds 2 staged heads", "AfterSynToBill" }, RecordingPlugIn.Calls);
+        }
+
+        [Fact]
+        public void ASolutionWithoutItsBillGivesNoResult()
+        {
+            var solution = _host.SaveId("BAS_BsBillMap", "{ 'FNumber': 'NOBILL', 'FName': 'no bill' }");
+            Assert.Null(new Kingdee.BOS.App.IntegrationService.IntegrationService().SyncBusiData2Cloud(_host.Ctx, Scenario.Load(_host, "BAS_BsBillMap", solution), "tbManualExcute"));
+        }
+    }
+
+    /// <summary>An integration plug-in as a user writes one: it records the calls and what it sees.</summary>
+    public class RecordingPlugIn : AbstractIntegrationPlugInEx
+    {
+        public static readonly System.Collections.Generic.List<string> Calls = new System.Collections.Generic.List<string>();
+        public override void BeforeSynToBill(Kingdee.BOS.Core.Integration.PlugIn.Args.BeforeSynToBillEventArgs e) { Calls.Add("BeforeSynToBill"); }
+        public override void BeforeUpdateIds(Kingdee.BOS.Core.Integration.PlugIn.Args.BeforeUpdateIdsEventArgs e) { Calls.Add("BeforeUpdateIds"); }
+        public override void AfterUpdateIds(Kingdee.BOS.Core.Integration.PlugIn.Args.AfterUpdateIdsEventArgs e)
+        {
+            var staged = Kingdee.BOS.App.Data.DBUtils.ExecuteDataSet(CTX, "select count(*) from " + BillTempTableDic["T_SAL_ORDER"] + " where FID > 0").Tables[0].Rows[0][0];
+            Calls.Add("AfterUpdateIds " + staged + " staged heads");
+        }
+        public override void AfterSynToBill(Kingdee.BOS.Core.Integration.PlugIn.Args.AfterSynToBillEventArgs e) { Calls.Add("AfterSynToBill"); }
     }
 }

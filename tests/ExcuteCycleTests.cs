@@ -22,5 +22,15 @@ namespace IntegrationService.Tests
             // Run once: the interval is not checked.
             Assert.True(_host.Save("BAS_IntegrateCycle", string.Format(Cycle, "C3", "0", "00:10")).IsSuccess);
         }
+
+        [Fact]
+        public void ACycleWithoutDayRowsDoesNotEndTheCheckOfTheOthers()
+        {
+            var ctx = _host.Ctx;
+            var empty = Kingdee.BOS.StandIn.ObjectJson.FromJson(ctx, "BAS_IntegrateCycle", Newtonsoft.Json.Linq.JObject.Parse("{ 'FNumber': 'C4', 'FUnit': 'Hour' }"));
+            var tooShort = Kingdee.BOS.StandIn.ObjectJson.FromJson(ctx, "BAS_IntegrateCycle", Newtonsoft.Json.Linq.JObject.Parse(string.Format(Cycle, "C5", "1", "00:20")));
+            var result = Kingdee.BOS.StandIn.OperationRunner.Run(ctx, "BAS_IntegrateCycle", "Save", new[] { empty, tooShort });
+            Assert.Equal(1, result.ValidationErrors.Single().DataEntityIndex);
+        }
     }
 }
