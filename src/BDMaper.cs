@@ -860,10 +860,10 @@ namespace Kingdee.BOS.App.IntegrationService
             }
 
             // Source key, primary-key and view fields that are not configured are still selected,
-            // because the map-table insert reads them from the temp table.
+            // once each, because the map-table insert reads them from the temp table.
             foreach (string srcBillPKField in _ediMapServer.SourceBillPKFields)
             {
-                if (!srcHashSet.Contains(srcBillPKField))
+                if (srcHashSet.Add(srcBillPKField))
                 {
                     _allField.Add(srcBillPKField);
                     _sourceFieldList.Add(srcBillPKField);
@@ -872,7 +872,7 @@ namespace Kingdee.BOS.App.IntegrationService
             }
             foreach (string pkField in _ediMapServer.GetSourcePKFields(_businessInfo.RootTable.Entity.Key))
             {
-                if (!srcHashSet.Contains(pkField))
+                if (srcHashSet.Add(pkField))
                 {
                     _allField.Add(pkField);
                     _sourceFieldList.Add(pkField);
@@ -881,7 +881,7 @@ namespace Kingdee.BOS.App.IntegrationService
             }
             foreach (string srcViewField in _ediMapServer.SourceViewFields)
             {
-                if (!srcHashSet.Contains(srcViewField))
+                if (srcHashSet.Add(srcViewField))
                 {
                     _allField.Add(srcViewField);
                     _sourceFieldList.Add(srcViewField);
