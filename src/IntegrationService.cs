@@ -1527,21 +1527,18 @@ namespace Kingdee.BOS.App.IntegrationService
             var vService = ServiceHelper.GetService<IViewService>();
             var objs = vService.Load(ctx, fIDs.ToArray(), businessInfo.GetDynamicObjectType());
             var cycleIds = new List<object>();
-            var cycleTest = new Dictionary<string, string>();
 
             IOperationResult result = null;
             foreach (var dObj in objs)
             {
                 var cycleId = field.RefIDDynamicProperty.GetValue(dObj).ToString();//同步周期
-                var id = dObj["Id"].ToString();
                 cycleIds.Add(cycleId);
-                cycleTest.Add(cycleId, id);
             }
             var metaCycle = metadataService.Load(ctx, "BAS_IntegrateCycle") as FormMetadata;//读取执行周期信息
             var cycleInfo = metaCycle.BusinessInfo;
             vService = ServiceHelper.GetService<IViewService>();
             var cycObjs = vService.Load(ctx, cycleIds.ToArray(), cycleInfo.GetDynamicObjectType());
-            var cycObjsTemp = new List<DynamicObject>();
+            var cycObjsTemp = new Dictionary<string, DynamicObject>();//已执行对象 → 其同步周期
             var cycObjsDic = new Dictionary<long, DynamicObject>();
             foreach (var ce in cycObjs)
             {
@@ -1563,7 +1560,7 @@ namespace Kingdee.BOS.App.IntegrationService
                             continue;
                         }
                     }
-                    cycObjsTemp.Add(ceTemp);
+                    cycObjsTemp.Add(dObj["Id"].ToString(), ceTemp);
                     var syncer = sync.NewSync();
                     syncer.InitSyncInfo(ctx, dObj);
                     syncer.SyncData();
@@ -1587,16 +1584,16 @@ namespace Kingdee.BOS.App.IntegrationService
             }
             var updateBulk = PrepareDataTable(excuteTimeField);
             updateBulk.BeginLoadData();
-            foreach (var cyObj in cycObjsTemp)
+            foreach (var ranObj in cycObjsTemp)
             {
+                var cyObj = ranObj.Value;
                 var exTime = Convert.ToDateTime(cyObj["EXECUTETIME"]);
-                var id = cyObj["Id"].ToString();
                 var nextTimeSpan = Enum.TryParse(cyObj["UNIT"].ToString(), out ExecuteIntervalUnit timeSpan);
                 var cycl = WarnScheduleTime.GetInstance(timeSpan);
                 cycl.LoadData(cyObj);
                 var dateTime = cycl.GetNextDateTime(exTime, DateTime.Now);
                 //update backgroup time
-                updateBulk.LoadDataRow(new object[] { cycleTest[id], dateTime }, true);
+                updateBulk.LoadDataRow(new object[] { ranObj.Key, dateTime }, true);
             }
             updateBulk.EndLoadData();
             var batchParam = new BatchSqlParam(businessInfo.RootTable.Entity.TableName, updateBulk, string.Empty);

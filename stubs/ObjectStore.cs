@@ -120,7 +120,7 @@ namespace Kingdee.BOS.StandIn
         {
             var head = def.Metadata.BusinessInfo.Entrys[0];
             var result = new List<DynamicObject>();
-            foreach (var pk in pks.Where(p => !Empty(p)))
+            foreach (var pk in pks.Where(p => !Empty(p)).Select(p => p.ToString()).Distinct())
             {
                 var rows = DBUtils.ExecuteDataSet(ctx, "select * from " + head.TableName + " where cast(" + head.EntryPkFieldName + " as varchar(100)) = @PK",
                     new SqlParam("@PK", KDDbType.String, pk.ToString())).Tables[0];
