@@ -51,6 +51,27 @@ namespace IntegrationService.Tests
             Assert.Equal(0, _service.GetBillMapDataCount(_host.Ctx, _conn, "BD_Supplier", ""));
         }
 
+        [Fact]
+        public void ContentNestsTheMapsOfItsBaseDataKeys()
+        {
+            Scenario.Source("create table SRC_ORG (FORGNO varchar(20)); create table SRC_MAT2 (FMATNO varchar(20))");
+            var conn = Scenario.Connection(_host);
+            long Map(string form, string source, string keys) => _host.SaveId("Bas_BillEDIMap", $"{{ 'FNumber': 'N-{form}', 'FObjectType': '{form}', 'FConnection': {conn}, 'FBDType': '1', 'FSourceBD': '{source}', 'FBillKeyFieldEDIMap': [ {keys} ] }}");
+            var org = Map("ORG_Organizations", "SRC_ORG", "{ 'FKeyType': '1', 'FKeyField': 'FORGNO' }, { 'FKeyType': '2', 'FKeyField': 'FNumber' }");
+            var material = Map("BD_Material", "SRC_MAT2", "{ 'FKeyType': '1', 'FKeyField': 'FMATNO' }, { 'FKeyType': '2', 'FKeyField': 'FNumber' }, { 'FKeyType': '4', 'FKeyField': 'FUseOrgId' }");
+            Scenario.Enable(_host, "Bas_BillEDIMap", org);
+            Scenario.Enable(_host, "Bas_BillEDIMap", material);
+
+            var content = _service.GetBillMapContent(_host.Ctx, conn, "BD_Material", 0, 10, "");
+
+            var orgColumn = _service.GetFieldMap(_host.Ctx, conn, "BD_Material", "4")["FUseOrgId"];
+            var nested = content.BillMapRefInfos[orgColumn];
+            Assert.Equal($"T_EDI_H{org}", nested.EdiTable);
+            Assert.Equal(new[] { "FORGNO" }, nested.SourceMapFieldDic.Keys);
+            Assert.Equal(new[] { "FNumber" }, nested.DestMapFieldDic.Keys);
+            Assert.Equal("FUseOrgId", content.BaseDataFieldDic.Single().Key);
+        }
+
         private DynamicObject Edited(long mapId, string value)
         {
             var rowType = new DynamicObjectType("MapContent.Entity");
