@@ -274,7 +274,7 @@ namespace Kingdee.BOS.App.IntegrationService
             // The nested mapping table is left-joined on its FID against the column of the main
             // map table that stores the nested reference.
             _mapTables.Add(string.Format(" left join {0} on {0}.FID = {2}.{1} ", eQueueSelect, destKey, mapTable));
-            Dictionary<string, string> mapSrcFieldMap = IntegrationInitHelper.GetFieldMap(_ctx, eQueueSelect, "1");
+            Dictionary<string, string> mapSrcFieldMap = IntegrationInitHelper.GetFieldMap(_ctx, eQueueSelect, "2");
             foreach (string srcKey in bdInfo.SourceDestDic.Keys)
             {
                 string destCloudKey = bdInfo.SourceDestDic[srcKey];
@@ -725,8 +725,8 @@ namespace Kingdee.BOS.App.IntegrationService
         private void GenInsertPartSqls(BDInfo bdInfo, string table)
         {
             string rootTable = _businessInfo.RootTable.Entity.TableName;
-            Dictionary<string, string> mapSrcFieldMap = IntegrationInitHelper.GetFieldMap(_ctx, bdInfo.MapTable, "1");
-            Dictionary<string, string> mapDestFieldMap = IntegrationInitHelper.GetFieldMap(_ctx, bdInfo.MapTable, "0");
+            Dictionary<string, string> mapSrcFieldMap = IntegrationInitHelper.GetFieldMap(_ctx, bdInfo.MapTable, "2");
+            Dictionary<string, string> mapDestFieldMap = IntegrationInitHelper.GetFieldMap(_ctx, bdInfo.MapTable, "1");
 
             Entity entity = bdInfo.CurBusinessInfo.RootTable.Entity;
             List<string> onTables = new List<string>();

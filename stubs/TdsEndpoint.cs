@@ -262,6 +262,7 @@ create or replace function sqlserver.has_dbaccess(text) returns integer language
             {
                 using (var cmd = new NpgsqlCommand(Translate(sql), pg))
                 {
+                    if (Environment.GetEnvironmentVariable("INTEGRATION_SQL_LOG") == "1") Console.Error.WriteLine("[SOURCE SQL] " + cmd.CommandText);
                     foreach (var (name, value) in parameters ?? new List<(string, object)>())
                     {
                         var np = new NpgsqlParameter(name.TrimStart('@'), value ?? DBNull.Value);

@@ -16,7 +16,7 @@ namespace IntegrationService.Tests
             key = key ?? match;
             Scenario.Enable(_host, "Bas_BillEDIMap", _host.SaveId("Bas_BillEDIMap", $@"{{ 'FNumber': 'EDI-{form}', 'FObjectType': '{form}', 'FConnection': {conn}, 'FBDType': '1', 'FSourceBD': '{table}',
                 'FBillKeyFieldEDIMap': [ {{ 'FKeyType': '0', 'FKeyField': '{key}' }}, {{ 'FKeyType': '1', 'FKeyField': '{key}' }}, {{ 'FKeyType': '2', 'FKeyField': '{dest}' }} ] }}"));
-            return _host.SaveId("BAS_BDMap", $@"{{ 'FNumber': 'BDM-{form}', 'FName': '{form}', 'FBase': '{form}', 'FDBConnection': {conn}, 'FBDType': '1', 'FSourceBD': '{table}',
+            return _host.SaveId("BAS_BDMap", $@"{{ 'FNumber': 'BDM-{form}', 'FName': '{form}', 'FBase': '{form}', 'FDBConnection': {conn}, 'FBDType': '1', 'FSourceBD': '{table}', 'FSourceBDPKField': '{key}',
                 'FieldMapEntity': [ {{ 'SourceFieldKey': '{match}', 'DestFieldKey': '{dest}', 'Matching': true }} ] }}");
         }
 
@@ -61,6 +61,32 @@ namespace IntegrationService.Tests
             var destColumn = Scenario.Scalar(_host, "select k.FMAPFIELD from T_BAS_BILLKEYFIELDEDIMAP k join T_BAS_BILLEDIMAP m on m.FID = k.FID where m.FFORMID = 'BD_Customer' and k.FKEYTYPE = '2'");
             Assert.Equal(new object[] { "Same", DBNull.Value }, Scenario.Query(_host, $"select {destColumn} from {customerTable} order by FID").Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
             Assert.Equal(0L, Convert.ToInt64(Scenario.Scalar(_host, "select count(*) from T_BAS_BDMap where FEXECUTETIME is null")));
+        }
+
+        [Fact]
+        public void AutoMapMatchesABaseDataFieldThroughItsOwnMap()
+        {
+            Scenario.Source("create table SRC_ORG (FORGNO varchar(20) primary key); insert into SRC_ORG values ('100'),('200');" +
+                            "create table SRC_MAT (FMATNO varchar(20) primary key, FORGNO varchar(20)); insert into SRC_MAT values ('M001','200'),('M002','100')");
+            var conn = Scenario.Connection(_host);
+            _host.SaveId("ORG_Organizations", "{ 'Id': 1, 'FNumber': '100', 'FName': 'One' }");
+            _host.SaveId("ORG_Organizations", "{ 'Id': 2, 'FNumber': '200', 'FName': 'Two' }");
+            _host.SaveId("BD_Material", "{ 'FNumber': 'M001', 'FName': 'Bolt', 'FUseOrgId': 1 }");
+            var m1 = _host.SaveId("BD_Material", "{ 'FNumber': 'M001', 'FName': 'Bolt', 'FUseOrgId': 2 }");
+            var orgs = MapSolution(conn, "ORG_Organizations", "SRC_ORG", "FORGNO", "FNumber");
+            Assert.True(_service.AutoMapBaseData(_host.Ctx, Scenario.Load(_host, "BAS_BDMap", orgs)).IsSuccess);
+            var materials = MapSolution(conn, "BD_Material", "SRC_MAT", "FMATNO", "FNumber");
+            var solution = Scenario.Load(_host, "BAS_BDMap", materials);
+            var row = ((Kingdee.BOS.Orm.DataEntity.DynamicObjectCollection)solution["FieldMapEntity"]).DynamicCollectionItemPropertyType.CreateInstance() as Kingdee.BOS.Orm.DataEntity.DynamicObject;
+            row["SourceFieldKey"] = "FORGNO"; row["DestFieldKey"] = "FUseOrgId"; row["Matching"] = true;
+            ((Kingdee.BOS.Orm.DataEntity.DynamicObjectCollection)solution["FieldMapEntity"]).Add(row);
+            Kingdee.BOS.StandIn.OperationRunner.Run(_host.Ctx, "BAS_BDMap", "Save", new[] { solution });
+
+            var result = _service.AutoMapBaseData(_host.Ctx, Scenario.Load(_host, "BAS_BDMap", materials));
+
+            Assert.Equal("存在不成功的基础资料值映射，共2条数据，成功1条，失败1条，详见映射查询结果。", result.FormTitle);
+            var table = (string)Scenario.Scalar(_host, "select FEDITABLE from T_BAS_BILLEDIMAP where FFORMID = 'BD_Material'");
+            Assert.Equal(m1, Convert.ToInt64(Scenario.Scalar(_host, $"select FEDIH{Scenario.Scalar(_host, "select FID from T_BAS_BILLEDIMAP where FFORMID = 'BD_Material'")} from {table} where FEDIH{Scenario.Scalar(_host, "select FID from T_BAS_BILLEDIMAP where FFORMID = 'BD_Material'")} is not null")));
         }
 
         [Fact]
