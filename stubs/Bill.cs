@@ -55,7 +55,6 @@ namespace Kingdee.BOS.Core.Bill
         public string DefaultBillTypeId { get; set; }
         public string DefaultBusinessFlowId { get; set; }
         public void SetCustomParameter(string key, object value) { _custom[key] = value; }
-        public object GetCustomParameter(string key) { return _custom.TryGetValue(key, out var v) ? v : null; }
     }
 }
 

@@ -43,7 +43,6 @@ namespace Kingdee.BOS
 
     public class KDBusinessException : Exception
     {
-        public KDBusinessException(string code, string message) : base(message) { Code = code; }
-        public string Code { get; }
+        public KDBusinessException(string code, string message) : base(message) { }
     }
 }

@@ -10,9 +10,8 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
     /// <summary>One property of a data object type.</summary>
     public class DynamicProperty
     {
-        public DynamicProperty(string name, Type propertyType = null) { Name = name; PropertyType = propertyType ?? typeof(object); }
+        public DynamicProperty(string name) { Name = name; }
         public string Name { get; }
-        public Type PropertyType { get; }
         /// <summary>What a new object holds until the property is set.</summary>
         public object DefaultValue { get; set; }
         /// <summary>For an entry collection: the type of its rows.</summary>
@@ -77,7 +76,6 @@ namespace Kingdee.BOS.Orm.DataEntity
             set { this[property.Name] = value; }
         }
 
-        public bool Contains(string name) { return _values.ContainsKey(name); }
     }
 
     /// <summary>The rows of an entry.</summary>
@@ -86,10 +84,8 @@ namespace Kingdee.BOS.Orm.DataEntity
         public DynamicObjectCollection(DynamicObjectType itemType, DynamicObject parent = null)
         {
             DynamicCollectionItemPropertyType = itemType;
-            Parent = parent;
         }
         public DynamicObjectType DynamicCollectionItemPropertyType { get; }
-        public DynamicObject Parent { get; }
     }
 }
 
