@@ -36,6 +36,9 @@ end $$;";
             string text = Mask(sql.Replace("/*dialect*/", " "), literals);
 
             text = Regex.Replace(text, @"TABLE\s*\(\s*fn_StrSplit\s*\(\s*(@\w+)\s*,\s*\u0001\d+\u0001\s*,\s*\d+\s*\)\s*\)", "(select unnest($1) as FID)", I);
+            // case when k is null then '' else k end: a key as text, '' when missing, whatever k's type.
+            text = Regex.Replace(text, @"case\s+when\s+([\w.]+)\s+is\s+null\s+then\s+(\u0001(\d+)\u0001)\s+else\s+\1\s+end",
+                m => literals[int.Parse(m.Groups[3].Value)] == "''" ? "coalesce(cast(" + m.Groups[1].Value + " as varchar), " + m.Groups[2].Value + ")" : m.Value, I);
             text = RewriteConvert(text);
             text = RewriteStuff(text);
             text = RewriteRowValueUpdate(text);
