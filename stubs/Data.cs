@@ -122,6 +122,24 @@ namespace Kingdee.BOS.App.Data
             return name;
         }
 
+        /// <summary>
+        /// update t set c = '' where c is null: SQL Server stores 0 in a numeric column c; PostgreSQL refuses '', so
+        /// for a numeric column the statement sets 0.
+        /// </summary>
+        private static string EmptyToZero(NpgsqlCommand cmd, string sql)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(sql, @"^\s*update\s+(\w+)\s+set\s+(\w+)\s*=\s*''\s+where\s+\2\s+is\s+null\s*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            if (!m.Success) return sql;
+            using (var type = new NpgsqlCommand("select data_type from information_schema.columns where table_schema = current_schema() and lower(table_name) = lower(@t) and lower(column_name) = lower(@c)", cmd.Connection, cmd.Transaction))
+            {
+                type.Parameters.AddWithValue("t", m.Groups[1].Value);
+                type.Parameters.AddWithValue("c", m.Groups[2].Value);
+                var dataType = type.ExecuteScalar() as string;
+                return dataType != null && System.Text.RegularExpressions.Regex.IsMatch(dataType, "int|numeric|double|real")
+                    ? string.Format("update {0} set {1} = 0 where {1} is null", m.Groups[1].Value, m.Groups[2].Value) : sql;
+            }
+        }
+
         private static KDDbType TypeOf(Type type)
         {
             if (type == typeof(int) || type == typeof(short)) return KDDbType.Int32;
@@ -133,7 +151,7 @@ namespace Kingdee.BOS.App.Data
 
         private static void Prepare(NpgsqlCommand cmd, string sql, List<SqlParam> parameters)
         {
-            cmd.CommandText = SqlTranslator.Translate(sql);
+            cmd.CommandText = SqlTranslator.Translate(EmptyToZero(cmd, sql));
             if (Environment.GetEnvironmentVariable("INTEGRATION_SQL_LOG") == "1") Console.Error.WriteLine("[SQL] " + cmd.CommandText);
             foreach (var p in parameters ?? new List<SqlParam>())
             {
