@@ -121,7 +121,7 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                     if (syncObj != null)
                     {
                         // Remembers the last sync object's root entity, whose MessageTable is
-                        // bulk-inserted again after the loop.
+                        // bulk-inserted once after the loop.
                         billSyncEntity = syncObj.RootSyncEntity;
                         GenMessage(syncObj, resultCollection);
                         results.AddRange(resultCollection);
@@ -156,8 +156,8 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
         /// </summary>
         private void GenMessage(BillSynObject billSynObject, List<IOperationResult> resultCollection)
         {
-            // One message row per document; key columns are copied from the source main-table row
-            // at CurIndex.
+            // One message row per document whose steps failed, as the message table holds the
+            // failures; key columns are copied from the source main-table row at CurIndex.
             var newMsgRow = billSynObject.RootSyncEntity.MessageTable.NewRow();
             foreach (var field in billSynObject.RootSyncEntity.MessageFields)
             {
@@ -193,7 +193,10 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
             newMsgRow["FDetailType"] = messageBuilder.ToString();
 
             //增加日志
-            DBUtils.BulkInserts(_ctx, billSynObject.RootSyncEntity.MessageTable);
+            if (resultCollection.Any(result => !result.IsSuccess))
+            {
+                billSynObject.RootSyncEntity.MessageTable.Rows.Add(newMsgRow);
+            }
         }
 
         /// <summary>
