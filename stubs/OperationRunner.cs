@@ -53,8 +53,6 @@ namespace Kingdee.BOS.StandIn
             {
                 result.IsSuccess = false;
                 result.ValidationErrors.AddRange(validateContext.Errors);
-                foreach (var error in validateContext.Errors)
-                    result.OperateResult.Add(new OperateResult { SuccessStatus = false, Name = error.Title, Message = error.Message, PKValue = error.BillPKID });
                 return result;
             }
 

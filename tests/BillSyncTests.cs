@@ -47,7 +47,7 @@ namespace IntegrationService.Tests
             Assert.Equal("\"orders\"部分同步成功，合计4条，成功同步2条，失败2条。", result.FormTitle);
             var log = Scenario.Query(_host, "select FSOURCEID, FSTATUS, FMESSAGE from T_BAS_ExcuteStatusEntry order by FSOURCEID");
             Assert.Equal(new[] { "SO-1|1", "SO-2|1", "SO-3|0", "SO-4|0" }, log.Rows.Cast<System.Data.DataRow>().Select(r => r[0] + "|" + r[1]));
-            Assert.Contains("是必录项", (string)log.Rows[3][2]);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches((string)log.Rows[3][2], "是必录项"));
             Assert.Equal(new[] { "SO-1|C", "SO-2|C" }, Scenario.Query(_host, "select FBILLNO, FDOCUMENTSTATUS from T_SAL_ORDER order by FBILLNO").Rows.Cast<System.Data.DataRow>().Select(r => r[0] + "|" + r[1]));
             Assert.Equal(3L, Convert.ToInt64(Scenario.Scalar(_host, "select count(*) from T_SAL_ORDERENTRY e join T_SAL_ORDER o on o.FID = e.FID")));
             Assert.Equal(2L, Convert.ToInt64(Scenario.Scalar(_host, $"select count(*) from T_EDI_H{orderMap} e join T_SAL_ORDER o on o.FID = e.FEDIH{orderMap}")));

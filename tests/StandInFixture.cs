@@ -34,7 +34,7 @@ namespace IntegrationService.Tests
         public long SaveId(string formId, string json)
         {
             var result = Save(formId, json);
-            Assert.True(result.IsSuccess, string.Join("; ", result.OperateResult.Select(r => r.Message)));
+            Assert.True(result.IsSuccess, string.Join("; ", result.ValidationErrors.Select(e => e.Message)));
             return Convert.ToInt64(result.OperateResult[0].PKValue);
         }
     }
