@@ -160,7 +160,6 @@ namespace Kingdee.BOS.StandIn
                     entity.DynamicObjectType.Alias(field.Key, field.DynamicProperty);
                 if (field is BaseDataField bd)
                 {
-                    bd.RefIDDynamicProperty = entity.DynamicObjectType.Register(new DynamicProperty(field.PropertyName + "_Id"));
                     var lookupId = (string)f["lookup"];
                     var lookupJson = lookupId != null && _json.TryGetValue(lookupId, out var lj) ? Resolve(lj) : null;
                     var head = (JObject)lookupJson?["entities"]?.First;
@@ -172,6 +171,9 @@ namespace Kingdee.BOS.StandIn
                         PkFieldName = (string)head?["pk"] ?? "FID",
                         PkFieldType = Enum.Parse<EnumPkFieldType>((string)lookupJson?["pkType"] ?? "Int"),
                     };
+                    // Unset, the id reads as the empty value of its key: 0 for a numeric key.
+                    var numericKey = bd.LookUpObject.PkFieldType == EnumPkFieldType.Int || bd.LookUpObject.PkFieldType == EnumPkFieldType.Long;
+                    bd.RefIDDynamicProperty = entity.DynamicObjectType.Register(new DynamicProperty(field.PropertyName + "_Id") { DefaultValue = numericKey ? (object)0L : null });
                 }
                 if (field is OrgField org) org.MainOrg = (bool?)f["mainOrg"] ?? false;
                 if ((bool?)f["mustInput"] == true) def.MustInput.Add(field);

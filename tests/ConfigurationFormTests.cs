@@ -14,7 +14,7 @@ namespace IntegrationService.Tests
         public ConfigurationFormTests(StandInFixture host) { _host = host; }
 
         private string Map(string number, long conn, string form = "BD_Customer", string bdType = "1", string source = "SRC_CUST2") =>
-            $@"{{ 'FNumber': '{number}', 'FObjectType': '{form}', 'FConnection': {conn}, 'FBDType': '{bdType}', 'FSourceBD': '{source}',
+            $@"{{ 'FNumber': '{number}', 'FObjectType': '{form}', {(conn == 0 ? "" : $"'FConnection': {conn},")} 'FBDType': '{bdType}', 'FSourceBD': '{source}',
                  'FBillKeyFieldEDIMap': [ {{ 'FKeyType': '1', 'FKeyField': 'FCUSTNO' }}, {{ 'FKeyType': '2', 'FKeyField': 'FNumber' }} ] }}";
 
         private string[] Errors(Kingdee.BOS.Core.DynamicForm.IOperationResult r) => r.ValidationErrors.Select(e => e.Message).ToArray();
