@@ -85,7 +85,7 @@ namespace Kingdee.BOS.StandIn
 
     public static class ObjectStore
     {
-        /// <summary>An error for each must-input field left empty on the object or its entry rows; the object gets its id first, as a save gives it.</summary>
+        /// <summary>An error for each must-input field left empty on the object or its entry rows, keyed by that row's id; the object gets its ids first, as a save gives them.</summary>
         internal static List<Kingdee.BOS.Core.Validation.ValidationErrorInfo> Validate(Context ctx, FormDefinition def, DynamicObject obj, int index)
         {
             var head = def.Metadata.BusinessInfo.Entrys[0];
@@ -99,7 +99,7 @@ namespace Kingdee.BOS.StandIn
                 var rows = field.Entity is HeadEntity ? new List<DynamicObject> { obj } : Rows(def, obj, field.Entity);
                 for (int r = 0; r < rows.Count; r++)
                     if (Empty(field is BaseDataField ? rows[r][field.PropertyName + "_Id"] : rows[r][field.PropertyName]))
-                        errors.Add(new Kingdee.BOS.Core.Validation.ValidationErrorInfo(field.Key, obj["Id"].ToString(), index, r, "MustInput",
+                        errors.Add(new Kingdee.BOS.Core.Validation.ValidationErrorInfo(field.Key, rows[r]["Id"].ToString(), index, r, "MustInput",
                             "“" + field.Name + "”是必录项", def.Metadata.Name, Kingdee.BOS.Core.Validation.ErrorLevel.Error));
             }
             return errors;

@@ -36,7 +36,8 @@ namespace IntegrationService.Tests
 
             Assert.False(result.IsSuccess);
             Assert.Equal(new[] { "SO-1|同步成功", "SO-2|同步成功" }, result.OperateResult.Where(r => r.SuccessStatus).Select(r => r.Name + "|" + r.Message));
-            Assert.Contains("FMATNO", result.OperateResult.Single(r => !r.SuccessStatus).Message);
+            Assert.Contains("内码为\"SO-3-1\"的记录，\"FMATNO\"字段", result.OperateResult.Single(r => !r.SuccessStatus).Message);
+            Assert.Equal("SO-3-1", Scenario.Scalar(_host, "select FSOURCEID from T_BAS_ExcuteStatusEntry"));
             Assert.Equal("SO-1|100001|2,SO-2|100002|1", string.Join(",", Scenario.Query(_host,
                 "select o.FBILLNO, o.FCUSTOMERID, count(e.FENTRYID) from T_SAL_ORDER o join T_SAL_ORDERENTRY e on e.FID = o.FID group by o.FBILLNO, o.FCUSTOMERID order by o.FBILLNO").Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray))));
             Assert.Equal("BM-SO|1|合计3条，失败1条，成功2条", string.Join("|", Scenario.Query(_host, "select FBILLNUMBER, FEXCUTESTATUS, FEXCUTEREMARKS from T_BAS_ExcuteStatus").Rows[0].ItemArray));
