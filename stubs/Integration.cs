@@ -76,7 +76,7 @@ namespace Kingdee.BOS.Util
 {
     public static class PlugInUtil<T> where T : class
     {
-        /// <summary>Creates one instance of each class named (full type name, optionally ",assembly").</summary>
+        /// <summary>Creates one instance of each class named (full type name, optionally ",assembly": a loaded one or a DLL in the program's folder).</summary>
         public static List<T> CreatePlugIns(IEnumerable<string> classNames)
         {
             var result = new List<T>();
@@ -91,6 +91,13 @@ namespace Kingdee.BOS.Util
                         type = assembly.GetType(name.Trim());
                         if (type != null) break;
                     }
+                }
+                var parts = name.Split(',');
+                if (type == null && parts.Length > 1)
+                {
+                    // A plug-in's assembly beside the program is loaded by the name it is registered under.
+                    var file = System.IO.Path.Combine(AppContext.BaseDirectory, parts[1].Trim() + ".dll");
+                    if (System.IO.File.Exists(file)) type = System.Reflection.Assembly.LoadFrom(file).GetType(parts[0].Trim());
                 }
                 if (type == null) throw new TypeLoadException("plug-in class not found: " + name);
                 result.Add((T)Activator.CreateInstance(type));
