@@ -42,7 +42,10 @@ static class Program
             case "fill-bulk": return Print(service.FillMulObjInBulk(ctx, Pks(a).ToList(), "tbManualExcute"));
             case "plan": return Print(service.SyncPlan(ctx, Load("BAS_BsBaseDataSyncPlan", a[0])));
             case "wise": service.ExecutWiseSyncSolution(ctx, Pks(a)); return Tasks();
-            case "schedule": service.Run(ctx, new Schedule { ScheduleId = "BAS_BillMap" }); return Tasks();
+            case "schedule":
+                Console.WriteLine("enabled scheduled objects: " + service.GetEnableScheduleCount(ctx));
+                service.Run(ctx, new Schedule { ScheduleId = "BAS_BillMap" });
+                return Tasks();
             case "automap": return Print(service.AutoMapBaseData(ctx, Load("BAS_BDMap", a[0])));
             case "automap-many": return Print(service.AutoMapBaseDatas(ctx, Form("BAS_BDMap"), Pks(a)));
             case "map-number": service.MapByNumber(ctx, Connection(a[0]), MapArgs(a)); return Rows("select * from T_BAS_BDMapEntry T0 left join T_BAS_BDMapEntry_L T1 on T0.FEntryId = T1.FEntryId order by T0.FEntryId");
@@ -133,12 +136,15 @@ static class Program
         return service.SaveBillDataToDB(ctx, Connection(a[0]), args, Load("BAS_BsBillMap", a[1]));
     }
 
+    /// <summary>A CSV file as a table: a field may be double-quoted, so that it holds commas (a doubled quote inside stands for one quote).</summary>
     static DataTable Csv(string name, string file)
     {
-        var lines = File.ReadAllLines(file).Where(l => l.Length > 0).ToList();
         var table = new DataTable(name);
-        foreach (var h in lines[0].Split(',')) table.Columns.Add(h.Trim());
-        foreach (var l in lines.Skip(1)) table.Rows.Add(l.Split(',').Select(v => v.Length == 0 ? (object)DBNull.Value : v).ToArray());
+        using (var parser = new Microsoft.VisualBasic.FileIO.TextFieldParser(file) { Delimiters = new[] { "," }, HasFieldsEnclosedInQuotes = true, TrimWhiteSpace = false })
+        {
+            foreach (var h in parser.ReadFields()) table.Columns.Add(h.Trim());
+            while (!parser.EndOfData) table.Rows.Add(parser.ReadFields().Select(v => v.Length == 0 ? (object)DBNull.Value : v).ToArray());
+        }
         return table;
     }
 

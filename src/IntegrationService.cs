@@ -1928,9 +1928,9 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 var sql = @"select count(1) from(
                                 select fid from T_BAS_BDMap where fid>100000 and FFORBIDSTATUS='A'  and FEXCUTECYCLE <>0 
-                                union
+                                union all
                                 select fid from T_BAS_BsBillMap where fid>100000 and FSTARTSTATUS='A'  AND FOBJECTTYPEID in ('BAS_BsBillMap', 'BAS_WiseBillMap')
-                                union
+                                union all
                                 select fid from T_BAS_BDSYNCPLAN where  fid>100000 and  FSTATUS='R'
                                 ) T";
                 using (var reader = DBUtils.ExecuteReader(ctx, sql))

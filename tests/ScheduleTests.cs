@@ -32,7 +32,7 @@ namespace IntegrationService.Tests
             Scenario.Query(_host, $"update T_BAS_BsBillMap set FEXCUTECYCLE = {hourly} where FID = {solution}");
             var late = _host.SaveId("BAS_BsBillMap", $"{{ 'FNumber': 'BM-ENDED', 'FName': 'ended', 'FBill': 'SAL_Order', 'FDBConnection': {conn}, 'FStartStatus': 'A', 'FExcuteCycle': {ended} }}");
             var plan = _host.SaveId("BAS_BsBaseDataSyncPlan", $"{{ 'FNumber': 'PLAN-LATER', 'FName': 'later', 'FConnection': {conn}, 'FStatus': 'R', 'FSyncCycle': {hourly}, 'FExecuteTime': '{DateTime.Now.AddHours(1):yyyy-MM-ddTHH:mm:ss}' }}");
-            Assert.True(_service.GetEnableScheduleCount(_host.Ctx) > 0);
+            Assert.Equal(5, _service.GetEnableScheduleCount(_host.Ctx));
 
             _service.Run(_host.Ctx, new Schedule { ScheduleId = "BAS_BillMap" });
 
