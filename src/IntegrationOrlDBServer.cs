@@ -124,7 +124,7 @@ namespace Kingdee.BOS.App.IntegrationService
         }
 
         /// <summary>
-        /// Fill runs the command on the open connection; on success the connection is left open.
+        /// Fill runs the command on the open connection; the connection is closed afterwards.
         /// </summary>
         public DataSet ExecuteDataSet(CommandType cmdType, string cmdText, params DbParameter[] commandParameters)
         {
@@ -144,10 +144,9 @@ namespace Kingdee.BOS.App.IntegrationService
                 da.Fill(ds);
                 return ds;
             }
-            catch
+            finally
             {
                 conn.Close();
-                throw;
             }
         }
 

@@ -884,7 +884,7 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 var joinJoin = string.Format(" {0} T0 left join {1} T1 ON T0.FNumber = T1.{2}", tempTable, orgFilter, keyField);
                 DBUtils.Execute(ctx, string.Format(_insertMapTableTemplate, "T_BAS_BDMapEntry", joinJoin, form.NumberFieldKey, form.PkFieldName));
-                joinJoin = string.Format(" {0} T0 left join {1} T1 ON T0.FNumber = T1.{2} left join {4}_L T1_L on T1.{3} = T1_L.{3}", tempTable, orgFilter, keyField, form.PkFieldName, businessInfo.RootTable.Entity.TableName);
+                joinJoin = string.Format(" {0} T0 left join {1} T1 ON T0.FNumber = T1.{2} left join {4}_L T1_L on T1.{3} = T1_L.{3} and T1_L.FLOCALEID = {5}", tempTable, orgFilter, keyField, form.PkFieldName, businessInfo.RootTable.Entity.TableName, ctx.UserLocale.LCID);
                 DBUtils.Execute(ctx, string.Format(_insertMulLangMapTableTemplate, "T_BAS_BDMapEntry", joinJoin, form.NameFieldKey, ctx.UserLocale.LCID));
             }         
             else//名称字段
@@ -939,7 +939,7 @@ namespace Kingdee.BOS.App.IntegrationService
         public List<string> GetPKIds(Context ctx, IntegrationConnection integrationConnection, string tableName)
         {
             List<string> pkItem = null;
-            string strPkSql = string.Format("/*dialect*/SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE WHERE TABLE_NAME='{0}'", EscapeSqlLiteral(tableName));
+            string strPkSql = string.Format("/*dialect*/SELECT K.COLUMN_NAME FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE K JOIN INFORMATION_SCHEMA.TABLE_CONSTRAINTS C ON C.CONSTRAINT_NAME = K.CONSTRAINT_NAME AND C.TABLE_NAME = K.TABLE_NAME WHERE K.TABLE_NAME='{0}' AND C.CONSTRAINT_TYPE = 'PRIMARY KEY'", EscapeSqlLiteral(tableName));
             var dbServer = IntegrationInitHelper.GetIntegrationDBServer(integrationConnection);
             using (IDataReader reader = dbServer.ExecuteReader(CommandType.Text, strPkSql))
             {
@@ -975,7 +975,8 @@ namespace Kingdee.BOS.App.IntegrationService
                     reStr = reader.GetString(0);
                 }
             }
-            reStr = reStr.Substring(reStr.ToLower().IndexOf("as") + 2);
+            var asKeyword = System.Text.RegularExpressions.Regex.Match(reStr, @"\bas\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            reStr = asKeyword.Success ? reStr.Substring(asKeyword.Index + 2) : reStr;
             return reStr;
         }
 
@@ -1331,7 +1332,6 @@ namespace Kingdee.BOS.App.IntegrationService
                 result = new OperationResult();
                 result.IsSuccess = false;
                 result.OperateResult.Add(new OperateResult() { Message = ResManager.LoadKDString("请先启用该同步方案！", "0022877030028706", SubSystemType.INVENTORY), Name = businessInfo.GetForm().Name, SuccessStatus = false });
-                RecordResult(ctx, billMap, result);
                 return result;
             }
             var billMapProps = new BillMaperInitArgs();
@@ -1683,20 +1683,17 @@ namespace Kingdee.BOS.App.IntegrationService
             var vService = ServiceHelper.GetService<IViewService>();
             var billObjs = vService.Load(ctx, objs.ToArray(), businessInfo.GetDynamicObjectType());
             var cycleIds = new List<object>();
-            var cycleTest = new Dictionary<string, string>();
             foreach (var billMap in billObjs)//找开始中的计划后读取执行周期
             {
                 var cycleId = (billMap["ExcuteCycle_Id"] as object).ToString();
-                var id = billMap["Id"].ToString();
                 cycleIds.Add(cycleId);
-                cycleTest.Add(cycleId, id);
             }
 
             var metaCycle = metadataService.Load(ctx, "BAS_IntegrateCycle") as FormMetadata;
             businessInfo = metaCycle.BusinessInfo;
             vService = ServiceHelper.GetService<IViewService>();
             var cycObjs = vService.Load(ctx, cycleIds.ToArray(), businessInfo.GetDynamicObjectType());
-            var cycObjsTemp = new List<DynamicObject>();
+            var cycObjsTemp = new Dictionary<string, DynamicObject>();//已执行对象 → 其同步周期
 
             var cycObjsDic = new Dictionary<long, DynamicObject>();
             foreach (var ce in cycObjs)
@@ -1721,7 +1718,7 @@ namespace Kingdee.BOS.App.IntegrationService
                             continue;
                         }
                     }
-                    cycObjsTemp.Add(ceTemp);
+                    cycObjsTemp.Add(billMap["Id"].ToString(), ceTemp);
                     //执行具体同步信息
                     var optResult = InitIntegrator(ctx, billMap, dbService, metadataService, integrationAssistant);
                     if (optResult != null)
@@ -1743,16 +1740,16 @@ namespace Kingdee.BOS.App.IntegrationService
             }
             var updateBulk = PrepareDataTable("FEXCUTEDATE");
             updateBulk.BeginLoadData();
-            foreach (var cyObj in cycObjsTemp)
+            foreach (var ranObj in cycObjsTemp)
             {
+                var cyObj = ranObj.Value;
                 var exTime = Convert.ToDateTime(cyObj["EXECUTETIME"]);
-                var id = cyObj["Id"].ToString();
                 Enum.TryParse(cyObj["UNIT"].ToString(), out ExecuteIntervalUnit timeSpan);
                 var cycl = WarnScheduleTime.GetInstance(timeSpan);
                 cycl.LoadData(cyObj);
                 var dateTime = cycl.GetNextDateTime(exTime, DateTime.Now);
                 //update backgroup time
-                updateBulk.LoadDataRow(new object[] { cycleTest[id], dateTime }, true);
+                updateBulk.LoadDataRow(new object[] { ranObj.Key, dateTime }, true);
             }
             updateBulk.EndLoadData();
             var batchParam = new BatchSqlParam(integrationAssistant.BillMapTable, updateBulk, string.Empty);
@@ -1944,6 +1941,7 @@ namespace Kingdee.BOS.App.IntegrationService
             catch (Exception e)
             {
                 Logger.Error("BOS GetEnableScheduleCount ", e.Message, e);
+                throw;
             }
             return count;
         }

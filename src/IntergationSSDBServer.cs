@@ -147,7 +147,7 @@ namespace Kingdee.BOS.App.IntegrationService
         public DataSet ExecuteDataSet(CommandType cmdType, string cmdText, params DbParameter[] commandParameters)
         {
             //创建一个SqlCommand对象并且在try/catch/finally结构中执行,
-            //使用try/catch结构是为了确保没有异常的情况下关闭连接
+            //使用try/finally结构是为了确保没有异常的情况下关闭连接
 
             //创建一个SqlCommand对象，设置预参数，打开连接
 
@@ -156,7 +156,6 @@ namespace Kingdee.BOS.App.IntegrationService
             System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand();
             try
             {
-                // On success the connection stays open after Fill; it is only closed on error.
                 PrepareCommand(cmd, conn, null, cmdType, cmdText, commandParameters);
                 //创建dataapter和dataset
                 System.Data.SqlClient.SqlDataAdapter da = new System.Data.SqlClient.SqlDataAdapter();
@@ -166,10 +165,9 @@ namespace Kingdee.BOS.App.IntegrationService
                 da.Fill(ds);
                 return ds;
             }
-            catch
+            finally
             {
                 conn.Close();
-                throw;
             }
         }
         /// <summary>
@@ -208,9 +206,8 @@ namespace Kingdee.BOS.App.IntegrationService
 
         public bool IsExistsTable(string tableName)
         {
-            // SYS.OBJECTS holds every kind of object, not just tables, so any object with this
-            // name returns true.
-            string sql = "SELECT 1 FROM SYS.OBJECTS WHERE NAME = UPPER(@TABLE_NAME)";
+            // SYS.OBJECTS holds every kind of object; type 'U' keeps the user tables.
+            string sql = "SELECT 1 FROM SYS.OBJECTS WHERE NAME = UPPER(@TABLE_NAME) AND TYPE = 'U'";
             DbParameter paArray = new System.Data.SqlClient.SqlParameter("@TABLE_NAME", tableName ?? string.Empty);
             using (IDataReader drOutput = ExecuteReader(CommandType.Text, sql, paArray))
             {

@@ -24,8 +24,9 @@ create schema if not exists sqlserver;
 create or replace view sqlserver.columns as select upper(table_name::text) as table_name, upper(column_name::text) as column_name, ordinal_position from information_schema.columns where table_schema = current_schema();
 create or replace view sqlserver.tables as select upper(table_name::text) as table_name, table_type::text as table_type from information_schema.tables where table_schema = current_schema();
 create or replace view sqlserver.views as select upper(table_name::text) as table_name, 'create view ' || upper(table_name::text) || ' as ' || view_definition::text as view_definition from information_schema.views where table_schema = current_schema();
-create or replace view sqlserver.key_column_usage as select upper(k.table_name::text) as table_name, upper(k.column_name::text) as column_name from information_schema.key_column_usage k join information_schema.table_constraints c on c.constraint_name = k.constraint_name and c.table_schema = k.table_schema where c.constraint_type = 'PRIMARY KEY' and k.table_schema = current_schema();
-create or replace view sqlserver.objects as select upper(c.relname::text) as name from pg_class c join pg_namespace n on n.oid = c.relnamespace where n.nspname = current_schema() and c.relkind in ('r', 'v');
+create or replace view sqlserver.key_column_usage as select upper(table_name::text) as table_name, upper(column_name::text) as column_name, upper(constraint_name::text) as constraint_name from information_schema.key_column_usage where table_schema = current_schema();
+create or replace view sqlserver.table_constraints as select upper(constraint_name::text) as constraint_name, upper(table_name::text) as table_name, constraint_type::text as constraint_type from information_schema.table_constraints where table_schema = current_schema();
+create or replace view sqlserver.objects as select upper(c.relname::text) as name, case c.relkind when 'r' then 'U' else 'V' end as type from pg_class c join pg_namespace n on n.oid = c.relnamespace where n.nspname = current_schema() and c.relkind in ('r', 'v');
 create or replace view sqlserver.sysdatabases as select datname::text as name from pg_database where not datistemplate;
 create or replace function sqlserver.has_dbaccess(text) returns integer language sql stable as 'select case when has_database_privilege($1, ''CONNECT'') then 1 else 0 end';";
 
@@ -69,7 +70,7 @@ create or replace function sqlserver.has_dbaccess(text) returns integer language
             var literals = new List<string>();
             var text = SqlTranslator.Mask(sql, literals);
             text = Regex.Replace(text, @"\[([^\]]+)\]", "$1");
-            text = Regex.Replace(text, @"\bINFORMATION_SCHEMA\s*\.\s*(COLUMNS|TABLES|VIEWS|KEY_COLUMN_USAGE)\b", "sqlserver.$1", RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"\bINFORMATION_SCHEMA\s*\.\s*(COLUMNS|TABLES|VIEWS|KEY_COLUMN_USAGE|TABLE_CONSTRAINTS)\b", "sqlserver.$1", RegexOptions.IgnoreCase);
             text = Regex.Replace(text, @"\bSYS\s*\.\s*OBJECTS\b", "sqlserver.objects", RegexOptions.IgnoreCase);
             text = Regex.Replace(text, @"\bsysdatabases\b", "sqlserver.sysdatabases", RegexOptions.IgnoreCase);
             text = Regex.Replace(text, @"\bHAS_DBACCESS\s*\(", "sqlserver.has_dbaccess(", RegexOptions.IgnoreCase);

@@ -99,6 +99,7 @@ namespace IntegrationService.Tests
             var m1 = _host.SaveId("BD_Material", "{ 'FNumber': 'M001', 'FName': 'Bolt', 'FUseOrgId': 1 }");
             var m2 = _host.SaveId("BD_Material", "{ 'FNumber': 'M002', 'FName': 'Nut', 'FUseOrgId': 1 }");
             _host.SaveId("BD_Material", "{ 'FNumber': 'M003', 'FName': 'Washer', 'FUseOrgId': 2 }");
+            Scenario.Query(_host, $"insert into T_BD_MATERIAL_L (FPKID, FMATERIALID, FLOCALEID, FNAME) select FPKID + 1000, FMATERIALID, 1033, 'Bolt (en)' from T_BD_MATERIAL_L where FMATERIALID = {m1}");
             var byNumber = _host.SaveId("BAS_BDMap", $"{{ 'FNumber': 'N', 'FName': 'by number', 'FBase': 'BD_Material', 'FDBConnection': {conn} }}");
             var byName = _host.SaveId("BAS_BDMap", $"{{ 'FNumber': 'L', 'FName': 'by name', 'FBase': 'BD_Material', 'FDBConnection': {conn} }}");
             var connection = Browse.Connection(_host, conn);
