@@ -39,8 +39,11 @@ namespace IntegrationService.Tests
         [Fact]
         public void ApiModeSavesSubmitsAndAuditsTheBillsThroughTheSaveApi()
         {
-            var (_, orderMap, solution) = Scenario.Orders(_host, "ExcuteInAPI");
-            Scenario.Source("insert into SRC_ORDER values ('SO-4','2026-12-04',null,'no customer'); insert into SRC_ORDERENTRY values ('SO-4-1','SO-4','M001',3);");
+            var (_, orderMap, solution) = Scenario.Orders(_host, "ExcuteInAPI", ", { 'DestFieldKey': 'FClosed', 'DestFieldFieldName': 'FCLOSED', 'SourceFieldKey': 'FCLOSED' }");
+            Scenario.Source("alter table SRC_ORDER add FCLOSED varchar(1); update SRC_ORDER set FCLOSED = '1' where FBILLNO = 'SO-1';" +
+                            "insert into SRC_ORDER values ('SO-4','2026-12-04',null,'no customer'); insert into SRC_ORDERENTRY values ('SO-4-1','SO-4','M001',3);");
+            _host.SaveId("ORG_Organizations", "{ 'Id': 2, 'FNumber': '200', 'FName': 'Branch' }");
+            Scenario.Query(_host, $"update T_BAS_BsBillMap set FUSEORGID = 2 where FID = {solution}");
 
             var result = new Kingdee.BOS.App.IntegrationService.IntegrationService().SyncBusiData2Cloud(_host.Ctx, Scenario.Load(_host, "BAS_BsBillMap", solution), "tbManualExcute");
 
@@ -48,7 +51,7 @@ namespace IntegrationService.Tests
             var log = Scenario.Query(_host, "select FSOURCEID, FSTATUS, FMESSAGE from T_BAS_ExcuteStatusEntry order by FSOURCEID");
             Assert.Equal(new[] { "SO-1|1", "SO-2|1", "SO-3|0", "SO-4|0" }, log.Rows.Cast<System.Data.DataRow>().Select(r => r[0] + "|" + r[1]));
             Assert.Single(System.Text.RegularExpressions.Regex.Matches((string)log.Rows[3][2], "是必录项"));
-            Assert.Equal(new[] { "SO-1|C", "SO-2|C" }, Scenario.Query(_host, "select FBILLNO, FDOCUMENTSTATUS from T_SAL_ORDER order by FBILLNO").Rows.Cast<System.Data.DataRow>().Select(r => r[0] + "|" + r[1]));
+            Assert.Equal(new[] { "SO-1|C|2|1", "SO-2|C|2|0" }, Scenario.Query(_host, "select FBILLNO, FDOCUMENTSTATUS, FSALEORGID, FCLOSED from T_SAL_ORDER order by FBILLNO").Rows.Cast<System.Data.DataRow>().Select(r => string.Join("|", r.ItemArray)));
             Assert.Equal(3L, Convert.ToInt64(Scenario.Scalar(_host, "select count(*) from T_SAL_ORDERENTRY e join T_SAL_ORDER o on o.FID = e.FID")));
             Assert.Equal(2L, Convert.ToInt64(Scenario.Scalar(_host, $"select count(*) from T_EDI_H{orderMap} e join T_SAL_ORDER o on o.FID = e.FEDIH{orderMap}")));
         }

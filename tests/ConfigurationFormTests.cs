@@ -24,10 +24,14 @@ namespace IntegrationService.Tests
         {
             Scenario.Source("create table SRC_CUST2 (FCUSTNO varchar(20) primary key, FCUSTNAME varchar(50))");
             var conn = Scenario.Connection(_host);
-            var id = _host.SaveId("Bas_BillEDIMap", Map("EDI-1", conn));
+            var id = _host.SaveId("Bas_BillEDIMap", Map("EDI-1", conn).Replace("] }", ", { 'FKeyType': '2', 'FKeyField': 'FCUSTID' } ] }"));
 
             var again = _host.Save("Bas_BillEDIMap", Map("EDI-1", conn));
             Assert.Equal(new[] { "方案编码为“EDI-1”的映射关系设置已存在！", "源系统连接“source system”下，“客户”的映射关系设置已存在！" }, Errors(again));
+            Kingdee.BOS.Core.DynamicForm.IOperationResult Batch(params string[] maps) => OperationRunner.Run(_host.Ctx, "Bas_BillEDIMap", "Save",
+                maps.Select(m => ObjectJson.FromJson(_host.Ctx, "Bas_BillEDIMap", Newtonsoft.Json.Linq.JObject.Parse(m))).ToArray());
+            Assert.Equal(2, Errors(Batch(Map("EDI-6", conn), Map("EDI-7", conn))).Count(e => e.Contains("“客户”的映射关系设置已存在")));
+            Assert.Equal(new[] { "方案编码为“EDI-8”的映射关系设置已存在！", "方案编码为“EDI-8”的映射关系设置已存在！" }, Errors(Batch(Map("EDI-8", conn, "BD_Material"), Map("EDI-8", conn, "SAL_Order"))));
 
             Scenario.Enable(_host, "Bas_BillEDIMap", id);
             var map = Scenario.Load(_host, "Bas_BillEDIMap", id);
@@ -39,6 +43,7 @@ namespace IntegrationService.Tests
             Assert.Equal("character varying20", columns[keys["FCUSTNO"]]);
             Assert.Equal("character varying100", columns[keys["FNumber"]]);
             Assert.Equal("bigint", columns[$"FEDIH{id}"]);
+            Assert.Equal("bigint", columns[keys["FCUSTID"]]);
 
             Scenario.Query(_host, $"insert into T_EDI_H{id} (FID) values (1)");
             var refused = OperationRunner.Run(_host.Ctx, "Bas_BillEDIMap", "Disable", new object[] { id });
@@ -104,6 +109,8 @@ namespace IntegrationService.Tests
 
             var stillRunning = OperationRunner.Run(_host.Ctx, "BAS_BsBaseDataSync", "Disable", new object[] { solution });
             Assert.Contains("PLAN-1", Errors(stillRunning).Single());
+            Scenario.Query(_host, "update T_BAS_BDSYNCPLAN_L set FLOCALEID = 1033");
+            Assert.Contains("PLAN-1", Errors(OperationRunner.Run(_host.Ctx, "BAS_BsBaseDataSync", "Disable", new object[] { solution })).Single());
             Assert.True(OperationRunner.Run(_host.Ctx, "BAS_BsBaseDataSyncPlan", "Disable", new object[] { plan }).IsSuccess);
             Assert.True(OperationRunner.Run(_host.Ctx, "BAS_BsBaseDataSync", "Disable", new object[] { solution }).IsSuccess);
             Assert.Equal(ScheduleStatus.BUSINESS_DATA_SYNCHRONIZATION, ScheduleBusinessServiceHelper.Statuses["BAS_BillMap"]);
@@ -123,6 +130,13 @@ namespace IntegrationService.Tests
 
             var service = new Kingdee.BOS.App.IntegrationService.IntegrationService();
             Assert.True(service.TestConnection(_host.Ctx, Browse.Connection(_host, conn)));
+
+            // A typed password that starts with a character of U+4E00..U+4EFF is ciphered too.
+            Scenario.Source("do $$ begin if not exists (select from pg_roles where rolname = 'src_cn') then create role src_cn login; end if; end $$; alter role src_cn password '丁pw'");
+            var cn = _host.SaveId("BAS_DBConnection", $@"{{ 'FNumber': 'SRC-CN', 'FName': 'source system', 'DBType': '0', 'ConnectionIP': '127.0.0.1', 'Port': '{_host.Settings.TdsPort}',
+                'UserName': 'src_cn', 'Password': '丁pw', 'DBEntity': '{new Npgsql.NpgsqlConnectionStringBuilder(Host.SourceDatabase).Database}' }}");
+            Assert.NotEqual("丁pw", Scenario.Load(_host, "BAS_DBConnection", cn)["Password"]);
+            Assert.True(service.TestConnection(_host.Ctx, Browse.Connection(_host, cn)));
         }
     }
 }

@@ -41,7 +41,7 @@ insert into SRC_ORDERENTRY values ('SO-1-1','SO-1','M001',5),('SO-1-2','SO-1','M
         }
 
         /// <summary>Source rows, base data, maps of customers and materials (auto-mapped), the order's enabled map and its solution.</summary>
-        public static (long Connection, long OrderMap, long Solution) Orders(StandInFixture host, string excuteType = "ExcuteInSQL")
+        public static (long Connection, long OrderMap, long Solution) Orders(StandInFixture host, string excuteType = "ExcuteInSQL", string headFields = "")
         {
             Source(SourceRows);
             var conn = Connection(host);
@@ -68,7 +68,7 @@ insert into SRC_ORDERENTRY values ('SO-1-1','SO-1','M001',5),('SO-1-2','SO-1','M
                     {{ 'DestFieldKey': 'FBillNo', 'DestFieldFieldName': 'FBILLNO', 'SourceFieldKey': 'FBILLNO' }},
                     {{ 'DestFieldKey': 'FDate', 'DestFieldFieldName': 'FDATE', 'SourceFieldKey': 'FDATE' }},
                     {{ 'DestFieldKey': 'FCustomerId', 'DestFieldFieldName': 'FCUSTOMERID', 'SourceFieldKey': 'FCUSTNO' }},
-                    {{ 'DestFieldKey': 'FNote', 'DestFieldFieldName': 'FNOTE', 'SourceFieldKey': 'FNOTE' }} ] }},
+                    {{ 'DestFieldKey': 'FNote', 'DestFieldFieldName': 'FNOTE', 'SourceFieldKey': 'FNOTE' }}{headFields} ] }},
                 {{ 'TargetEntity': 'FEntity', 'SourceBill': 'SRC_ORDERENTRY', 'BDType': '1', 'BillMapEntry': [
                     {{ 'DestFieldKey': 'FMaterialId', 'DestFieldFieldName': 'FMATERIALID', 'SourceFieldKey': 'FMATNO' }},
                     {{ 'DestFieldKey': 'FQty', 'DestFieldFieldName': 'FQTY', 'SourceFieldKey': 'FQTY' }} ] }} ] }}");

@@ -181,7 +181,7 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
 
             var service = ServiceHelper.GetService<IMetaDataService>();
             var formMetadata = service.Load(Context, formId, true) as FormMetadata;
-            BusinessInfo tempBusinessInfo = formMetadata.BusinessInfo;
+            BusinessInfo tempBusinessInfo = formMetadata?.BusinessInfo;
             if (tempBusinessInfo == null)
             {
                 return sqlList;
@@ -215,14 +215,14 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             HashSet<string> destBillPKFields = new HashSet<string>();     // 目标表单据主键字段
 
             List<string> sourceFields = new List<string>();  // 源表字段集合
-            Dictionary<string, string> destFieldDic = new Dictionary<string, string>();  // 目标表字段组装
+            Dictionary<string, string> destFieldDic = new Dictionary<string, string>();  // 目标表字段组装（EDI字段 → 目标字段）
 
             // 字段全集合（包括关联字段）
             HashSet<string> allFields = new HashSet<string>();
 
             if (!string.IsNullOrWhiteSpace(formIdPkName))
             {
-                destFieldDic.Add(formIdPkName, ediPKMapHeadField);
+                destFieldDic.Add(ediPKMapHeadField, formIdPkName);
                 allFields.Add(ediPKMapHeadField);
             }
 
@@ -247,13 +247,13 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                     case "2": // 目标单据主键
                               // 目标单据选中行的时候，需要根据该字段制作字典
                         destBillPKFields.Add(ediFieldName);
-                        destFieldDic.Add(keyField, ediFieldName);
+                        destFieldDic.Add(ediFieldName, keyField);
                         break;
                     case "3":
                         sourceFields.Add($" {keyField} as {ediFieldName} ");
                         break;
                     case "4":
-                        destFieldDic.Add(keyField, ediFieldName);
+                        destFieldDic.Add(ediFieldName, keyField);
                         break;
                 }
                 allFields.Add(ediFieldName);
@@ -340,9 +340,9 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             string joinSql = rootTable;
             string rootPKFieldName = businessInfo.RootTable.Entity.EntryPkFieldName;
 
-            foreach (var destFieldKey in destFieldDic.Keys)
+            foreach (var destFieldAlias in destFieldDic.Keys)
             {
-                string destFieldAlias = destFieldDic[destFieldKey] as string;
+                string destFieldKey = destFieldDic[destFieldAlias];
                 var filed = businessInfo.GetField(destFieldKey); 
                 destFields.Add($"{(filed == null ? rootTable : IntegrationInitServer.IntegrationInitHelper.GetTable(filed))}.{(filed == null ? destFieldKey : filed.FieldName)} as {destFieldAlias}");
 

@@ -63,9 +63,15 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                 {
                     var number = reader["FNumber"] as string;
                     notExistNumberSet.Add(number);
-                    // Dictionary.Add throws if the same FNUMBER comes back twice.
-                    notExistNumberTypeMap.Add(number, reader["FOBJECTTYPEID"].ToString());
+                    // Several stored rows may share a FNUMBER; any of them names the clash.
+                    notExistNumberTypeMap[number] = reader["FOBJECTTYPEID"].ToString();
                 }
+            }
+            // A scheme code given to more than one record of the batch clashes as well.
+            foreach (var number in numbers.GroupBy(n => n).Where(g => g.Count() > 1).Select(g => g.Key))
+            {
+                notExistNumberSet.Add(number);
+                notExistNumberTypeMap[number] = validateContext.BusinessInfo.GetForm().Id;
             }
             foreach (var dataEntity in dataEntities)
             {
@@ -153,10 +159,16 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                         // way, so the two formats must stay identical.
                         var number = reader["FCONNECTID"].ToString() + "," + reader["FFORMID"].ToString();
                         connectAndFormIds.Add(number);
-                        // Throws on a duplicate key if one pair matches more than one stored row
-                        // or more than one batch row.
-                        connectAndFormMap.Add(number, reader["FOBJECTTYPEID"].ToString());
+                        // One pair may match more than one stored row or more than one batch row;
+                        // any of them names the clash.
+                        connectAndFormMap[number] = reader["FOBJECTTYPEID"].ToString();
                     }
+                }
+                // A connection-plus-form pair given to more than one record of the batch clashes as well.
+                foreach (var pair in dataEntities.GroupBy(d => d["FConnection_Id"] + "," + d["FObjectType_Id"]).Where(g => g.Count() > 1).Select(g => g.Key))
+                {
+                    connectAndFormIds.Add(pair);
+                    connectAndFormMap[pair] = validateContext.BusinessInfo.GetForm().Id;
                 }
                 foreach (var dataEntity in dataEntities)
                 {

@@ -49,9 +49,9 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             var sql = new StringBuilder();
             sql.AppendLine(" select T2.FID, T0.FNUMBER, T0_L.FNAME from T_BAS_BDSYNCPLAN T0 inner join T_BAS_BDSYNCPLANSCOPE T1 on T0.FID = T1.FID ");
             sql.AppendLine(" inner join TABLE(fn_StrSplit(@IDS,',',1)) T2 on T2.FID=T1.FSYNCSOLUTION ");
-            // The left join is filtered in WHERE, so a plan with no name row in the current locale
-            // drops out and does not block.
-            sql.AppendLine(" left join T_BAS_BDSYNCPLAN_L T0_L on T0.FID=T0_L.FID where T0.FSTATUS = 'R' AND T0_L.FLOCALEID = @FLOCALEID ");
+            // The locale filter sits in the left join, so a plan with no name row in the current
+            // locale still blocks, with an empty name.
+            sql.AppendLine(" left join T_BAS_BDSYNCPLAN_L T0_L on T0.FID=T0_L.FID AND T0_L.FLOCALEID = @FLOCALEID where T0.FSTATUS = 'R' ");
             var sqlParams = new List<SqlParam>();
             sqlParams.Add(new SqlParam("@IDS", KDDbType.udt_inttable, ids));
             sqlParams.Add(new SqlParam("@FLOCALEID", KDDbType.Int32, ctx.DefaultLocale.LCID));

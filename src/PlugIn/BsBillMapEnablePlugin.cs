@@ -98,14 +98,13 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                     neighbor.AppendLine(string.Join(", ", existSqlTitles));
                     AddError(validateContext, dataEntity, neighbor.ToString());
                 }
-                // A record can collect more than one error here. One with only disabled mappings
-                // gets both the "enable" and the "set up" errors, because it is not in existSet.
+                // A record with only disabled mappings gets the "enable" error; one with no
+                // mapping at all gets the "set up" error.
                 if (notExistSet.Contains(id))
                 {
                     AddError(validateContext, dataEntity, ResManager.LoadKDString("请先启用映射关系设置！", "0025340000007299"));
                 }
-
-                if (!existSet.Contains(id))
+                else if (!existSet.Contains(id))
                 {
                     AddError(validateContext, dataEntity, ResManager.LoadKDString("请先进行映射关系设置！", "0025340000007300"));
                 }

@@ -22,9 +22,10 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                 if (!string.IsNullOrWhiteSpace(password))
                 {
                     var bytePassword = Encoding.BigEndianUnicode.GetBytes(password);
-                    // A value whose first UTF-16BE byte is 0x4E is left as is, so a password
-                    // already in that form is not encrypted a second time on a later save.
-                    if (bytePassword[0] == 0x4E)
+                    // A value whose first UTF-16BE byte is 0x4E and that is the one already stored
+                    // is left as is, so a password is not encrypted a second time on a later save;
+                    // a typed password that merely starts with such a character is still encrypted.
+                    if (bytePassword[0] == 0x4E && password == (ServiceHelper.GetService<Contracts.IViewService>().LoadSingle(this.Context, item["Id"], item.DynamicObjectType)?["Password"] as string))
                     {
                         continue;
                     }

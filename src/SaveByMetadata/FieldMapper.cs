@@ -41,8 +41,10 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
             Model.CreateNewData();
             Model.EndIniti();
             var orgValue = new Dictionary<string, object>();
-            // The main business org is always set to org id 1, before any mapped field is set.
-            orgValue.Add("FOrgId", 1);
+            // The main business org is the bill's own org, which the header row carries in the
+            // main org field's column; it is set before any mapped field.
+            var mainOrgField = BillBusinessInfo.Elements.OfType<OrgField>().FirstOrDefault(org => org.IsMainOrgField());
+            orgValue.Add("FOrgId", mainOrgField == null ? null : synObj.RootSyncEntity.MainTable.Rows[synObj.CurIndex][mainOrgField.FieldName]);
             this.UpdateOrgField(orgValue);
             var currentRow = synObj.RootSyncEntity.MainTable.Rows[synObj.CurIndex];
             MapProperty(synObj.RootSyncEntity, Model.DataObject, 0, currentRow);
@@ -138,10 +140,9 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                     else if (field is CheckBoxField)
                     {
                         // 21.复选框字段
-                        var strChecked = curRowObj[field.FieldName] as string;
-                        // Only the string "0" clears the box. DBNull or non-string values come out
-                        // of "as string" as null and set the box to checked.
-                        SetSimpleProperty(field, targetObj, (strChecked == "0" ? false : true), rowIndex);
+                        var strChecked = Convert.ToString(curRowObj[field.FieldName]);
+                        // "0", a false bit and an empty cell (DBNull) clear the box; any other value sets it.
+                        SetSimpleProperty(field, targetObj, (strChecked == "0" || strChecked == "" || string.Equals(strChecked, bool.FalseString, StringComparison.OrdinalIgnoreCase) ? false : true), rowIndex);
                     }
                     else
                     {
