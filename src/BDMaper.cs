@@ -358,6 +358,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 DeleteUselessRecord();
                 if (!BillOperationResult.IsSuccess)
                 {
+                    DestroyTempTable();
                     return;
                 }
                 if (!BulkUpdateEntryId(sourceTable))
@@ -605,19 +606,21 @@ namespace Kingdee.BOS.App.IntegrationService
                 middleSql = string.Format(middleSql, string.Format(" {0} ", rootTable));
             }
 
+            // The joins of nested base data come before the target filter and the organisation
+            // filter, which share one WHERE.
+            if (_insertInnerJoins.Count > 0)
+            {
+                middleSql += string.Join(" ", _insertInnerJoins);
+            }
             if (!string.IsNullOrWhiteSpace(sourceWhere))
             {
-                middleSql = middleSql + " where " + sourceWhere;
+                middleSql = middleSql + " where (" + sourceWhere + ")";
             }
             List<SqlParam> sqlParams = new List<SqlParam>();
             if (hasOrgId)
             {
-                middleSql += string.Format(" where {0}.{1} = @OrgId ", rootTable, _form.UseOrgFieldKey);
+                middleSql += string.Format(" {2} {0}.{1} = @OrgId ", rootTable, _form.UseOrgFieldKey, string.IsNullOrWhiteSpace(sourceWhere) ? "where" : "and");
                 sqlParams.Add(new SqlParam("@OrgId", KDDbType.Int64, _orgId));
-            }
-            if (_insertInnerJoins.Count > 0)
-            {
-                middleSql += string.Join(" ", _insertInnerJoins);
             }
 
             innerJoins.AddRange(_wheres);

@@ -47,6 +47,7 @@ end $$;";
             text = Regex.Replace(text, @"\bntext\b", "text", I);
             text = Regex.Replace(text, @"\b(tinyint|bit)\b", "smallint", I);
             text = Regex.Replace(text, @"\bmoney\b", "numeric(19,4)", I);
+            text = Regex.Replace(text, @"\b(decimal|numeric)\b(?!\s*\()", "numeric(18,0)", I);
             text = Regex.Replace(text, @"\b(image|varbinary\s*\(\s*\w+\s*\)|varbinary)\b", "bytea", I);
             text = Regex.Replace(text, @"\buniqueidentifier\b", "varchar(36)", I);
             text = Regex.Replace(text, @"(^|;)(\s*)delete\s+(?!from\b)", "$1$2delete from ", I);

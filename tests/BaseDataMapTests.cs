@@ -80,6 +80,8 @@ namespace IntegrationService.Tests
             var row = ((Kingdee.BOS.Orm.DataEntity.DynamicObjectCollection)solution["FieldMapEntity"]).DynamicCollectionItemPropertyType.CreateInstance() as Kingdee.BOS.Orm.DataEntity.DynamicObject;
             row["SourceFieldKey"] = "FORGNO"; row["DestFieldKey"] = "FUseOrgId"; row["Matching"] = true;
             ((Kingdee.BOS.Orm.DataEntity.DynamicObjectCollection)solution["FieldMapEntity"]).Add(row);
+            solution["FTargetWhere"] = "T_BD_MATERIAL.FNUMBER like 'M%'";
+            solution["UseOrgId_Id"] = 2L;
             Kingdee.BOS.StandIn.OperationRunner.Run(_host.Ctx, "BAS_BDMap", "Save", new[] { solution });
 
             var result = _service.AutoMapBaseData(_host.Ctx, Scenario.Load(_host, "BAS_BDMap", materials));

@@ -22,9 +22,9 @@ namespace IntegrationService.Tests
         [Fact]
         public void EdiMapIsUniqueThenEnableBuildsItsTableAndDisableDropsItOnlyWhenEmpty()
         {
-            Scenario.Source("create table SRC_CUST2 (FCUSTNO varchar(20) primary key, FCUSTNAME varchar(50))");
+            Scenario.Source("create table SRC_CUST2 (FCUSTNO varchar(20) primary key, FCUSTNAME varchar(50), FCREDIT numeric(18,2))");
             var conn = Scenario.Connection(_host);
-            var id = _host.SaveId("Bas_BillEDIMap", Map("EDI-1", conn).Replace("] }", ", { 'FKeyType': '2', 'FKeyField': 'FCUSTID' } ] }"));
+            var id = _host.SaveId("Bas_BillEDIMap", Map("EDI-1", conn).Replace("] }", ", { 'FKeyType': '2', 'FKeyField': 'FCUSTID' }, { 'FKeyType': '3', 'FKeyField': 'FCREDIT' } ] }"));
 
             var again = _host.Save("Bas_BillEDIMap", Map("EDI-1", conn));
             Assert.Equal(new[] { "方案编码为“EDI-1”的映射关系设置已存在！", "源系统连接“source system”下，“客户”的映射关系设置已存在！" }, Errors(again));
@@ -44,6 +44,7 @@ namespace IntegrationService.Tests
             Assert.Equal("character varying100", columns[keys["FNumber"]]);
             Assert.Equal("bigint", columns[$"FEDIH{id}"]);
             Assert.Equal("bigint", columns[keys["FCUSTID"]]);
+            Assert.Equal(2, Convert.ToInt32(Scenario.Scalar(_host, $"select numeric_scale from information_schema.columns where table_name = 't_edi_h{id}' and column_name = '{keys["FCREDIT"].ToLowerInvariant()}'")));
 
             Scenario.Query(_host, $"insert into T_EDI_H{id} (FID) values (1)");
             var refused = OperationRunner.Run(_host.Ctx, "Bas_BillEDIMap", "Disable", new object[] { id });

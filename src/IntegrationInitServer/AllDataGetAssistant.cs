@@ -201,8 +201,9 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
         public override string GetField(DynamicObject bill, BusinessInfo businessInfo)
         {
             var fieldName = bill["DestFieldFieldName"] as string;//当前字段名称
-            // Fields whose name starts with "FSrcPKId_" are left out of the repair select.
-            if (fieldName.StartsWith("FSrcPKId_"))
+            // Rows without a field name, and fields whose name starts with "FSrcPKId_", are left
+            // out of the repair select.
+            if (string.IsNullOrWhiteSpace(fieldName) || fieldName.StartsWith("FSrcPKId_"))
             {
                 return string.Empty;
             }

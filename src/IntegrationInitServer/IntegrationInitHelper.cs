@@ -109,6 +109,11 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             {
                 columnType = string.Format("{0}({1})", columnType, Convert.ToInt64(row["ColumnSize"]));
             }
+            // Decimal types keep their precision and scale, so fractions are not rounded away.
+            else if (columnType == "decimal" || columnType == "numeric")
+            {
+                columnType = string.Format("{0}({1},{2})", columnType, Convert.ToInt64(row["NumericPrecision"]), Convert.ToInt64(row["NumericScale"]));
+            }
 
             // Columns of this type are rejected with a business error instead of being created.
             if (columnType == "uniqueidentifier")
@@ -126,6 +131,11 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             if (columnType == "varchar" || columnType == "nvarchar" || columnType == "char")
             {
                 columnType = string.Format("{0}({1})", columnType, Convert.ToInt64(row["ColumnSize"]));
+            }
+            // Decimal types keep their precision and scale, so fractions are not rounded away.
+            else if (columnType == "decimal" || columnType == "numeric")
+            {
+                columnType = string.Format("{0}({1},{2})", columnType, Convert.ToInt64(row["NumericPrecision"]), Convert.ToInt64(row["NumericScale"]));
             }
             if (columnType == "uniqueidentifier")
             {
@@ -301,9 +311,9 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             var table = DBUtils.ExecuteDataSet(ctx, sql, parameters).Tables[0];
             foreach (DataRow row in table.Rows)
             {
-                // DataRow returns DBNull rather than null for database nulls, so this check only
-                // skips rows whose value is a real null.
-                if (row["FBase"] == null || row["FSOURCEID"] == null || row["FDESTID"] == null)
+                // DataRow returns DBNull for database nulls: rows without a form, source or target
+                // id are skipped.
+                if (row["FBase"] is DBNull || row["FSOURCEID"] is DBNull || row["FDESTID"] is DBNull)
                 {
                     continue;
                 }
@@ -525,9 +535,9 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             var rand = new Random((int)DateTime.Now.Ticks);
             for (int i = 0; i < int_NumberLength; i++)
             {
-                // Next(n) returns values from 0 to n - 1, so the index stays within the bound
-                // string.
-                str_tmp = str_tmp + strValidateCodeBound[rand.Next(strValidateCodeBound.Length - 1)];
+                // Next(n) returns values from 0 to n - 1, so every index of the bound string can
+                // be chosen.
+                str_tmp = str_tmp + strValidateCodeBound[rand.Next(strValidateCodeBound.Length)];
             }
 
             return str_tmp;
@@ -685,10 +695,9 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             var baseDataFields = new List<string>();
             foreach (var field in ediMapTableInfo.BaseDataSourceFields)
             {
-                // Base-data source fields are counted here against the destination map, but below
-                // they are checked against the source map. The two counts only match when both
-                // maps agree on these fields.
-                if (!destMapField.ContainsKey(field))
+                // Base-data source fields are source fields: they are counted against the source
+                // map, as they are checked below.
+                if (!sourceMapField.ContainsKey(field))
                 {
                     baseDataFields.Add(field);
                 }

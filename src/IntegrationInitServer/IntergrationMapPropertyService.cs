@@ -118,9 +118,9 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 // The parent key is read from the current row, so the column named by
                 // EntryPkFieldName must exist in this entity's table.
                 long id = Convert.ToInt64(curRow[entityRefInfo.CurEntity.EntryPkFieldName]);
-                // The indexer throws if a child collection had no DataTable, because
-                // GenEntryRowDic only adds a key for collections whose CurEntityDT is non-null.
-                if (entryRowDic[erfi.CurEntity.Key].TryGetValue(id, out List<DataRow> rowList))
+                // GenEntryRowDic only adds a key for collections whose CurEntityDT is non-null, so a
+                // child collection without a DataTable has no rows to map.
+                if (entryRowDic.TryGetValue(erfi.CurEntity.Key, out var childRows) && childRows.TryGetValue(id, out List<DataRow> rowList))
                 {
                     this.MapCollectionProperty(erfi, rowList, view);
                 }
