@@ -111,15 +111,15 @@ namespace Kingdee.BOS.App.IntegrationService
             _billBusinessInfo = _billFormMetadata.BusinessInfo;
 
 
-            // dbConn is passed as is, even when null, and dbConn["Id"] below is read without a
-            // null check.
-            _dbIntergationDBServer = IntegrationInitServer.IntegrationInitHelper.GetIntegrationDBServer(dbConn);
+            // Without a connection there is no source server; CheckMapDatas reports the empty
+            // connection.
+            _dbIntergationDBServer = dbConn == null ? null : IntegrationInitServer.IntegrationInitHelper.GetIntegrationDBServer(dbConn);
             _connectId = Convert.ToInt64(billMapDObj["FDBConnection_Id"]);
 
             //EDI映射信息
             BusinessInfo ediMapBusiness = (_metaDataService.Load(ctx, "Bas_BillEDIMap", true) as FormMetadata).BusinessInfo;
             List<SqlParam> sqlParam = new List<SqlParam>();
-            sqlParam.Add(new SqlParam("@FCONNECTID", KDDbType.Int64, dbConn["Id"]));
+            sqlParam.Add(new SqlParam("@FCONNECTID", KDDbType.Int64, _connectId));
             sqlParam.Add(new SqlParam("@FFORMID", KDDbType.String, formId));
 
             // Stays 0 when no EDI map row matches the connection and form, which leaves

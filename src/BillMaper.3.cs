@@ -150,7 +150,7 @@ namespace Kingdee.BOS.App.IntegrationService
             else
             {
                 _rootEntryInfo.NeededAddDestColumns.Add(string.Format(" {0}.{1} as {2} ", _rootEntryInfo.TargetTable, fieldName, sqlPkFieldName));
-                _rootEntryInfo.NeededAddColumns.Add(string.Format(" ALTER TABLE {0} alter column {1} {2} null ", _rootEntryInfo.TempTable, sqlPkFieldName, bdInfo.CurBaseDataField.LookUpObject.PkFieldType == EnumPkFieldType.Text ? " varchar(36) " : " int "));
+                _rootEntryInfo.NeededAddColumns.Add(string.Format(" ALTER TABLE {0} alter column {1} {2} null ", _rootEntryInfo.TempTable, sqlPkFieldName, lookupObj.PkFieldType == EnumPkFieldType.Text ? " varchar(36) " : " int "));
             }
 
         }

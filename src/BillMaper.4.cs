@@ -127,7 +127,7 @@ namespace Kingdee.BOS.App.IntegrationService
 
                     // A left join keeps source rows that have no flexible value. The inner join on
                     // the target side above only shapes the empty temp table.
-                    innerJoins.Add(string.Format(" left join {0} {1} on {1}.{2} = {3}.{4} ", flexValueFieldInfo.SourceTable, flexValueFieldInfo.TableTempName, flexValueFieldInfo.SourcePKField, tbInfo.CurEntryInfo.SourceAlias, flexValueFieldInfo.CurFlexValueField.FieldName));
+                    innerJoins.Add(string.Format(" left join {0} {1} on {1}.{2} = {3}.{4} ", flexValueFieldInfo.SourceTable, flexValueFieldInfo.TableTempName, flexValueFieldInfo.SourcePKField, tbInfo.CurEntryInfo.SourceAlias, flexValueFieldInfo.SourceField));
 
 
                     FillFlexFields(entryInfo, tbInfo, innerDestJoins, innerJoins, flexValueFieldInfo, schemaInnerJoins);
@@ -393,9 +393,9 @@ namespace Kingdee.BOS.App.IntegrationService
                         string.Format("select {0} into {2} from ({1}) T0", string.Join(",", entryInfo.SourcePKFields), obtainSql, entryInfo.SourceTempTable));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                throw new Exception((DateTime.Now - begin) + ":obtainSql:" + obtainSql);
+                throw new Exception((DateTime.Now - begin) + ":obtainSql:" + obtainSql, ex);
             }
 
             if (parentEntryInfo == null )

@@ -133,11 +133,12 @@ namespace Kingdee.BOS.App.IntegrationService
                 string keyFieldStr = string.Format(" {0}.{1} as {2} ", parentBaseDataInfo == null ? entryInfo.SourceAlias : parentBaseDataInfo.BaseDataTableTempName, parentBaseDataInfo == null ? ((Field)item.CurBaseDataField).FieldName : item.SourceField, keyFieldRandom);
                 Logger.Info("集成平台", "随机字段：基础资料（" + ((Field)item.CurBaseDataField).FieldName + "," + lk.Name + "," + lk.Name + "）字段：" + keyFieldStr, true);
                 tbInfo.SourceFields.Add(keyFieldStr);
-                if (parentBaseDataInfo != null)
+                if (parentBaseDataInfo != null && string.IsNullOrWhiteSpace(parentBaseDataInfo.SourceField))
                 {
                     // Nested items need the parent's source table joined in the physical schema so
-                    // that the parent alias exists. The parent is joined to parentTabble, or to
-                    // the entry alias when that is empty.
+                    // that the parent alias exists. A parent with a source field was joined under
+                    // that alias already; otherwise it is joined to parentTabble, or to the entry
+                    // alias when that is empty.
                     schemaInnerJoins.Add(string.Format(
                         " inner join {0} {1} on {1}.{2} = {3}.{4} ",
                         parentBaseDataInfo.SourceTable,
@@ -157,7 +158,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     // An internal code without a source field is taken from the target table. Its
                     // temp column is made nullable, varchar(36) for string keys and int otherwise,
                     // so that rows missing a value can still be stored.
-                    tbInfo.NeededAddColumns.Add(string.Format(" ALTER TABLE {0} alter column {1} {2} null ", tbInfo.TempTable, keyFieldRandom, item.CurBaseDataField.LookUpObject.PkFieldType == EnumPkFieldType.String ? " varchar(36) " : " int "));
+                    tbInfo.NeededAddColumns.Add(string.Format(" ALTER TABLE {0} alter column {1} {2} null ", tbInfo.TempTable, keyFieldRandom, lk.PkFieldType == EnumPkFieldType.String ? " varchar(36) " : " int "));
                 }
             }
         }
@@ -285,7 +286,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     sourceWhereStr = string.Format(" ( {0}.{1} = {2}.{3} or ({0}.{1} is null and {2}.{3} is null) ) ",
                         tableEntity.TableName, fieldKey, mapTable, sourceFieldStr);
                     
-                        if (flexValueInfo.BaseDataInfoList.IndexOf(item) > 0)
+                        if (sqlStr.Count > 1)
                         {
                             sourceWhereStr = " and " + sourceWhereStr;
                         }                    

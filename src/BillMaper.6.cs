@@ -484,13 +484,17 @@ namespace Kingdee.BOS.App.IntegrationService
         {
             // A root row is deleted when its source bill PK values match a row in the message
             // table, meaning it was reported as already existing or unmapped. With no PK fields
-            // the condition is empty and the generated sql is invalid.
+            // no row can be matched, so no statement is produced.
             string sqlTemplate = " delete {0} where EXISTS ( select 1 from {1} T1 where {2} ) ";
             List<string> conditions = new List<string>();
             foreach (string pkField in _rootEntryInfo.SourceBillPKFields)
             {
                 string tempField = _rootEntryInfo.SourceTempPKFieldMap[pkField];
                 conditions.Add(string.Format(" {0}.{1} = T1.{1} ", _rootEntryInfo.TempTable, tempField));
+            }
+            if (conditions.Count == 0)
+            {
+                return string.Empty;
             }
             return string.Format(sqlTemplate, _rootEntryInfo.TempTable, _messageTempTable, string.Join(" and ", conditions));
         }

@@ -344,6 +344,11 @@ namespace Kingdee.BOS.App.IntegrationService
                 // In recursion it comes from the source-side map by field key.
                 string indexCollField = isSource ? indexCollFieldsTarget[bdInfo.CurBaseDataField.FieldName] : indexCollFieldsSource[fieldKey];
                 string temp = GenInsertPartSqls(item, bdInfo.BaseDataTableTempName, insertInnerJoins, false);
+                // Referenced base data without a mapping table has no row to match.
+                if (string.IsNullOrEmpty(temp))
+                {
+                    continue;
+                }
                 wheres.Add(string.Format(" {0}.{1} = {2}.FID ", tName, indexCollField, temp));
 
             }
@@ -433,7 +438,7 @@ namespace Kingdee.BOS.App.IntegrationService
             List<string> concatPKs = new List<string>();
             foreach (string pkField in pkFields)
             {
-                concatPKs.Add(string.Format(" cast(case when {0} is null then '' else {0} end as nvarchar) ", pkField));
+                concatPKs.Add(string.Format(" cast(case when {0} is null then '' else {0} end as nvarchar(2000)) ", pkField));
             }
 
             // Failures are counted per distinct source bill key, not per message row. Null key

@@ -174,7 +174,7 @@ namespace Kingdee.BOS.App.IntegrationService
 			Dictionary<string, double> curIDDic = this.FillEntrityData(entityRefInfo, parentRefInfo, idDic, ignoreHash, connection);
 			if(entityRefInfo.EntityRefInfos is null)
 				{
-				return false;
+				return true;
 				}
 
 			string parentSourceFieldKey = Kingdee.BOS.Core.Util.IntegrationUtil.GetSrcFieldName("FSrcPKId_", entityRefInfo.CurEntity);
@@ -507,7 +507,7 @@ namespace Kingdee.BOS.App.IntegrationService
 						Logger.Info(ResManager.LoadKDString("单据同步", "0022882000001765", SubSystemType.BASE), $"({string.Join("$", values)})");
 						}
 					}
-				throw ex;
+				throw;
 				}
 
 
@@ -687,11 +687,11 @@ namespace Kingdee.BOS.App.IntegrationService
 				{
 				return;
 				}
-			if(dt.Columns.Contains(seqFieldKey))
+			if(dt.Columns.Contains(newSeqFieldKey))
 				{
 				return;
 				}
-			dt.Columns.Add(seqFieldKey);
+			dt.Columns.Add(newSeqFieldKey);
 			// 需要写序列号
 			string parentKeyName = parentRefInfo.CurEntity.EntryPkFieldName;
 			Dictionary<long, int> dic = new Dictionary<long, int>();
@@ -708,7 +708,7 @@ namespace Kingdee.BOS.App.IntegrationService
 					seq++;
 					dic[pk] = seq;
 					}
-				dr[seqFieldKey] = seq;
+				dr[newSeqFieldKey] = seq;
 				}
 
 			}
@@ -811,7 +811,7 @@ namespace Kingdee.BOS.App.IntegrationService
 				foreach (SplitTable splitTable in entity.SplitTables)
 					{
 					string tableName = $"{entity.TableName}_{splitTable.Suffix}";
-					dt = this.GenSDefaultDT(entity.TableName, fieldItem);
+					dt = this.GenSDefaultDT(tableName, fieldItem);
 					this.defaultDT.Add(tableName, dt);
 					}
 				}

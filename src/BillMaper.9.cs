@@ -355,11 +355,11 @@ namespace Kingdee.BOS.App.IntegrationService
             foreach (ValidationErrorInfo validationErrorInfo in saveRet.ValidationErrors)
             {
                 Field field = _billMapBusiness.GetField(validationErrorInfo.DisplayToFieldKey);
-                Entity entity = field.Entity;
+                // An error not tied to a field belongs to the bill head.
+                Entity entity = field == null ? _billMapBusiness.RootTable.Entity : field.Entity;
                 string entityKey = entity.Key;
-                // The lookup assumes the error's entity was one of the source tables mapped above;
-                // an entity key not in tableEntity throws KeyNotFoundException here.
-                var tblName = tableEntity[entityKey];
+                // An entity without a source table of its own has no table name here.
+                tableEntity.TryGetValue(entityKey, out string tblName);
                 DynamicObject dbentity = entitys.DynamicCollectionItemPropertyType.CreateInstance() as DynamicObject;
                 string pkfieldName = helper.GetPKFieldName(entity);
                 DynamicObject billDObj = null;
@@ -386,7 +386,8 @@ namespace Kingdee.BOS.App.IntegrationService
                 }
                 else
                 {
-                    message = string.Format(ResManager.LoadKDString("目标单据实体{0}的表字段名{1}未做映射配置！（{2}）",
+                    // An error not tied to a field keeps its own message.
+                    message = field == null ? validationErrorInfo.Message : string.Format(ResManager.LoadKDString("目标单据实体{0}的表字段名{1}未做映射配置！（{2}）",
                         "0022882030028388", SubSystemType.BOS),
                         "\"" + entity.Name + "\"",
                         "\"" + field.Name + "\"",

@@ -69,10 +69,13 @@ namespace IntegrationService.Tests
         }
 
         [Fact]
-        public void ASolutionWithoutItsBillGivesNoResult()
+        public void ASolutionWithoutItsBillGivesNoResultAndOneWithoutConnectionIsRefused()
         {
+            var service = new Kingdee.BOS.App.IntegrationService.IntegrationService();
             var solution = _host.SaveId("BAS_BsBillMap", "{ 'FNumber': 'NOBILL', 'FName': 'no bill' }");
-            Assert.Null(new Kingdee.BOS.App.IntegrationService.IntegrationService().SyncBusiData2Cloud(_host.Ctx, Scenario.Load(_host, "BAS_BsBillMap", solution), "tbManualExcute"));
+            Assert.Null(service.SyncBusiData2Cloud(_host.Ctx, Scenario.Load(_host, "BAS_BsBillMap", solution), "tbManualExcute"));
+            var noConnection = _host.SaveId("BAS_BsBillMap", "{ 'FNumber': 'NOCONN', 'FName': 'no connection', 'FBill': 'SAL_Order', 'FStartStatus': 'A' }");
+            Assert.Equal("同步方案no connection(编码为NOCONN)数据库连接不能为空！", service.SyncBusiData2Cloud(_host.Ctx, Scenario.Load(_host, "BAS_BsBillMap", noConnection), "tbManualExcute").FormTitle);
         }
     }
 
