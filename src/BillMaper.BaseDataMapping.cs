@@ -51,9 +51,9 @@ namespace Kingdee.BOS.App.IntegrationService
                 if (item.HasMap)//映射，可能没映射
                 {
                     //这是调式的临时表连接
-                    tempInnerJoinOns.Add(string.Format(" inner join {0} {4} on {4}.{1} = {2}.{3} ", lk.TableName, lk.PkFieldName, parentBaseDataInfo == null ? tbInfo.TargetTable : parentBaseDataInfo.BaseDataTableTempName, ((Field)item.CurBaseDataField).FieldName, item.BaseDataTableTempName));
+                    tempInnerJoinOns.Add(string.Format(" inner join {0} {4} on {4}.{1} = {2}.{3} ", lk.TableName, lk.PkFieldName, parentBaseDataInfo == null ? tbInfo.TargetTable : parentBaseDataInfo.BaseDataTableTempName, item.CurBaseDataField.FieldName, item.BaseDataTableTempName));
                     //这是源单据的临时表连接，这里的结果集要进行合并
-                    sourceInnerJoinOns.Add(string.Format(" left join {0} {4} on {4}.{1} = {2}.{3} ", item.SourceTable, item.SourceKeys, parentBaseDataInfo == null ? entryInfo.SourceAlias : parentBaseDataInfo.BaseDataTableTempName, parentBaseDataInfo == null ? ((Field)item.CurBaseDataField).FieldName : item.SourceField, item.BaseDataTableTempName));
+                    sourceInnerJoinOns.Add(string.Format(" left join {0} {4} on {4}.{1} = {2}.{3} ", item.SourceTable, item.SourceKeys, parentBaseDataInfo == null ? entryInfo.SourceAlias : parentBaseDataInfo.BaseDataTableTempName, parentBaseDataInfo == null ? item.CurBaseDataField.FieldName : item.SourceField, item.BaseDataTableTempName));
                     //这是源单据的物理表连接
                     if (!string.IsNullOrWhiteSpace(item.SourceField))
                     {
@@ -74,7 +74,7 @@ namespace Kingdee.BOS.App.IntegrationService
                                 entryInfo.DestAllFields.Add(keyField);
                                 //加到映射的别名里
                                 string value = string.Format(" {0}.{1} as {2} ", item.BaseDataTableTempName, sourceKey, keyField);
-                                Logger.Info("集成平台", "随机字段：基础资料（" + ((Field)item.CurBaseDataField).FieldName + "," + lk.Name + "," + lk.Name + "）源唯一标识：" + value, true);
+                                Logger.Info("集成平台", "随机字段：基础资料（" + item.CurBaseDataField.FieldName + "," + lk.Name + "," + lk.Name + "）源唯一标识：" + value, true);
                                 tbInfo.SourceFields.Add(value);
                                 tbInfo.NeededAddSourceColumns.Add(value);
                             }
@@ -103,7 +103,7 @@ namespace Kingdee.BOS.App.IntegrationService
                                         selectSql = string.Format(" 0 as {0} ", bizKeyRandom);
                                     }
                                 }
-                                Logger.Info("集成平台", "随机字段：基础资料（" + ((Field)item.CurBaseDataField).FieldName + "," + lk.Name + "," + lk.Name + "）目标唯一标识：" + selectSql, true);
+                                Logger.Info("集成平台", "随机字段：基础资料（" + item.CurBaseDataField.FieldName + "," + lk.Name + "," + lk.Name + "）目标唯一标识：" + selectSql, true);
                                 item.KeyFieldMaps.Add(bizKey, bizKeyRandom);
                                 entryInfo.DestAllFields.Add(bizKeyRandom);
                                 tbInfo.SourceFields.Add(selectSql);
@@ -124,14 +124,14 @@ namespace Kingdee.BOS.App.IntegrationService
                     }
                 }
                 //处理内码
-                keyField = ((Field)item.CurBaseDataField).FieldName;
+                keyField = item.CurBaseDataField.FieldName;
                 string keyFieldRandom = IntegrationInitHelper.GetRandomString(entryInfo.DestAllFields);
                 item.KeyFieldMaps.Add(keyField, keyFieldRandom);
                 entryInfo.DestAllFields.Add(keyFieldRandom);
                 // At the top level the internal code comes from the entry alias and the field
                 // name. When nested, it comes from the parent alias through SourceField.
-                string keyFieldStr = string.Format(" {0}.{1} as {2} ", parentBaseDataInfo == null ? entryInfo.SourceAlias : parentBaseDataInfo.BaseDataTableTempName, parentBaseDataInfo == null ? ((Field)item.CurBaseDataField).FieldName : item.SourceField, keyFieldRandom);
-                Logger.Info("集成平台", "随机字段：基础资料（" + ((Field)item.CurBaseDataField).FieldName + "," + lk.Name + "," + lk.Name + "）字段：" + keyFieldStr, true);
+                string keyFieldStr = string.Format(" {0}.{1} as {2} ", parentBaseDataInfo == null ? entryInfo.SourceAlias : parentBaseDataInfo.BaseDataTableTempName, parentBaseDataInfo == null ? item.CurBaseDataField.FieldName : item.SourceField, keyFieldRandom);
+                Logger.Info("集成平台", "随机字段：基础资料（" + item.CurBaseDataField.FieldName + "," + lk.Name + "," + lk.Name + "）字段：" + keyFieldStr, true);
                 tbInfo.SourceFields.Add(keyFieldStr);
                 if (parentBaseDataInfo != null && string.IsNullOrWhiteSpace(parentBaseDataInfo.SourceField))
                 {
@@ -219,7 +219,7 @@ namespace Kingdee.BOS.App.IntegrationService
             string cf;
             foreach (ItemClassFieldInfo item in tbInfo.ItemClassFieldInfos)
             {
-                cf = ((Field)item.CurItemClassField).ControlFieldKey;
+                cf = item.CurItemClassField.ControlFieldKey;
                 foreach (BaseDataFieldInfo itemField in item.BaseDataInfoList)
                 {
                     sql = MapBaseDataField(itemField, tbInfo, cf);
@@ -279,7 +279,7 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 if (item.HasMap)
                 {
-                    fieldKey = ((Field)item.CurBaseDataField).FieldName;
+                    fieldKey = item.CurBaseDataField.FieldName;
                     sourceFieldStr = mapDic2[fieldKey];
                     // Null-safe equality lets a source value and a mapping value that are both
                     // null count as a match.
@@ -306,7 +306,7 @@ namespace Kingdee.BOS.App.IntegrationService
             // The flexible field is filled only where it is still null. The value is the entry
             // primary key from the flexible table whose mapping row matches the temp row's source
             // keys.
-            string sql = string.Format("update {1} set ({0}) = (select {2}.{3} from {4} where {5}) where {0} is null", ((Field)flexValueInfo.CurFlexValueField).FieldName,
+            string sql = string.Format("update {1} set ({0}) = (select {2}.{3} from {4} where {5}) where {0} is null", flexValueInfo.CurFlexValueField.FieldName,
                 tbInfo.TempTable, tableEntity.TableName, tableEntity.EntryPkFieldName, string.Join(" ", sqlStr), string.Join(" and ", whereStr));
             return sql;
         }
@@ -344,7 +344,7 @@ namespace Kingdee.BOS.App.IntegrationService
             basedataInfo.BaseDataMapTable = mapTable;
             Dictionary<string, string> mapDic1 = IntegrationInitHelper.GetFieldMap(_ctx, mapTable, "1");
             Dictionary<string, string> mapDic2 = IntegrationInitHelper.GetFieldMap(_ctx, mapTable, "2");
-            string tableName = lk.TableName; string pk = lk.PkFieldName; string keyField = ((Field)basedataInfo.CurBaseDataField).FieldName;
+            string tableName = lk.TableName; string pk = lk.PkFieldName; string keyField = basedataInfo.CurBaseDataField.FieldName;
             List<string> whereSqls = new List<string>();
             List<string> joinSqls = new List<string>();
             joinSqls.Add(mapTable);
@@ -489,14 +489,14 @@ namespace Kingdee.BOS.App.IntegrationService
                 // The parent mapping column is found by the field's Key, not its FieldName. It is
                 // read from mapTempTable when one is given, otherwise from the parent mapping
                 // table.
-                whereSql.Add(string.Format(" {0}.{1} = {2}.{3} ", basedataInfo.BaseDataTableTempName, keyFieldRandom, mapTempTable == "" ? parentMapTable : mapTempTable, parentMapDic[((AbstractElement)basedataInfo.CurBaseDataField).Key]));
+                whereSql.Add(string.Format(" {0}.{1} = {2}.{3} ", basedataInfo.BaseDataTableTempName, keyFieldRandom, mapTempTable == "" ? parentMapTable : mapTempTable, parentMapDic[basedataInfo.CurBaseDataField.Key]));
             }
             else
             {
                 // Nested references join their own mapping table through the parent's mapped
                 // column, using this item's temp name as alias.
                 bdJoinOn.Add(string.Format(" inner join {0} {3} on {3}.FID = {1}.{2} ",
-                mapTable, mapTempTable == "" ? parentMapTable : mapTempTable, parentMapDic[((AbstractElement)basedataInfo.CurBaseDataField).Key], basedataInfo.BaseDataTableTempName));
+                mapTable, mapTempTable == "" ? parentMapTable : mapTempTable, parentMapDic[basedataInfo.CurBaseDataField.Key], basedataInfo.BaseDataTableTempName));
             }
             foreach (string item in basedataInfo.DestBillKeyList)
             {
@@ -601,7 +601,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 // by the outermost BaseDataTableTempName. It is left-joined, so rows without a
                 // match stay and keep null keys. whereSql ties the subquery's FID alias to the
                 // parent mapping column.
-                innerJoinOn.Add(string.Format(" left join (select {5} from {0} {3} {4}) {3} on {6} ", mapTable, mapTempTable == "" ? parentMapTable : mapTempTable, parentMapDic[((AbstractElement)basedataInfo.CurBaseDataField).Key], basedataInfo.BaseDataTableTempName
+                innerJoinOn.Add(string.Format(" left join (select {5} from {0} {3} {4}) {3} on {6} ", mapTable, mapTempTable == "" ? parentMapTable : mapTempTable, parentMapDic[basedataInfo.CurBaseDataField.Key], basedataInfo.BaseDataTableTempName
                     , string.Join(" ", bdJoinOn), string.Join(", ", bdInnerJoinOn), string.Join(" and ", whereSql)));
             }
             return bdInnerJoinOn;
@@ -642,12 +642,12 @@ namespace Kingdee.BOS.App.IntegrationService
         private string RecordExistsRecords()
         {
             List<string> recordExitsMarchedSql = new List<string>();
-            List<string> selectorFediledsSqls = new List<string>();
+            List<string> selectFieldSqls = new List<string>();
             string tempField;
             foreach (string key in _rootEntryInfo.SourceBillPKFields)
             {
                 tempField = _rootEntryInfo.SourceTempPKFieldMap[key];
-                selectorFediledsSqls.Add(tempField);
+                selectFieldSqls.Add(tempField);
                 string sourceField = _sourceFieldDic[key];//源唯一标识
                 recordExitsMarchedSql.Add(string.Format("{0}.{1} = {2}.{3}", _rootEntryInfo.TempTable, tempField, _mapTable, sourceField));
             }
@@ -659,7 +659,7 @@ namespace Kingdee.BOS.App.IntegrationService
             // adjustment turned off.
             foreach (BaseDataFieldInfo key in _rootEntryInfo.SourceBillPKBaseDataFields)
             {
-                selectorFediledsSqls.Add(string.Join(",", key.KeyFieldMaps.Values));
+                selectFieldSqls.Add(string.Join(",", key.KeyFieldMaps.Values));
                 FindInChildDBInfo(joinSqls
                     , recordExitsMarchedSql, key, null, _mapTable, key.BaseDataTableTempName, _rootEntryInfo.TempTable, new HashSet<string>(), false, "", false, false);
             }
@@ -670,7 +670,7 @@ namespace Kingdee.BOS.App.IntegrationService
                  string.Join(" ", joinSqls),//找到映射表&& 保存目标PK
                  string.Join(" and ", recordExitsMarchedSql),//判断第一张临时表是标记表，各列关联就好了
 
-                 string.Join(", ", selectorFediledsSqls),//展现出源唯一标识  // 存储原始错误的PK
+                 string.Join(", ", selectFieldSqls),//展现出源唯一标识  // 存储原始错误的PK
                  string.Format(selectFieldTemplate, "", "", "", "''", ResManager.LoadKDString("该数据已经做了同步，若需要调整建议删除数据后再同步！", "0022882000007899", SubSystemType.SL))
                 );
         }

@@ -181,9 +181,9 @@ namespace Kingdee.BOS.App.IntegrationService
 
 			foreach(EntityRefInfo curEntityRefInfo in entityRefInfo.EntityRefInfos)
 				{
-				HashSet<string> curIgnorHash = this.GetIgnoreHash(curEntityRefInfo, parentSourceFieldKey, ignoreHash);
+				HashSet<string> curIgnoreHash = this.GetIgnoreHash(curEntityRefInfo, parentSourceFieldKey, ignoreHash);
 
-				this.FillBillData(curEntityRefInfo, curIgnorHash, connection, entityRefInfo, curIDDic);
+				this.FillBillData(curEntityRefInfo, curIgnoreHash, connection, entityRefInfo, curIDDic);
 				}
 			return true;
 			}

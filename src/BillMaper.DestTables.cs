@@ -542,7 +542,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 // concatenates the details per table, field and base data type. The middle level
                 // joins those per detail type, and the outer level joins the detail types into one
                 // message. Null keys are matched as equal. The result is cut to 2000 characters.
-                string insertseeionFail = string.Format(@"/*dialect*/
+                string insertFailSql = string.Format(@"/*dialect*/
                         insert into T_BAS_ExcuteStatusEntry (FNAME, FEntryID, FID, FSTATUS, FSOURCEID, FMESSAGE)
                         select @FNAME, T1.FID, @FID, '0', T0.FKey, substring(T0.FMessage, 0, 2000) from
                         (select {2} as FKey, FMessage = stuff((select case when FDetailType like '%若需要调整建议删除数据后再同步！' then ' ' + FDetailType else ' 存在'+FDetailType + '，分别是：' + FMessage end from (
@@ -568,7 +568,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     , string.Join("+ '||' +", pkJoinFields)
                     , string.Join(" and ", pkJoinOnFields)
                     , _messageIDTempTable);
-                DBUtils.Execute(_ctx, insertseeionFail, sqlParams);
+                DBUtils.Execute(_ctx, insertFailSql, sqlParams);
 
                 List<SqlParam> likeParams = new List<SqlParam>();
                 likeParams.Add(new SqlParam("@FLIKEMESSAGE", KDDbType.String, "%" + Kingdee.BOS.Resource.ResManager.LoadKDString("若需要调整建议删除数据后再同步！", "0022882000002576", Resource.SubSystemType.SCM) + "%"));
@@ -590,11 +590,11 @@ namespace Kingdee.BOS.App.IntegrationService
                 // Each row of the root temp table becomes one success entry. IDs are paired by row
                 // number, so the table must hold _curSuccessCount rows, the same count read in
                 // FillHeadResult.
-                string insertseeionSuccess = string.Format(@"
+                string insertSuccessSql = string.Format(@"
                 insert into T_BAS_ExcuteStatusEntry (FNAME, FEntryID, FID, FSTATUS, FSOURCEID) 
                 select @FNAME, T1.FID, @FID, '1', T0.FKey from (select {1} as FKey, row_number() over (order by {1}) rowNumber from {0}) T0 inner join (select FID, row_number() over (order by FID) rowNumber from {2} ) T1 on T0.rowNumber = T1.rowNumber "
                     , _rootEntryInfo.TempTable, string.Join(",", pkFields), _messageIDTempTable);
-                DBUtils.Execute(_ctx, insertseeionSuccess, sqlParams);
+                DBUtils.Execute(_ctx, insertSuccessSql, sqlParams);
             }
             #endregion
         }

@@ -99,7 +99,7 @@ namespace Kingdee.BOS.App.IntegrationService
             //业务对象映射
             _billMapBusiness = (_metaDataService.Load(_ctx, "BAS_BsBillMap", true) as FormMetadata).BusinessInfo;
             //业务对象映射表单
-            _billMapFrom = _billMapBusiness.GetForm();
+            _billMapForm = _billMapBusiness.GetForm();
             //单据所属组织
             _orgId = Convert.ToInt64(billMapDObj["UseOrgId_Id"]);
 

@@ -244,7 +244,7 @@ namespace Kingdee.BOS.App.IntegrationService
         {
             IMetaDataService metaDataService = ServiceHelper.GetService<IMetaDataService>();
             _billMapBusiness = (metaDataService.Load(_ctx, _destFormId) as FormMetadata).BusinessInfo;
-            _billMapFrom = _billMapBusiness.GetForm();
+            _billMapForm = _billMapBusiness.GetForm();
             // Without source SQL there is nothing to load, so the run fails before touching the
             // external database.
             if (string.IsNullOrWhiteSpace(_sourceSql))
@@ -322,35 +322,31 @@ namespace Kingdee.BOS.App.IntegrationService
                 }
                 dbEntityField.Add(entityNumber, dic);
             }
-            IMetaDataService metaDataService1 = ServiceHelper.GetService<IMetaDataService>();
-            FormMetadata billMetadata = metaDataService1.Load(_ctx, "BAS_ExcuteStatus") as FormMetadata;
+            FormMetadata billMetadata = metaDataService.Load(_ctx, "BAS_ExcuteStatus") as FormMetadata;
             int totalcount = objs.Count;
-            // This value is the count of entities the save returned as successful, so the remarks
-            // below show totalcount minus it as the failed count and the value itself as the
-            // successful count.
-            int errorcount = saveRet.SuccessDataEnity == null ? 0 : saveRet.SuccessDataEnity.Count();
+            int successCount = saveRet.SuccessDataEnity == null ? 0 : saveRet.SuccessDataEnity.Count();
             BusinessInfo log = billMetadata.BusinessInfo;
             // One log record is written per run, with one child row for each validation error.
-            DynamicObject jsl = log.GetDynamicObjectType().CreateInstance() as DynamicObject;
-            jsl["ExcuteTime"] = DateTime.Now;
-            jsl["BillNumber"] = this.BillMapDobj["Number"];
-            jsl["BillName"] = this.BillMapDobj["Name"];
+            DynamicObject statusRecord = log.GetDynamicObjectType().CreateInstance() as DynamicObject;
+            statusRecord["ExcuteTime"] = DateTime.Now;
+            statusRecord["BillNumber"] = this.BillMapDobj["Number"];
+            statusRecord["BillName"] = this.BillMapDobj["Name"];
             // Status "0" means the whole save succeeded and "1" means it did not, even when only
             // part of the save failed.
-            jsl["ExcuteStatus"] = saveRet.IsSuccess ? "0" : "1";
-            string src = BillMapDobj["FFormId"] as string;
+            statusRecord["ExcuteStatus"] = saveRet.IsSuccess ? "0" : "1";
+            string mapFormId = BillMapDobj["FFormId"] as string;
             // Runs started from the two base-data sync forms write their log under the base-data
             // status form id. All other runs use the general status form id.
-            if (src == "BAS_WiseBaseDataSync" || src == "BAS_BsBaseDataSync")
+            if (mapFormId == "BAS_WiseBaseDataSync" || mapFormId == "BAS_BsBaseDataSync")
             {
-                jsl["FFormId"] = "BAS_BDExcuteStatus";
+                statusRecord["FFormId"] = "BAS_BDExcuteStatus";
             }
             else
             {
-                jsl["FFormId"] = "BAS_ExcuteStatus";
+                statusRecord["FFormId"] = "BAS_ExcuteStatus";
             }
-            jsl["ExcuteRemarks"] = string.Format(ResManager.LoadKDString("合计{0}条，失败{1}条，成功{2}条", "0022882000007898", SubSystemType.BOS), totalcount, totalcount - errorcount, errorcount);
-            DynamicObjectCollection entitys = jsl["Entity"] as DynamicObjectCollection;
+            statusRecord["ExcuteRemarks"] = string.Format(ResManager.LoadKDString("合计{0}条，失败{1}条，成功{2}条", "0022882000007898", SubSystemType.BOS), totalcount, totalcount - successCount, successCount);
+            DynamicObjectCollection entitys = statusRecord["Entity"] as DynamicObjectCollection;
             // 如果保存失败了，则需要将错误信息归集到执行结果里
             foreach (ValidationErrorInfo validationErrorInfo in saveRet.ValidationErrors)
             {
@@ -405,7 +401,7 @@ namespace Kingdee.BOS.App.IntegrationService
             ISaveService saveService1 = ServiceHelper.GetService<ISaveService>();
             saveService1.Save(this._ctx, new DynamicObject[]
             {
-                jsl
+                statusRecord
             });
             return saveRet;
         }
@@ -525,9 +521,9 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 UpdateStatus(toUpdate, ediTable);
             }
-            int sccount = toUpdate.Count;
+            int successCount = toUpdate.Count;
             int totalcount = entityRelation.CurEntityDT.Rows.Count;
-            ret.FormTitle = totalcount == 0 ? ResManager.LoadKDString("没有查到需要同步的数据！", "0022882030028712", SubSystemType.BOS) : string.Format(ResManager.LoadKDString("合计{0}条，失败{1}条，成功{2}条", "0022882000007898", SubSystemType.BOS), totalcount, totalcount - sccount, sccount);
+            ret.FormTitle = totalcount == 0 ? ResManager.LoadKDString("没有查到需要同步的数据！", "0022882030028712", SubSystemType.BOS) : string.Format(ResManager.LoadKDString("合计{0}条，失败{1}条，成功{2}条", "0022882000007898", SubSystemType.BOS), totalcount, totalcount - successCount, successCount);
             return ret;
         }
         /// <summary>

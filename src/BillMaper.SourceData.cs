@@ -44,7 +44,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 bdInfo.SourceTable,
                 bdInfo.SourceKeys,
                 parentbdInfo == null ? _rootEntryInfo.SourceAlias : parentbdInfo.BaseDataTableTempName,
-                parentbdInfo == null ? ((Field)bdInfo.CurBaseDataField).FieldName : bdInfo.SourceField,
+                parentbdInfo == null ? bdInfo.CurBaseDataField.FieldName : bdInfo.SourceField,
                 bdInfo.BaseDataTableTempName
                 );
             innerJoins.Add(join);
@@ -57,7 +57,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     lookupObj.TableName,
                     lookupObj.PkFieldName,
                     _rootEntryInfo.TargetTable,
-                    ((Field)bdInfo.CurBaseDataField).FieldName,
+                    bdInfo.CurBaseDataField.FieldName,
                     bdInfo.BaseDataTableTempName));
 
                 bool hasMultiLanguageLocal = false;
@@ -67,7 +67,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     // to GetRandomString can avoid it; Add on the key maps throws if the same key
                     // appears twice.
                     var sqlFieldName = IntegrationInitHelper.GetRandomString(_rootEntryInfo.DestAllFields);
-                    Log.Logger.Info("集成平台", $"随机字段：基础资料（{((Field)bdInfo.CurBaseDataField).FieldName},{lookupObj.Name},{lookupObj.FormId}）的源唯一标识：{string.Format(" {0}.{1} as {2} ", bdInfo.BaseDataTableTempName, key, sqlFieldName)}", true);
+                    Log.Logger.Info("集成平台", $"随机字段：基础资料（{bdInfo.CurBaseDataField.FieldName},{lookupObj.Name},{lookupObj.FormId}）的源唯一标识：{string.Format(" {0}.{1} as {2} ", bdInfo.BaseDataTableTempName, key, sqlFieldName)}", true);
                     _rootEntryInfo.DestAllFields.Add(sqlFieldName);
                     bdInfo.SourceKeyFieldMaps.Add(key, sqlFieldName);
 
@@ -101,7 +101,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     var sqlFieldName = IntegrationInitHelper.GetRandomString(_rootEntryInfo.DestAllFields);
                     bdInfo.KeyFieldMaps.Add(key, sqlFieldName);
                     _rootEntryInfo.DestAllFields.Add(sqlFieldName);
-                    Log.Logger.Info("集成平台", $"随机字段：基础资料（{((Field)bdInfo.CurBaseDataField).FieldName},{lookupObj.Name},{lookupObj.FormId}）的目标唯一标识：{string.Format(" {0}.{1} as {2} ", destField is MultiLangTextField ? bdInfo.BaseDataTableTempName + "_L" : bdInfo.BaseDataTableTempName, destField.FieldName, sqlFieldName)}", true);
+                    Log.Logger.Info("集成平台", $"随机字段：基础资料（{bdInfo.CurBaseDataField.FieldName},{lookupObj.Name},{lookupObj.FormId}）的目标唯一标识：{string.Format(" {0}.{1} as {2} ", destField is MultiLangTextField ? bdInfo.BaseDataTableTempName + "_L" : bdInfo.BaseDataTableTempName, destField.FieldName, sqlFieldName)}", true);
                     _rootEntryInfo.NeededAddDestColumns.Add(string.Format(" {0}.{1} as {2} ", destField is MultiLangTextField ? bdInfo.BaseDataTableTempName + "_L" : bdInfo.BaseDataTableTempName, destField.FieldName, sqlFieldName));
                     // Target key values are held in the temp table as varchar(255) whatever their
                     // declared type.
@@ -127,11 +127,11 @@ namespace Kingdee.BOS.App.IntegrationService
             // The field's own key column is always registered, mapped or not; its name is stored
             // under the field name in KeyFieldMaps, so a dest key equal to that field name would
             // throw on Add.
-            var fieldName = ((Field)bdInfo.CurBaseDataField).FieldName;
+            var fieldName = bdInfo.CurBaseDataField.FieldName;
             var sqlPkFieldName = IntegrationInitHelper.GetRandomString(_rootEntryInfo.DestAllFields);
             _rootEntryInfo.DestAllFields.Add(sqlPkFieldName);
             bdInfo.KeyFieldMaps.Add(fieldName, sqlPkFieldName);
-            Log.Logger.Info("集成平台", $"随机字段：基础资料（{((Field)bdInfo.CurBaseDataField).FieldName},{lookupObj.Name},{lookupObj.FormId}）的源唯一标识：{string.Format(" {0}.{1} as {2} ", parentbdInfo == null ? _rootEntryInfo.SourceAlias : parentbdInfo.BaseDataTableTempName, parentbdInfo == null ? fieldName : bdInfo.SourceField, sqlPkFieldName)}", true);
+            Log.Logger.Info("集成平台", $"随机字段：基础资料（{bdInfo.CurBaseDataField.FieldName},{lookupObj.Name},{lookupObj.FormId}）的源唯一标识：{string.Format(" {0}.{1} as {2} ", parentbdInfo == null ? _rootEntryInfo.SourceAlias : parentbdInfo.BaseDataTableTempName, parentbdInfo == null ? fieldName : bdInfo.SourceField, sqlPkFieldName)}", true);
             _rootEntryInfo.SourceFields.Add(string.Format(" {0}.{1} as {2} ", parentbdInfo == null ? _rootEntryInfo.SourceAlias : parentbdInfo.BaseDataTableTempName, parentbdInfo == null ? fieldName : bdInfo.SourceField, sqlPkFieldName));
 
             // With a source field the key comes from the source side; otherwise it is read from
@@ -236,7 +236,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 entryInfo.SourcePkFieldTempDic.Add(sqlFieldName, key);
                 keys.Add(sqlFieldName);
                 sourcePkDic.Add(key, sqlFieldName);
-                Log.Logger.Info("集成平台", $"随机字段：单据实体（{(string)entryInfo.CurEntry.Name},{((AbstractElement)entryInfo.CurEntry).Key}）的源主键：{string.Format(" {2}.{0} as {1} ", key, sqlFieldName, entryInfo.SourceAlias)}", true);
+                Log.Logger.Info("集成平台", $"随机字段：单据实体（{(string)entryInfo.CurEntry.Name},{entryInfo.CurEntry.Key}）的源主键：{string.Format(" {2}.{0} as {1} ", key, sqlFieldName, entryInfo.SourceAlias)}", true);
                 entryInfo.InnerSourceFields.Add(string.Format(" {2}.{0} as {1} ", key, sqlFieldName, entryInfo.SourceAlias));
                 entryInfo.SourceFields.Add(string.Format(" {1}.{0} ", sqlFieldName, entryInfo.SourceAlias));
                 entryInfo.NeededAddSourceColumns.Add(string.Format(" {2}.{0} as {1} ", key, sqlFieldName, entryInfo.SourceAlias));
@@ -265,7 +265,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 foreach (var key in entryInfo.SourceFKFields.Keys)
                 {
                     var sqlFieldName = IntegrationInitHelper.GetRandomString(entryInfo.DestAllFields);
-                    Log.Logger.Info("集成平台", $"随机字段：单据实体（{(string)entryInfo.CurEntry.Name},{((AbstractElement)entryInfo.CurEntry).Key}）的源外键：{string.Format(" {2}.{0} as {1} ", key, sqlFieldName, entryInfo.SourceAlias)}", true);
+                    Log.Logger.Info("集成平台", $"随机字段：单据实体（{(string)entryInfo.CurEntry.Name},{entryInfo.CurEntry.Key}）的源外键：{string.Format(" {2}.{0} as {1} ", key, sqlFieldName, entryInfo.SourceAlias)}", true);
                     // The foreign key maps to a parent source key name; parentSourcePKDic is the
                     // parent's source-key to random-name map, so a key missing from it throws
                     // KeyNotFoundException.

@@ -115,7 +115,7 @@ namespace Kingdee.BOS.App.IntegrationService
             string sourceKeyField = string.Empty;
 
             string sourceTable = string.Empty;
-            string sourceTableOringnal = string.Empty;
+            string sourceTableOriginal = string.Empty;
             //SourceTable只能拿到第一个，如果有多个，就不说了;
 
             List<string> sourceBillpks = new List<string>();
@@ -125,7 +125,7 @@ namespace Kingdee.BOS.App.IntegrationService
             baseDataFieldInfo.CurBusinessInfo = rBusinessInfo;
             baseDataFieldInfo.CurFormMetaData = rBillFormMetadata;
 
-            Dictionary<string, string> dicRBFileds = new Dictionary<string, string>();
+            Dictionary<string, string> refBaseDataFieldKeys = new Dictionary<string, string>();
 
             using (var dr = DBUtils.ExecuteReader(_ctx, @"select T0.FBDTYPE, T1.FKEYTYPE, T1.FKEYFIELD, T0.FSOURCEBD, T0.FSTARTSTATUS from T_BAS_BILLEDIMAP T0 inner join T_BAS_BILLKEYFIELDEDIMAP T1 on T0.FID = T1.FID where T0.FFORMID = @FBase and T0.FCONNECTID = @FDBCONNECTION", list))
             {
@@ -152,15 +152,15 @@ namespace Kingdee.BOS.App.IntegrationService
                     {
                         string fBDTYPE = dr["FBDTYPE"].ToString();
                         sourceTable = dr["FSOURCEBD"].ToString();
-                        sourceTableOringnal = sourceTable;
+                        sourceTableOriginal = sourceTable;
                         if (fBDTYPE == "2")
                         {
                             string sourceErrorMessage;
                             sourceTable = IntegrationInitHelper.BuildCustomSQL(_ctx, sourceTable, out sourceErrorMessage, true);
 
                             if (sourceErrorMessage != string.Empty)
-                                wannings.Add(sourceErrorMessage);
-                            sourceTable = sourceTable.Replace(sourceTableOringnal, "");
+                                warnings.Add(sourceErrorMessage);
+                            sourceTable = sourceTable.Replace(sourceTableOriginal, "");
                         }
                     }
                     // Key type 1 lists source bill keys and key type 2 lists target bill keys.
@@ -189,43 +189,43 @@ namespace Kingdee.BOS.App.IntegrationService
             baseDataFieldInfo.SourceKeys = sourceKeyField;
             baseDataFieldInfo.SourceTable = sourceTable;
             baseDataFieldInfo.BaseDataTableTempName = IntegrationInitHelper.GetTempTableName(_ctx, "F");
-            baseDataFieldInfo.SourceAlias = sourceTableOringnal;
+            baseDataFieldInfo.SourceAlias = sourceTableOriginal;
 
-            foreach (var sbp in sourceBillpks)
+            foreach (var sourceBillPK in sourceBillpks)
             {
-                string bfTemp;
-                if (dicRBFileds.TryGetValue(sbp, out bfTemp))
+                string refFieldKey;
+                if (refBaseDataFieldKeys.TryGetValue(sourceBillPK, out refFieldKey))
                 {
-                    BaseDataFieldInfo seOBJ = new BaseDataFieldInfo(_ctx);
-                    seOBJ.SourceField = sbp;
-                    seOBJ.CurBaseDataField = rBusinessInfo.GetField(bfTemp) as BaseDataField;
-                    if (seOBJ.CurBaseDataField != null && seOBJ.CurBaseDataField.LookUpObject != null)
+                    BaseDataFieldInfo refBaseDataFieldInfo = new BaseDataFieldInfo(_ctx);
+                    refBaseDataFieldInfo.SourceField = sourceBillPK;
+                    refBaseDataFieldInfo.CurBaseDataField = rBusinessInfo.GetField(refFieldKey) as BaseDataField;
+                    if (refBaseDataFieldInfo.CurBaseDataField != null && refBaseDataFieldInfo.CurBaseDataField.LookUpObject != null)
                     {
-                        string nextFormId = seOBJ.CurBaseDataField.LookUpObject.FormId;
+                        string nextFormId = refBaseDataFieldInfo.CurBaseDataField.LookUpObject.FormId;
                         // Referenced base data is resolved recursively with the same mustMap rule,
                         // so an unmapped nested form fails the whole call when mapping is
                         // required.
-                        if (GetBaseDataDObj(nextFormId, seOBJ, mustMap))
+                        if (GetBaseDataDObj(nextFormId, refBaseDataFieldInfo, mustMap))
                         {
-                            seOBJ.HasMap = true;
+                            refBaseDataFieldInfo.HasMap = true;
                         }
                         else
                         {
-                            seOBJ.HasMap = false;
+                            refBaseDataFieldInfo.HasMap = false;
                         }
 
-                        if (!seOBJ.HasMap)
+                        if (!refBaseDataFieldInfo.HasMap)
                         {
                             if (mustMap)
                             {
-                                var lk = seOBJ.CurBaseDataField.LookUpObject;
+                                var lk = refBaseDataFieldInfo.CurBaseDataField.LookUpObject;
                                 throw new KDBusinessException("####",
                                 string.Format(ResManager.LoadKDString("{0}({1})未做映射！", "0022882000002560", SubSystemType.BOS), lk.Name
                                 , lk.FormId
                                               ));
                             }
                         }
-                        baseDataFieldInfo.RefBaseDataFieldList.Add(seOBJ);
+                        baseDataFieldInfo.RefBaseDataFieldList.Add(refBaseDataFieldInfo);
                     }
                 }
 
@@ -243,7 +243,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 string sourceErrorMessage;
                 sourceTable = IntegrationInitHelper.BuildCustomSQL(_ctx, sourceBill, out sourceErrorMessage, true);
                 if (sourceErrorMessage != string.Empty)
-                    wannings.Add(sourceErrorMessage);
+                    warnings.Add(sourceErrorMessage);
             }
             entryInfo.TargetTable = entryInfo.CurEntry.TableName;
             entryInfo.CurEntryInfo = entryInfo;
@@ -272,7 +272,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 {
                     entryInfo.TargetBillFields.Add(destFieldKey);
                 }
-                string destFeildFieldName = curFieldMap["DestFieldFieldName"] as string;
+                string destFieldFieldName = curFieldMap["DestFieldFieldName"] as string;
                 var destField = _billBusinessInfo.GetField(destFieldKey);
                 string sourceFieldKey = curFieldMap["SourceFieldKey"] as string;
                 if (destField is BaseDataField && !string.IsNullOrWhiteSpace(sourceFieldKey))
@@ -290,29 +290,29 @@ namespace Kingdee.BOS.App.IntegrationService
                         dicDestKeySourceKeyField.Add(destFieldKey, sourceFieldKey);
                     }
                 }
-                string scheckrule = curFieldMap["CheckRule"] as string;
-                string sourceField = sourceBill + "." + destFeildFieldName;
+                string checkRule = curFieldMap["CheckRule"] as string;
+                string sourceField = sourceBill + "." + destFieldFieldName;
                 string sourceFilter = curFieldMap["SourceFilter"] as string;
                 string defValue = curFieldMap["Default"] as string;
 
-                if (!string.IsNullOrWhiteSpace(destFeildFieldName))
+                if (!string.IsNullOrWhiteSpace(destFieldFieldName))
                 {
                     if (destField is BaseDataField || destField is RelatedFlexGroupField)
                     {
                         if (string.IsNullOrWhiteSpace(defValue))
                         {
-                            sourceField = string.Format(" null as {0}", destFeildFieldName);
+                            sourceField = string.Format(" null as {0}", destFieldFieldName);
                         }
                         else
                         {
-                            sourceField = string.Format(@"(CASE WHEN {2}.{0} is null THEN {1} ELSE null End) as {0}", destFeildFieldName, defValue, sourceBill);
+                            sourceField = string.Format(@"(CASE WHEN {2}.{0} is null THEN {1} ELSE null End) as {0}", destFieldFieldName, defValue, sourceBill);
                         }
                     }
                     else if (!string.IsNullOrWhiteSpace(defValue))
                     {
-                        sourceField = string.Format(@"ISNULL({2}.{0}, {1}) as {0}", destFeildFieldName, defValue, sourceBill);
+                        sourceField = string.Format(@"ISNULL({2}.{0}, {1}) as {0}", destFieldFieldName, defValue, sourceBill);
                     }
-                    TableInfo parasitifer;
+                    TableInfo fieldTableInfo;
                     // All multilingual fields share one extra table. Other fields with a suffix
                     // are grouped by their physical table name. Fields without a suffix stay on
                     // the entry's main table.
@@ -326,23 +326,23 @@ namespace Kingdee.BOS.App.IntegrationService
                             entryInfo.TableInfoList.Add(multiLangTextTableInfo);
                             multiLangTextTableInfo.CurEntryInfo = entryInfo;
                         }
-                        parasitifer = multiLangTextTableInfo;
+                        fieldTableInfo = multiLangTextTableInfo;
                     }
                     else if (destField == null || string.IsNullOrWhiteSpace(destField.Suffix))
                     {
-                        parasitifer = entryInfo;
+                        fieldTableInfo = entryInfo;
                     }
-                    else if (!tableInfoDic.TryGetValue(destField.TableName, out parasitifer))
+                    else if (!tableInfoDic.TryGetValue(destField.TableName, out fieldTableInfo))
                     {
-                        parasitifer = new TableInfo();
-                        FillTableInfo(parasitifer, destField);
+                        fieldTableInfo = new TableInfo();
+                        FillTableInfo(fieldTableInfo, destField);
 
-                        entryInfo.TableInfoList.Add(parasitifer);
-                        parasitifer.CurEntryInfo = entryInfo;
+                        entryInfo.TableInfoList.Add(fieldTableInfo);
+                        fieldTableInfo.CurEntryInfo = entryInfo;
 
-                        tableInfoDic.Add(destField.TableName, parasitifer);
+                        tableInfoDic.Add(destField.TableName, fieldTableInfo);
                     }
-                    parasitifer.SourceFields.Add(sourceField);
+                    fieldTableInfo.SourceFields.Add(sourceField);
 
                     string tempFieldMap;
                     string tempField;
@@ -350,49 +350,49 @@ namespace Kingdee.BOS.App.IntegrationService
                     // For example, "LTRIM({0})" with S and FNO gives "LTRIM(S.FNO) as FNUMBER".
                     // With no source key the rule is used as is, and with neither the value is
                     // null.
-                    if (string.IsNullOrWhiteSpace(sourceFieldKey) && string.IsNullOrWhiteSpace(scheckrule))
+                    if (string.IsNullOrWhiteSpace(sourceFieldKey) && string.IsNullOrWhiteSpace(checkRule))
                     {
-                        tempFieldMap = " null as " + destFeildFieldName;
+                        tempFieldMap = " null as " + destFieldFieldName;
                     }
                     else if (string.IsNullOrWhiteSpace(sourceFieldKey))
                     {
-                        tempFieldMap = scheckrule + " as " + destFeildFieldName;
+                        tempFieldMap = checkRule + " as " + destFieldFieldName;
                     }
-                    else if (string.IsNullOrWhiteSpace(scheckrule))
+                    else if (string.IsNullOrWhiteSpace(checkRule))
                     {
-                        tempFieldMap = sourceBill + "." + sourceFieldKey + " as " + destFeildFieldName;
+                        tempFieldMap = sourceBill + "." + sourceFieldKey + " as " + destFieldFieldName;
                     }
                     else
                     {
-                        tempFieldMap = string.Format("{0} as {1}", string.Format(scheckrule, sourceBill + "." + sourceFieldKey), destFeildFieldName);
+                        tempFieldMap = string.Format("{0} as {1}", string.Format(checkRule, sourceBill + "." + sourceFieldKey), destFieldFieldName);
                     }
 
                     // The same expression without its alias, used only for comparison with the
                     // parent field's source field.
-                    if (string.IsNullOrWhiteSpace(sourceFieldKey) && string.IsNullOrWhiteSpace(scheckrule))
+                    if (string.IsNullOrWhiteSpace(sourceFieldKey) && string.IsNullOrWhiteSpace(checkRule))
                     {
                         tempField = " null ";
                     }
                     else if (string.IsNullOrWhiteSpace(sourceFieldKey))
                     {
-                        tempField = scheckrule;
+                        tempField = checkRule;
                     }
-                    else if (string.IsNullOrWhiteSpace(scheckrule))
+                    else if (string.IsNullOrWhiteSpace(checkRule))
                     {
                         tempField = sourceBill + "." + sourceFieldKey;
                     }
                     else
                     {
-                        tempField = string.Format("{0}", string.Format(scheckrule, sourceBill + "." + sourceFieldKey));
+                        tempField = string.Format("{0}", string.Format(checkRule, sourceBill + "." + sourceFieldKey));
                     }
 
-                    parasitifer.InnerSourceFields.Add(tempFieldMap);
-                    entryInfo.DestAllFields.Add(destFeildFieldName);
-                    parasitifer.DestFields.Add(destFeildFieldName);
-                    FillBaseDataFields(destField as BaseDataField, parasitifer, curFieldMap, sourceFieldKey);
+                    fieldTableInfo.InnerSourceFields.Add(tempFieldMap);
+                    entryInfo.DestAllFields.Add(destFieldFieldName);
+                    fieldTableInfo.DestFields.Add(destFieldFieldName);
+                    FillBaseDataFields(destField as BaseDataField, fieldTableInfo, curFieldMap, sourceFieldKey);
                     if (destField is RelatedFlexGroupField)
                     {
-                        FillFlexValueFields(destField as RelatedFlexGroupField, parasitifer, curFieldMap, sourceFieldKey);
+                        FillFlexValueFields(destField as RelatedFlexGroupField, fieldTableInfo, curFieldMap, sourceFieldKey);
                     }
 
                     // When this mapping feeds the parent link, rows are limited to keys in the
@@ -400,15 +400,15 @@ namespace Kingdee.BOS.App.IntegrationService
                     // instead of adding to it.
                     if (_parentField != null && !string.IsNullOrWhiteSpace(_messageTempTable) && _parentField.SourceField == tempField)
                     {
-                        parasitifer.Wheres.Add(string.Format(" {2}.{0} in (select {3} from {1}) ", sourceFieldKey, _messageTempTable, sourceBill, entryInfo.SourcePKFields[0]));
+                        fieldTableInfo.Wheres.Add(string.Format(" {2}.{0} in (select {3} from {1}) ", sourceFieldKey, _messageTempTable, sourceBill, entryInfo.SourcePKFields[0]));
                     }
                     else if (!string.IsNullOrWhiteSpace(sourceFieldKey) && !string.IsNullOrWhiteSpace(sourceFilter) && !sourceFilter.Trim().StartsWith("("))
                     {
-                        parasitifer.Wheres.Add(string.Format(" {2}.{0} {1} ", sourceFieldKey, sourceFilter, sourceBill));
+                        fieldTableInfo.Wheres.Add(string.Format(" {2}.{0} {1} ", sourceFieldKey, sourceFilter, sourceBill));
                     }
                     else if (!string.IsNullOrWhiteSpace(sourceFilter))
                     {
-                        parasitifer.Wheres.Add(sourceFilter);
+                        fieldTableInfo.Wheres.Add(sourceFilter);
                     }
                 }
             }
@@ -469,15 +469,15 @@ namespace Kingdee.BOS.App.IntegrationService
                 sourceField = dicDestKeySourceKeyField[destPField];
                 FillBaseDataFields(destBaseDataField as BaseDataField, entryInfo, entryMapCheckBdFieldDic2[destPField], sourceField, entryInfo.DestBillPKBaseDataFields, true);
             }
-            foreach (string sruceFieldKey in _ediMapServer.SourceBillPKFields)
+            foreach (string sourceBillPKField in _ediMapServer.SourceBillPKFields)
             {
                 BaseDataField srcBaseDataField;
-                if (!sourceCheckBdFieldDic.TryGetValue(sruceFieldKey, out srcBaseDataField))
+                if (!sourceCheckBdFieldDic.TryGetValue(sourceBillPKField, out srcBaseDataField))
                 {
-                    entryInfo.SourceBillPKFields.Add(sruceFieldKey);
+                    entryInfo.SourceBillPKFields.Add(sourceBillPKField);
                     continue;
                 }
-                DynamicObject curFieldMap = entryMapCheckBdFieldDic[sruceFieldKey];
+                DynamicObject curFieldMap = entryMapCheckBdFieldDic[sourceBillPKField];
                 // A source PK whose base data field was already handled as a target PK is skipped,
                 // so it is not resolved twice.
                 if (mkeys.Contains(srcBaseDataField.Key))
@@ -485,7 +485,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     continue;
                 }
 
-                FillBaseDataFields(srcBaseDataField as BaseDataField, entryInfo, curFieldMap, sruceFieldKey, entryInfo.SourceBillPKBaseDataFields, true);
+                FillBaseDataFields(srcBaseDataField as BaseDataField, entryInfo, curFieldMap, sourceBillPKField, entryInfo.SourceBillPKBaseDataFields, true);
             }
         }
 

@@ -75,13 +75,11 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 // Rows of the multilingual table are written in the context's default locale, and
                 // their own key starts as 0.
-                string f0 = "FLOCALEID";
-                tbInfo.DestFields.Add(f0);
-                entryInfo.DestAllFields.Add(f0);
+                tbInfo.DestFields.Add("FLOCALEID");
+                entryInfo.DestAllFields.Add("FLOCALEID");
                 tbInfo.SourceFields.Add(string.Format("{0} as FLOCALEID", _ctx.DefaultLocale.LCID));
-                string f1 = "FPKID";
-                tbInfo.DestFields.Add(f1);
-                entryInfo.DestAllFields.Add(f1);
+                tbInfo.DestFields.Add("FPKID");
+                entryInfo.DestAllFields.Add("FPKID");
                 tbInfo.SourceFields.Add("0 as FPKID");
             }
 
@@ -451,33 +449,33 @@ namespace Kingdee.BOS.App.IntegrationService
                 entryInfo.SourceAlias, flexValueFieldInfo.SourceField));
             foreach (var flexField in flexValueFieldInfo.NomalField)
             {
-                string str0 = IntegrationInitHelper.GetRandomString(entryInfo.DestAllFields);
-                Logger.Info("集成平台", "随机字段：弹性域字段（" + flexValueFieldInfo.CurFlexValueField.FieldName + "," + flexValueFieldInfo.CurFlexValueField.BDFlexType.FormId + "）：" + string.Format(" {0}.{1} as {2} ", flexValueFieldInfo.TableTempName, flexField.FieldName, str0), true);
-                entryInfo.DestAllFields.Add(str0);
-                string str1 = flexValueFieldInfo.DestSourceDic[flexField.FieldName];
+                string randomField = IntegrationInitHelper.GetRandomString(entryInfo.DestAllFields);
+                Logger.Info("集成平台", "随机字段：弹性域字段（" + flexValueFieldInfo.CurFlexValueField.FieldName + "," + flexValueFieldInfo.CurFlexValueField.BDFlexType.FormId + "）：" + string.Format(" {0}.{1} as {2} ", flexValueFieldInfo.TableTempName, flexField.FieldName, randomField), true);
+                entryInfo.DestAllFields.Add(randomField);
+                string sourceField = flexValueFieldInfo.DestSourceDic[flexField.FieldName];
                 tbInfo.NeededAddDestColumns.Add(string.Format(" {0}.{1} as {2} "
-                , flexValueFieldInfo.TableTempName, flexField.FieldName, str0));
+                , flexValueFieldInfo.TableTempName, flexField.FieldName, randomField));
                 tbInfo.SourceFields.Add(string.Format(" {0}.{1} as {2} "
-                , flexValueFieldInfo.TableTempName, str1, str0));
+                , flexValueFieldInfo.TableTempName, sourceField, randomField));
                 // The alias was typed from the target column by SELECT INTO. It is widened to
                 // nullable varchar(255) so that source values of another type fit.
                 tbInfo.NeededAddColumns.Add(string.Format(" ALTER TABLE {0} alter column {1} varchar(255) null "
-                , tbInfo.TempTable, str0));
+                , tbInfo.TempTable, randomField));
                 // tempDic maps a field key to its alias. Add throws if the same key appears twice.
-                flexValueFieldInfo.tempDic.Add(flexField.Key, str0);
+                flexValueFieldInfo.tempDic.Add(flexField.Key, randomField);
 
             }
-            foreach (var str0 in flexValueFieldInfo.SourceBillPKFields)
+            foreach (var sourcePKField in flexValueFieldInfo.SourceBillPKFields)
             {
-                var str1 = IntegrationInitHelper.GetRandomString(entryInfo.DestAllFields);
-                string str = string.Format(" {0}.{1} as {2} ", flexValueFieldInfo.TableTempName, str0, str1);
-                Logger.Info("集成平台", "随机字段：弹性域字段（" + flexValueFieldInfo.CurFlexValueField.FieldName + "," + flexValueFieldInfo.CurFlexValueField.BDFlexType.FormId + "）源唯一标识：" + str, true);
-                entryInfo.DestAllFields.Add(str1);
+                var randomField = IntegrationInitHelper.GetRandomString(entryInfo.DestAllFields);
+                string selectField = string.Format(" {0}.{1} as {2} ", flexValueFieldInfo.TableTempName, sourcePKField, randomField);
+                Logger.Info("集成平台", "随机字段：弹性域字段（" + flexValueFieldInfo.CurFlexValueField.FieldName + "," + flexValueFieldInfo.CurFlexValueField.BDFlexType.FormId + "）源唯一标识：" + selectField, true);
+                entryInfo.DestAllFields.Add(randomField);
                 // Source key columns have no target counterpart. They are therefore added through
                 // the source schema and take the source column's type.
-                tbInfo.NeededAddSourceColumns.Add(str);
-                tbInfo.SourceFields.Add(str);
-                flexValueFieldInfo.tempDic.Add(str0, str1);
+                tbInfo.NeededAddSourceColumns.Add(selectField);
+                tbInfo.SourceFields.Add(selectField);
+                flexValueFieldInfo.tempDic.Add(sourcePKField, randomField);
             }
             foreach (var childBaseDataFieldInfo in childBaseDataFieldInfoList)
             {

@@ -71,7 +71,7 @@ namespace Kingdee.BOS.App.IntegrationService
         //当前行映射关系的主键字段
         private long _resultId;
 
-        private Form _billMapFrom;
+        private Form _billMapForm;
 
         private string _sourceSql;
 
@@ -87,7 +87,7 @@ namespace Kingdee.BOS.App.IntegrationService
         private string _licMessage = string.Empty;
         private Dictionary<int, string> _entityDic;
 
-        private List<string> wannings = new List<string>();
+        private List<string> warnings = new List<string>();
         private string _destFormId;
         private HashSet<string> emptyForms = new HashSet<string>();
         private HashSet<string> forbidMapHashs = new HashSet<string>();
@@ -293,10 +293,10 @@ namespace Kingdee.BOS.App.IntegrationService
                             // Warnings collect custom SQL sources that came out empty; syncing
                             // with them would query an empty source, so the whole run stops with
                             // their names joined into one message.
-                            if (wannings.Count > 0)
+                            if (warnings.Count > 0)
                             {
                                 // 表示映射关系有垃圾数据，给出提示
-                                FillHeadResult(string.Format(ResManager.LoadKDString("自定义SQL（{0}）没有设置内容！", "0022882000001767", SubSystemType.IAService), String.Join("，", wannings)));
+                                FillHeadResult(string.Format(ResManager.LoadKDString("自定义SQL（{0}）没有设置内容！", "0022882000001767", SubSystemType.IAService), String.Join("，", warnings)));
                                 return;
                             }
                             // The plug-ins share one dictionary: it now gets this batch's temp
@@ -619,11 +619,11 @@ namespace Kingdee.BOS.App.IntegrationService
                         // only recorded as a warning, and the whole sync stops later on.
                         if (baseDataType == "2")
                         {
-                            string erroTable = "";
-                            flexFieldInfo.SourceTable = Kingdee.BOS.App.IntegrationService.IntegrationInitServer.IntegrationInitHelper.BuildCustomSQL(this._ctx, flexFieldInfo.SourceTable, out erroTable, false);
-                            if (erroTable != string.Empty)
+                            string errorTable = "";
+                            flexFieldInfo.SourceTable = Kingdee.BOS.App.IntegrationService.IntegrationInitServer.IntegrationInitHelper.BuildCustomSQL(this._ctx, flexFieldInfo.SourceTable, out errorTable, false);
+                            if (errorTable != string.Empty)
                             {
-                                this.wannings.Add(erroTable);
+                                this.warnings.Add(errorTable);
                             }
                         }
                     }
