@@ -592,7 +592,7 @@ namespace Kingdee.BOS.App.IntegrationService
 						}
 
 
-					string defaultValue = (billStatusField).DefValue is null ? "" : (billStatusField).DefValue.Value;
+					string defaultValue = billStatusField.DefValue is null ? "" : billStatusField.DefValue.Value;
 					dt.Columns.Add(newFieldName);
 
 					// 字段填默认值
@@ -797,8 +797,8 @@ namespace Kingdee.BOS.App.IntegrationService
 				return defaultDT[curTable];
 				}
 			this.defaultDT = new Dictionary<string, DataTable>();
-			var beOrmDic = (this.BillMapDobj["EMapEntity"] as DynamicObjectCollection);
-			foreach(var fieldItem in beOrmDic)
+			var entityMaps = this.BillMapDobj["EMapEntity"] as DynamicObjectCollection;
+			foreach(var fieldItem in entityMaps)
 				{
 				var entityID = fieldItem["TargetEntity"] as string;
 				if (string.IsNullOrWhiteSpace(entityID))

@@ -44,17 +44,17 @@ namespace Kingdee.BOS.App.IntegrationService
 
         private string UpdateMLID(TableInfo tbInfo, EntryInfo entryInfo)
         {
-            int effectData = 0;
+            int rowCount = 0;
             using (IDataReader reader = DBUtils.ExecuteReader(_ctx, string.Format(@"select count(*) from {0}", tbInfo.TempTable)))
             {
                 if (reader.Read())
                 {
-                    effectData = Convert.ToInt32(reader[0]);
+                    rowCount = Convert.ToInt32(reader[0]);
                 }
             }
             // An empty temp table needs no IDs. An empty string is returned so no ID allocation or
             // statement runs.
-            if (effectData == 0)
+            if (rowCount == 0)
             {
                 return string.Empty;
             }
@@ -67,12 +67,12 @@ namespace Kingdee.BOS.App.IntegrationService
                 onStrings.Add(string.Format(" (t03.{0} = u.{0}  or (t03.{0} is null and  u.{0} is null)) ", sPkField));
             }
 
-            var retIDs = IntegrationInitHelper.GetEntryIds(_ctx, effectData, tbInfo.TargetTable);
+            var retIDs = IntegrationInitHelper.GetEntryIds(_ctx, rowCount, tbInfo.TargetTable);
             IntegrationInitHelper.FillIDs(_ctx, retIDs, tbInfo.IDTempTable);
 
             // Gives each temp row a newly allocated ID in FPKID. Rows ordered by the source key
             // columns are paired by row number with allocated IDs ordered by fid. The pairing is
-            // only one-to-one when the ID table holds exactly effectData IDs and the key columns
+            // only one-to-one when the ID table holds exactly rowCount IDs and the key columns
             // do not repeat.
             string updateMLIDTemplate = @"/*dialect*/
                 with t01 as(
