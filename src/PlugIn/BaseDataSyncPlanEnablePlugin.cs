@@ -82,17 +82,17 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
         /// <returns></returns>
         private bool VerifyBDRefInfos(ValidateContext validateContext, ExtendedDataEntity dataEntity, BusinessInfo businessInfo)
         {
-            List<string> tempPackageBillIDs = new List<string>();
+            List<string> notExistBDIDs = new List<string>();
             HashSet<string> syncPlanOrderHash = new HashSet<string>();
 
             // 计划明细
             DynamicObjectCollection syncPlanOrders = dataEntity["BDSyncPlanScope"] as DynamicObjectCollection;
             foreach (DynamicObject syncPlanOrder in syncPlanOrders)
             {
-                DynamicObject subSyncPlanOrder = syncPlanOrder["FSyncSolution"] as DynamicObject;
-                if (subSyncPlanOrder != null)
+                DynamicObject syncSolution = syncPlanOrder["FSyncSolution"] as DynamicObject;
+                if (syncSolution != null)
                 {
-                    string formId = subSyncPlanOrder["FBill_Id"] as string;
+                    string formId = syncSolution["FBill_Id"] as string;
                     if (!string.IsNullOrWhiteSpace(formId))
                     {
                         syncPlanOrderHash.Add(formId);
@@ -103,11 +103,11 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             // 验证基础资料是否有生成生成
             foreach(DynamicObject syncPlanOrder in syncPlanOrders)
             {
-                tempPackageBillIDs.AddRange(VerifyBDRefInfo(syncPlanOrder, syncPlanOrderHash));
+                notExistBDIDs.AddRange(VerifyBDRefInfo(syncPlanOrder, syncPlanOrderHash));
             }
 
             // 基础资料映射验证
-            List<string> bdMapNotExistInfos = VerifyBDMapInfo(dataEntity, tempPackageBillIDs);
+            List<string> bdMapNotExistInfos = VerifyBDMapInfo(dataEntity, notExistBDIDs);
             if (bdMapNotExistInfos.Count == 0)
             {
                 return true;
@@ -128,19 +128,19 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
         /// <returns></returns>
         private string ShowErrMessage(List<string> bdMapNotExistInfos)
         {
-            StringBuilder sbString = new StringBuilder();
-            sbString.Append(ResManager.LoadKDString("计划不能启用，存在引用的基础资料不符合下面的启用条件：", "0025340000007874",
+            StringBuilder message = new StringBuilder();
+            message.Append(ResManager.LoadKDString("计划不能启用，存在引用的基础资料不符合下面的启用条件：", "0025340000007874",
                 SubSystemType.BOS));
 
             List<string> formNames = new List<string>();
 
-            List<SqlParam> paramters = new List<SqlParam>();
-            paramters.Add(new SqlParam("@FLOCALEID", KDDbType.Int64, Context.DefaultLocale.LCID));
-            paramters.Add(new SqlParam("@IDS", KDDbType.udt_varchartable, bdMapNotExistInfos.Distinct().ToArray()));
+            List<SqlParam> parameters = new List<SqlParam>();
+            parameters.Add(new SqlParam("@FLOCALEID", KDDbType.Int64, Context.DefaultLocale.LCID));
+            parameters.Add(new SqlParam("@IDS", KDDbType.udt_varchartable, bdMapNotExistInfos.Distinct().ToArray()));
 
             string queryBillInfo = "select FNAME from T_META_OBJECTTYPE_L where FLOCALEID = @FLOCALEID" +
                 " AND EXISTS (SELECT 1 FROM TABLE(fn_StrSplit(@IDS,',',2)) B WHERE B.FID=T_META_OBJECTTYPE_L.FID) ";
-            using (IDataReader objectReader = DBUtils.ExecuteReader(Context, queryBillInfo, paramters))
+            using (IDataReader objectReader = DBUtils.ExecuteReader(Context, queryBillInfo, parameters))
             {
                 while (objectReader.Read())
                 {
@@ -148,18 +148,18 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                 }
             }
 
-            sbString.AppendLine($"【{string.Join("】, 【", formNames)}】");
+            message.AppendLine($"【{string.Join("】, 【", formNames)}】");
 
-            sbString.AppendLine(ResManager.LoadKDString("引用的基础资料要满足的启用条件如下：", "0025340000007875",
+            message.AppendLine(ResManager.LoadKDString("引用的基础资料要满足的启用条件如下：", "0025340000007875",
                 SubSystemType.BOS));
 
-            sbString.AppendLine(ResManager.LoadKDString("1、金蝶云已有基础资料数据，需做基础资料映射；", "0025340000007876",
+            message.AppendLine(ResManager.LoadKDString("1、金蝶云已有基础资料数据，需做基础资料映射；", "0025340000007876",
                 SubSystemType.BOS));
 
-            sbString.AppendLine(ResManager.LoadKDString("2、金蝶云还没有基础资料数据，需要执行基础资料同步方案或者将同步方案加入该同步计划中。", "0025340000007877",
+            message.AppendLine(ResManager.LoadKDString("2、金蝶云还没有基础资料数据，需要执行基础资料同步方案或者将同步方案加入该同步计划中。", "0025340000007877",
                 SubSystemType.BOS));
 
-            return sbString.ToString();
+            return message.ToString();
         }
 
         /// <summary>
@@ -205,18 +205,18 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
         /// <returns></returns>
         private List<string> VerifyBDRefInfo(DynamicObject syncPlanOrder, HashSet<string> syncPlanOrderHash)
         {
-            List<string> tempPackageBillIDs = new List<string>();
-            DynamicObject subSyncPlanOrder = syncPlanOrder["FSyncSolution"] as DynamicObject;
-            if (subSyncPlanOrder == null)
+            List<string> notExistBDIDs = new List<string>();
+            DynamicObject syncSolution = syncPlanOrder["FSyncSolution"] as DynamicObject;
+            if (syncSolution == null)
             {
-                return tempPackageBillIDs;
+                return notExistBDIDs;
             }
 
             // 引用的FormID
-            string formId = subSyncPlanOrder["FBill_Id"] as string;
+            string formId = syncSolution["FBill_Id"] as string;
             if (string.IsNullOrWhiteSpace(formId))
             {
-                return tempPackageBillIDs;
+                return notExistBDIDs;
             }
 
             // 引用的MetaData
@@ -224,16 +224,16 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             var metaData = service.Load(Context, formId, true) as FormMetadata;
             if (metaData == null)
             {
-                return tempPackageBillIDs;
+                return notExistBDIDs;
             }
 
-            BusinessInfo tempBusinessInfo = metaData.BusinessInfo;
+            BusinessInfo billBusinessInfo = metaData.BusinessInfo;
 
             // 字段映射
-            DynamicObjectCollection billMaps = subSyncPlanOrder["EMapEntity"] as DynamicObjectCollection;
+            DynamicObjectCollection billMaps = syncSolution["EMapEntity"] as DynamicObjectCollection;
             if (billMaps == null)
             {
-                return tempPackageBillIDs;
+                return notExistBDIDs;
             }
 
             foreach (DynamicObject billMap in billMaps)
@@ -259,7 +259,7 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                         }
 
                         // 查找目标字段
-                        BaseDataField destField = tempBusinessInfo.GetField(destFieldKey) as BaseDataField;
+                        BaseDataField destField = billBusinessInfo.GetField(destFieldKey) as BaseDataField;
 
                         // 当前单据key
                         if (destField != null && destField.LookUpObject != null)
@@ -267,14 +267,14 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                             string lookBillKey = destField.LookUpObject.FormId;
                             if (!syncPlanOrderHash.Contains(lookBillKey))
                             {
-                                tempPackageBillIDs.Add(lookBillKey);
+                                notExistBDIDs.Add(lookBillKey);
                             }
                         }
                     }
                 }
             }
 
-            return tempPackageBillIDs;
+            return notExistBDIDs;
         }
 
         private void AddError(ValidateContext validateContext, ExtendedDataEntity dataEntity, string allert, string number, long solutionId)

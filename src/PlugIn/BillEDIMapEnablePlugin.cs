@@ -117,12 +117,12 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             // 构建Schema
             DataColumn column;
             column = new DataColumn();
-            column.DataType = System.Type.GetType("System.Int64");
+            column.DataType = typeof(long);
             column.ColumnName = "FPKID";
             fieldsTable.Columns.Add(column);
 
             column = new DataColumn();
-            column.DataType = System.Type.GetType("System.String");
+            column.DataType = typeof(string);
             column.ColumnName = "FMAPFIELD";
             fieldsTable.Columns.Add(column);
 
@@ -140,17 +140,17 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             // 构建Schema
             DataColumn column;
             column = new DataColumn();
-            column.DataType = System.Type.GetType("System.Int64");
+            column.DataType = typeof(long);
             column.ColumnName = "FID";
             headTable.Columns.Add(column);
 
             column = new DataColumn();
-            column.DataType = System.Type.GetType("System.String");
+            column.DataType = typeof(string);
             column.ColumnName = "FEDITABLE";
             headTable.Columns.Add(column);
 
             column = new DataColumn();
-            column.DataType = System.Type.GetType("System.String");
+            column.DataType = typeof(string);
             column.ColumnName = "FEDIPKFIELD";
             headTable.Columns.Add(column);
             return headTable;
@@ -177,7 +177,7 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                 return sqlList;
             }
 
-            string formId = (objType["Id"]).ToString();
+            string formId = objType["Id"].ToString();
 
             var service = ServiceHelper.GetService<IMetaDataService>();
             var formMetadata = service.Load(Context, formId, true) as FormMetadata;
@@ -343,13 +343,13 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             foreach (var destFieldAlias in destFieldDic.Keys)
             {
                 string destFieldKey = destFieldDic[destFieldAlias];
-                var filed = businessInfo.GetField(destFieldKey); 
-                destFields.Add($"{(filed == null ? rootTable : IntegrationInitServer.IntegrationInitHelper.GetTable(filed))}.{(filed == null ? destFieldKey : filed.FieldName)} as {destFieldAlias}");
+                var field = businessInfo.GetField(destFieldKey); 
+                destFields.Add($"{(field == null ? rootTable : IntegrationInitServer.IntegrationInitHelper.GetTable(field))}.{(field == null ? destFieldKey : field.FieldName)} as {destFieldAlias}");
 
                 // 追踪表：关联表
-                if (filed != null && rootTable != IntegrationInitServer.IntegrationInitHelper.GetTable(filed))
+                if (field != null && rootTable != IntegrationInitServer.IntegrationInitHelper.GetTable(field))
                 {
-                    joinTables.Add(IntegrationInitServer.IntegrationInitHelper.GetTable(filed));
+                    joinTables.Add(IntegrationInitServer.IntegrationInitHelper.GetTable(field));
                 }
             }
 
@@ -404,16 +404,16 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
         private string GenEDIFieldInfo(
             DynamicObject billKeyFieldEDIMap, DataTable fieldsTable)
         {
-            // 地图ID
+            // 映射行ID
             long pkID = Convert.ToInt64(billKeyFieldEDIMap["Id"]);
             string ediFieldName = $"FEDIF{pkID}";
 
-            // 翻写表头
-            var headRow = fieldsTable.NewRow();
-            headRow["FPKID"] = pkID;
-            headRow["FMAPFIELD"] = ediFieldName;
-            fieldsTable.Rows.Add(headRow);
-            billKeyFieldEDIMap["FMapField"] = headRow["FMAPFIELD"];
+            // 翻写关键字段
+            var fieldRow = fieldsTable.NewRow();
+            fieldRow["FPKID"] = pkID;
+            fieldRow["FMAPFIELD"] = ediFieldName;
+            fieldsTable.Rows.Add(fieldRow);
+            billKeyFieldEDIMap["FMapField"] = fieldRow["FMAPFIELD"];
 
             return ediFieldName;
         }

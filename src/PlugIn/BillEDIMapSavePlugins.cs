@@ -53,8 +53,8 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             // The ids are excluded so that a record being saved again is not counted as a clash
             // with its own stored row.
             parameters.Add(new SqlParam("@IDS", KDDbType.udt_inttable, ids.Distinct().ToArray()));
-            HashSet<string> notExistNumberSet = new HashSet<string>();
-            Dictionary<string, string> notExistNumberTypeMap = new Dictionary<string, string>();
+            HashSet<string> existNumberSet = new HashSet<string>();
+            Dictionary<string, string> existNumberTypeMap = new Dictionary<string, string>();
             // Finds stored rows that share a scheme code with any entity in the batch but belong
             // to a different record.
             using (var reader = DBUtils.ExecuteReader(ctx, "select FNUMBER, FOBJECTTYPEID from T_BAS_BILLEDIMAP where EXISTS (SELECT 1 FROM TABLE(fn_StrSplit(@Numbers, ',',3)) B WHERE B.FID=T_BAS_BILLEDIMAP.FNUMBER) and not EXISTS (SELECT 1 FROM TABLE(fn_StrSplit(@IDS, ',',1)) B WHERE B.FID=T_BAS_BILLEDIMAP.FID) ", parameters))
@@ -62,23 +62,23 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                 while (reader.Read())
                 {
                     var number = reader["FNumber"] as string;
-                    notExistNumberSet.Add(number);
+                    existNumberSet.Add(number);
                     // Several stored rows may share a FNUMBER; any of them names the clash.
-                    notExistNumberTypeMap[number] = reader["FOBJECTTYPEID"].ToString();
+                    existNumberTypeMap[number] = reader["FOBJECTTYPEID"].ToString();
                 }
             }
             // A scheme code given to more than one record of the batch clashes as well.
             foreach (var number in numbers.GroupBy(n => n).Where(g => g.Count() > 1).Select(g => g.Key))
             {
-                notExistNumberSet.Add(number);
-                notExistNumberTypeMap[number] = validateContext.BusinessInfo.GetForm().Id;
+                existNumberSet.Add(number);
+                existNumberTypeMap[number] = validateContext.BusinessInfo.GetForm().Id;
             }
             foreach (var dataEntity in dataEntities)
             {
                 string number = dataEntity["FNumber"] as string;
-                if (notExistNumberSet.Contains(number))
+                if (existNumberSet.Contains(number))
                 {
-                    var formId = notExistNumberTypeMap[number];
+                    var formId = existNumberTypeMap[number];
                     string allert;
                     // The stored row's object type picks which message is shown, so a clash with a
                     // WISE mapping is named as such.
@@ -155,13 +155,13 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                 {
                     while (reader.Read())
                     {
-                        // The key is "connectId,formId". Line 290 builds the entity key the same
-                        // way, so the two formats must stay identical.
-                        var number = reader["FCONNECTID"].ToString() + "," + reader["FFORMID"].ToString();
-                        connectAndFormIds.Add(number);
+                        // The key is "connectId,formId". The entity loop below builds its key the
+                        // same way, so the two formats must stay identical.
+                        var connectAndFormId = reader["FCONNECTID"].ToString() + "," + reader["FFORMID"].ToString();
+                        connectAndFormIds.Add(connectAndFormId);
                         // One pair may match more than one stored row or more than one batch row;
                         // any of them names the clash.
-                        connectAndFormMap[number] = reader["FOBJECTTYPEID"].ToString();
+                        connectAndFormMap[connectAndFormId] = reader["FOBJECTTYPEID"].ToString();
                     }
                 }
                 // A connection-plus-form pair given to more than one record of the batch clashes as well.

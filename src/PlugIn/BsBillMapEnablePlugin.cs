@@ -60,11 +60,11 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             // A bill map can be enabled only if a mapping exists for its connection and bill and
             // that mapping has FSTARTSTATUS 'A'.
             var ids = dataEntities.Select(dataEntity => Convert.ToInt64(dataEntity["Id"])).Distinct().ToArray();
-            var existSet = new HashSet<long>();
+            var enabledSet = new HashSet<long>();
             string sql = " select A.FID, C.FSTARTSTATUS from T_BAS_BsBillMap A inner join TABLE(fn_StrSplit(@IDS,',',1)) B on A.FID = B.FID inner join T_BAS_BILLEDIMAP C on A.FDBCONNECTION = C.FCONNECTID AND A.FBILL = C.FFORMID ";
 
             var sqlParam = new SqlParam("@IDS", KDDbType.udt_inttable, ids);
-            var notExistSet = new HashSet<long>();
+            var disabledSet = new HashSet<long>();
 
             // 检查平台是否存在自定义SQL
             var notExistCustomSqlTitles = GetNotExistCustomSQLTitle(dataEntities, ctx);
@@ -77,34 +77,34 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                     // Any status other than "A", including null, counts as a disabled mapping.
                     if (openStatus == "A")
                     {
-                        existSet.Add(Convert.ToInt64(reader["FID"]));
+                        enabledSet.Add(Convert.ToInt64(reader["FID"]));
                     }
                     else
                     {
-                        notExistSet.Add(Convert.ToInt64(reader["FID"]));
+                        disabledSet.Add(Convert.ToInt64(reader["FID"]));
                     }
                 }
             }
             foreach (var dataEntity in dataEntities)
             {
                 var id = Convert.ToInt64(dataEntity["Id"]);
-                var entity = dataEntity["EMapEntity"] as DynamicObjectCollection;
+                var entityMaps = dataEntity["EMapEntity"] as DynamicObjectCollection;
                 
-                var existSqlTitles = VerifyNotExistCustomSQL(entity, notExistCustomSqlTitles);
-                if (existSqlTitles.Count > 0)
+                var missingSqlTitles = VerifyNotExistCustomSQL(entityMaps, notExistCustomSqlTitles);
+                if (missingSqlTitles.Count > 0)
                 {
-                    var neighbor = new StringBuilder();
-                    neighbor.AppendLine(ResManager.LoadKDString("以下自定义SQL不存在，不能启用！","0025340000008504"));
-                    neighbor.AppendLine(string.Join(", ", existSqlTitles));
-                    AddError(validateContext, dataEntity, neighbor.ToString());
+                    var message = new StringBuilder();
+                    message.AppendLine(ResManager.LoadKDString("以下自定义SQL不存在，不能启用！","0025340000008504"));
+                    message.AppendLine(string.Join(", ", missingSqlTitles));
+                    AddError(validateContext, dataEntity, message.ToString());
                 }
                 // A record with only disabled mappings gets the "enable" error; one with no
                 // mapping at all gets the "set up" error.
-                if (notExistSet.Contains(id))
+                if (disabledSet.Contains(id))
                 {
                     AddError(validateContext, dataEntity, ResManager.LoadKDString("请先启用映射关系设置！", "0025340000007299"));
                 }
-                else if (!existSet.Contains(id))
+                else if (!enabledSet.Contains(id))
                 {
                     AddError(validateContext, dataEntity, ResManager.LoadKDString("请先进行映射关系设置！", "0025340000007300"));
                 }
@@ -180,25 +180,25 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
         private HashSet<string> GetNotExistCustomSQLTitle(ExtendedDataEntity[] dataEntities, Context ctx)
         {
             var resultSet = new HashSet<string>();
-            var existingSet = new List<string>();
+            var requestedTitles = new List<string>();
             
             // 获取所有自定义SQL标题
             foreach (var dataEntity in dataEntities)
             {
-                var entity = dataEntity["EMapEntity"] as DynamicObjectCollection;
+                var entityMaps = dataEntity["EMapEntity"] as DynamicObjectCollection;
                 // Every record is assumed to have an EMapEntity collection; null is not handled.
-                foreach (var item in entity)
+                foreach (var item in entityMaps)
                 {
-                    var createdTitle = GetCustomSqlTitle(item);
-                    if (!string.IsNullOrWhiteSpace(createdTitle))
+                    var requestedTitle = GetCustomSqlTitle(item);
+                    if (!string.IsNullOrWhiteSpace(requestedTitle))
                     {
-                        existingSet.Add(createdTitle);
+                        requestedTitles.Add(requestedTitle);
                     }
                 }
             }
             
             // With no custom SQL rows in the batch, the database query is skipped.
-            if (existingSet.Count == 0)
+            if (requestedTitles.Count == 0)
             {
                 return resultSet;
             }
@@ -206,7 +206,7 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             var existSqlTitles=new HashSet<string>();
 
             const string sql = "SELECT FSQLTITLE FROM T_BAS_CUSTOMSQL WHERE EXISTS (SELECT 1 FROM TABLE(fn_StrSplit(@SQLTITLES,',',3)) B WHERE B.FID=T_BAS_CUSTOMSQL.FSQLTITLE) ";
-            using (var reader = DBUtils.ExecuteReader(ctx, sql, new SqlParam("@SQLTITLES", KDDbType.udt_varchartable, existingSet.Distinct().ToArray())))
+            using (var reader = DBUtils.ExecuteReader(ctx, sql, new SqlParam("@SQLTITLES", KDDbType.udt_varchartable, requestedTitles.Distinct().ToArray())))
             {
                 while (reader.Read())
                 {
@@ -216,18 +216,17 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                         continue;
                     }
                     
-                    var title1 = title.ToString();
-                    existSqlTitles.Add(title1);
+                    existSqlTitles.Add(title.ToString());
                 }
             }
 
-            foreach (var createdTitle in existingSet)
+            foreach (var requestedTitle in requestedTitles)
             {
-                if (existSqlTitles.Contains(createdTitle))
+                if (existSqlTitles.Contains(requestedTitle))
                 {
                     continue;
                 }
-                resultSet.Add(createdTitle);
+                resultSet.Add(requestedTitle);
             }
 
             return resultSet;

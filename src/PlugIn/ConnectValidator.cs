@@ -89,7 +89,7 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             // T_BAS_CUSTOMSQL. The filter here must match the one in Validate, or a title could be
             // checked here and never reported, or reported without being checked.
             var resultSet = new HashSet<string>();
-            var existingSet = new List<string>();
+            var requestedTitles = new List<string>();
 
             foreach (var dataEntity in dataEntities)
             {
@@ -98,12 +98,12 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                 if (bdType.ToString() != "2") continue;
                 var sourceBd = dataEntity["FSourceBD"]; //自定义SQL标题
                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(sourceBd)) continue;
-                existingSet.Add(sourceBd.ToString());
+                requestedTitles.Add(sourceBd.ToString());
             }
 
             // With no titles to check, the query is skipped and an empty set is returned, so no
             // row fails.
-            if (existingSet.Count == 0)
+            if (requestedTitles.Count == 0)
             {
                 return resultSet;
             }
@@ -114,7 +114,7 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
             // Titles are passed as a table parameter rather than joined into the SQL text, so a
             // comma or quote in a title cannot change the query. Distinct keeps a title shared by
             // several rows from being sent more than once.
-            using (var reader = DBUtils.ExecuteReader(ctx, sql, new SqlParam("@SQLTITLES", KDDbType.udt_varchartable, existingSet.Distinct().ToArray())))
+            using (var reader = DBUtils.ExecuteReader(ctx, sql, new SqlParam("@SQLTITLES", KDDbType.udt_varchartable, requestedTitles.Distinct().ToArray())))
             {
                 while (reader.Read())
                 {
@@ -124,20 +124,19 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                         continue;
                     }
 
-                    var title1 = title.ToString();
-                    existSqlTitles.Add(title1);
+                    existSqlTitles.Add(title.ToString());
                 }
             }
 
-            // Walks existingSet, which may hold duplicates; the HashSet result removes them.
-            foreach (var createdTitle in existingSet)
+            // Walks requestedTitles, which may hold duplicates; the HashSet result removes them.
+            foreach (var requestedTitle in requestedTitles)
             {
-                if (existSqlTitles.Contains(createdTitle))
+                if (existSqlTitles.Contains(requestedTitle))
                 {
                     continue;
                 }
 
-                resultSet.Add(createdTitle);
+                resultSet.Add(requestedTitle);
             }
 
             return resultSet;
