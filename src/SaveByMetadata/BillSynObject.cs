@@ -40,13 +40,13 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
             rootSyncEntity.SourceBillPKFields = rootEntryInfo.SourceBillPKFields;
             rootSyncEntity.SourceTempPKFieldMap = rootEntryInfo.SourceTempPKFieldMap;
 
-            var synObj = new List<BillSynObject>();
+            var synObjs = new List<BillSynObject>();
             for (int i = 0; i < rootSyncEntity.MainTable.Rows.Count; i++)
             {
-                synObj.Add(new BillSynObject { CurIndex = i, RootSyncEntity = rootSyncEntity });
+                synObjs.Add(new BillSynObject { CurIndex = i, RootSyncEntity = rootSyncEntity });
             }
             
-            return synObj; // 每行数据对应一个同步对象
+            return synObjs; // 每行数据对应一个同步对象
         }
         /// <summary>
         /// Builds an empty string-typed message table: one column per key field, then FTable,
@@ -65,7 +65,7 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                 // SourceTempPKFieldMap.
                 var mapFieldName = rootEntryInfo.SourceTempPKFieldMap[pkField];
                 dc = new DataColumn();
-                dc.DataType = Type.GetType("System.String");
+                dc.DataType = typeof(string);
                 dc.AllowDBNull = true;//必须允许NULL，不然目标单据编码会出现空白时，保存不到临时表
                 dc.ColumnName = mapFieldName;
                 dt.Columns.Add(dc);
@@ -76,7 +76,7 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                 foreach (var kField in baseDataInfo.KeyFieldMaps.Values)
                 {
                     dc = new DataColumn();
-                    dc.DataType = Type.GetType("System.String");
+                    dc.DataType = typeof(string);
                     dc.AllowDBNull = true;//必须允许NULL，不然目标单据编码会出现空白时，保存不到临时表
                     dc.ColumnName = kField;
                     dt.Columns.Add(dc);
@@ -84,31 +84,31 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                 }
             }
             dc = new DataColumn();
-            dc.DataType = Type.GetType("System.String");
+            dc.DataType = typeof(string);
             dc.AllowDBNull = true;
             dc.ColumnName = "FTable";
             dt.Columns.Add(dc);
 
             dc = new DataColumn();
-            dc.DataType = Type.GetType("System.String");
+            dc.DataType = typeof(string);
             dc.AllowDBNull = true;
             dc.ColumnName = "FField";
             dt.Columns.Add(dc);
 
             dc = new DataColumn();
-            dc.DataType = Type.GetType("System.String");
+            dc.DataType = typeof(string);
             dc.AllowDBNull = true;
             dc.ColumnName = "FBaseDataType";
             dt.Columns.Add(dc);
 
             dc = new DataColumn();
-            dc.DataType = Type.GetType("System.String");
+            dc.DataType = typeof(string);
             dc.AllowDBNull = true;
             dc.ColumnName = "FDetail";
             dt.Columns.Add(dc);
 
             dc = new DataColumn();
-            dc.DataType = Type.GetType("System.String");
+            dc.DataType = typeof(string);
             dc.AllowDBNull = true;
             dc.ColumnName = "FDetailType";
             dt.Columns.Add(dc);
@@ -120,23 +120,23 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
         /// </summary>
         private static BillSyncEntity GetSyncEntity(Context ctx, EntryInfo entryInfo, BusinessInfo bdBusinessInfo)
         {
-            BillSyncEntity rootEntry = new BillSyncEntity();
-            rootEntry.CurEntry = entryInfo.CurEntry;
-            rootEntry.ForeingKeys.AddRange(entryInfo.SourceFKFields.Keys);
-            rootEntry.SourcePKFields.AddRange(entryInfo.SourcePKFields);
-            rootEntry.OrderedFields.AddRange(entryInfo.TargetBillFields);
-            rootEntry.MainTable = DBUtils.ExecuteDataSet
+            BillSyncEntity syncEntity = new BillSyncEntity();
+            syncEntity.CurEntry = entryInfo.CurEntry;
+            syncEntity.ForeignKeys.AddRange(entryInfo.SourceFKFields.Keys);
+            syncEntity.SourcePKFields.AddRange(entryInfo.SourcePKFields);
+            syncEntity.OrderedFields.AddRange(entryInfo.TargetBillFields);
+            syncEntity.MainTable = DBUtils.ExecuteDataSet
                 (ctx, string.Format("select * from {0}", entryInfo.TempTable)).Tables[0]; // 初始化单据主体数据库表，每条数据为一个预订过账的结果集
-            rootEntry.MainTable.TableName = entryInfo.TargetTable; // 更改表名为目标单据的表名
+            syncEntity.MainTable.TableName = entryInfo.TargetTable; // 更改表名为目标单据的表名
             // Split tables are filled using this level's SourcePKFields, so those must be set
             // first.
-            FillSplitTableDic(ctx, rootEntry, entryInfo, bdBusinessInfo);
+            FillSplitTableDic(ctx, syncEntity, entryInfo, bdBusinessInfo);
 
             foreach (var item in entryInfo.EntityInfos)
             {
-                rootEntry.ChildSyncEntity.Add(GetSyncEntity(ctx, item, bdBusinessInfo));
+                syncEntity.ChildSyncEntity.Add(GetSyncEntity(ctx, item, bdBusinessInfo));
             }
-            return rootEntry;
+            return syncEntity;
         }
 
         /// <summary>
@@ -155,12 +155,12 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                     var pkValues = new List<string>();
                     foreach (var sourcePKField in billSyncEntity.SourcePKFields)
                     {
-                        var pkV = dr[sourcePKField];
+                        var pkFieldValue = dr[sourcePKField];
                         // A DBNull value is not null here; it adds an empty string, so the key
                         // keeps its place in the join.
-                        if(pkV != null)
+                        if(pkFieldValue != null)
                         {
-                            pkValues.Add(pkV.ToString());
+                            pkValues.Add(pkFieldValue.ToString());
                         }
                     }
                     var pkValue = string.Join(",", pkValues);

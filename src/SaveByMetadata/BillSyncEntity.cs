@@ -60,7 +60,7 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
         /// Columns whose comma-joined values must match the parent row's key for a row to count as
         /// a child row.
         /// </summary>
-        public List<string> ForeingKeys
+        public List<string> ForeignKeys
         {
             get { return _foreignKeys; }
         }

@@ -72,10 +72,10 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
             var pkValues = new List<string>();
             foreach (var sourcePKField in billSynObj.SourcePKFields)
             {
-                var pkV = curRow[sourcePKField];
-                if (pkV != null)
+                var pkFieldValue = curRow[sourcePKField];
+                if (pkFieldValue != null)
                 {
-                    pkValues.Add(pkV.ToString());
+                    pkValues.Add(pkFieldValue.ToString());
                 }
             }
             var pkValue = string.Join(",", pkValues);
@@ -99,15 +99,15 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                 {
                     if (field is RelatedFlexGroupField)
                     {
-                        // 2. 辅助属性字段
-                        // 91.取出辅助属性ID
+                        // 辅助属性字段
+                        // 取出辅助属性ID
                         var flexValue = Convert.ToString(curRowObj[field.FieldName]);
                         // "0" or blank means no flex value, so the field is left unset.
                         if (flexValue == "0" || string.IsNullOrWhiteSpace(flexValue))
                         {
                             continue;
                         }
-                        //92.获取辅助属性的ValueFieldName字典
+                        // 获取辅助属性的ValueFieldName字典
                         if (_mapFlexFieldHelper == null)
                         {
                             // Created lazily and then reused for every row and level of this bill.
@@ -117,7 +117,7 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                     }
                     else if (field is MulBaseDataField || field is MulAssistantField)
                     {
-                        // 3. 多选字段
+                        // 多选字段
                         SetMulField(field, targetObj, curRowObj[field.FieldName], rowIndex);
                     }
                     else if (field is LotField || field is BaseDataTextField)
@@ -135,11 +135,11 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                     }                    
                     else if (field is LargeTextField)
                     {
-                        // 20.大文本字段
+                        // 大文本字段
                     }
                     else if (field is CheckBoxField)
                     {
-                        // 21.复选框字段
+                        // 复选框字段
                         var strChecked = Convert.ToString(curRowObj[field.FieldName]);
                         // "0", a false bit and an empty cell (DBNull) clear the box; any other value sets it.
                         SetSimpleProperty(field, targetObj, (strChecked == "0" || strChecked == "" || string.Equals(strChecked, bool.FalseString, StringComparison.OrdinalIgnoreCase) ? false : true), rowIndex);
@@ -159,12 +159,12 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                 }
 
             }
-            //6. 添加复杂属性
+            // 添加复杂属性
             foreach (var childSynObj in billSynObj.ChildSyncEntity)
             {
                 // Child rows attach to the parent by the parent's joined key, passed as pkValue.
                 var targetRows = targetObj[childSynObj.CurEntry.EntryName] as DynamicObjectCollection;
-                MapCProperty(childSynObj, targetRows, pkValue);
+                MapEntryProperty(childSynObj, targetRows, pkValue);
             }
 
         }
@@ -175,7 +175,7 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
         /// <param name="childSynObj">分录的同步数据结构</param>
         /// <param name="targetRows">目标对象数据包，需要复制的分录的BQ集合的，注意是集合</param>
         /// <param name="sourcePkValue">源单的主键值</param>
-        private void MapCProperty(BillSyncEntity childSynObj, DynamicObjectCollection targetRows, string sourcePkValue)
+        private void MapEntryProperty(BillSyncEntity childSynObj, DynamicObjectCollection targetRows, string sourcePkValue)
         {
             if(childSynObj == null)
             {
@@ -191,12 +191,12 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
             foreach (DataRow item in childSynObj.MainTable.Rows)
             {
                 var pkValues = new List<string>();
-                foreach (var fk in childSynObj.ForeingKeys)
+                foreach (var fk in childSynObj.ForeignKeys)
                 {
-                    var pkV = item[fk];
-                    if(pkV != null)
+                    var pkFieldValue = item[fk];
+                    if(pkFieldValue != null)
                     {
-                        pkValues.Add(pkV.ToString());
+                        pkValues.Add(pkFieldValue.ToString());
                     }
                 }
                 var pkValue = string.Join(",", pkValues);
@@ -214,20 +214,17 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                 Model.BatchCreateNewEntryRow(entry.Key, rowDataRows.Count);
             }
             
-             // 8. 重新按照分录序列进行排序
+             // 重新按照分录序列进行排序
             ReSortSeqField(targetRows);
 
             var childTargetDic = new Dictionary<int, DataRow>();
-            // 5.2 单据体数据
             int start = 0;
-            // 9. 按序批量创建源单中复杂属性字段的数据行
-            var eAdjust = rowDataRows;
+            // 按序批量创建源单中复杂属性字段的数据行
             if (IsNumberSearch && !(entry is SubEntryEntity))
             {
-                int nDataCount = eAdjust.Count;
-                for (int rowIndex = 0; rowIndex < nDataCount; rowIndex++)
+                for (int rowIndex = 0; rowIndex < rowDataRows.Count; rowIndex++)
                 {
-                    var curRow = eAdjust[rowIndex];
+                    var curRow = rowDataRows[rowIndex];
                     if(curRow == null)
                     {
                         continue;
@@ -242,7 +239,7 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
             }
             else
             {
-                // 4. 按序批量创建源单中复杂属性字段的数据行
+                // 按序批量创建源单中复杂属性字段的数据行
                 for (int i = 0; i < rowDataRows.Count; i++)
                 {
                     var curRow = rowDataRows[i];

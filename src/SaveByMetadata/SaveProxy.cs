@@ -117,7 +117,7 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                     }
                     // Only BillSynObject items get a message row and are added to results; other
                     // item types are saved but not reported.
-                    var syncObj = (data as BillSynObject);
+                    var syncObj = data as BillSynObject;
                     if (syncObj != null)
                     {
                         // Remembers the last sync object's root entity, whose MessageTable is
@@ -141,10 +141,10 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
             }
             catch (Exception ex)
             {
-                IOperationResult saveResult1 = new SaveOperationResult();
-                saveResult1.IsSuccess = false;
-                saveResult1.OperateResult.Add(new OperateResult() { SuccessStatus = false, Name = ex.Message, Message = ex.StackTrace });
-                saveResult.Add("ResponseStatus", ResultConvertor.ResultConvert(saveResult1));
+                IOperationResult errorResult = new SaveOperationResult();
+                errorResult.IsSuccess = false;
+                errorResult.OperateResult.Add(new OperateResult() { SuccessStatus = false, Name = ex.Message, Message = ex.StackTrace });
+                saveResult.Add("ResponseStatus", ResultConvertor.ResultConvert(errorResult));
                 return response;
             }
 
