@@ -65,7 +65,7 @@ namespace Kingdee.BOS.App.IntegrationService
 
         List<string> _excuteSourceFieldKeys = new List<string>();
         Dictionary<string, string> _filterFieldMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        HashSet<string> _allField = new HashSet<string>();
+        HashSet<string> _allSourceFields = new HashSet<string>();
         /// <summary>
         /// 基础资料映射服务
         /// </summary>
@@ -74,7 +74,7 @@ namespace Kingdee.BOS.App.IntegrationService
         private string _sourceSQL;
         private IMetaDataService _metaDataService;
         private string _mapID;
-        List<string> wannings = new List<string>();
+        List<string> warnings = new List<string>();
         private string _mapIDTempTable { get; set; }
 
         public BDMaper()
@@ -94,15 +94,15 @@ namespace Kingdee.BOS.App.IntegrationService
             this._form = this._businessInfo.GetForm();
         }
 
-        private void RecordFailMessage(string wanningMessage)
+        private void RecordFailMessage(string failMessage)
         {
             BillOperationResult.IsSuccess = false;
-            BillOperationResult.FormTitle = wanningMessage;
+            BillOperationResult.FormTitle = failMessage;
 
             OperateResultCollection results = BillOperationResult.OperateResult;
             var addResult = new OperateResult
             {
-                Message = wanningMessage,
+                Message = failMessage,
                 Name = _solution["Name"].ToString(),
                 SuccessStatus = false,
                 MessageType = MessageType.Normal
@@ -164,9 +164,9 @@ namespace Kingdee.BOS.App.IntegrationService
                 }
 
                 _sourceSQL = GetSourceSQL();
-                if (wannings.Count > 0)
+                if (warnings.Count > 0)
                 {
-                    string warningMessage = string.Format(ResManager.LoadKDString("自定义SQL（{0}）没有设置内容！", "0022882000001767", SubSystemType.INTSERVICE), string.Join("，", wannings));
+                    string warningMessage = string.Format(ResManager.LoadKDString("自定义SQL（{0}）没有设置内容！", "0022882000001767", SubSystemType.INTSERVICE), string.Join("，", warnings));
                     RecordFailMessage(warningMessage);
                     return;
                 }
@@ -195,12 +195,12 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 schemaInfos.Add(IntegrationInitHelper.GetCreateColumnSQL(schemaRow));
             }
-            // The ID column gets a random name that is not already in _allField, so it cannot
+            // The ID column gets a random name that is not already in _allSourceFields, so it cannot
             // collide with a source column of the same name. It is added to the set so later
             // random names avoid it too.
-            _mapID = IntegrationInitHelper.GetRandomString(_allField);
+            _mapID = IntegrationInitHelper.GetRandomString(_allSourceFields);
             schemaInfos.Add(string.Format(" {0} int ", _mapID));
-            _allField.Add(_mapID);
+            _allSourceFields.Add(_mapID);
             //创建表
             DBUtils.Execute(_ctx, string.Format("CREATE TABLE {0} ({1})", _TempTable, string.Join(",", schemaInfos)));
         }
@@ -255,16 +255,16 @@ namespace Kingdee.BOS.App.IntegrationService
 
             string formid = bdInfo.CurBusinessInfo.GetForm().Id;//业务对象中的表单Id
             EDIMapTableInfo info = new EDIMapTableInfo { Formid = formid, IsOnlyGetInfos = true, ConnectId = this._connectId };
-            string eQueueSelect = IntegrationInitHelper.GetEDITableFromCache(_ctx, info);
+            string nestedMapTable = IntegrationInitHelper.GetEDITableFromCache(_ctx, info);
             // An empty table name means this nested form has no mapping table for the connection
             // yet.
-            if (eQueueSelect == string.Empty)
+            if (nestedMapTable == string.Empty)
             {
                 RecordFailMessage(string.Format("\"{0}\"" + ResManager.LoadKDString("还未做映射或映射了还未执行，请先映射并执行！", "0022882000001990", SubSystemType.INTSERVICE), bdInfo.CurBusinessInfo.GetForm().Name));
                 return false;
             }
 
-            bdInfo.MapTable = eQueueSelect;
+            bdInfo.MapTable = nestedMapTable;
             string destKey;
             // If the nested field has no target column in the main mapping table, it adds no join
             // and no conditions here, but it still counts as present.
@@ -273,14 +273,14 @@ namespace Kingdee.BOS.App.IntegrationService
 
             // The nested mapping table is left-joined on its FID against the column of the main
             // map table that stores the nested reference.
-            _mapTables.Add(string.Format(" left join {0} on {0}.FID = {2}.{1} ", eQueueSelect, destKey, mapTable));
-            Dictionary<string, string> mapSrcFieldMap = IntegrationInitHelper.GetFieldMap(_ctx, eQueueSelect, "2");
+            _mapTables.Add(string.Format(" left join {0} on {0}.FID = {2}.{1} ", nestedMapTable, destKey, mapTable));
+            Dictionary<string, string> mapSrcFieldMap = IntegrationInitHelper.GetFieldMap(_ctx, nestedMapTable, "2");
             foreach (string srcKey in bdInfo.SourceDestDic.Keys)
             {
                 string destCloudKey = bdInfo.SourceDestDic[srcKey];
                 string srcCloudKey = mapSrcFieldMap[destCloudKey];
                 string destField = bdInfo.MapDestField[destCloudKey];
-                _fieldRef.Add(string.Format("{2}.{0} = {3}.{1}", destField, srcCloudKey, _TempTable, eQueueSelect));
+                _fieldRef.Add(string.Format("{2}.{0} = {3}.{1}", destField, srcCloudKey, _TempTable, nestedMapTable));
             }
             return true;
         }
@@ -354,7 +354,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 // the insert.
                 CreateTempTable();
                 FillToTempTable(sourceTable);
-                _totleCount = sourceTable.Rows.Count;
+                _totalCount = sourceTable.Rows.Count;
                 DeleteUselessRecord();
                 if (!BillOperationResult.IsSuccess)
                 {
@@ -643,12 +643,12 @@ namespace Kingdee.BOS.App.IntegrationService
             DBUtils.Execute(_ctx, sqlcmd, sqlParams);
             // Total rows are counted after the insert, and they are the same rows that went into
             // the map table.
-            int totleCount = 0;//总记录数
+            int insertedCount = 0;//插入映射表的记录数
             using (IDataReader ir = DBUtils.ExecuteReader(_ctx, string.Format("select count(*) from {0}", _TempTable)))
             {
                 if (ir.Read())
                 {
-                    totleCount = Convert.ToInt32(ir[0]);
+                    insertedCount = Convert.ToInt32(ir[0]);
                 }
             }
 
@@ -670,7 +670,7 @@ namespace Kingdee.BOS.App.IntegrationService
             string cmdResult = "";
             // Zero rows means either that there was no source data or that every row was already
             // mapped and removed earlier.
-            if (_totleCount == 0)
+            if (_totalCount == 0)
             {
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine(ResManager.LoadKDString("执行失败，可能原因如下：", "0022882000007885", SubSystemType.INTSERVICE));
@@ -679,32 +679,32 @@ namespace Kingdee.BOS.App.IntegrationService
 
                 cmdResult = sb.ToString();
             }
-            else if (totleCount == 0)
+            else if (insertedCount == 0)
             {
                 cmdResult = ResManager.LoadKDString("所有的基础资料之前已经同步过!", "0022882000001778", SubSystemType.INTSERVICE);
             }
-            else if (errorCount == 0 && _totleCount == totleCount)
+            else if (errorCount == 0 && _totalCount == insertedCount)
             {
                 messageType = MessageType.Success;
                 BillOperationResult.IsSuccess = true;
-                cmdResult = string.Format(ResManager.LoadKDString("基础资料映射成功，共{0}条数据，成功{0}条。", "0022882000001779", SubSystemType.INTSERVICE), _totleCount);
+                cmdResult = string.Format(ResManager.LoadKDString("基础资料映射成功，共{0}条数据，成功{0}条。", "0022882000001779", SubSystemType.INTSERVICE), _totalCount);
             }
-            else if (errorCount == _totleCount && _totleCount == totleCount)
+            else if (errorCount == _totalCount && _totalCount == insertedCount)
             {
-                cmdResult = string.Format(ResManager.LoadKDString("基础资料映射不成功，共{0}条数据，失败{0}条，详见映射查询结果。", "0022882000001780", SubSystemType.INTSERVICE), _totleCount);
+                cmdResult = string.Format(ResManager.LoadKDString("基础资料映射不成功，共{0}条数据，失败{0}条，详见映射查询结果。", "0022882000001780", SubSystemType.INTSERVICE), _totalCount);
             }
-            else if (_totleCount == totleCount)
+            else if (_totalCount == insertedCount)
             {
                 messageType = MessageType.Warning;
-                cmdResult = string.Format(ResManager.LoadKDString("存在不成功的基础资料值映射，共{0}条数据，成功{1}条，失败{2}条，详见映射查询结果。", "0022882000001781", SubSystemType.INTSERVICE), _totleCount, _totleCount - errorCount, errorCount);
+                cmdResult = string.Format(ResManager.LoadKDString("存在不成功的基础资料值映射，共{0}条数据，成功{1}条，失败{2}条，详见映射查询结果。", "0022882000001781", SubSystemType.INTSERVICE), _totalCount, _totalCount - errorCount, errorCount);
             }
-            else if (errorCount == totleCount)
+            else if (errorCount == insertedCount)
             {
-                cmdResult = string.Format(ResManager.LoadKDString("基础资料映射不成功，共{0}条数据，失败{0}条（其中{1}条是之前已经同步过），详见映射查询结果。", "0022882000001782", SubSystemType.INTSERVICE), _totleCount, _totleCount - totleCount);
+                cmdResult = string.Format(ResManager.LoadKDString("基础资料映射不成功，共{0}条数据，失败{0}条（其中{1}条是之前已经同步过），详见映射查询结果。", "0022882000001782", SubSystemType.INTSERVICE), _totalCount, _totalCount - insertedCount);
             }
             else
             {
-                cmdResult = string.Format(ResManager.LoadKDString("存在不成功的基础资料值映射，共{0}条数据，成功{1}条，失败{2}条（其中{3}条是之前已经同步过），详见映射查询结果。", "0022882000001783", SubSystemType.INTSERVICE), _totleCount, totleCount - errorCount, _totleCount - totleCount + errorCount, _totleCount - totleCount);
+                cmdResult = string.Format(ResManager.LoadKDString("存在不成功的基础资料值映射，共{0}条数据，成功{1}条，失败{2}条（其中{3}条是之前已经同步过），详见映射查询结果。", "0022882000001783", SubSystemType.INTSERVICE), _totalCount, insertedCount - errorCount, _totalCount - insertedCount + errorCount, _totalCount - insertedCount);
             }
 
             BillOperationResult.FormTitle = cmdResult;
@@ -810,10 +810,10 @@ namespace Kingdee.BOS.App.IntegrationService
             // is reported as a warning that stops AutoMap.
             if (bdType == "2")
             {
-                _sourceName = IntegrationInitHelper.BuildCustomSQL(_ctx, _sourceName, out string outWaringInfo, true);
-                if (outWaringInfo != string.Empty)
+                _sourceName = IntegrationInitHelper.BuildCustomSQL(_ctx, _sourceName, out string warning, true);
+                if (warning != string.Empty)
                 {
-                    wannings.Add(outWaringInfo);
+                    warnings.Add(warning);
                 }
             }
 
@@ -842,7 +842,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 {
                     _excuteSourceFieldKeys.Add(_sourceAlias + "." + sourceFieldKey);
                     _sourceFieldList.Add(sourceFieldKey);
-                    _allField.Add(sourceFieldKey);
+                    _allSourceFields.Add(sourceFieldKey);
                     if (matching)
                     {
                         _rootBDInfo.SourceDestDic.Add(sourceFieldKey, destFieldKey);
@@ -868,7 +868,7 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 if (srcHashSet.Add(srcBillPKField))
                 {
-                    _allField.Add(srcBillPKField);
+                    _allSourceFields.Add(srcBillPKField);
                     _sourceFieldList.Add(srcBillPKField);
                     _excuteSourceFieldKeys.Add(_sourceAlias + "." + srcBillPKField);
                 }
@@ -877,7 +877,7 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 if (srcHashSet.Add(pkField))
                 {
-                    _allField.Add(pkField);
+                    _allSourceFields.Add(pkField);
                     _sourceFieldList.Add(pkField);
                     _excuteSourceFieldKeys.Add(_sourceAlias + "." + pkField);
                 }
@@ -886,7 +886,7 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 if (srcHashSet.Add(srcViewField))
                 {
-                    _allField.Add(srcViewField);
+                    _allSourceFields.Add(srcViewField);
                     _sourceFieldList.Add(srcViewField);
                     _excuteSourceFieldKeys.Add(_sourceAlias + "." + srcViewField);
                 }
@@ -915,8 +915,8 @@ namespace Kingdee.BOS.App.IntegrationService
             string sourceBdSQL = string.Empty;
             string currSourceName = string.Empty;
             FormMetadata currMetadata = this._metaDataService.Load(_ctx, currDestFormId, true) as FormMetadata;
-            BusinessInfo currbusinessInfo = currMetadata.BusinessInfo;
-            curBDInfo.CurBusinessInfo = currbusinessInfo;
+            BusinessInfo currBusinessInfo = currMetadata.BusinessInfo;
+            curBDInfo.CurBusinessInfo = currBusinessInfo;
             curBDInfo.CurBDField = (BaseDataField)bdfield;
             using (IDataReader dr = DBUtils.ExecuteReader(_ctx, "select T0.FBDType, T0.FSourceBD, T0.FSOURCEBDPKFIELD, T1.FSOURCEFIELDKEY, T1.FDESTFIELDKEY from T_BAS_BDMap T0 inner join T_BAS_FieldMapEntity T1 on T0.FID = T1.FID where FBase = @FBase and FDBCONNECTION = @FDBCONNECTION", pars))
             {
@@ -935,10 +935,10 @@ namespace Kingdee.BOS.App.IntegrationService
                         currSourceName = sourceBdSQL;
                         if (bdType == "2")
                         {
-                            sourceBdSQL = IntegrationInitHelper.BuildCustomSQL(_ctx, sourceBdSQL, out string outWaringInfo, true);
-                            if (outWaringInfo != string.Empty)
+                            sourceBdSQL = IntegrationInitHelper.BuildCustomSQL(_ctx, sourceBdSQL, out string warning, true);
+                            if (warning != string.Empty)
                             {
-                                wannings.Add(outWaringInfo);
+                                warnings.Add(warning);
                             }
                         }
                     }
@@ -946,17 +946,17 @@ namespace Kingdee.BOS.App.IntegrationService
                     string srcBDFieldKey = dr["FSOURCEFIELDKEY"].ToString();
                     string destBDFieldKey = dr["FDESTFIELDKEY"].ToString();
 
-                    BaseDataField nestedbdField = currbusinessInfo.GetField(destBDFieldKey) as BaseDataField;
-                    if (nestedbdField == null)
+                    BaseDataField nestedBDField = currBusinessInfo.GetField(destBDFieldKey) as BaseDataField;
+                    if (nestedBDField == null)
                     {
                         // Nested source columns get unique random aliases, so equal column names
                         // from different sources do not clash in the combined select.
-                        string rKey = IntegrationInitHelper.GetRandomString(_allField);
-                        _allField.Add(rKey);
-                        _excuteSourceFieldKeys.Add(currSourceName + "." + srcBDFieldKey + " as " + rKey);
-                        _sourceFieldList.Add(rKey);
-                        curBDInfo.DestMapField.Add(rKey, destBDFieldKey);
-                        curBDInfo.MapDestField.Add(destBDFieldKey, rKey);
+                        string randomKey = IntegrationInitHelper.GetRandomString(_allSourceFields);
+                        _allSourceFields.Add(randomKey);
+                        _excuteSourceFieldKeys.Add(currSourceName + "." + srcBDFieldKey + " as " + randomKey);
+                        _sourceFieldList.Add(randomKey);
+                        curBDInfo.DestMapField.Add(randomKey, destBDFieldKey);
+                        curBDInfo.MapDestField.Add(destBDFieldKey, randomKey);
                         curBDInfo.SourceDestDic.Add(srcBDFieldKey, destBDFieldKey);
                     }
                     else
@@ -966,7 +966,7 @@ namespace Kingdee.BOS.App.IntegrationService
                         newBD.IsFilter = curBDInfo.IsFilter;
                         // Nested base-data fields recurse, and they inherit whether the parent is
                         // a match field.
-                        FillBDBaseDataSource(nestedbdField, srcBDFieldKey, newBD);
+                        FillBDBaseDataSource(nestedBDField, srcBDFieldKey, newBD);
                     }
                 }
             }
@@ -983,7 +983,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// </summary>
         private string _sourceName;//源业务对象的表单名
         private string _sourceAlias;
-        private int _totleCount;//总记录数
+        private int _totalCount;//总记录数
 
         public string SourceSql
         {

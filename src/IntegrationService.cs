@@ -1094,7 +1094,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <param name="billMap"></param>
         public IOperationResult SaveBillDataToDB(Context ctx, IntegrationConnection integrationConnection, BillMaperInitArgs billMaperInitArgs, DynamicObject billMap)
         {
-            var billMaper = IntegrationInitHelper.InitBillMaper(ctx, integrationConnection, billMaperInitArgs, new IBillAssistant());
+            var billMaper = IntegrationInitHelper.InitBillMaper(ctx, integrationConnection, billMaperInitArgs, new SaveBillAssistant());
             billMaper.BillMapDobj = billMap;
             return billMaper.SaveBillDataToDB(billMaperInitArgs);
         }

@@ -18,7 +18,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
     /// </summary>
     class AllDataGetAssistant : IGetDataAssistant
     {
-        public virtual List<DataTable> GetDatas(BusinessInfo businessInfo, IIntergationDBServer _dbServer, BillMaperInitArgs billMaperInitArgs)
+        public virtual List<DataTable> GetDatas(BusinessInfo businessInfo, IIntergationDBServer dbServer, BillMaperInitArgs billMaperInitArgs)
         {
             // Statements are split on every semicolon, so a semicolon inside a string literal
             // would break one statement into two.
@@ -34,7 +34,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 {
                     // Only the first result table of each statement is kept; any further tables
                     // are dropped.
-                    dataSet = _dbServer.ExecuteDataSet(CommandType.Text, sql, new DbParameter[0]);
+                    dataSet = dbServer.ExecuteDataSet(CommandType.Text, sql, new DbParameter[0]);
                     retLists.Add(dataSet.Tables[0]);
                 }
             }
@@ -216,7 +216,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
 
         private List<string> GetDBTableColumn(string table, HashSet<string> fieldHash)
         {
-            List<string> sls_fds = new List<string>();
+            List<string> columns = new List<string>();
             string sql = "";
             // Any database type other than SQL Server, Oracle, DM or KDB gives no columns, leaving
             // only the entry primary key selected.
@@ -230,7 +230,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             }
             else
             {
-                return sls_fds;
+                return columns;
             }
 
             using (IDataReader st = DBUtils.ExecuteReader(CTX, sql, new SqlParam("@TABLE_NAME", KDDbType.AnsiString, table)))
@@ -239,14 +239,14 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 {
                     // Column names are upper-cased before lookup, so the requested field names
                     // must be upper case to match.
-                    string field_name = st[0].ToString().ToUpper();
-                    if (fieldHash.Contains(field_name))
+                    string fieldName = st[0].ToString().ToUpper();
+                    if (fieldHash.Contains(fieldName))
                     {
-                        sls_fds.Add(table + "." + field_name);
+                        columns.Add(table + "." + fieldName);
                     }
                 }
             }
-            return sls_fds;
+            return columns;
         }
     }
 
@@ -254,7 +254,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
     /// <summary>
     /// 通过DBServer获取数据的方式
     /// </summary>
-    class IBillAssistant : IIntegrationAssistant
+    class SaveBillAssistant : IIntegrationAssistant
     {
         public string BillMapTable
         {

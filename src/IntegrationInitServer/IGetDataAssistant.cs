@@ -36,6 +36,6 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
         /// Set-only, so the context has to be assigned before GetDatas is called.
         /// </summary>
         Context CTX { set; }
-        List<DataTable> GetDatas(BusinessInfo businessInfo, IIntergationDBServer _dbServer, BillMaperInitArgs billMaperInitArgs);
+        List<DataTable> GetDatas(BusinessInfo businessInfo, IIntergationDBServer dbServer, BillMaperInitArgs billMaperInitArgs);
     }
 }

@@ -30,12 +30,12 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
         //根据链接检查是否映射了该基础资料类型
         const string EDIEXISTSSQL = @"SELECT FFORMID FROM T_BAS_BILLEDIMAP WHERE FCONNECTID = @FCONNECTID AND EXISTS (SELECT 1 FROM TABLE(fn_StrSplit(@IDS,',',2)) B WHERE B.FID=T_BAS_BILLEDIMAP.FFORMID)";
 
-        const int TempTableTotleCount = 10_0000;
+        const int TempTableTotalCount = 10_0000;
         private static int TempTableCount = 0;
         private static object TempTableLockObj = new object();
 
-        private const string _strValidateCodeBound = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789_";
-        private const string _strValidateCodeBound1 = "ABCDEGHIJKLMNOPQRSTUVWXYZ";
+        private const string _randomNameChars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789_";
+        private const string _randomNameFirstChars = "ABCDEGHIJKLMNOPQRSTUVWXYZ";
 
 
         /// <summary>
@@ -151,13 +151,13 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
         /// </summary>
         /// <param name="ctx">上下文</param>
         /// <param name="sourceName">自定义SQL标题</param>
-        /// <param name="wanning">找不到时判断使用</param>
+        /// <param name="warning">找不到时判断使用</param>
         /// <param name="needAlias">是否需要根据来源名称进行别名</param>
         /// <returns>返回自定义SQL语句</returns>
-        public static string BuildCustomSQL(Context ctx, string sourceName, out string wanning, bool needAlias = true)
+        public static string BuildCustomSQL(Context ctx, string sourceName, out string warning, bool needAlias = true)
         {
             var sql = string.Empty;
-            wanning = string.Empty;
+            warning = string.Empty;
             var parameters = new List<SqlParam>();
             parameters.Add(new SqlParam("@FSQLTitle", KDDbType.AnsiString, sourceName));
             using (var reader = DBUtils.ExecuteReader(ctx, @"select FCUSTOMSQL from T_BAS_CustomSQL where FSQLTitle = @FSQLTitle", parameters))
@@ -167,11 +167,11 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                     sql = reader[0] as string;
                 }
             }
-            // If no row or an empty SQL text is found, the title is returned in wanning and the
+            // If no row or an empty SQL text is found, the title is returned in warning and the
             // result wraps an empty string.
             if (string.IsNullOrWhiteSpace(sql))
             {
-                wanning = string.Format("{0}", sourceName);
+                warning = string.Format("{0}", sourceName);
             }
             if (!needAlias)
             {
@@ -211,8 +211,8 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
 
             // The password is treated as encrypted only when its first big-endian UTF-16 byte
             // equals this marker; any other value, or an empty password, is passed on unchanged.
-            var isProclaim = System.Text.Encoding.BigEndianUnicode.GetBytes(initArgs.Password);
-            if (isProclaim.Length > 0 && isProclaim[0] == 0x4e)
+            var passwordBytes = System.Text.Encoding.BigEndianUnicode.GetBytes(initArgs.Password);
+            if (passwordBytes.Length > 0 && passwordBytes[0] == 0x4e)
             {
                 initArgs.Password = DoProclaimText(initArgs.Password);
             }
@@ -262,8 +262,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
 
             // The result is read back as big-endian UTF-16, matching the encoding used on the way
             // in.
-            string MiWen = System.Text.Encoding.BigEndianUnicode.GetString(pwdBytes, 0, pwdBytes.Length);
-            return MiWen;
+            return System.Text.Encoding.BigEndianUnicode.GetString(pwdBytes, 0, pwdBytes.Length);
         }
 
         public static IIntergationDBServer GetIntegrationDBServer(Kingdee.BOS.BusinessEntity.Integration.IntegrationConnection integrationConnection)
@@ -278,8 +277,8 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             initArgs.Password = integrationConnection.Password;
             initArgs.DataBaseInstance = integrationConnection.DataBaseInstance;
 
-            var isProclaim = System.Text.Encoding.BigEndianUnicode.GetBytes(initArgs.Password);
-            if (isProclaim.Length > 0 && isProclaim[0] == 0x4e)
+            var passwordBytes = System.Text.Encoding.BigEndianUnicode.GetBytes(initArgs.Password);
+            if (passwordBytes.Length > 0 && passwordBytes[0] == 0x4e)
             {
                 initArgs.Password = DoProclaimText(initArgs.Password);
             }
@@ -302,11 +301,11 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             var parameters = new List<SqlParam>();
             var sql = string.Format(@"select T0.FBase, T0.FUSEORGID, T1.FSOURCEID, T1.FDESTID from  T_BAS_BDMap T0 inner join T_BAS_BDMapEntry T1 on T0.FID = T1.FID where T0.FDBCONNECTION = @FDBCONNECTION");
             parameters.Add(new SqlParam("@FDBCONNECTION", KDDbType.Int64, connectionId));
-            var mapedDid = new Dictionary<string, Dictionary<string, string>>();
+            var mappedBDDatas = new Dictionary<string, Dictionary<string, string>>();
 
             var initializedBDFlexStrategyTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-            var mService = ServiceHelper.GetService<IMetaDataService>();
+            var metaDataService = ServiceHelper.GetService<IMetaDataService>();
             var dbService = ServiceHelper.GetService<IDBService>();
             var table = DBUtils.ExecuteDataSet(ctx, sql, parameters).Tables[0];
             foreach (DataRow row in table.Rows)
@@ -325,7 +324,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 // call, without regard to case.
                 if (!initializedBDFlexStrategyTypes.TryGetValue(fBase, out var strategyType))
                 {
-                    var metadata = (FormMetadata)mService.LoadBaseObjectMetaData(ctx, fBase, false);
+                    var metadata = (FormMetadata)metaDataService.LoadBaseObjectMetaData(ctx, fBase, false);
                     strategyType = metadata.BusinessInfo.GetForm().StrategyType.ToString();
                     initializedBDFlexStrategyTypes.Add(fBase, strategyType);
                 }
@@ -341,10 +340,10 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 }
 
                 Dictionary<string, string> dic;
-                if (!mapedDid.TryGetValue(fBase, out dic))
+                if (!mappedBDDatas.TryGetValue(fBase, out dic))
                 {
                     dic = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    mapedDid.Add(fBase, dic);
+                    mappedBDDatas.Add(fBase, dic);
                 }
                 // When the same source id appears more than once, the first row read wins.
                 if (!dic.ContainsKey(fsourceid))
@@ -352,7 +351,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                     dic.Add(fsourceid, fdestid);
                 }
             }
-            return mapedDid;
+            return mappedBDDatas;
         }
 
         private static string GetRegion()
@@ -453,7 +452,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 }
                 // The counter wraps back to 0 after 100000 names. This keeps the hex part at five
                 // digits or fewer, while the ticks part still keeps names apart.
-                if (TempTableCount >= TempTableTotleCount)
+                if (TempTableCount >= TempTableTotalCount)
                 {
                     TempTableCount = 0;
                 }
@@ -493,7 +492,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                     Logger.Info("集成平台", "源临时表已删除：" + tableName, false);
                 }
 
-                if (TempTableCount >= TempTableTotleCount)
+                if (TempTableCount >= TempTableTotalCount)
                 {
                     TempTableCount = 0;
                 }
@@ -518,29 +517,29 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             // get the same sequence, which is why the loop below retries until the name is not in
             // fields.
             var rand = new Random((int)DateTime.Now.Ticks);
-            int int_NumberLength = rand.Next(5, 15);
+            int length = rand.Next(5, 15);
             //字母后数据
-            string str = GetRandomString(1, _strValidateCodeBound1) + GetRandomString(int_NumberLength, _strValidateCodeBound);
+            string str = GetRandomString(1, _randomNameFirstChars) + GetRandomString(length, _randomNameChars);
             while (fields.Contains(str))
             {
                 // Retries use a fixed length of 5 for the tail instead of a new random length.
-                str = GetRandomString(1, _strValidateCodeBound1) + GetRandomString(5, _strValidateCodeBound);
+                str = GetRandomString(1, _randomNameFirstChars) + GetRandomString(5, _randomNameChars);
             }
             return str;
         }
 
-        private static string GetRandomString(int int_NumberLength, string strValidateCodeBound)
+        private static string GetRandomString(int length, string chars)
         {
-            string str_tmp = string.Empty;
+            string randomString = string.Empty;
             var rand = new Random((int)DateTime.Now.Ticks);
-            for (int i = 0; i < int_NumberLength; i++)
+            for (int i = 0; i < length; i++)
             {
                 // Next(n) returns values from 0 to n - 1, so every index of the bound string can
                 // be chosen.
-                str_tmp = str_tmp + strValidateCodeBound[rand.Next(strValidateCodeBound.Length)];
+                randomString = randomString + chars[rand.Next(chars.Length)];
             }
 
-            return str_tmp;
+            return randomString;
         }
 
         private static DataTable PreDataTable()
@@ -641,8 +640,8 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
         /// <returns></returns>
         public static long[] GetEntryIds(Context ctx, int tempTableDataCount, string table)
         {
-            var bufService = ServiceHelper.GetService<IDBService>();
-            return bufService.GetSequenceInt64(ctx, table, tempTableDataCount).ToArray();
+            var dbService = ServiceHelper.GetService<IDBService>();
+            return dbService.GetSequenceInt64(ctx, table, tempTableDataCount).ToArray();
         }
 
         public static string GetTable(Field bdField)
@@ -704,7 +703,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             }
             //新加字段数量
             var newFieldCount = sourceFields.Count + destFields.Count + baseDataFields.Count;
-            var existFieldRandom = CacheUtil.GetCache(ctx.DBId, GetRegion(), EDIMapFieldHashSetCacheKey) as HashSet<string>;
+            var existRandomFields = CacheUtil.GetCache(ctx.DBId, GetRegion(), EDIMapFieldHashSetCacheKey) as HashSet<string>;
             var dt = PreDataTable();
 
             var fields = new HashSet<string>();
@@ -746,10 +745,10 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                     dataRow["FID"] = tableID;
                     dataRow["FKEYTYPE"] = "2";
                     dataRow["FKEYFIELD"] = field;
-                    var fieldRadomStr = IntegrationInitHelper.GetRandomString(fields);
-                    existFieldRandom.Add(fieldRadomStr);
-                    dataRow["FMAPFIELD"] = fieldRadomStr;
-                    fields.Add(fieldRadomStr);
+                    var randomField = IntegrationInitHelper.GetRandomString(fields);
+                    existRandomFields.Add(randomField);
+                    dataRow["FMAPFIELD"] = randomField;
+                    fields.Add(randomField);
                     dt.Rows.Add(dataRow);
                     row++;
                     var bdField = ediMapTableInfo.BDBusiness.GetField(field);
@@ -757,14 +756,14 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                     // out of the schema probe.
                     if (bdField is BaseDataField)
                     {
-                        bdFields.Add(fieldRadomStr);
+                        bdFields.Add(randomField);
                     }
                     else
                     {
                         // A field with no metadata is read straight from the root table under its
                         // own name. Fields with metadata are read from their own table, which is
                         // the _L table for multi-language text.
-                        joinList.Add(string.Format("{0}.{1} as {2}", bdField == null ? fromAlias : IntegrationInitHelper.GetTable(bdField), bdField == null ? field : bdField.FieldName, fieldRadomStr));
+                        joinList.Add(string.Format("{0}.{1} as {2}", bdField == null ? fromAlias : IntegrationInitHelper.GetTable(bdField), bdField == null ? field : bdField.FieldName, randomField));
                         if (bdField != null && fromAlias != IntegrationInitHelper.GetTable(bdField))
                         {
                             joins.Add(IntegrationInitHelper.GetTable(bdField));
@@ -788,14 +787,14 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                     dataRow["FID"] = tableID;
                     dataRow["FKEYTYPE"] = "1";
                     dataRow["FKEYFIELD"] = field;
-                    var fieldRadomStr = IntegrationInitHelper.GetRandomString(fields);
-                    existFieldRandom.Add(fieldRadomStr);
-                    dataRow["FMAPFIELD"] = fieldRadomStr;
-                    fields.Add(fieldRadomStr);
+                    var randomField = IntegrationInitHelper.GetRandomString(fields);
+                    existRandomFields.Add(randomField);
+                    dataRow["FMAPFIELD"] = randomField;
+                    fields.Add(randomField);
                     dt.Rows.Add(dataRow);
                     // Source field names are qualified with the source alias, so SourceTable must
                     // expose that alias for the probe to run.
-                    selectSql.Add(string.Format("{0}.{1} as {2}", ediMapTableInfo.TableAlias, field, fieldRadomStr));
+                    selectSql.Add(string.Format("{0}.{1} as {2}", ediMapTableInfo.TableAlias, field, randomField));
                     row++;
                 }
             }
@@ -808,12 +807,12 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                     dataRow["FID"] = tableID;
                     dataRow["FKEYTYPE"] = "1";
                     dataRow["FKEYFIELD"] = field;
-                    var fieldRadomStr = IntegrationInitHelper.GetRandomString(fields);
-                    existFieldRandom.Add(fieldRadomStr);
-                    dataRow["FMAPFIELD"] = fieldRadomStr;
-                    fields.Add(fieldRadomStr);
+                    var randomField = IntegrationInitHelper.GetRandomString(fields);
+                    existRandomFields.Add(randomField);
+                    dataRow["FMAPFIELD"] = randomField;
+                    fields.Add(randomField);
                     dt.Rows.Add(dataRow);
-                    bdFields.Add(fieldRadomStr);
+                    bdFields.Add(randomField);
                     row++;
                 }
             }
@@ -839,7 +838,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                     var fieldName = schemaRow["ColumnName"] as string;
                     // Only columns named by this run's generated names are added. Other columns in
                     // the probe result are skipped.
-                    if (existFieldRandom.Contains(fieldName))
+                    if (existRandomFields.Contains(fieldName))
                     {
                         sqls.Add(IntegrationInitHelper.GetAddColumnSQL(schemaRow, mapTable));
                         sqls.Add(string.Format(" CREATE INDEX {1} ON {0}({2});", mapTable, indexName + row, fieldName));
@@ -854,7 +853,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 foreach (DataRow schemaRow in table.Rows)
                 {
                     var fieldName = schemaRow["ColumnName"] as string;
-                    if (existFieldRandom.Contains(fieldName))
+                    if (existRandomFields.Contains(fieldName))
                     {
                         sqls.Add(IntegrationInitHelper.GetAddColumnSQL(schemaRow, mapTable));
                         sqls.Add(string.Format(" CREATE INDEX {1} ON {0}({2});", mapTable, indexName + row, fieldName));

@@ -57,9 +57,9 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 {
                     var dbFieldName = column.ColumnName;
 
-                    if (entityRefInfo.EntityFieldCache.TryGetValue(dbFieldName, out var filedKey))
+                    if (entityRefInfo.EntityFieldCache.TryGetValue(dbFieldName, out var fieldKey))
                     {
-                        var fieldMeta = entity.GetField(filedKey);
+                        var fieldMeta = entity.GetField(fieldKey);
                         var dynamicProperty = fieldMeta.DynamicProperty;
                         // Kept outside the loop so the catch block can report which property was
                         // being set when the failure happened.
@@ -113,16 +113,16 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             {
                 return;
             }
-            foreach (var erfi in entityRefInfo.EntityRefInfos)
+            foreach (var childRefInfo in entityRefInfo.EntityRefInfos)
             {
                 // The parent key is read from the current row, so the column named by
                 // EntryPkFieldName must exist in this entity's table.
                 long id = Convert.ToInt64(curRow[entityRefInfo.CurEntity.EntryPkFieldName]);
                 // GenEntryRowDic only adds a key for collections whose CurEntityDT is non-null, so a
                 // child collection without a DataTable has no rows to map.
-                if (entryRowDic.TryGetValue(erfi.CurEntity.Key, out var childRows) && childRows.TryGetValue(id, out List<DataRow> rowList))
+                if (entryRowDic.TryGetValue(childRefInfo.CurEntity.Key, out var childRows) && childRows.TryGetValue(id, out List<DataRow> rowList))
                 {
-                    this.MapCollectionProperty(erfi, rowList, view);
+                    this.MapCollectionProperty(childRefInfo, rowList, view);
                 }
             }
         }
@@ -168,12 +168,12 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             }
 
             string entryPKName = entityRefInfo.CurEntity.EntryPkFieldName;
-            foreach (EntityRefInfo erfi in entityRefInfo.EntityRefInfos)
+            foreach (EntityRefInfo childRefInfo in entityRefInfo.EntityRefInfos)
             {
                 Dictionary<long, List<DataRow>> entryDetailDic = new Dictionary<long, List<DataRow>>();
-                if (erfi.CurEntityDT != null)
+                if (childRefInfo.CurEntityDT != null)
                 {
-                    foreach (DataRow entryRow in erfi.CurEntityDT.Rows)
+                    foreach (DataRow entryRow in childRefInfo.CurEntityDT.Rows)
                     {
                         // The child rows are grouped by the current entity's key column. The child
                         // queries put that column first in each child table, so it is present
@@ -188,7 +188,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                         entryRows.Add(entryRow);
                     }
 
-                    dctEntryData.Add(erfi.CurEntity.Key, entryDetailDic);
+                    dctEntryData.Add(childRefInfo.CurEntity.Key, entryDetailDic);
                 }
             }
 
