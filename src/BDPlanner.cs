@@ -40,8 +40,8 @@ namespace Kingdee.BOS.App.IntegrationService
         /// </summary>
         public void SyncData()
         {
-            IMetaDataService sv = ServiceHelper.GetService<IMetaDataService>();
-            BusinessInfo businfo = ((FormMetadata)sv.Load(_ctx, "BAS_BsBaseDataSync", true)).BusinessInfo;
+            IMetaDataService metaDataService = ServiceHelper.GetService<IMetaDataService>();
+            BusinessInfo solutionBusinessInfo = ((FormMetadata)metaDataService.Load(_ctx, "BAS_BsBaseDataSync", true)).BusinessInfo;
             // Scope rows with a null solution id are skipped; duplicate ids are removed before
             // loading, so each solution loads once.
             DynamicObjectCollection planScopes = _billMapDObj["BDSyncPlanScope"] as DynamicObjectCollection;
@@ -57,7 +57,7 @@ namespace Kingdee.BOS.App.IntegrationService
 
 
             IViewService viewService = ServiceHelper.GetService<IViewService>();
-            var solutions = viewService.Load(_ctx, ids.Distinct().ToArray(), businfo.GetDynamicObjectType());
+            var solutions = viewService.Load(_ctx, ids.Distinct().ToArray(), solutionBusinessInfo.GetDynamicObjectType());
             var orders = _billMapDObj["BDSyncPlanOrder"] as DynamicObjectCollection;
 
             // The join is on FBill_Id against SeqBaseID_Id, then sorted by SEQ as a long; an order
@@ -70,22 +70,22 @@ namespace Kingdee.BOS.App.IntegrationService
 
             // Each solution gets a fresh BillMaper, so no state carries over from one solution to
             // the next.
-            foreach (var planner in syncSolutions)
+            foreach (var solution in syncSolutions)
             {
-                var synMaper = new BillMaper();
-                synMaper.InitSyncInfo(_ctx, planner);
-                synMaper.SyncData();
+                var billMaper = new BillMaper();
+                billMaper.InitSyncInfo(_ctx, solution);
+                billMaper.SyncData();
                 // The first non-null result becomes the plan's result object, and later results
                 // are merged into that same object; it stays null if no solution returned one.
-                if (synMaper.BillOperationResult != null)
+                if (billMaper.BillOperationResult != null)
                 {
                     if (this.BillOperationResult == null)
                     {
-                        this.BillOperationResult = synMaper.BillOperationResult;
+                        this.BillOperationResult = billMaper.BillOperationResult;
                     }
                     else
                     {
-                        this.BillOperationResult.MergeResult(synMaper.BillOperationResult);
+                        this.BillOperationResult.MergeResult(billMaper.BillOperationResult);
                     }
                 }
             }

@@ -47,7 +47,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <param name="dObj"></param>
         /// <param name="billDic"></param>
         /// <param name="helper"></param>
-        private void FillBillDic(DynamicObject dObj, Dictionary<string, Dictionary<string, DynamicObject>> billDic, DynmaicObjectHelper helper, Core.Metadata.EntityElement.Entity entity)
+        private void FillBillDic(DynamicObject dObj, Dictionary<string, Dictionary<string, DynamicObject>> billDic, DynamicObjectHelper helper, Core.Metadata.EntityElement.Entity entity)
         {
             //按照实体标识进行单据分类
             Dictionary<string, DynamicObject> entityDic;

@@ -251,7 +251,7 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 return GetResult(false, _billMapBusiness);
             }
-            DynmaicObjectHelper helper = new DynmaicObjectHelper(this._ctx);
+            DynamicObjectHelper helper = new DynamicObjectHelper(this._ctx);
             helper.DBDic = DBDic;
             helper.TargetOrgId = billMaperInitArgs.UseOrgId;
             helper.Connection = billMaperInitArgs.Connection;
@@ -410,7 +410,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// entries, and level 2 is only the sub-entries whose parent is the current level-1 entity.
         /// Every row at every level is recorded in billDic through FillBillDic.
         /// </summary>
-        private void GetBillDic(List<DynamicObject> dObjs, Entity curEntity, List<Entity> entitys, int level, Dictionary<string, Dictionary<string, DynamicObject>> billDic, DynmaicObjectHelper helper)
+        private void GetBillDic(List<DynamicObject> dObjs, Entity curEntity, List<Entity> entitys, int level, Dictionary<string, Dictionary<string, DynamicObject>> billDic, DynamicObjectHelper helper)
         {
             foreach (DynamicObject observers in dObjs)
             {

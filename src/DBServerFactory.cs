@@ -14,7 +14,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// </summary>
         /// <param name="dbType">数据库类型：0-SQLSERVER 1-ORACLE</param>
         /// <returns>IIntergationDBServer</returns>
-        public static IIntergationDBServer GetDBSeverInstance(string dbType)
+        public static IIntergationDBServer GetDBServerInstance(string dbType)
         {
             // Only "0" and "1" are recognised; any other value, including null, throws a business
             // exception.

@@ -112,12 +112,12 @@ namespace Kingdee.BOS.App.IntegrationService
             string sql = "select column_name from user_tab_columns where table_name=:TABLE_NAME";
             // A null table name is sent as an empty string, which matches no table, so the list
             // comes back empty.
-            OracleParameter[] paArray = new OracleParameter[] { new OracleParameter("TABLE_NAME", tableName ?? string.Empty) };
-            using (IDataReader drOutput = ExecuteReader(CommandType.Text, sql, paArray))
+            OracleParameter[] tableNameParams = new OracleParameter[] { new OracleParameter("TABLE_NAME", tableName ?? string.Empty) };
+            using (IDataReader reader = ExecuteReader(CommandType.Text, sql, tableNameParams))
             {
-                while (drOutput.Read())
+                while (reader.Read())
                 {
-                    columns.Add(drOutput[0].ToString());
+                    columns.Add(reader[0].ToString());
                 }
             }
             return columns;

@@ -410,8 +410,8 @@ namespace Kingdee.BOS.App.IntegrationService
             var tempTable = IntegrationInitHelper.GetTempTableName(ctx, "3");
             try
             {
-                var editable = dt.TableName;
-                var dctFieldMap = IntegrationInitHelper.GetFieldMap(ctx, editable, "2");
+                var ediTable = dt.TableName;
+                var dctFieldMap = IntegrationInitHelper.GetFieldMap(ctx, ediTable, "2");
                 DBUtils.Execute(ctx, $@" select * into {tempTable} from {dt.TableName} where 1<>1 ");
                 dt.TableName = tempTable;
                 var selectFields = new List<string>();
@@ -419,7 +419,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 var nullSql = new List<string>();
                 foreach (var value in dctFieldMap.Values)
                 {
-                    selectFields.Add($" isnull({tempTable}.{value}, {editable}.{value}) as {value} ");
+                    selectFields.Add($" isnull({tempTable}.{value}, {ediTable}.{value}) as {value} ");
                     joinSql.Add($" {value} is not null and LTRIM({value}) != ''  ");
                     nullSql.Add($" update {tempTable} set {value} = '' where {value} is null ");
                 }
@@ -448,7 +448,7 @@ namespace Kingdee.BOS.App.IntegrationService
                         DBUtils.ExecuteReader(ctx,
                             string.Format(
                                 "select {3} from (select {2} from {0} left join {1} on {0}.FID = {1}.FID) T0 where {4} group by {3} having count(*) > 1",
-                                editable, tempTable, string.Join(", ", selectFields), string.Join(", ", dctFieldMap.Values), string.Join(" and ", joinSql)
+                                ediTable, tempTable, string.Join(", ", selectFields), string.Join(", ", dctFieldMap.Values), string.Join(" and ", joinSql)
                                 )))
                 {
                     while (reader.Read())
@@ -475,7 +475,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     });
                     return result;
                 }
-                DBUtils.Execute(ctx, string.Format(@"update {0} set ({1}) = (select {2}.{3} from {2} where {0}.FID = {2}.FID)", editable, string.Join(", ", fields), tempTable, string.Join(string.Format(", {0}.", tempTable), fields)));
+                DBUtils.Execute(ctx, string.Format(@"update {0} set ({1}) = (select {2}.{3} from {2} where {0}.FID = {2}.FID)", ediTable, string.Join(", ", fields), tempTable, string.Join(string.Format(", {0}.", tempTable), fields)));
                 result.IsSuccess = true;
                 result.FormTitle = ResManager.LoadKDString("成功！", "0022882000001787", SubSystemType.INVENTORY);
                 result.OperateResult.Add(new OperateResult()
@@ -521,8 +521,8 @@ namespace Kingdee.BOS.App.IntegrationService
             var tempTableTarget = IntegrationInitHelper.GetTempTableName(ctx, "7");//通过底层流程查询出来的数据的表名
             try
             {
-                var editable = dt.TableName;
-                var dctFieldMap = IntegrationInitHelper.GetFieldMap(ctx, editable, "2");
+                var ediTable = dt.TableName;
+                var dctFieldMap = IntegrationInitHelper.GetFieldMap(ctx, ediTable, "2");
                 DBUtils.Execute(ctx, $@" select * into {tempTable} from {dt.TableName} where 1<>1 ");
                 dt.TableName = tempTable;
                 var selectFields = new List<string>();
@@ -553,7 +553,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     innerSelectSql.Add(string.Format(" {0}.{1} as {2} ", table, fld.FieldName, fld.Key));
                     tableSelectFields.Add(string.Format("{0}.{1}", tempTable, value));
 
-                    selectFields.Add($" isnull({tempTable}.{value}, {editable}.{value}) as {value} ");
+                    selectFields.Add($" isnull({tempTable}.{value}, {ediTable}.{value}) as {value} ");
                     joinSql.Add($" {value} is not null and LTRIM({value}) != ''  ");
                     nullSql.Add($" update {tempTable} set {value} = '' where {value} is null ");
                 }
@@ -582,7 +582,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     innerJoinSqlStr = string.Format(" where {0} ", string.Join(" and ", joinOrm));
                 }
                 var pkInnerSelectSqlResult = string.Format(" select {0} from {1} {2}", string.Join(", ", innerSelectSql), string.Join(", ", selectTables), innerJoinSqlStr);
-                var targetTable = string.Format(" select {1}.FID into {0} from {1} inner join {5} on {1}.FID = {5}.FID left join ({2}) T0 on {3} where T0.{4} is null and {6} ", tempTableTarget, tempTable, pkInnerSelectSqlResult, string.Join(" and ", pkInnerJoinSql), PK, editable, string.Join(" and ", pkInnerWhereSql));
+                var targetTable = string.Format(" select {1}.FID into {0} from {1} inner join {5} on {1}.FID = {5}.FID left join ({2}) T0 on {3} where T0.{4} is null and {6} ", tempTableTarget, tempTable, pkInnerSelectSqlResult, string.Join(" and ", pkInnerJoinSql), PK, ediTable, string.Join(" and ", pkInnerWhereSql));
                 DBUtils.Execute(ctx, targetTable);
                 var existInDestTableName = new List<string>();
                 using (
@@ -603,7 +603,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 using (
                     var reader =//获取数据库中没有的部分
                         DBUtils.ExecuteReader(ctx,
-                            string.Format(@" select {0}.FID from {0} where FID not in (select FID from {1}) ", tempTable, editable)))
+                            string.Format(@" select {0}.FID from {0} where FID not in (select FID from {1}) ", tempTable, ediTable)))
                 {
                     while (reader.Read())
                     {
@@ -618,7 +618,7 @@ namespace Kingdee.BOS.App.IntegrationService
                         DBUtils.ExecuteReader(ctx,
                             string.Format(
                                 "select {3} from (select {2} from {0} left join {1} on {0}.FID = {1}.FID) T0 where {4} group by {3} having count(*) > 1",
-                                editable, tempTable, string.Join(", ", selectFields), string.Join(", ", dctFieldMap.Values), string.Join(" and ", joinSql)
+                                ediTable, tempTable, string.Join(", ", selectFields), string.Join(", ", dctFieldMap.Values), string.Join(" and ", joinSql)
                                 )))
                 {
                     while (reader.Read())
@@ -657,7 +657,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     });
                     return result;
                 }
-                DBUtils.Execute(ctx, string.Format(@"update {0} set ({1}) = (select {2}.{3} from {2} where {0}.FID = {2}.FID)", editable, string.Join(", ", fields), tempTable, string.Join(string.Format(", {0}.", tempTable), fields)));
+                DBUtils.Execute(ctx, string.Format(@"update {0} set ({1}) = (select {2}.{3} from {2} where {0}.FID = {2}.FID)", ediTable, string.Join(", ", fields), tempTable, string.Join(string.Format(", {0}.", tempTable), fields)));
                 if (DBUtils.IsExistTable(ctx, tempTable))
                 {
                     DBUtils.Execute(ctx, string.Format("TRUNCATE TABLE {0}", tempTable));
@@ -709,17 +709,17 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 var tb = ds.Tables[i];
                 var tableName = tb.TableName;
-                var strings = tableName.Split(new char[] { ',' });
-                var str = strings[0];//formId
-                var formMetadata = metadataService.Load(ctx, str) as FormMetadata;
+                var formAndConnection = tableName.Split(new char[] { ',' });
+                var formId = formAndConnection[0];
+                var formMetadata = metadataService.Load(ctx, formId) as FormMetadata;
                 var businessInfo = formMetadata.BusinessInfo;
-                var editable = IntegrationInitHelper.GetEDITableFromCache(ctx, new EDIMapTableInfo()
+                var ediTable = IntegrationInitHelper.GetEDITableFromCache(ctx, new EDIMapTableInfo()
                 {
-                    ConnectId = Convert.ToInt64(strings[1]),
-                    Formid = str,
+                    ConnectId = Convert.ToInt64(formAndConnection[1]),
+                    Formid = formId,
                     IsOnlyGetInfos = true
                 });
-                tb.TableName = editable;
+                tb.TableName = ediTable;
                 tb.Columns["FMapID"].ColumnName = "FID";
                 var fields = new List<string>();
                 foreach (DataColumn dc in tb.Columns)
@@ -777,10 +777,10 @@ namespace Kingdee.BOS.App.IntegrationService
             else
             {
                 //把一条的情况改为添加一个任务处理
-                var bilId = dObj["FFormId"] as string;
+                var billFormId = dObj["FFormId"] as string;
                 var metadataService = ServiceHelper.GetService<IMetaDataService>();
-                var formMetadata = metadataService.Load(ctx, bilId, true) as FormMetadata;//获取业务单据元数据
-                var ub = ServiceFactory.GetService<IBackAppService>(ctx);
+                var formMetadata = metadataService.Load(ctx, billFormId, true) as FormMetadata;//获取业务单据元数据
+                var backAppService = ServiceFactory.GetService<IBackAppService>(ctx);
                 var task = new Kingdee.BOS.Computing.BackAppTask();
                 task.BOSContext = ctx;
                 task.OriginatorId = ctx.UserId;
@@ -793,7 +793,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 task.Status = Kingdee.BOS.Computing.ComputeStatus.TODO;
                 task.Priority = Kingdee.BOS.Computing.ComputePriority.NORMAL;
                 task.SerializeProperties();
-                ub.SubmitTask(ctx, task);
+                backAppService.SubmitTask(ctx, task);
                 var resultMsg = ResManager.LoadKDString("已经在后台执行，请在后台任务查询！", "0022882000006405", SubSystemType.INVENTORY);
                 var result = new OperationResult();
                 result.IsSuccess = true;
@@ -816,7 +816,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <returns></returns>
         public IOperationResult SyncPlan(Context ctx, DynamicObject dObj)
         {
-            var ub = ServiceFactory.GetService<IBackAppService>(ctx);
+            var backAppService = ServiceFactory.GetService<IBackAppService>(ctx);
             var task = new Kingdee.BOS.Computing.BackAppTask();
             task.BOSContext = ctx;
             task.OriginatorId = ctx.UserId;
@@ -829,7 +829,7 @@ namespace Kingdee.BOS.App.IntegrationService
             task.Status = Kingdee.BOS.Computing.ComputeStatus.TODO;
             task.Priority = Kingdee.BOS.Computing.ComputePriority.NORMAL;
             task.SerializeProperties();
-            ub.SubmitTask(ctx, task);
+            backAppService.SubmitTask(ctx, task);
             var resultMsg = ResManager.LoadKDString("已经在后台执行，请在后台任务查询！", "0022882000006405", SubSystemType.INVENTORY);
             var result = new OperationResult();
             result.IsSuccess = true;
@@ -882,35 +882,35 @@ namespace Kingdee.BOS.App.IntegrationService
             }
             if (form.NumberFieldKey == keyField)//编码字段
             {
-                var joinJoin = string.Format(" {0} T0 left join {1} T1 ON T0.FNumber = T1.{2}", tempTable, orgFilter, keyField);
-                DBUtils.Execute(ctx, string.Format(_insertMapTableTemplate, "T_BAS_BDMapEntry", joinJoin, form.NumberFieldKey, form.PkFieldName));
-                joinJoin = string.Format(" {0} T0 left join {1} T1 ON T0.FNumber = T1.{2} left join {4}_L T1_L on T1.{3} = T1_L.{3} and T1_L.FLOCALEID = {5}", tempTable, orgFilter, keyField, form.PkFieldName, businessInfo.RootTable.Entity.TableName, ctx.UserLocale.LCID);
-                DBUtils.Execute(ctx, string.Format(_insertMulLangMapTableTemplate, "T_BAS_BDMapEntry", joinJoin, form.NameFieldKey, ctx.UserLocale.LCID));
+                var fromJoins = string.Format(" {0} T0 left join {1} T1 ON T0.FNumber = T1.{2}", tempTable, orgFilter, keyField);
+                DBUtils.Execute(ctx, string.Format(_insertMapTableTemplate, "T_BAS_BDMapEntry", fromJoins, form.NumberFieldKey, form.PkFieldName));
+                fromJoins = string.Format(" {0} T0 left join {1} T1 ON T0.FNumber = T1.{2} left join {4}_L T1_L on T1.{3} = T1_L.{3} and T1_L.FLOCALEID = {5}", tempTable, orgFilter, keyField, form.PkFieldName, businessInfo.RootTable.Entity.TableName, ctx.UserLocale.LCID);
+                DBUtils.Execute(ctx, string.Format(_insertMulLangMapTableTemplate, "T_BAS_BDMapEntry", fromJoins, form.NameFieldKey, ctx.UserLocale.LCID));
             }         
             else//名称字段
             {
-                var joinJoin = string.Format(" {0} T0 left join {5}_L T1_L on T0.FName = T1_L.{2} and T1_L.FLOCALEID = {4} inner join {1} T1 ON T1.{3} = T1_L.{3} ", tempTable, orgFilter, keyField, form.PkFieldName, ctx.UserLocale.LCID, businessInfo.RootTable.Entity.TableName);
-                DBUtils.Execute(ctx, string.Format(_insertMapTableTemplate, "T_BAS_BDMapEntry", joinJoin, form.NumberFieldKey, form.PkFieldName));
-                DBUtils.Execute(ctx, string.Format(_insertMulLangMapTableTemplate, "T_BAS_BDMapEntry", joinJoin, form.NameFieldKey, ctx.UserLocale.LCID));
+                var fromJoins = string.Format(" {0} T0 left join {5}_L T1_L on T0.FName = T1_L.{2} and T1_L.FLOCALEID = {4} inner join {1} T1 ON T1.{3} = T1_L.{3} ", tempTable, orgFilter, keyField, form.PkFieldName, ctx.UserLocale.LCID, businessInfo.RootTable.Entity.TableName);
+                DBUtils.Execute(ctx, string.Format(_insertMapTableTemplate, "T_BAS_BDMapEntry", fromJoins, form.NumberFieldKey, form.PkFieldName));
+                DBUtils.Execute(ctx, string.Format(_insertMulLangMapTableTemplate, "T_BAS_BDMapEntry", fromJoins, form.NameFieldKey, ctx.UserLocale.LCID));
             }
             return true;
         }
         private bool BulkUpdateEntryId(Context ctx, DataTable dt, string tempTable)
         {
             var table = string.Format("select FPKID, FENTRYID, FID from {0}", tempTable);
-            var unUpdate = DBUtils.ExecuteDataSet(ctx, table).Tables[0];
-            var cnt = unUpdate.Rows.Count;
-            if (cnt == 0) return false;
-            var entryIds = GetEntryIds(ctx, cnt, "T_BAS_BDMapEntry");//主键字段
-            var mutiEntryIds = GetEntryIds(ctx, cnt, "T_BAS_BDMapEntry_L");//主键字段，实际用来做多语id使用
-            var ik = 0;
-            foreach (DataRowView rowView in unUpdate.DefaultView)
+            var entryTable = DBUtils.ExecuteDataSet(ctx, table).Tables[0];
+            var rowCount = entryTable.Rows.Count;
+            if (rowCount == 0) return false;
+            var entryIds = GetEntryIds(ctx, rowCount, "T_BAS_BDMapEntry");//主键字段
+            var mutiEntryIds = GetEntryIds(ctx, rowCount, "T_BAS_BDMapEntry_L");//主键字段，实际用来做多语id使用
+            var rowIndex = 0;
+            foreach (DataRowView rowView in entryTable.DefaultView)
             {
-                rowView["FENTRYID"] = entryIds[ik];
-                rowView["FPKID"] = mutiEntryIds[ik];
-                ik++;
+                rowView["FENTRYID"] = entryIds[rowIndex];
+                rowView["FPKID"] = mutiEntryIds[rowIndex];
+                rowIndex++;
             }
-            var param = new BatchSqlParam(tempTable, unUpdate, "");
+            var param = new BatchSqlParam(tempTable, entryTable, "");
             param.AddSetExpression("FENTRYID", KDDbType.Int64, "FENTRYID");
             param.AddSetExpression("FPKID", KDDbType.Int64, "FPKID");
             param.AddWhereExpression("FID", KDDbType.AnsiString, "FID", "");//set, where, definedsignlist
@@ -965,19 +965,19 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <returns></returns>
         public string GetViewSql(Context ctx, IntegrationConnection integrationConnection, string tableName)
         {
-            var reStr = "";
+            var viewSql = "";
             var strSql = string.Format("select view_definition from INFORMATION_SCHEMA.views where table_name='{0}'", EscapeSqlLiteral(tableName));
             var dbServer = IntegrationInitHelper.GetIntegrationDBServer(integrationConnection);
             using (IDataReader reader = dbServer.ExecuteReader(CommandType.Text, strSql))
             {
                 while (reader.Read())
                 {
-                    reStr = reader.GetString(0);
+                    viewSql = reader.GetString(0);
                 }
             }
-            var asKeyword = System.Text.RegularExpressions.Regex.Match(reStr, @"\bas\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            reStr = asKeyword.Success ? reStr.Substring(asKeyword.Index + 2) : reStr;
-            return reStr;
+            var asKeyword = System.Text.RegularExpressions.Regex.Match(viewSql, @"\bas\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            viewSql = asKeyword.Success ? viewSql.Substring(asKeyword.Index + 2) : viewSql;
+            return viewSql;
         }
 
         /// <summary>
@@ -1122,8 +1122,8 @@ namespace Kingdee.BOS.App.IntegrationService
         public IOperationResult AutoMapBaseDatas(Context ctx, BusinessInfo solutionBusiness, object[] solutionPKs)
         {
             IOperationResult result = null;
-            var vService = ServiceHelper.GetService<IViewService>();
-            var objs = vService.Load(ctx, solutionPKs, solutionBusiness.GetDynamicObjectType());
+            var viewService = ServiceHelper.GetService<IViewService>();
+            var objs = viewService.Load(ctx, solutionPKs, solutionBusiness.GetDynamicObjectType());
             foreach (var solution in objs)
             {
                 var bdMaper = new BDMaper();
@@ -1201,10 +1201,10 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 while (dataReader.Read())
                 {
-                    var d = dataReader[0];
-                    if (d != null)
+                    var name = dataReader[0];
+                    if (name != null)
                     {
-                        result.Add(d.ToString());
+                        result.Add(name.ToString());
                     }
                 }
             }
@@ -1468,8 +1468,8 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <param name="schedule"></param>
         public void Run(Context ctx, Kingdee.BOS.Core.Schedule schedule)
         {
-            var activeCnt = this.GetEnableScheduleCount(ctx);
-            if (activeCnt == 0)
+            var enabledCount = this.GetEnableScheduleCount(ctx);
+            if (enabledCount == 0)
             {
                 ScheduleBusinessServiceHelper.UpdateScheduleStatus(ctx, schedule.ScheduleId, Core.ScheduleStatus.Disable);
                 return;
@@ -1524,8 +1524,8 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 return;
             }
-            var vService = ServiceHelper.GetService<IViewService>();
-            var objs = vService.Load(ctx, fIDs.ToArray(), businessInfo.GetDynamicObjectType());
+            var viewService = ServiceHelper.GetService<IViewService>();
+            var objs = viewService.Load(ctx, fIDs.ToArray(), businessInfo.GetDynamicObjectType());
             var cycleIds = new List<object>();
 
             IOperationResult result = null;
@@ -1536,31 +1536,31 @@ namespace Kingdee.BOS.App.IntegrationService
             }
             var metaCycle = metadataService.Load(ctx, "BAS_IntegrateCycle") as FormMetadata;//读取执行周期信息
             var cycleInfo = metaCycle.BusinessInfo;
-            vService = ServiceHelper.GetService<IViewService>();
-            var cycObjs = vService.Load(ctx, cycleIds.ToArray(), cycleInfo.GetDynamicObjectType());
+            viewService = ServiceHelper.GetService<IViewService>();
+            var cycObjs = viewService.Load(ctx, cycleIds.ToArray(), cycleInfo.GetDynamicObjectType());
             var cycObjsTemp = new Dictionary<string, DynamicObject>();//已执行对象 → 其同步周期
             var cycObjsDic = new Dictionary<long, DynamicObject>();
-            foreach (var ce in cycObjs)
+            foreach (var cycleObj in cycObjs)
             {
-                cycObjsDic.Add(Convert.ToInt64(ce["Id"]), ce);
+                cycObjsDic.Add(Convert.ToInt64(cycleObj["Id"]), cycleObj);
             }
             foreach (var dObj in objs)
             {
                 if (field.RefIDDynamicProperty.GetValue(dObj) == null)
                     continue;
-                var cyId = Convert.ToInt64(field.RefIDDynamicProperty.GetValue(dObj));
-                DynamicObject ceTemp;
-                if (cycObjsDic.TryGetValue(cyId, out ceTemp))
+                var cycleId = Convert.ToInt64(field.RefIDDynamicProperty.GetValue(dObj));
+                DynamicObject cycleObj;
+                if (cycObjsDic.TryGetValue(cycleId, out cycleObj))
                 {
-                    if (ceTemp["ENDTIME"] != null)
+                    if (cycleObj["ENDTIME"] != null)
                     {
-                        var endTime = Convert.ToDateTime(ceTemp["ENDTIME"]);
+                        var endTime = Convert.ToDateTime(cycleObj["ENDTIME"]);
                         if (DateTime.Now > endTime)
                         {
                             continue;
                         }
                     }
-                    cycObjsTemp.Add(dObj["Id"].ToString(), ceTemp);
+                    cycObjsTemp.Add(dObj["Id"].ToString(), cycleObj);
                     var syncer = sync.NewSync();
                     syncer.InitSyncInfo(ctx, dObj);
                     syncer.SyncData();
@@ -1584,16 +1584,16 @@ namespace Kingdee.BOS.App.IntegrationService
             }
             var updateBulk = PrepareDataTable(excuteTimeField);
             updateBulk.BeginLoadData();
-            foreach (var ranObj in cycObjsTemp)
+            foreach (var executedCycle in cycObjsTemp)
             {
-                var cyObj = ranObj.Value;
-                var exTime = Convert.ToDateTime(cyObj["EXECUTETIME"]);
-                var nextTimeSpan = Enum.TryParse(cyObj["UNIT"].ToString(), out ExecuteIntervalUnit timeSpan);
-                var cycl = WarnScheduleTime.GetInstance(timeSpan);
-                cycl.LoadData(cyObj);
-                var dateTime = cycl.GetNextDateTime(exTime, DateTime.Now);
+                var cycleObj = executedCycle.Value;
+                var exTime = Convert.ToDateTime(cycleObj["EXECUTETIME"]);
+                Enum.TryParse(cycleObj["UNIT"].ToString(), out ExecuteIntervalUnit unit);
+                var scheduleTime = WarnScheduleTime.GetInstance(unit);
+                scheduleTime.LoadData(cycleObj);
+                var dateTime = scheduleTime.GetNextDateTime(exTime, DateTime.Now);
                 //update backgroup time
-                updateBulk.LoadDataRow(new object[] { ranObj.Key, dateTime }, true);
+                updateBulk.LoadDataRow(new object[] { executedCycle.Key, dateTime }, true);
             }
             updateBulk.EndLoadData();
             var batchParam = new BatchSqlParam(businessInfo.RootTable.Entity.TableName, updateBulk, string.Empty);
@@ -1651,8 +1651,8 @@ namespace Kingdee.BOS.App.IntegrationService
         {
             var metadataService = ServiceHelper.GetService<IMetaDataService>();
             var mapInfo = (metadataService.Load(ctx, "BAS_BsBillMap") as FormMetadata).BusinessInfo;
-            var vService = ServiceHelper.GetService<IViewService>();
-            var billObjs = vService.Load(ctx, objs.ToArray(), mapInfo.GetDynamicObjectType());
+            var viewService = ServiceHelper.GetService<IViewService>();
+            var billObjs = viewService.Load(ctx, objs.ToArray(), mapInfo.GetDynamicObjectType());
             IOperationResult result = null;
             foreach (var billMap in billObjs)
             {
@@ -1680,8 +1680,8 @@ namespace Kingdee.BOS.App.IntegrationService
             var metadataService = ServiceHelper.GetService<IMetaDataService>();
             var formMetadata = metadataService.Load(ctx, integrationAssistant.FormID) as FormMetadata;
             var businessInfo = formMetadata.BusinessInfo;
-            var vService = ServiceHelper.GetService<IViewService>();
-            var billObjs = vService.Load(ctx, objs.ToArray(), businessInfo.GetDynamicObjectType());
+            var viewService = ServiceHelper.GetService<IViewService>();
+            var billObjs = viewService.Load(ctx, objs.ToArray(), businessInfo.GetDynamicObjectType());
             var cycleIds = new List<object>();
             foreach (var billMap in billObjs)//找开始中的计划后读取执行周期
             {
@@ -1691,14 +1691,14 @@ namespace Kingdee.BOS.App.IntegrationService
 
             var metaCycle = metadataService.Load(ctx, "BAS_IntegrateCycle") as FormMetadata;
             businessInfo = metaCycle.BusinessInfo;
-            vService = ServiceHelper.GetService<IViewService>();
-            var cycObjs = vService.Load(ctx, cycleIds.ToArray(), businessInfo.GetDynamicObjectType());
+            viewService = ServiceHelper.GetService<IViewService>();
+            var cycObjs = viewService.Load(ctx, cycleIds.ToArray(), businessInfo.GetDynamicObjectType());
             var cycObjsTemp = new Dictionary<string, DynamicObject>();//已执行对象 → 其同步周期
 
             var cycObjsDic = new Dictionary<long, DynamicObject>();
-            foreach (var ce in cycObjs)
+            foreach (var cycleObj in cycObjs)
             {
-                cycObjsDic.Add(Convert.ToInt64(ce["Id"]), ce);
+                cycObjsDic.Add(Convert.ToInt64(cycleObj["Id"]), cycleObj);
             }
             
             IOperationResult result = null;
@@ -1706,19 +1706,19 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 if (billMap["ExcuteCycle_Id"] == null)
                     continue;
-                var cyId = Convert.ToInt64(billMap["ExcuteCycle_Id"]);
-                DynamicObject ceTemp;
-                if (cycObjsDic.TryGetValue(cyId, out ceTemp))
+                var cycleId = Convert.ToInt64(billMap["ExcuteCycle_Id"]);
+                DynamicObject cycleObj;
+                if (cycObjsDic.TryGetValue(cycleId, out cycleObj))
                 {
-                    if (ceTemp["ENDTIME"] != null)
+                    if (cycleObj["ENDTIME"] != null)
                     {
-                        var endTime = Convert.ToDateTime(ceTemp["ENDTIME"]);
+                        var endTime = Convert.ToDateTime(cycleObj["ENDTIME"]);
                         if (DateTime.Now > endTime)
                         {
                             continue;
                         }
                     }
-                    cycObjsTemp.Add(billMap["Id"].ToString(), ceTemp);
+                    cycObjsTemp.Add(billMap["Id"].ToString(), cycleObj);
                     //执行具体同步信息
                     var optResult = InitIntegrator(ctx, billMap, dbService, metadataService, integrationAssistant);
                     if (optResult != null)
@@ -1740,16 +1740,16 @@ namespace Kingdee.BOS.App.IntegrationService
             }
             var updateBulk = PrepareDataTable("FEXCUTEDATE");
             updateBulk.BeginLoadData();
-            foreach (var ranObj in cycObjsTemp)
+            foreach (var executedCycle in cycObjsTemp)
             {
-                var cyObj = ranObj.Value;
-                var exTime = Convert.ToDateTime(cyObj["EXECUTETIME"]);
-                Enum.TryParse(cyObj["UNIT"].ToString(), out ExecuteIntervalUnit timeSpan);
-                var cycl = WarnScheduleTime.GetInstance(timeSpan);
-                cycl.LoadData(cyObj);
-                var dateTime = cycl.GetNextDateTime(exTime, DateTime.Now);
+                var cycleObj = executedCycle.Value;
+                var exTime = Convert.ToDateTime(cycleObj["EXECUTETIME"]);
+                Enum.TryParse(cycleObj["UNIT"].ToString(), out ExecuteIntervalUnit unit);
+                var scheduleTime = WarnScheduleTime.GetInstance(unit);
+                scheduleTime.LoadData(cycleObj);
+                var dateTime = scheduleTime.GetNextDateTime(exTime, DateTime.Now);
                 //update backgroup time
-                updateBulk.LoadDataRow(new object[] { ranObj.Key, dateTime }, true);
+                updateBulk.LoadDataRow(new object[] { executedCycle.Key, dateTime }, true);
             }
             updateBulk.EndLoadData();
             var batchParam = new BatchSqlParam(integrationAssistant.BillMapTable, updateBulk, string.Empty);
@@ -1775,15 +1775,15 @@ namespace Kingdee.BOS.App.IntegrationService
             var metadataService = ServiceHelper.GetService<IMetaDataService>();
             var wiseSolutionForm = metadataService.Load(ctx, "BAS_WiseSyncSolution") as FormMetadata;
 
-            var viewServer = ServiceHelper.GetService<IViewService>();
-            var wiseSolutionObjs = viewServer.Load(ctx, wiseSolutionIds, wiseSolutionForm.BusinessInfo.GetDynamicObjectType());
+            var viewService = ServiceHelper.GetService<IViewService>();
+            var wiseSolutionObjs = viewService.Load(ctx, wiseSolutionIds, wiseSolutionForm.BusinessInfo.GetDynamicObjectType());
 
             List<String> nameList = new List<string>();
             foreach(var obj in wiseSolutionObjs)
             {
                 nameList.Add(obj["FName"] as LocaleValue);
             }
-            var ub = ServiceFactory.GetService<IBackAppService>(ctx);
+            var backAppService = ServiceFactory.GetService<IBackAppService>(ctx);
             var task = new Kingdee.BOS.Computing.BackAppTask();
             task.BOSContext = ctx;
             task.OriginatorId = ctx.UserId;
@@ -1796,7 +1796,7 @@ namespace Kingdee.BOS.App.IntegrationService
             task.Status = Kingdee.BOS.Computing.ComputeStatus.TODO;
             task.Priority = Kingdee.BOS.Computing.ComputePriority.NORMAL;
             task.SerializeProperties();
-            ub.SubmitTask(ctx, task);
+            backAppService.SubmitTask(ctx, task);
         }
 
         public void Execute(Kingdee.BOS.Computing.ComputeContext ctx)
@@ -1830,8 +1830,6 @@ namespace Kingdee.BOS.App.IntegrationService
             Logger.Info("集成平台", "开始执行方案", true);
             var bdIds = new List<object>();
             var billIds = new List<object>();
-            int toCount = 0;
-            int tol = 0;
             foreach (var wiseSolutionObj in wiseSolutionObjs as DynamicObject[])
             {
                 var bdEntries = wiseSolutionObj["BAS_WISESOLUTIONBDENTRY"] as DynamicObjectCollection;
@@ -1844,7 +1842,6 @@ namespace Kingdee.BOS.App.IntegrationService
                         if (!string.IsNullOrWhiteSpace(bdMapNumber) && long.TryParse(bdMapNumber, out result) && result != 0)
                         {
                             bdIds.Add(bdEntry["FWiseBDMapId"]);
-                            toCount++;
                         }
                     }
                 }
@@ -1858,7 +1855,6 @@ namespace Kingdee.BOS.App.IntegrationService
                         if (!string.IsNullOrWhiteSpace(billMapNumber) && long.TryParse(billMapNumber, out result) && result != 0)
                         {
                             billIds.Add(billEntry["FWiseBillMapId"]);
-                            toCount++;
                         }
                     }
                 }
@@ -1866,12 +1862,12 @@ namespace Kingdee.BOS.App.IntegrationService
             var metadataService = ServiceHelper.GetService<IMetaDataService>();
             var bdSolutionForm = metadataService.Load(ctx, "BAS_BDMap") as FormMetadata;
 
-            var viewServer = ServiceHelper.GetService<IViewService>();
+            var viewService = ServiceHelper.GetService<IViewService>();
 
             DynamicObject[] bdobjs;
             if (bdIds.Count > 0)
             {
-                bdobjs = viewServer.Load(ctx, bdIds.ToArray(), bdSolutionForm.BusinessInfo.GetDynamicObjectType());
+                bdobjs = viewService.Load(ctx, bdIds.ToArray(), bdSolutionForm.BusinessInfo.GetDynamicObjectType());
             }
             else
             {
@@ -1880,14 +1876,13 @@ namespace Kingdee.BOS.App.IntegrationService
             Logger.Info("集成平台", "方案中基础资料个数：" + bdobjs.Length, true);
             foreach (var billObj in bdobjs)
             {
-                tol++;
                 AutoMapBaseData(ctx, billObj);
             }
             var billSolutionForm = metadataService.Load(ctx, "BAS_BsBillMap") as FormMetadata;
             DynamicObject[] billobjs;
             if (billIds.Count > 0)
             {
-                billobjs = viewServer.Load(ctx, billIds.ToArray(), billSolutionForm.BusinessInfo.GetDynamicObjectType());
+                billobjs = viewService.Load(ctx, billIds.ToArray(), billSolutionForm.BusinessInfo.GetDynamicObjectType());
             }
             else
             {
@@ -1896,7 +1891,6 @@ namespace Kingdee.BOS.App.IntegrationService
             Logger.Info("集成平台", "方案中单据个数：" + billobjs.Length, true);
             foreach (var billObj in billobjs)
             {
-                tol++;
                 SyncInnerBusiData2Cloud(ctx, billObj);
             }
             Logger.Info("集成平台", "结束执行方案", true);

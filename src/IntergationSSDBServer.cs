@@ -127,12 +127,12 @@ namespace Kingdee.BOS.App.IntegrationService
             string sql = "select COLUMN_NAME from [INFORMATION_SCHEMA].[COLUMNS] where TABLE_NAME = @TABLE_NAME";
             // A null table name is passed as is, not swapped for an empty string as the Oracle
             // version does.
-            DbParameter paArray = new System.Data.SqlClient.SqlParameter("@TABLE_NAME", tableName);
-            using (IDataReader drOutput = ExecuteReader(CommandType.Text, sql, paArray))
+            DbParameter tableNameParam = new System.Data.SqlClient.SqlParameter("@TABLE_NAME", tableName);
+            using (IDataReader reader = ExecuteReader(CommandType.Text, sql, tableNameParam))
             {
-                while (drOutput.Read())
+                while (reader.Read())
                 {
-                    columns.Add(drOutput[0].ToString());
+                    columns.Add(reader[0].ToString());
                 }
             }
             return columns;
@@ -208,12 +208,12 @@ namespace Kingdee.BOS.App.IntegrationService
         {
             // SYS.OBJECTS holds every kind of object; type 'U' keeps the user tables.
             string sql = "SELECT 1 FROM SYS.OBJECTS WHERE NAME = UPPER(@TABLE_NAME) AND TYPE = 'U'";
-            DbParameter paArray = new System.Data.SqlClient.SqlParameter("@TABLE_NAME", tableName ?? string.Empty);
-            using (IDataReader drOutput = ExecuteReader(CommandType.Text, sql, paArray))
+            DbParameter tableNameParam = new System.Data.SqlClient.SqlParameter("@TABLE_NAME", tableName ?? string.Empty);
+            using (IDataReader reader = ExecuteReader(CommandType.Text, sql, tableNameParam))
             {
                 // One row is enough; the reader, and with it the connection, is closed when the
                 // using block ends.
-                if (drOutput.Read())
+                if (reader.Read())
                 {
                     return true;
                 }

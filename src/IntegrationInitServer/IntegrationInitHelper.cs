@@ -217,7 +217,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 initArgs.Password = DoProclaimText(initArgs.Password);
             }
 
-            IIntergationDBServer dbServer = DBServerFactory.GetDBSeverInstance(DBType);
+            IIntergationDBServer dbServer = DBServerFactory.GetDBServerInstance(DBType);
             dbServer.InitDBServer(initArgs);
             return dbServer;
         }
@@ -283,7 +283,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 initArgs.Password = DoProclaimText(initArgs.Password);
             }
 
-            IIntergationDBServer dbServer = DBServerFactory.GetDBSeverInstance(DBType);
+            IIntergationDBServer dbServer = DBServerFactory.GetDBServerInstance(DBType);
             dbServer.InitDBServer(initArgs);
             return dbServer;
         }

@@ -11,11 +11,11 @@ namespace Kingdee.BOS.App.IntegrationService
     /// <summary>
     /// 根据源数据表构建目标单据数据包
     /// </summary>
-    internal class DynmaicObjectHelper
+    internal class DynamicObjectHelper
     {
         private readonly Context _ctx;
 
-        public DynmaicObjectHelper(Context ctx)
+        public DynamicObjectHelper(Context ctx)
         {
             _ctx = ctx;
         }
