@@ -472,7 +472,7 @@ namespace Kingdee.BOS.App.IntegrationService
             BillOpenParameter openParam = CreateOpenParameter(OperationStatus.EDIT);
             dynamicFormViewService.Initialize(openParam, formService);
             IBillView billView = dynamicFormViewService as IBillView;
-            IntergrationMapPropertyService mapService = new IntergrationMapPropertyService();
+            IntegrationMapPropertyService mapService = new IntegrationMapPropertyService();
             var rowCache = mapService.GenEntryRowDic(entityRelation);
             IOperationResult ret = new OperationResult();
             string pkFldName = billView.BillBusinessInfo.RootTable.Entity.EntryPkFieldName;

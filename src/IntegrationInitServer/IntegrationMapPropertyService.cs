@@ -13,7 +13,7 @@ using Kingdee.BOS.Core.Metadata.EntityElement;
 
 namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
 {
-    class IntergrationMapPropertyService
+    class IntegrationMapPropertyService
     {  
 
         HashSet<string> _hasBaseControlField = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
