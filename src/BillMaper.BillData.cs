@@ -542,28 +542,28 @@ namespace Kingdee.BOS.App.IntegrationService
 			{
 			DataTable dt = new DataTable(table);
 			var col = new DataColumn();
-			col.DataType = System.Type.GetType("System.Int64");
+			col.DataType = typeof(long);
 			col.ColumnName = "FID";
 			dt.Columns.Add(col);
 
 			col = new DataColumn();
-			col.DataType = System.Type.GetType("System.Int64");
+			col.DataType = typeof(long);
 			col.ColumnName = "FSOURCECONID";
 			dt.Columns.Add(col);
 
 			col = new DataColumn();
-			col.DataType = System.Type.GetType("System.String");
+			col.DataType = typeof(string);
 			col.ColumnName = "FSOURCEID";
 			dt.Columns.Add(col);
 
 
 			col = new DataColumn();
-			col.DataType = System.Type.GetType("System.Int64");
+			col.DataType = typeof(long);
 			col.ColumnName = "FDESTID";
 			dt.Columns.Add(col);
 
 			col = new DataColumn();
-			col.DataType = System.Type.GetType("System.String");
+			col.DataType = typeof(string);
 			col.ColumnName = "FSTATUS";
 			dt.Columns.Add(col);
 			return dt;
