@@ -1035,22 +1035,22 @@ namespace Kingdee.BOS.App.IntegrationService
             // These columns must stay in this order, because FillDataTable loads rows by position.
             DataTable dt = new DataTable("TM_BAS_BDMAP");
             DataColumn dc = new DataColumn();
-            dc.DataType = System.Type.GetType("System.String");
+            dc.DataType = typeof(string);
             dc.ColumnName = "FID";
             dt.Columns.Add(dc);
 
             dc = new DataColumn();
-            dc.DataType = System.Type.GetType("System.String");
+            dc.DataType = typeof(string);
             dc.ColumnName = "FNumber";
             dt.Columns.Add(dc);
 
             dc = new DataColumn();
-            dc.DataType = System.Type.GetType("System.String");
+            dc.DataType = typeof(string);
             dc.ColumnName = "FName";
             dt.Columns.Add(dc);
 
             dc = new DataColumn();
-            dc.DataType = System.Type.GetType("System.Int64");
+            dc.DataType = typeof(long);
             dc.ColumnName = "FBDMapId";
             dt.Columns.Add(dc);
 

@@ -94,7 +94,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
         {
             var table = new DataTable(tableName);
             var column = new DataColumn();
-            column.DataType = System.Type.GetType("System.Int64");
+            column.DataType = typeof(long);
             column.ColumnName = "FID";
             table.Columns.Add(column);
             return table;
@@ -547,27 +547,27 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             var table = new DataTable();
             table.TableName = "T_BAS_BILLKEYFIELDEDIMAP";
             var column = new DataColumn();
-            column.DataType = System.Type.GetType("System.Int64");
+            column.DataType = typeof(long);
             column.ColumnName = "FPKID";
             table.Columns.Add(column);
 
             column = new DataColumn();
-            column.DataType = System.Type.GetType("System.Int64");
+            column.DataType = typeof(long);
             column.ColumnName = "FID";
             table.Columns.Add(column);
 
             column = new DataColumn();
-            column.DataType = System.Type.GetType("System.String");
+            column.DataType = typeof(string);
             column.ColumnName = "FKEYTYPE";
             table.Columns.Add(column);
 
             column = new DataColumn();
-            column.DataType = System.Type.GetType("System.String");
+            column.DataType = typeof(string);
             column.ColumnName = "FKEYFIELD";
             table.Columns.Add(column);
 
             column = new DataColumn();
-            column.DataType = System.Type.GetType("System.String");
+            column.DataType = typeof(string);
             column.ColumnName = "FMAPFIELD";
             table.Columns.Add(column);
             return table;
