@@ -34,7 +34,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <returns></returns>
         public IOperationResult SyncBusiData2Cloud(Context ctx, DynamicObject dObj, string ExcuteType)
         {
-            return SyncBisiData(ctx, dObj, ExcuteType);
+            return SyncBusiData(ctx, dObj, ExcuteType);
         }
 
         /// <summary>
@@ -65,14 +65,14 @@ namespace Kingdee.BOS.App.IntegrationService
         {
             DataTable dtEdi = new DataTable(mapTable);
             DataColumn dtCol = new DataColumn();
-            dtCol.DataType = Type.GetType("System.Int64");
+            dtCol.DataType = typeof(long);
             dtCol.ColumnName = "FID";
             dtEdi.Columns.Add(dtCol);
-            foreach (var val in fieldKeys)
+            foreach (var fieldKey in fieldKeys)
             {
                 dtCol = new DataColumn();
-                dtCol.DataType = Type.GetType("System.String");
-                dtCol.ColumnName = val;
+                dtCol.DataType = typeof(string);
+                dtCol.ColumnName = fieldKey;
                 dtEdi.Columns.Add(dtCol);
             }
             return dtEdi;
@@ -87,14 +87,14 @@ namespace Kingdee.BOS.App.IntegrationService
         {
             DataTable dt = new DataTable("T_BAS_BDMapEntry_L");
             DataColumn dtCol = new DataColumn();
-            dtCol.DataType = Type.GetType("System.Int64");
+            dtCol.DataType = typeof(long);
             dtCol.ColumnName = "FEntryID";
             dt.Columns.Add(dtCol);
-            foreach (var val in mlFieldKeys)
+            foreach (var fieldKey in mlFieldKeys)
             {
                 dtCol = new DataColumn();
-                dtCol.DataType = Type.GetType("System.String");
-                dtCol.ColumnName = val;
+                dtCol.DataType = typeof(string);
+                dtCol.ColumnName = fieldKey;
                 dt.Columns.Add(dtCol);
             }
             return dt;
@@ -761,7 +761,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <param name="ctx"></param>
         /// <param name="dObj">源系统的显示的方案</param>
         /// <returns></returns>
-        private IOperationResult SyncBisiData(Context ctx, DynamicObject dObj, string ExcuteType)
+        private IOperationResult SyncBusiData(Context ctx, DynamicObject dObj, string ExcuteType)
         {
             if (ExcuteType == "tbManualExcute")
             {
@@ -785,8 +785,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 task.BOSContext = ctx;
                 task.OriginatorId = ctx.UserId;
                 task.ExecutorType = typeof(IntegrationService);
-                var executorParam = string.Empty;
-                task.Title = ResManager.LoadKDString("执行", "0022882000006406", SubSystemType.INVENTORY) + formMetadata.Name + ResManager.LoadKDString("（方案编码：", "0022882000007905", SubSystemType.INVENTORY) + dObj["number"] + ResManager.LoadKDString("，方案名称：", "0022882000007906", SubSystemType.INVENTORY) + dObj["name"] + ")";//任务标识
+                    task.Title = ResManager.LoadKDString("执行", "0022882000006406", SubSystemType.INVENTORY) + formMetadata.Name + ResManager.LoadKDString("（方案编码：", "0022882000007905", SubSystemType.INVENTORY) + dObj["number"] + ResManager.LoadKDString("，方案名称：", "0022882000007906", SubSystemType.INVENTORY) + dObj["name"] + ")";//任务标识
                 var props = new Dictionary<string, object>();
                 props.Add("wiseObj", dObj);
                 task.Properties = props;//附着属性
@@ -821,7 +820,6 @@ namespace Kingdee.BOS.App.IntegrationService
             task.BOSContext = ctx;
             task.OriginatorId = ctx.UserId;
             task.ExecutorType = typeof(IntegrationService);
-            var executorParam = string.Empty;
             task.Title = ResManager.LoadKDString("执行基础资料同步计划", "0022882000007907", SubSystemType.INVENTORY);//任务标识
             var props = new Dictionary<string, object>();
             props.Add("syncPlan", dObj);
@@ -897,17 +895,17 @@ namespace Kingdee.BOS.App.IntegrationService
         }
         private bool BulkUpdateEntryId(Context ctx, DataTable dt, string tempTable)
         {
-            var table = string.Format("select FPKID, FENTRYID, FID from {0}", tempTable);
-            var entryTable = DBUtils.ExecuteDataSet(ctx, table).Tables[0];
+            var sql = string.Format("select FPKID, FENTRYID, FID from {0}", tempTable);
+            var entryTable = DBUtils.ExecuteDataSet(ctx, sql).Tables[0];
             var rowCount = entryTable.Rows.Count;
             if (rowCount == 0) return false;
             var entryIds = GetEntryIds(ctx, rowCount, "T_BAS_BDMapEntry");//主键字段
-            var mutiEntryIds = GetEntryIds(ctx, rowCount, "T_BAS_BDMapEntry_L");//主键字段，实际用来做多语id使用
+            var mulLangEntryIds = GetEntryIds(ctx, rowCount, "T_BAS_BDMapEntry_L");//主键字段，实际用来做多语id使用
             var rowIndex = 0;
             foreach (DataRowView rowView in entryTable.DefaultView)
             {
                 rowView["FENTRYID"] = entryIds[rowIndex];
-                rowView["FPKID"] = mutiEntryIds[rowIndex];
+                rowView["FPKID"] = mulLangEntryIds[rowIndex];
                 rowIndex++;
             }
             var param = new BatchSqlParam(tempTable, entryTable, "");
@@ -938,22 +936,22 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <returns></returns>
         public List<string> GetPKIds(Context ctx, IntegrationConnection integrationConnection, string tableName)
         {
-            List<string> pkItem = null;
+            List<string> pkFields = null;
             string strPkSql = string.Format("/*dialect*/SELECT K.COLUMN_NAME FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE K JOIN INFORMATION_SCHEMA.TABLE_CONSTRAINTS C ON C.CONSTRAINT_NAME = K.CONSTRAINT_NAME AND C.TABLE_NAME = K.TABLE_NAME WHERE K.TABLE_NAME='{0}' AND C.CONSTRAINT_TYPE = 'PRIMARY KEY'", EscapeSqlLiteral(tableName));
             var dbServer = IntegrationInitHelper.GetIntegrationDBServer(integrationConnection);
             using (IDataReader reader = dbServer.ExecuteReader(CommandType.Text, strPkSql))
             {
                 if (reader.Read())
                 {
-                    pkItem = new List<string>();
-                    pkItem.Add(reader[0].ToString());
+                    pkFields = new List<string>();
+                    pkFields.Add(reader[0].ToString());
                 }
                 while (reader.Read())
                 {
-                    pkItem.Add(reader[0].ToString());
+                    pkFields.Add(reader[0].ToString());
                 }
             }
-            return pkItem;
+            return pkFields;
         }
 
         /// <summary>
@@ -989,10 +987,8 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <returns></returns>
         public int ExecuteIntegration(Context ctx, IntegrationConnection integrationConnection, string strSql)
         {
-            var result = 0;
             var dbServer = IntegrationInitHelper.GetIntegrationDBServer(integrationConnection);
-            result = dbServer.ExecteNonQuery(CommandType.Text, strSql);
-            return result;
+            return dbServer.ExecteNonQuery(CommandType.Text, strSql);
         }
 
         /// <summary>
@@ -1051,10 +1047,8 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <returns></returns>
         public DataTable GetDataTable(Context ctx, IntegrationConnection integrationConnection, string strSql)
         {
-            DataTable result;
             var dbServer = IntegrationInitHelper.GetIntegrationDBServer(integrationConnection);
-            result = dbServer.ExecuteDataSet(CommandType.Text, strSql).Tables[0];
-            return result;
+            return dbServer.ExecuteDataSet(CommandType.Text, strSql).Tables[0];
         }
 
         /// <summary>
@@ -1220,7 +1214,7 @@ namespace Kingdee.BOS.App.IntegrationService
         private long[] GetEntryIds(Context ctx, int tempTableDataCount, string table)
         {
             var dbService = ServiceHelper.GetService<IDBService>();
-            var entryIds = dbService.GetSequenceInt64(ctx, (table), tempTableDataCount);
+            var entryIds = dbService.GetSequenceInt64(ctx, table, tempTableDataCount);
             return entryIds.ToArray();
         }
 
@@ -1291,12 +1285,12 @@ namespace Kingdee.BOS.App.IntegrationService
                 errBillIds.Add(info.BillPKID);
             }
             int errBillCnt = errBillIds.Count;//失败数量
-            int tolBillCnt = succBillCnt + errBillCnt;
+            int totalBillCnt = succBillCnt + errBillCnt;
 
             bizObj["ExcuteStatus"] = allResult.IsSuccess ? "0" : "1";//执行状态 0 成功 1 失败
             if (string.IsNullOrWhiteSpace(allResult.FormTitle))
             {
-                allResult.FormTitle = tolBillCnt == 0 ? ResManager.LoadKDString("没有查到需要同步的数据！", "0022882030028712", SubSystemType.INVENTORY) : string.Format(ResManager.LoadKDString("合计{0}张单据，失败{1}张单据，成功{2}张单据", "0022882030028386", SubSystemType.INVENTORY), tolBillCnt, errBillCnt, succBillCnt);
+                allResult.FormTitle = totalBillCnt == 0 ? ResManager.LoadKDString("没有查到需要同步的数据！", "0022882030028712", SubSystemType.INVENTORY) : string.Format(ResManager.LoadKDString("合计{0}张单据，失败{1}张单据，成功{2}张单据", "0022882030028386", SubSystemType.INVENTORY), totalBillCnt, errBillCnt, succBillCnt);
             }
             bizObj["ExcuteRemarks"] = allResult.FormTitle;//执行信息
             if (allResult.ValidationErrors.Count == 0 && allResult.OperateResult != null)
@@ -1361,7 +1355,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     var destFieldKey = fieldMapItem["DestFieldKey"] as string;
                     //源单分录字段不为空时,取对应目标单的字段
                     var destFieldInfo = integrationAssistant.GetField(fieldMapItem, businessInfo);
-                    if (((!(destFieldInfo == string.Empty)) == true))
+                    if (destFieldInfo != string.Empty)
                     {
                         var destFd = businessInfo.GetField(destFieldKey);
                         strFields.Add(destFieldInfo);
@@ -1389,8 +1383,7 @@ namespace Kingdee.BOS.App.IntegrationService
             long useOrgId = Convert.ToInt64((billMap["UseOrgId"] as DynamicObject)["Id"]);
             billMapProps.Connection = connId;
             billMapProps.UseOrgId = useOrgId;
-            result =  integrationAssistant.SynData(ctx, GetConnection(billMap), billMapProps, billMap);
-            return result;
+            return integrationAssistant.SynData(ctx, GetConnection(billMap), billMapProps, billMap);
         }
 
         /// <summary>
@@ -1479,14 +1472,14 @@ namespace Kingdee.BOS.App.IntegrationService
             SynBDPlan(ctx);
         }
 
-        private void SynBDMap(Context ctx, bool _doNotUpdateETime)
+        private void SynBDMap(Context ctx, bool doNotUpdateETime)
         {
-            Sync(ctx, "BAS_BDMap", "FExcuteCycle", "FEXECUTETIME", new BDMaper(), " AND FDBCONNECTION > 0 AND FFORBIDSTATUS = 'A' and FEXCUTECYCLE <>0 ", _doNotUpdateETime);
+            Sync(ctx, "BAS_BDMap", "FExcuteCycle", "FEXECUTETIME", new BDMaper(), " AND FDBCONNECTION > 0 AND FFORBIDSTATUS = 'A' and FEXCUTECYCLE <>0 ", doNotUpdateETime);
         }
 
-        private void SynBillMap(Context ctx, bool _doNotUpdateETime)
+        private void SynBillMap(Context ctx, bool doNotUpdateETime)
         {
-            Sync(ctx, "BAS_BsBillMap", "FExcuteCycle", "FEXCUTEDATE", new BillMaper(), $" AND FSTARTSTATUS = 'A' AND FOBJECTTYPEID in ('{"BAS_BsBillMap"}', '{"BAS_WiseBillMap"}') ", _doNotUpdateETime);
+            Sync(ctx, "BAS_BsBillMap", "FExcuteCycle", "FEXCUTEDATE", new BillMaper(), $" AND FSTARTSTATUS = 'A' AND FOBJECTTYPEID in ('{"BAS_BsBillMap"}', '{"BAS_WiseBillMap"}') ", doNotUpdateETime);
         }
 
         private void SynBDPlan(Context ctx)
@@ -1503,8 +1496,8 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <param name="excuteTimeField"></param>
         /// <param name="sync"></param>
         /// <param name="sqlWhere"></param>
-        /// <param name="_doNotUpdateETime"></param>
-        private void Sync(Context ctx, string formId, string cycleFieldKey, string excuteTimeField, ISync sync, string sqlWhere = "", bool _doNotUpdateETime = false)
+        /// <param name="doNotUpdateETime"></param>
+        private void Sync(Context ctx, string formId, string cycleFieldKey, string excuteTimeField, ISync sync, string sqlWhere = "", bool doNotUpdateETime = false)
         {
             var dbService = ServiceHelper.GetService<IDBService>();
             var metadataService = ServiceHelper.GetService<IMetaDataService>();
@@ -1538,7 +1531,7 @@ namespace Kingdee.BOS.App.IntegrationService
             var cycleInfo = metaCycle.BusinessInfo;
             viewService = ServiceHelper.GetService<IViewService>();
             var cycObjs = viewService.Load(ctx, cycleIds.ToArray(), cycleInfo.GetDynamicObjectType());
-            var cycObjsTemp = new Dictionary<string, DynamicObject>();//已执行对象 → 其同步周期
+            var executedCycles = new Dictionary<string, DynamicObject>();//已执行对象 → 其同步周期
             var cycObjsDic = new Dictionary<long, DynamicObject>();
             foreach (var cycleObj in cycObjs)
             {
@@ -1560,7 +1553,7 @@ namespace Kingdee.BOS.App.IntegrationService
                             continue;
                         }
                     }
-                    cycObjsTemp.Add(dObj["Id"].ToString(), cycleObj);
+                    executedCycles.Add(dObj["Id"].ToString(), cycleObj);
                     var syncer = sync.NewSync();
                     syncer.InitSyncInfo(ctx, dObj);
                     syncer.SyncData();
@@ -1578,13 +1571,13 @@ namespace Kingdee.BOS.App.IntegrationService
                     }
                 }
             }
-            if (_doNotUpdateETime)
+            if (doNotUpdateETime)
             {
                 return;
             }
             var updateBulk = PrepareDataTable(excuteTimeField);
             updateBulk.BeginLoadData();
-            foreach (var executedCycle in cycObjsTemp)
+            foreach (var executedCycle in executedCycles)
             {
                 var cycleObj = executedCycle.Value;
                 var exTime = Convert.ToDateTime(cycleObj["EXECUTETIME"]);
@@ -1607,8 +1600,8 @@ namespace Kingdee.BOS.App.IntegrationService
         /// </summary>
         /// <param name="ctx"></param>
         /// <param name="integrationAssistant"></param>
-        /// <param name="_doNotUpdateETime"></param>
-        private void SynDataBaseOnBillMap(Context ctx, IIntegrationAssistant integrationAssistant, bool _doNotUpdateETime)
+        /// <param name="doNotUpdateETime"></param>
+        private void SynDataBaseOnBillMap(Context ctx, IIntegrationAssistant integrationAssistant, bool doNotUpdateETime)
         {
             var dbService = ServiceHelper.GetService<IDBService>();
             var fIDs = new List<object>();
@@ -1624,7 +1617,7 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 return;
             }
-            FillMulObjs(ctx, fIDs, integrationAssistant, _doNotUpdateETime);
+            FillMulObjs(ctx, fIDs, integrationAssistant, doNotUpdateETime);
         }
 
         /// <summary>
@@ -1658,11 +1651,11 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 if (result == null)
                 {
-                    result = SyncBisiData(ctx, billMap, ExcuteType);
+                    result = SyncBusiData(ctx, billMap, ExcuteType);
                 }
                 else
                 {
-                    OperationResultExt.MergeResult(result, SyncBisiData(ctx, billMap, ExcuteType));
+                    OperationResultExt.MergeResult(result, SyncBusiData(ctx, billMap, ExcuteType));
                 }
             }
             return result;
@@ -1674,7 +1667,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <param name="ctx"></param>
         /// <param name="objs"></param>
         /// <param name="billDynamics"></param>
-        private IOperationResult FillMulObjs(Context ctx, List<object> objs, IIntegrationAssistant integrationAssistant, bool _doNotUpdateETime)
+        private IOperationResult FillMulObjs(Context ctx, List<object> objs, IIntegrationAssistant integrationAssistant, bool doNotUpdateETime)
         {
             var dbService = ServiceHelper.GetService<IDBService>();
             var metadataService = ServiceHelper.GetService<IMetaDataService>();
@@ -1685,7 +1678,7 @@ namespace Kingdee.BOS.App.IntegrationService
             var cycleIds = new List<object>();
             foreach (var billMap in billObjs)//找开始中的计划后读取执行周期
             {
-                var cycleId = (billMap["ExcuteCycle_Id"] as object).ToString();
+                var cycleId = billMap["ExcuteCycle_Id"].ToString();
                 cycleIds.Add(cycleId);
             }
 
@@ -1693,7 +1686,7 @@ namespace Kingdee.BOS.App.IntegrationService
             businessInfo = metaCycle.BusinessInfo;
             viewService = ServiceHelper.GetService<IViewService>();
             var cycObjs = viewService.Load(ctx, cycleIds.ToArray(), businessInfo.GetDynamicObjectType());
-            var cycObjsTemp = new Dictionary<string, DynamicObject>();//已执行对象 → 其同步周期
+            var executedCycles = new Dictionary<string, DynamicObject>();//已执行对象 → 其同步周期
 
             var cycObjsDic = new Dictionary<long, DynamicObject>();
             foreach (var cycleObj in cycObjs)
@@ -1718,7 +1711,7 @@ namespace Kingdee.BOS.App.IntegrationService
                             continue;
                         }
                     }
-                    cycObjsTemp.Add(billMap["Id"].ToString(), cycleObj);
+                    executedCycles.Add(billMap["Id"].ToString(), cycleObj);
                     //执行具体同步信息
                     var optResult = InitIntegrator(ctx, billMap, dbService, metadataService, integrationAssistant);
                     if (optResult != null)
@@ -1734,13 +1727,13 @@ namespace Kingdee.BOS.App.IntegrationService
                     }
                 }
             }
-            if (_doNotUpdateETime)
+            if (doNotUpdateETime)
             {
                 return result;
             }
             var updateBulk = PrepareDataTable("FEXCUTEDATE");
             updateBulk.BeginLoadData();
-            foreach (var executedCycle in cycObjsTemp)
+            foreach (var executedCycle in executedCycles)
             {
                 var cycleObj = executedCycle.Value;
                 var exTime = Convert.ToDateTime(cycleObj["EXECUTETIME"]);
@@ -1763,9 +1756,9 @@ namespace Kingdee.BOS.App.IntegrationService
         private DataTable PrepareDataTable(string excuteTimeField)
         {
             var tempEntityTable = new DataTable("TM_BAS_BDMAP");
-            var itemColumn = new DataColumn { DataType = Type.GetType("System.Int64"), ColumnName = "FID" };
+            var itemColumn = new DataColumn { DataType = typeof(long), ColumnName = "FID" };
             tempEntityTable.Columns.Add(itemColumn);
-            var dtColumn = new DataColumn { DataType = Type.GetType("System.DateTime"), ColumnName = excuteTimeField };
+            var dtColumn = new DataColumn { DataType = typeof(DateTime), ColumnName = excuteTimeField };
             tempEntityTable.Columns.Add(dtColumn);
             return tempEntityTable;
         }
@@ -1788,7 +1781,6 @@ namespace Kingdee.BOS.App.IntegrationService
             task.BOSContext = ctx;
             task.OriginatorId = ctx.UserId;
             task.ExecutorType = typeof(IntegrationService);
-            var executorParam = string.Empty;
             task.Title = string.Format(ResManager.LoadKDString("执行WISE同步方案({0})", "0022882000001789", SubSystemType.INVENTORY), String.Join(",", nameList));//任务标识
             var props = new Dictionary<string, object>();
             props.Add("wiseSolutionObjs", wiseSolutionObjs);
@@ -1904,7 +1896,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <returns></returns>
         public List<string> GetMappedBDIDs(Context ctx, long ConnectionId, List<string> bdIDs)
         {
-            return Kingdee.BOS.App.IntegrationService.IntegrationInitServer.IntegrationInitHelper.GetMappedBDIDs(ctx, ConnectionId, bdIDs);
+            return IntegrationInitHelper.GetMappedBDIDs(ctx, ConnectionId, bdIDs);
         }
 
         /// <summary>
