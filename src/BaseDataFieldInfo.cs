@@ -94,16 +94,15 @@ namespace Kingdee.BOS.App.IntegrationService
             // name.
             foreach (var fieldInfo in otherBDFieldInfo.RefBaseDataFieldList)
             {
-                var tempFieldInfo = new BaseDataFieldInfo(this._ctx);
-                tempFieldInfo.CopyOtherBDFieldInfo(fieldInfo);
-                tempFieldInfo.HasMap = fieldInfo.HasMap;
-                tempFieldInfo.SourceField = fieldInfo.SourceField;
-                tempFieldInfo.CurBaseDataField = fieldInfo.CurBaseDataField;
-                if (tempFieldInfo.CurBaseDataField != null && tempFieldInfo.CurBaseDataField.LookUpObject != null)
+                var copiedFieldInfo = new BaseDataFieldInfo(this._ctx);
+                copiedFieldInfo.CopyOtherBDFieldInfo(fieldInfo);
+                copiedFieldInfo.HasMap = fieldInfo.HasMap;
+                copiedFieldInfo.SourceField = fieldInfo.SourceField;
+                copiedFieldInfo.CurBaseDataField = fieldInfo.CurBaseDataField;
+                if (copiedFieldInfo.CurBaseDataField != null && copiedFieldInfo.CurBaseDataField.LookUpObject != null)
                 {
-                    string formId = tempFieldInfo.CurBaseDataField.LookUpObject.FormId;
-                    tempFieldInfo.BaseDataTableTempName = IntegrationInitHelper.GetTempTableName(_ctx, "2");
-                    this.RefBaseDataFieldList.Add(tempFieldInfo);
+                    copiedFieldInfo.BaseDataTableTempName = IntegrationInitHelper.GetTempTableName(_ctx, "2");
+                    this.RefBaseDataFieldList.Add(copiedFieldInfo);
                 }
             }
         }

@@ -58,14 +58,14 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <summary>
         /// 目标字段对应字段映射
         /// </summary>
-        /// <param name="typeStr"></param>
+        /// <param name="keyType"></param>
         /// <returns></returns>
-        public Dictionary<string, string> GetFieldMap(string typeStr)
+        public Dictionary<string, string> GetFieldMap(string keyType)
         {
             // Returns null, not an empty map, when no entry row used this key type, so callers
             // must check the result before reading it.
-            _fieldMapDic.TryGetValue(typeStr, out Dictionary<string, string> outValue);
-            return outValue;
+            _fieldMapDic.TryGetValue(keyType, out Dictionary<string, string> fieldMap);
+            return fieldMap;
         }
 
         /// <summary>
@@ -113,20 +113,20 @@ namespace Kingdee.BOS.App.IntegrationService
 
             foreach (var entry in entrys)
             {
-                var typeStr = entry["FKeyType"] as string;
+                var keyType = entry["FKeyType"] as string;
                 var sourceMapField = entry["FKeyField"] as string;
                 var targetMapField = entry["FMapField"] as string;
                 // Groups rows by FKeyType so each key type gets its own source-to-target field
                 // map; the inner Add throws if the same source field appears twice under one type.
-                if (!this._fieldMapDic.TryGetValue(typeStr, out Dictionary<string, string> outValue))
+                if (!this._fieldMapDic.TryGetValue(keyType, out Dictionary<string, string> fieldMap))
                 {
-                    outValue = new Dictionary<string, string>();
-                    this._fieldMapDic.Add(typeStr, outValue);
+                    fieldMap = new Dictionary<string, string>();
+                    this._fieldMapDic.Add(keyType, fieldMap);
                 }
-                outValue.Add(sourceMapField, targetMapField);
+                fieldMap.Add(sourceMapField, targetMapField);
                 // Type strings other than "0" to "4" still land in the field map but join none of
                 // the lists below.
-                switch (typeStr)
+                switch (keyType)
                 {
                     case SourcePkFieldType:
                         {
@@ -204,19 +204,19 @@ namespace Kingdee.BOS.App.IntegrationService
         /// </summary>
         public List<string> GetSourcePKFields(string entryId)
         {
-            if (!this._sourcePKFieldDic.TryGetValue(entryId, out List<string> outValue))
+            if (!this._sourcePKFieldDic.TryGetValue(entryId, out List<string> pkFields))
             {
-                outValue = new List<string>();
+                pkFields = new List<string>();
             }
-            return outValue;
+            return pkFields;
         }
         public Dictionary<string, string> GetSourceFKFields(string entryId)
         {
-            if (!this._sourceFKFieldDic.TryGetValue(entryId, out Dictionary<string, string> outValue))
+            if (!this._sourceFKFieldDic.TryGetValue(entryId, out Dictionary<string, string> fkFields))
             {
-                outValue = new Dictionary<string, string>();
+                fkFields = new Dictionary<string, string>();
             }
-            return outValue;
+            return fkFields;
         }
     }
 }
