@@ -465,7 +465,7 @@ namespace Kingdee.BOS.App.IntegrationService
             string tableName = lk.TableName;
             // A new temp-style name is used as the alias for the physical base data table within
             // this nesting level.
-            string mapTable2 = IntegrationInitHelper.GetTempTableName(_ctx, "I");
+            string lookupTableAlias = IntegrationInitHelper.GetTempTableName(_ctx, "I");
             basedataInfo.BaseDataMapTable = mapTable;
             IntegrationInitHelper.GetFieldMap(_ctx, mapTable, "1");
             Dictionary<string, string> mapDic2 = IntegrationInitHelper.GetFieldMap(_ctx, mapTable, "2");
@@ -530,20 +530,20 @@ namespace Kingdee.BOS.App.IntegrationService
                         {
                             // Multi-language conditions begin with "and" because they are appended
                             // straight after the _L join's own on-clause.
-                            whereLangIds.Add(string.Format(" and {0}.{1} = {2}_L.{3} ", basedataInfo.BaseDataTableTempName, parentFieldTag, mapTable2, langFd.FieldName));
+                            whereLangIds.Add(string.Format(" and {0}.{1} = {2}_L.{3} ", basedataInfo.BaseDataTableTempName, parentFieldTag, lookupTableAlias, langFd.FieldName));
                         }
                         else
                         {
-                            whereIds.Add(string.Format(" {0}.{1} = {2}.{3} ", basedataInfo.BaseDataTableTempName, parentFieldTag, mapTable2, langFd.FieldName));
+                            whereIds.Add(string.Format(" {0}.{1} = {2}.{3} ", basedataInfo.BaseDataTableTempName, parentFieldTag, lookupTableAlias, langFd.FieldName));
                         }
                     }
                     if (isChild)
                     {
                         // For a nested item, the physical table row must also match the parent
                         // table's primary key.
-                        whereIds.Add(string.Format(" {0}.{1} = {2}.{1} ", tmpTableName, lk.PkFieldName, mapTable2));
+                        whereIds.Add(string.Format(" {0}.{1} = {2}.{1} ", tmpTableName, lk.PkFieldName, lookupTableAlias));
                         
-                        bdJoinOn.Add(string.Format(" inner join {0} {1} on {4} ", tableName, mapTable2, tmpTableName
+                        bdJoinOn.Add(string.Format(" inner join {0} {1} on {4} ", tableName, lookupTableAlias, tmpTableName
                             , lk.PkFieldName, string.Join(" and ", whereIds)));
                     }
                     else
@@ -555,13 +555,13 @@ namespace Kingdee.BOS.App.IntegrationService
                             allFields.Add(keyFieldRandom);
                             if (whereIds.Count > 0)
                             {
-                                bdInnerJoinOn.Add(string.Format(" {0}.{1} as {2}", mapTable2, lk.PkFieldName, keyFieldRandom));
+                                bdInnerJoinOn.Add(string.Format(" {0}.{1} as {2}", lookupTableAlias, lk.PkFieldName, keyFieldRandom));
                                 bdJoinOn.Add(string.Format(" inner join {0} {1} on {2} "
-                                    , tableName, mapTable2, string.Join(" and ", whereIds)));
+                                    , tableName, lookupTableAlias, string.Join(" and ", whereIds)));
                             }
                             else if(whereLangIds.Count > 0)
                             {
-                                bdInnerJoinOn.Add(string.Format(" {0}_L.{1} as {2}", mapTable2, lk.PkFieldName, keyFieldRandom));
+                                bdInnerJoinOn.Add(string.Format(" {0}_L.{1} as {2}", lookupTableAlias, lk.PkFieldName, keyFieldRandom));
                             }
                             whereSql.Add(string.Format(" {0}.{1} = {2}.{3} "
                                 , basedataInfo.BaseDataTableTempName, keyFieldRandom
@@ -573,11 +573,11 @@ namespace Kingdee.BOS.App.IntegrationService
                         {
                             // With plain conditions present, the _L table is tied to the physical
                             // alias by primary key and filtered to the default locale.
-                            bdJoinOn.Add(string.Format(" inner join {0}_L {1}_L on {1}.{2} = {1}_L.{2} and {1}_L.FLOCALEID = {4} {3} ", tableName, mapTable2, lk.PkFieldName, string.Join(" ",whereLangIds), this._ctx.DefaultLocale.LCID));
+                            bdJoinOn.Add(string.Format(" inner join {0}_L {1}_L on {1}.{2} = {1}_L.{2} and {1}_L.FLOCALEID = {4} {3} ", tableName, lookupTableAlias, lk.PkFieldName, string.Join(" ",whereLangIds), this._ctx.DefaultLocale.LCID));
                         }
                         else
                         {
-                            bdJoinOn.Add(string.Format(" inner join {0}_L {1}_L on {1}_L.FLOCALEID = {3} {2} ", tableName, mapTable2, string.Join(" ", whereLangIds), this._ctx.DefaultLocale.LCID));
+                            bdJoinOn.Add(string.Format(" inner join {0}_L {1}_L on {1}_L.FLOCALEID = {3} {2} ", tableName, lookupTableAlias, string.Join(" ", whereLangIds), this._ctx.DefaultLocale.LCID));
                         }
                     }
                 }
@@ -591,7 +591,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     bdJoinOn, tempJoinOn,
                     item, basedataInfo, mapTable/*这个给下级提供 source 临时表，因为source的映射是在基础资料的，引用的基础资料还不知道这个映射*/,
                     rootTempTable, tempTable,
-                    allFields, true, basedataInfo.BaseDataTableTempName, true, needPhysicalTable, mapTable2
+                    allFields, true, basedataInfo.BaseDataTableTempName, true, needPhysicalTable, lookupTableAlias
                     ));
 
             }
@@ -618,10 +618,10 @@ namespace Kingdee.BOS.App.IntegrationService
             //已经存在于目标的数据
             sqls.Add(RecordExistsRecords());
             // An empty string means there is no in-target set, and it is left out of the union.
-            string intargetSql = RecordExistsInTarget();
-            if (intargetSql != string.Empty)
+            string inTargetSql = RecordExistsInTarget();
+            if (inTargetSql != string.Empty)
             {
-                sqls.Add(intargetSql);
+                sqls.Add(inTargetSql);
             }
             //未匹配到的记录
             string notSql = RecordNoteMarchedRecords();
@@ -641,7 +641,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <returns></returns>
         private string RecordExistsRecords()
         {
-            List<string> recordExitsMarchedSql = new List<string>();
+            List<string> matchConditions = new List<string>();
             List<string> selectFieldSqls = new List<string>();
             string tempField;
             foreach (string key in _rootEntryInfo.SourceBillPKFields)
@@ -649,7 +649,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 tempField = _rootEntryInfo.SourceTempPKFieldMap[key];
                 selectFieldSqls.Add(tempField);
                 string sourceField = _sourceFieldDic[key];//源唯一标识
-                recordExitsMarchedSql.Add(string.Format("{0}.{1} = {2}.{3}", _rootEntryInfo.TempTable, tempField, _mapTable, sourceField));
+                matchConditions.Add(string.Format("{0}.{1} = {2}.{3}", _rootEntryInfo.TempTable, tempField, _mapTable, sourceField));
             }
             List<string> joinSqls = new List<string>();
             //找到基础资料映射的表
@@ -661,14 +661,14 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 selectFieldSqls.Add(string.Join(",", key.KeyFieldMaps.Values));
                 FindInChildDBInfo(joinSqls
-                    , recordExitsMarchedSql, key, null, _mapTable, key.BaseDataTableTempName, _rootEntryInfo.TempTable, new HashSet<string>(), false, "", false, false);
+                    , matchConditions, key, null, _mapTable, key.BaseDataTableTempName, _rootEntryInfo.TempTable, new HashSet<string>(), false, "", false, false);
             }
             // A temp row is reported as already synchronised when a mapping row exists for all of
             // its source key values.
             return string.Format(" select {3}, {4} from {0} where EXISTS ( select 1 from {1} where {2})",
                 _rootEntryInfo.TempTable,//找到临时表中存在的记录
                  string.Join(" ", joinSqls),//找到映射表&& 保存目标PK
-                 string.Join(" and ", recordExitsMarchedSql),//判断第一张临时表是标记表，各列关联就好了
+                 string.Join(" and ", matchConditions),//判断第一张临时表是标记表，各列关联就好了
 
                  string.Join(", ", selectFieldSqls),//展现出源唯一标识  // 存储原始错误的PK
                  string.Format(selectFieldTemplate, "", "", "", "''", ResManager.LoadKDString("该数据已经做了同步，若需要调整建议删除数据后再同步！", "0022882000007899", SubSystemType.SL))

@@ -254,13 +254,13 @@ namespace Kingdee.BOS.App.IntegrationService
             // The temp table is joined to the target table on the target bill key fields. With no
             // such fields the on clause would be empty.
             string destCollBillPkFields = "";
-            foreach (var tmpkField in _ediMapServer.TargetBillPKFields)
+            foreach (var targetPKField in _ediMapServer.TargetBillPKFields)
             {
                 if (!string.IsNullOrWhiteSpace(destCollBillPkFields))
                 {
                     destCollBillPkFields += " and ";
                 }
-                destCollBillPkFields += string.Format(" {0}.{1} = {2}.{1} ", _rootEntryInfo.TempTable, tmpkField, _rootEntryInfo.TargetTable);
+                destCollBillPkFields += string.Format(" {0}.{1} = {2}.{1} ", _rootEntryInfo.TempTable, targetPKField, _rootEntryInfo.TargetTable);
             }
 
             rootTable += string.Format(" inner join {0} on {1}", _rootEntryInfo.TempTable, destCollBillPkFields);

@@ -356,16 +356,16 @@ namespace Kingdee.BOS.App.IntegrationService
                 string entityKey = entity.Key;
                 // An entity without a source table of its own has no table name here.
                 tableEntity.TryGetValue(entityKey, out string tblName);
-                DynamicObject dbentity = entitys.DynamicCollectionItemPropertyType.CreateInstance() as DynamicObject;
+                DynamicObject statusEntry = entitys.DynamicCollectionItemPropertyType.CreateInstance() as DynamicObject;
                 string pkfieldName = helper.GetPKFieldName(entity);
                 DynamicObject billDObj = null;
                 if (dctPks.TryGetValue(entityKey, out Dictionary<string, DynamicObject> errDPks) &&
                     errDPks.TryGetValue(validationErrorInfo.BillPKID, out billDObj))
                 {
-                    dbentity["SourceId"] = billDObj[pkfieldName];
+                    statusEntry["SourceId"] = billDObj[pkfieldName];
                 }
-                dbentity["Name"] = validationErrorInfo.Title;
-                dbentity["Status"] = "0";
+                statusEntry["Name"] = validationErrorInfo.Title;
+                statusEntry["Status"] = "0";
                 string message;
                 // The detailed message is used only when the failing field has a source column
                 // mapping. Otherwise the message reports that the field has no mapping
@@ -389,8 +389,8 @@ namespace Kingdee.BOS.App.IntegrationService
                         "\"" + field.Name + "\"",
                         validationErrorInfo.Message);
                 }
-                dbentity["Message"] = message;
-                entitys.Add(dbentity);
+                statusEntry["Message"] = message;
+                entitys.Add(statusEntry);
                 OperateResult failedResult = new OperateResult();
                 failedResult.Message = message;
                 failedResult.Name = validationErrorInfo.Title;

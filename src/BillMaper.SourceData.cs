@@ -259,7 +259,7 @@ namespace Kingdee.BOS.App.IntegrationService
             #region 处理外键
             if (parentEntryInfo != null)
             {
-                Dictionary<string, string> sourceKDic = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, string> sourceFKDic = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
                 #region 获取外键随机名称
                 foreach (var key in entryInfo.SourceFKFields.Keys)
@@ -269,13 +269,13 @@ namespace Kingdee.BOS.App.IntegrationService
                     // The foreign key maps to a parent source key name; parentSourcePKDic is the
                     // parent's source-key to random-name map, so a key missing from it throws
                     // KeyNotFoundException.
-                    string pkey = entryInfo.SourceFKFields[key];
-                    string sqlPkFieldName = parentSourcePKDic[pkey];
+                    string parentPKField = entryInfo.SourceFKFields[key];
+                    string sqlPkFieldName = parentSourcePKDic[parentPKField];
 
                     // The replacement map is keyed by this entity's random foreign-key column and
                     // points at the parent's random primary-key column, linking child rows to
                     // parent rows in the temp tables.
-                    sourceKDic.Add(sqlFieldName, sqlPkFieldName);
+                    sourceFKDic.Add(sqlFieldName, sqlPkFieldName);
 
                     entryInfo.DestAllFields.Add(sqlFieldName);
 
@@ -295,7 +295,7 @@ namespace Kingdee.BOS.App.IntegrationService
 
                 // From here SourceFKFields holds random column names instead of source field
                 // names, so this method must run only once per entity.
-                entryInfo.SourceFKFields = sourceKDic;
+                entryInfo.SourceFKFields = sourceFKDic;
                 #endregion
             }
             #endregion

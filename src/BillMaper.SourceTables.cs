@@ -256,9 +256,9 @@ namespace Kingdee.BOS.App.IntegrationService
             DBUtils.Execute(_ctx, string.Format("create table {0} (FID int)", entryInfo.IDTempTable));
             entryInfo.CurTableType = TableType.MainTable;
             Dictionary<string, BaseDataField> sourceCheckBdFieldDic = new Dictionary<string, BaseDataField>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, DynamicObject> entryMapCheckBdFieldDic = new Dictionary<string, DynamicObject>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, DynamicObject> sourceEntryMapCheckBdFieldDic = new Dictionary<string, DynamicObject>(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, BaseDataField> destCheckBdFieldDic = new Dictionary<string, BaseDataField>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, DynamicObject> entryMapCheckBdFieldDic2 = new Dictionary<string, DynamicObject>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, DynamicObject> destEntryMapCheckBdFieldDic = new Dictionary<string, DynamicObject>(StringComparer.OrdinalIgnoreCase);
 
             Dictionary<string, TableInfo> tableInfoDic = new Dictionary<string, TableInfo>();
             TableInfo multiLangTextTableInfo = null;
@@ -283,10 +283,10 @@ namespace Kingdee.BOS.App.IntegrationService
                     if (!sourceCheckBdFieldDic.ContainsKey(sourceFieldKey))
                     {
                         sourceCheckBdFieldDic.Add(sourceFieldKey, destField as BaseDataField);
-                        entryMapCheckBdFieldDic.Add(sourceFieldKey, curFieldMap);
+                        sourceEntryMapCheckBdFieldDic.Add(sourceFieldKey, curFieldMap);
 
                         destCheckBdFieldDic.Add(destFieldKey, destField as BaseDataField);
-                        entryMapCheckBdFieldDic2.Add(destFieldKey, curFieldMap);
+                        destEntryMapCheckBdFieldDic.Add(destFieldKey, curFieldMap);
                         dicDestKeySourceKeyField.Add(destFieldKey, sourceFieldKey);
                     }
                 }
@@ -451,23 +451,23 @@ namespace Kingdee.BOS.App.IntegrationService
             }
             entryInfo.SourceViewFields = _ediMapServer.SourceViewFields;
 
-            HashSet<string> mkeys = new HashSet<string>();
+            HashSet<string> destPKBaseDataKeys = new HashSet<string>();
             // Target PK fields that are base data must resolve, so mustMap is true and a missing
             // mapping throws. The other PK fields are compared directly.
-            foreach (string destPField in _ediMapServer.TargetBillPKFields)
+            foreach (string destPKField in _ediMapServer.TargetBillPKFields)
             {
                 BaseDataField destBaseDataField;
-                if (!destCheckBdFieldDic.TryGetValue(destPField, out destBaseDataField))
+                if (!destCheckBdFieldDic.TryGetValue(destPKField, out destBaseDataField))
                 {
-                    entryInfo.TargetBillPKFields.Add(destPField);
+                    entryInfo.TargetBillPKFields.Add(destPKField);
                     continue;
                 }
                 string sourceField = null;
-                mkeys.Add(destBaseDataField.Key);
+                destPKBaseDataKeys.Add(destBaseDataField.Key);
                 // This lookup always succeeds, because every key in destCheckBdFieldDic was also
                 // added here.
-                sourceField = dicDestKeySourceKeyField[destPField];
-                FillBaseDataFields(destBaseDataField as BaseDataField, entryInfo, entryMapCheckBdFieldDic2[destPField], sourceField, entryInfo.DestBillPKBaseDataFields, true);
+                sourceField = dicDestKeySourceKeyField[destPKField];
+                FillBaseDataFields(destBaseDataField as BaseDataField, entryInfo, destEntryMapCheckBdFieldDic[destPKField], sourceField, entryInfo.DestBillPKBaseDataFields, true);
             }
             foreach (string sourceBillPKField in _ediMapServer.SourceBillPKFields)
             {
@@ -477,10 +477,10 @@ namespace Kingdee.BOS.App.IntegrationService
                     entryInfo.SourceBillPKFields.Add(sourceBillPKField);
                     continue;
                 }
-                DynamicObject curFieldMap = entryMapCheckBdFieldDic[sourceBillPKField];
+                DynamicObject curFieldMap = sourceEntryMapCheckBdFieldDic[sourceBillPKField];
                 // A source PK whose base data field was already handled as a target PK is skipped,
                 // so it is not resolved twice.
-                if (mkeys.Contains(srcBaseDataField.Key))
+                if (destPKBaseDataKeys.Contains(srcBaseDataField.Key))
                 {
                     continue;
                 }

@@ -469,13 +469,13 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 // Rows with no source or target entity are skipped, so a partially filled mapping
                 // row never becomes an entry.
-                string sourceEntity = item["TargetEntity"] as string;
+                string targetEntity = item["TargetEntity"] as string;
                 string sourceBill = item["SourceBill"] as string;
-                if (string.IsNullOrWhiteSpace(sourceBill) || string.IsNullOrWhiteSpace(sourceEntity))
+                if (string.IsNullOrWhiteSpace(sourceBill) || string.IsNullOrWhiteSpace(targetEntity))
                 {
                     continue;
                 }
-                var entity = this._billBusinessInfo.GetEntity(sourceEntity);
+                var entity = this._billBusinessInfo.GetEntity(targetEntity);
                 // 构造体
                 if (entity is HeadEntity)
                 {
@@ -488,17 +488,17 @@ namespace Kingdee.BOS.App.IntegrationService
                 else if (entity is SubEntryEntity)
                 {
                     // 子单据体
-                    var sEntity = entity as SubEntryEntity;
+                    var subEntryEntity = entity as SubEntryEntity;
                     var subEntryInfo = new EntryInfo();
                     subEntryInfo.CurEntry = entity;
                     FillEntryInfo(item, subEntryInfo);
                     List<EntryInfo> entries;
                     // Sub-entries are grouped by parent key first, because their parent entry may
                     // appear later in the mapping rows than they do.
-                    if (!parentEntryInfos.TryGetValue(sEntity.ParentEntityKey, out entries))
+                    if (!parentEntryInfos.TryGetValue(subEntryEntity.ParentEntityKey, out entries))
                     {
                         entries = new List<EntryInfo>();
-                        parentEntryInfos.Add(sEntity.ParentEntityKey, entries);
+                        parentEntryInfos.Add(subEntryEntity.ParentEntityKey, entries);
                     }
                     entries.Add(subEntryInfo);
                 }
