@@ -469,14 +469,14 @@ namespace Kingdee.BOS.App.IntegrationService
                 Field destField = _businessInfo.GetField(destKey);
                 string destFieldName = destField == null ? destKey : destField.FieldName;
                 string srcFieldName = string.Format("{0}.{1}", _TempTable, rootKey);
-                string destFieldName1 = string.Format("{0}.{1}", rootTable, destFieldName);
+                string destFieldWithTable = string.Format("{0}.{1}", rootTable, destFieldName);
                 destFieldWithTableName.Add(string.Format("{0}.{1}", IntegrationInitHelper.GetTable(destField), destFieldName));
                 _allFields.Add(destFieldName);
                 // Multilingual fields live in the _L table. A non-empty destFieldWithoutAlias
                 // later switches the platform query to join that table for the default locale.
                 if (destField is MultiLangTextField)
                 {
-                    destFieldWithoutAlias.Add(string.Format("{0}, {1}", srcFieldName, destFieldName1));
+                    destFieldWithoutAlias.Add(string.Format("{0}, {1}", srcFieldName, destFieldWithTable));
                 }
             }
             foreach (string destBillPKField in _ediMapServer.TargetBillPKFields)

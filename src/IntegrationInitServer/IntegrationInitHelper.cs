@@ -52,11 +52,11 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             {
                 return mappedBDIDs;
             }
-            var Parameters = new List<SqlParam>();
-            Parameters.Add(new SqlParam("@FCONNECTID", KDDbType.Int64, ConnectionId));
+            var parameters = new List<SqlParam>();
+            parameters.Add(new SqlParam("@FCONNECTID", KDDbType.Int64, ConnectionId));
             // The ids are deduplicated before they are passed as a table-valued parameter.
-            Parameters.Add(new SqlParam("@IDS", KDDbType.udt_varchartable, bdIDs.Distinct().ToArray()));
-            using (var reader = DBUtils.ExecuteReader(ctx, EDIEXISTSSQL, Parameters))
+            parameters.Add(new SqlParam("@IDS", KDDbType.udt_varchartable, bdIDs.Distinct().ToArray()));
+            using (var reader = DBUtils.ExecuteReader(ctx, EDIEXISTSSQL, parameters))
             {
                 while (reader.Read())
                 {
@@ -199,7 +199,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
 
         public static IIntergationDBServer GetIntegrationDBServer(DynamicObject connectDObj)
         {
-            var DBType = connectDObj["DBType"] as string;
+            var dbType = connectDObj["DBType"] as string;
 
             var initArgs = new DBInitArgs();
             initArgs.Ip = connectDObj["ConnectionIP"] as string;
@@ -217,7 +217,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 initArgs.Password = DoProclaimText(initArgs.Password);
             }
 
-            IIntergationDBServer dbServer = DBServerFactory.GetDBServerInstance(DBType);
+            IIntergationDBServer dbServer = DBServerFactory.GetDBServerInstance(dbType);
             dbServer.InitDBServer(initArgs);
             return dbServer;
         }
@@ -267,7 +267,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
 
         public static IIntergationDBServer GetIntegrationDBServer(Kingdee.BOS.BusinessEntity.Integration.IntegrationConnection integrationConnection)
         {
-            var DBType = integrationConnection.DBType;
+            var dbType = integrationConnection.DBType;
 
             var initArgs = new DBInitArgs();
             initArgs.Ip = integrationConnection.Ip;
@@ -283,7 +283,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 initArgs.Password = DoProclaimText(initArgs.Password);
             }
 
-            IIntergationDBServer dbServer = DBServerFactory.GetDBServerInstance(DBType);
+            IIntergationDBServer dbServer = DBServerFactory.GetDBServerInstance(dbType);
             dbServer.InitDBServer(initArgs);
             return dbServer;
         }
@@ -306,7 +306,6 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             var initializedBDFlexStrategyTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
             var metaDataService = ServiceHelper.GetService<IMetaDataService>();
-            var dbService = ServiceHelper.GetService<IDBService>();
             var table = DBUtils.ExecuteDataSet(ctx, sql, parameters).Tables[0];
             foreach (DataRow row in table.Rows)
             {
@@ -319,7 +318,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 var fBase = row["FBase"].ToString();
                 var fsourceid = row["FSOURCEID"].ToString();
                 var fdestid = row["FDESTID"].ToString();
-                var fuserOrgId = Convert.ToInt64(row["FUSEORGID"]);
+                var fuseOrgId = Convert.ToInt64(row["FUSEORGID"]);
                 // The strategy type is looked up once for each base-data form and cached for this
                 // call, without regard to case.
                 if (!initializedBDFlexStrategyTypes.TryGetValue(fBase, out var strategyType))
@@ -333,7 +332,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 // organisation. Other types are taken from every organisation.
                 if (BaseDataField.CheckOrgSeprStrategyType(strategyType))
                 {
-                    if (fuserOrgId != useOrgId)
+                    if (fuseOrgId != useOrgId)
                     {
                         continue;
                     }
@@ -377,7 +376,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
 
         private static string GetEDITableForCheckFromCache(Context ctx, EDIMapTableInfo ediMapTableInfo)
         {
-            var Formid = ediMapTableInfo.Formid;
+            var formId = ediMapTableInfo.Formid;
             bool hasEDITableReload = false;
             // The table map is cached per database, keyed by connection id and then by form id, to
             // a table name. A cache miss here forces one reload from the database before the
@@ -387,7 +386,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             string value = string.Empty;
             // The out value is set only when every lookup succeeds, so it is read only on the
             // paths below that look it up again.
-            if (dic == null || !dic.TryGetValue(ediMapTableInfo.ConnectId, out mapTableDic) || !mapTableDic.TryGetValue(Formid, out value))
+            if (dic == null || !dic.TryGetValue(ediMapTableInfo.ConnectId, out mapTableDic) || !mapTableDic.TryGetValue(formId, out value))
             {
                 dic = GetEDITable(ctx);
                 hasEDITableReload = true;
@@ -400,19 +399,19 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 {
                     return string.Empty;
                 }
-                if (!mapTableDic.TryGetValue(Formid, out value))
+                if (!mapTableDic.TryGetValue(formId, out value))
                 {
                     return string.Empty;
                 }
                 return value;
             }
-            if (!dic.TryGetValue(ediMapTableInfo.ConnectId, out mapTableDic) || !mapTableDic.TryGetValue(Formid, out value))
+            if (!dic.TryGetValue(ediMapTableInfo.ConnectId, out mapTableDic) || !mapTableDic.TryGetValue(formId, out value))
             {
                 //没找到，但如果已经重读过那就没找到就是没找到了
                 if (!hasEDITableReload)
                 {
                     dic = GetEDITable(ctx);
-                    if (!dic.TryGetValue(ediMapTableInfo.ConnectId, out mapTableDic) || !mapTableDic.TryGetValue(Formid, out value))
+                    if (!dic.TryGetValue(ediMapTableInfo.ConnectId, out mapTableDic) || !mapTableDic.TryGetValue(formId, out value))
                     {
                         value = "";
                     }
@@ -573,7 +572,7 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
             return table;
         }
 
-        private static Dictionary<string, string> ReflashFieldMapCache(Context ctx, string mapTable, string fieldType)
+        private static Dictionary<string, string> RefreshFieldMapCache(Context ctx, string mapTable, string fieldType)
         {
             var cacheKey = string.Format("EDIFieldMap_{0}_{1}", mapTable, fieldType);
             var fieldMapDic = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -625,10 +624,8 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
         /// <returns></returns>
         public static Dictionary<string, string> GetFieldMap(Context ctx, string mapTable, string fieldType)
         {
-            var cacheKey = string.Format("EDIFieldMap_{0}_{1}", mapTable, fieldType);
-            var dic = CacheUtil.GetCache(ctx.DBId, GetRegion(), cacheKey) as Dictionary<string, string>;
             // The result is always freshly loaded from the database and written back to the cache.
-            return ReflashFieldMapCache(ctx, mapTable, fieldType);
+            return RefreshFieldMapCache(ctx, mapTable, fieldType);
         }
 
         /// <summary>
@@ -875,8 +872,8 @@ namespace Kingdee.BOS.App.IntegrationService.IntegrationInitServer
                 DBUtils.BulkInserts(ctx, dt);
             }
             // Both caches are reloaded from the database so that later calls see the new columns.
-            ReflashFieldMapCache(ctx, mapTable, "1");
-            ReflashFieldMapCache(ctx, mapTable, "2");
+            RefreshFieldMapCache(ctx, mapTable, "1");
+            RefreshFieldMapCache(ctx, mapTable, "2");
         }
 
         /// <summary>
