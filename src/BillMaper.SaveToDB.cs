@@ -354,8 +354,6 @@ namespace Kingdee.BOS.App.IntegrationService
                 // An error not tied to a field belongs to the bill head.
                 Entity entity = field == null ? _billMapBusiness.RootTable.Entity : field.Entity;
                 string entityKey = entity.Key;
-                // An entity without a source table of its own has no table name here.
-                tableEntity.TryGetValue(entityKey, out string tblName);
                 DynamicObject statusEntry = entitys.DynamicCollectionItemPropertyType.CreateInstance() as DynamicObject;
                 string pkfieldName = helper.GetPKFieldName(entity);
                 DynamicObject billDObj = null;
@@ -536,8 +534,7 @@ namespace Kingdee.BOS.App.IntegrationService
             // 初始化IBillView
             FormMetadata meta = BillFormMetadata;
             Kingdee.BOS.Core.Metadata.FormElement.Form billPageId = meta.BusinessInfo.GetForm();
-            BillOpenParameter openParam = new BillOpenParameter(billPageId.Id, meta.GetLayoutInfo().Id);
-            openParam = new BillOpenParameter(billPageId.Id, string.Empty);
+            BillOpenParameter openParam = new BillOpenParameter(billPageId.Id, string.Empty);
             openParam.Context = ctx;
             openParam.ServiceName = billPageId.FormServiceName;
             openParam.PageId = Guid.NewGuid().ToString();

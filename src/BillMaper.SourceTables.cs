@@ -462,12 +462,11 @@ namespace Kingdee.BOS.App.IntegrationService
                     entryInfo.TargetBillPKFields.Add(destPKField);
                     continue;
                 }
-                string sourceField = null;
                 destPKBaseDataKeys.Add(destBaseDataField.Key);
                 // This lookup always succeeds, because every key in destCheckBdFieldDic was also
                 // added here.
-                sourceField = dicDestKeySourceKeyField[destPKField];
-                FillBaseDataFields(destBaseDataField as BaseDataField, entryInfo, destEntryMapCheckBdFieldDic[destPKField], sourceField, entryInfo.DestBillPKBaseDataFields, true);
+                string sourceField = dicDestKeySourceKeyField[destPKField];
+                FillBaseDataFields(destBaseDataField, entryInfo, destEntryMapCheckBdFieldDic[destPKField], sourceField, entryInfo.DestBillPKBaseDataFields, true);
             }
             foreach (string sourceBillPKField in _ediMapServer.SourceBillPKFields)
             {
@@ -485,7 +484,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     continue;
                 }
 
-                FillBaseDataFields(srcBaseDataField as BaseDataField, entryInfo, curFieldMap, sourceBillPKField, entryInfo.SourceBillPKBaseDataFields, true);
+                FillBaseDataFields(srcBaseDataField, entryInfo, curFieldMap, sourceBillPKField, entryInfo.SourceBillPKBaseDataFields, true);
             }
         }
 

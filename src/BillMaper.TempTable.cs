@@ -417,8 +417,6 @@ namespace Kingdee.BOS.App.IntegrationService
                 col.Add(column.ColumnName);
             }
 
-            string commenSql = string.Format(_insertTempTableTemplate, tbInfo.TempTable, string.Join(",", col),
-                string.Join(",@", col));
             try
             {
                 DBUtils.BulkInserts(_ctx, sourceTable);

@@ -569,7 +569,6 @@ namespace Kingdee.BOS.App.IntegrationService
             // 这里注意要顺带保存好源字段，下边处理基础资料会用到
             tableInfo.NeededAddColumns.Add(string.Format(" ALTER TABLE {0} alter column {1} int null ", tableInfo.TempTable, flexValueField.FieldName));
             flexFieldInfo.SourceField = sourceFieldKey;
-            string tableName = flexValueField.RelateFlexBusinessInfo.RootTable.Entity.TableName;
             flexFieldInfo.TableTempName = IntegrationInitHelper.GetTempTableName(this._ctx, "D");
             flexFieldInfo.HasMap = false;
             tableInfo.FlexValueList.Add(flexFieldInfo);
@@ -594,7 +593,7 @@ namespace Kingdee.BOS.App.IntegrationService
             var sourceFieldDic = IntegrationInitHelper.GetFieldMap(this._ctx, ediFlexTable, "2");
             List<SqlParam> @params = new List<SqlParam>();
             string baseSourceTable4FlexValue = flexValueField.BDFlexType.FormId;
-            @params.Add(new SqlParam("@FBase", KDDbType.AnsiString, (Object)flexValueField.BDFlexType.FormId)); 
+            @params.Add(new SqlParam("@FBase", KDDbType.AnsiString, flexValueField.BDFlexType.FormId)); 
             @params.Add(new SqlParam("@FDBCONNECTION", KDDbType.Int64, this._connectId)); 
             using (IDataReader reader = DBUtils.ExecuteReader(_ctx, "select T0.FBDTYPE, T1.FKEYTYPE, T1.FKEYFIELD, T0.FSOURCEBD, T0.FSTARTSTATUS from T_BAS_BILLEDIMAP T0 inner join T_BAS_BILLKEYFIELDEDIMAP T1 on T0.FID = T1.FID where T0.FFORMID = @FBase and T0.FCONNECTID = @FDBCONNECTION", @params))
             {
