@@ -287,7 +287,6 @@ namespace Kingdee.BOS.App.IntegrationService
 
         private bool BulkUpdateEntryId(DataTable dt)
         {
-            Dictionary<string, string> destFieldMap = _ediMapServer.GetFieldMap("2");
             List<string> pkFields = new List<string>();
             List<string> wheres = new List<string>();
             foreach (var pkField in _ediMapServer.SourceBillPKFields)
@@ -917,7 +916,7 @@ namespace Kingdee.BOS.App.IntegrationService
             FormMetadata currMetadata = this._metaDataService.Load(_ctx, currDestFormId, true) as FormMetadata;
             BusinessInfo currBusinessInfo = currMetadata.BusinessInfo;
             curBDInfo.CurBusinessInfo = currBusinessInfo;
-            curBDInfo.CurBDField = (BaseDataField)bdfield;
+            curBDInfo.CurBDField = bdfield;
             using (IDataReader dr = DBUtils.ExecuteReader(_ctx, "select T0.FBDType, T0.FSourceBD, T0.FSOURCEBDPKFIELD, T1.FSOURCEFIELDKEY, T1.FDESTFIELDKEY from T_BAS_BDMap T0 inner join T_BAS_FieldMapEntity T1 on T0.FID = T1.FID where FBase = @FBase and FDBCONNECTION = @FDBCONNECTION", pars))
             {
                 // The source type, SQL and primary key are taken from the first row. Each row then
