@@ -406,7 +406,6 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <returns></returns>
         private IOperationResult SaveDBMapToTable(Context ctx, List<string> fields, DataTable dt)
         {
-            var dbService = ServiceHelper.GetService<IDBService>();
             var tempTable = IntegrationInitHelper.GetTempTableName(ctx, "3");
             try
             {
@@ -516,7 +515,6 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 return SaveDBMapToTable(ctx, fields, dt);
             }
-            var dbService = ServiceHelper.GetService<IDBService>();
             var tempTable = IntegrationInitHelper.GetTempTableName(ctx, "6");
             var tempTableTarget = IntegrationInitHelper.GetTempTableName(ctx, "7");//通过底层流程查询出来的数据的表名
             try
