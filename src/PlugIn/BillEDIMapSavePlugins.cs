@@ -182,8 +182,8 @@ namespace Kingdee.BOS.App.IntegrationService.PlugIn
                         var objType = connectAndFormMap[connectAndFormId];
                         // A missing connection object shows as an empty name. FObjectType on the
                         // next line has no such guard.
-                        string fConnectName = (dataEntity["FConnection"] as DynamicObject) == null ? "" : ((dataEntity["FConnection"] as DynamicObject)["Name"]).ToString();
-                        string fObjectTypeName = ((dataEntity["FObjectType"] as DynamicObject)["Name"]).ToString();
+                        string fConnectName = (dataEntity["FConnection"] as DynamicObject) == null ? "" : (dataEntity["FConnection"] as DynamicObject)["Name"].ToString();
+                        string fObjectTypeName = (dataEntity["FObjectType"] as DynamicObject)["Name"].ToString();
                         string allert;
                         if (objType == "Bas_WiseBillEDIMap")
                             allert = string.Format(ResManager.LoadKDString("源系统连接“{0}”下，“{1}”的WISE映射关系设置已存在！", "0025340000007880"), fConnectName, fObjectTypeName);

@@ -142,7 +142,7 @@ namespace Kingdee.BOS.App.IntegrationService.SaveByMetadata
                         // 复选框字段
                         var strChecked = Convert.ToString(curRowObj[field.FieldName]);
                         // "0", a false bit and an empty cell (DBNull) clear the box; any other value sets it.
-                        SetSimpleProperty(field, targetObj, (strChecked == "0" || strChecked == "" || string.Equals(strChecked, bool.FalseString, StringComparison.OrdinalIgnoreCase) ? false : true), rowIndex);
+                        SetSimpleProperty(field, targetObj, !(strChecked == "0" || strChecked == "" || string.Equals(strChecked, bool.FalseString, StringComparison.OrdinalIgnoreCase)), rowIndex);
                     }
                     else
                     {
