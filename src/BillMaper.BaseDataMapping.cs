@@ -624,7 +624,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 sqls.Add(inTargetSql);
             }
             //未匹配到的记录
-            string notSql = RecordNoteMarchedRecords();
+            string notSql = RecordNotMatchedRecords();
             if (!string.IsNullOrWhiteSpace(notSql))
             {
                 sqls.Add(notSql);

@@ -171,7 +171,7 @@ namespace Kingdee.BOS.App.IntegrationService
 				{
 				return false;
 				}
-			Dictionary<string, double> curIDDic = this.FillEntrityData(entityRefInfo, parentRefInfo, idDic, ignoreHash, connection);
+			Dictionary<string, double> curIDDic = this.FillEntityData(entityRefInfo, parentRefInfo, idDic, ignoreHash, connection);
 			if(entityRefInfo.EntityRefInfos is null)
 				{
 				return true;
@@ -329,7 +329,7 @@ namespace Kingdee.BOS.App.IntegrationService
 		/// <summary>
 		/// 填充单据
 		/// </summary>
-		private Dictionary<string, double> FillEntrityData(EntityRefInfo entityRefInfo, EntityRefInfo parentRefInfo, Dictionary<string, double> idDic, HashSet<string> ignoreHash, long connection)
+		private Dictionary<string, double> FillEntityData(EntityRefInfo entityRefInfo, EntityRefInfo parentRefInfo, Dictionary<string, double> idDic, HashSet<string> ignoreHash, long connection)
 			{
 			this.RemoveIgnoreDatas(entityRefInfo, ignoreHash);
 

@@ -359,7 +359,7 @@ namespace Kingdee.BOS.App.IntegrationService
         private void FillResult()
         {
             long parentId = FillHeadResult();
-            FillDetalResult(parentId);
+            FillDetailResult(parentId);
         }
 
         private long FillHeadResult(string msg = "")
@@ -396,7 +396,7 @@ namespace Kingdee.BOS.App.IntegrationService
             ISaveService vsvs = ServiceHelper.GetService<ISaveService>();
 
             // A non-empty msg marks the run as failed. It saves only the cut-down remark (at most
-            // 2000 characters) and returns 0, skipping the counts. FillDetalResult then has no
+            // 2000 characters) and returns 0, skipping the counts. FillDetailResult then has no
             // head ID to attach to.
             if (msg != "")
             {
@@ -508,12 +508,12 @@ namespace Kingdee.BOS.App.IntegrationService
             return Convert.ToInt64(dObj["Id"]);
         }
 
-        private void FillDetalResult(long parentId)
+        private void FillDetailResult(long parentId)
         {
             List<string> items = new List<string>();
             // The first statement is built but not run in this method; only the later inserts are
             // executed here.
-            items.Add(DeleteUseLessInfo());
+            items.Add(DeleteUselessInfo());
 
             List<string> pkFields = new List<string>();//生成明细分录行唯一标识报错显示的原因
             List<string> pkJoinFields = new List<string>();
@@ -603,7 +603,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// Drops messages for bills whose keys already reach the map table. Messages with an empty
         /// FTable are always kept.
         /// </summary>
-        private string DeleteUseLessInfo()
+        private string DeleteUselessInfo()
         {
             List<string> pkJoinOnFields = new List<string>();
             foreach (string pk in _rootEntryInfo.SourceBillPKFields)

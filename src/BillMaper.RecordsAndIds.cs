@@ -87,11 +87,11 @@ namespace Kingdee.BOS.App.IntegrationService
                 string.Join(" and ", mapConditions));
         }
 
-        private string RecordNoteMarchedRecords()
+        private string RecordNotMatchedRecords()
         {
             // The not-matched query is built recursively from the root entry. An empty result
             // means nothing can be unmapped, so no report is produced.
-            string notMatchedSql = GetRecordNotMarchedPKsSQLs(_rootEntryInfo, null);
+            string notMatchedSql = GetRecordNotMatchedPKsSQLs(_rootEntryInfo, null);
             if (string.IsNullOrWhiteSpace(notMatchedSql))
             {
                 return string.Empty;
@@ -124,7 +124,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// tables or its descendants. For a child entry, the PKs are converted into the parent's FK
         /// values so the caller can join them back.
         /// </summary>
-        private string GetRecordNotMarchedPKsSQLs(EntryInfo entryInfo, EntryInfo parentEntryInfo)
+        private string GetRecordNotMatchedPKsSQLs(EntryInfo entryInfo, EntryInfo parentEntryInfo)
         {
             List<string> sqls = new List<string>();
             List<string> pkFields = new List<string>();
@@ -138,7 +138,7 @@ namespace Kingdee.BOS.App.IntegrationService
             {
                 // The child's result is already expressed in this entry's FK fields, so it is
                 // joined back on them to recover this entry's PKs.
-                string childSql = GetRecordNotMarchedPKsSQLs(childEntry, entryInfo);
+                string childSql = GetRecordNotMatchedPKsSQLs(childEntry, entryInfo);
                 if (string.IsNullOrWhiteSpace(childSql))
                 {
                     continue;
@@ -156,10 +156,10 @@ namespace Kingdee.BOS.App.IntegrationService
                     string.Join(" and ", fkConditions),
                     parentSelectField));
             }
-            sqls.AddRange(GetRecordNotMarchedPKsSQL(entryInfo, entryInfo));
+            sqls.AddRange(GetRecordNotMatchedPKsSQL(entryInfo, entryInfo));
             foreach (TableInfo tableInfo in entryInfo.TableInfoList)
             {
-                sqls.AddRange(GetRecordNotMarchedPKsSQL(tableInfo, entryInfo));
+                sqls.AddRange(GetRecordNotMatchedPKsSQL(tableInfo, entryInfo));
             }
             if (sqls.Count == 0)
             {
@@ -186,7 +186,7 @@ namespace Kingdee.BOS.App.IntegrationService
             return unionSql;
         }
 
-        private List<string> GetRecordNotMarchedPKsSQL(TableInfo tableInfo, EntryInfo entryInfo)
+        private List<string> GetRecordNotMatchedPKsSQL(TableInfo tableInfo, EntryInfo entryInfo)
         {
             List<string> sqls = new List<string>();
             List<string> fields = new List<string>();
@@ -415,7 +415,7 @@ namespace Kingdee.BOS.App.IntegrationService
         private void DeleteUselessRecord()
         {
             List<string> sqls = new List<string>();
-            sqls.AddRange(DeleteNotMarchedPKs());
+            sqls.AddRange(DeleteNotMatchedPKs());
             if (sqls.Count == 0)
             {
                 return;
@@ -426,36 +426,36 @@ namespace Kingdee.BOS.App.IntegrationService
             }
         }
 
-        private List<string> DeleteNotMarchedPKs()
+        private List<string> DeleteNotMatchedPKs()
         {
             List<string> sqls = new List<string>();
-            string rootSql = DeleteTableNotMarchedPKs();
+            string rootSql = DeleteTableNotMatchedPKs();
             if (!string.IsNullOrWhiteSpace(rootSql))
             {
                 sqls.Add(rootSql);
             }
             // Children are deleted after the root, and each level before its descendants, so rows
             // whose parent was removed in this pass are also removed.
-            sqls.AddRange(DeleteChildTableNotMarchedPKs(_rootEntryInfo));
+            sqls.AddRange(DeleteChildTableNotMatchedPKs(_rootEntryInfo));
             return sqls;
         }
 
-        private List<string> DeleteChildTableNotMarchedPKs(EntryInfo entryInfo)
+        private List<string> DeleteChildTableNotMatchedPKs(EntryInfo entryInfo)
         {
             List<string> sqls = new List<string>();
             foreach (EntryInfo childEntry in entryInfo.EntityInfos)
             {
-                sqls.Add(DeleteChildTableNotMarchedRecords(entryInfo, childEntry));
-                sqls.AddRange(DeleteChildTableNotMarchedPKs(childEntry));
+                sqls.Add(DeleteChildTableNotMatchedRecords(entryInfo, childEntry));
+                sqls.AddRange(DeleteChildTableNotMatchedPKs(childEntry));
             }
             foreach (TableInfo tableInfo in entryInfo.TableInfoList)
             {
-                sqls.Add(DeleteChildTableNotMarchedRecords(entryInfo, tableInfo));
+                sqls.Add(DeleteChildTableNotMatchedRecords(entryInfo, tableInfo));
             }
             return sqls;
         }
 
-        private string DeleteChildTableNotMarchedRecords(EntryInfo entryInfo, TableInfo tbInfo)
+        private string DeleteChildTableNotMatchedRecords(EntryInfo entryInfo, TableInfo tbInfo)
         {
             List<string> conditions = new List<string>();
             // Table rows share the entry's source PK fields, so orphans are found by matching on
@@ -468,7 +468,7 @@ namespace Kingdee.BOS.App.IntegrationService
             return string.Format(sqlTemplate, tbInfo.TempTable, entryInfo.TempTable, string.Join(" and ", conditions));
         }
 
-        private string DeleteChildTableNotMarchedRecords(EntryInfo entryInfo, EntryInfo childEntryInfo)
+        private string DeleteChildTableNotMatchedRecords(EntryInfo entryInfo, EntryInfo childEntryInfo)
         {
             List<string> conditions = new List<string>();
             string sqlTemplate = "delete from {0} where not Exists (select 1 from {1} where {2})";
@@ -480,7 +480,7 @@ namespace Kingdee.BOS.App.IntegrationService
             return string.Format(sqlTemplate, childEntryInfo.TempTable, entryInfo.TempTable, string.Join(" and ", conditions));
         }
 
-        private string DeleteTableNotMarchedPKs()
+        private string DeleteTableNotMatchedPKs()
         {
             // A root row is deleted when its source bill PK values match a row in the message
             // table, meaning it was reported as already existing or unmapped. With no PK fields

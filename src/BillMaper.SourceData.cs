@@ -36,7 +36,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// </summary>
         /// <param name="bdInfo"></param>
         /// <param name="parentbdInfo"></param>
-        private void AjustOutPutAccordBDInfo(BaseDataFieldInfo bdInfo, BaseDataFieldInfo parentbdInfo)
+        private void AdjustOutputAccordBDInfo(BaseDataFieldInfo bdInfo, BaseDataFieldInfo parentbdInfo)
         {
             string join = string.Format
                 (
@@ -113,7 +113,7 @@ namespace Kingdee.BOS.App.IntegrationService
                     // Recurse after this field's own columns are registered, so each referenced
                     // field joins through this field's temp alias and draws random names from the
                     // same DestAllFields set.
-                    AjustOutPutAccordBDInfo(refFieldInfo, bdInfo);
+                    AdjustOutputAccordBDInfo(refFieldInfo, bdInfo);
                 }
                 // The language table is joined only after the recursion, so these joins follow the
                 // ones added by referenced fields; the language alias is the temp alias plus "_L",

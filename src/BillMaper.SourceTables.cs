@@ -534,11 +534,11 @@ namespace Kingdee.BOS.App.IntegrationService
             // Otherwise they are missing from the generated SQL.
             foreach (BaseDataFieldInfo bdInfo in _rootEntryInfo.SourceBillPKBaseDataFields)
             {
-                AjustOutPutAccordBDInfo(bdInfo, null);
+                AdjustOutputAccordBDInfo(bdInfo, null);
             }
             foreach (BaseDataFieldInfo bdInfo in _rootEntryInfo.DestBillPKBaseDataFields)
             {
-                AjustOutDestPutAccordBDInfo(bdInfo, null);
+                AdjustDestOutputAccordBDInfo(bdInfo, null);
             }
 
             FillSourceDatasToTempTB(_rootEntryInfo, null, null);
@@ -546,7 +546,7 @@ namespace Kingdee.BOS.App.IntegrationService
 
         private void GetChildBDInfos(BaseDataFieldInfo bdInfo, BaseDataFieldInfo parentDBInfo)
         {
-            AjustOutPutAccordBDInfo(bdInfo, parentDBInfo);
+            AdjustOutputAccordBDInfo(bdInfo, parentDBInfo);
             foreach (BaseDataFieldInfo baseDataInfo in bdInfo.RefBaseDataFieldList)
             {
                 GetChildBDInfos(baseDataInfo, bdInfo);
@@ -557,7 +557,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// Adds a hidden column that holds the target record's key for this base data PK field.
         /// Uses ActualLookUpObject when it is set.
         /// </summary>
-        private void AjustOutDestPutAccordBDInfo(BaseDataFieldInfo bdInfo, BaseDataFieldInfo parentbdInfo)
+        private void AdjustDestOutputAccordBDInfo(BaseDataFieldInfo bdInfo, BaseDataFieldInfo parentbdInfo)
         {
             LookUpObject lookupObj = bdInfo.ActualLookUpObject == null ?
                       bdInfo.CurBaseDataField.LookUpObject : bdInfo.ActualLookUpObject;

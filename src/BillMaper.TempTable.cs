@@ -445,7 +445,7 @@ namespace Kingdee.BOS.App.IntegrationService
             schemaInnerJoins.Add(string.Format(" inner join {0} {1} on {1}.{2} = {3}.{4} "
                 , flexValueFieldInfo.SourceTable, flexValueFieldInfo.TableTempName, flexValueFieldInfo.SourcePKField,
                 entryInfo.SourceAlias, flexValueFieldInfo.SourceField));
-            foreach (var flexField in flexValueFieldInfo.NomalField)
+            foreach (var flexField in flexValueFieldInfo.NormalField)
             {
                 string randomField = IntegrationInitHelper.GetRandomString(entryInfo.DestAllFields);
                 Logger.Info("集成平台", "随机字段：弹性域字段（" + flexValueFieldInfo.CurFlexValueField.FieldName + "," + flexValueFieldInfo.CurFlexValueField.BDFlexType.FormId + "）：" + string.Format(" {0}.{1} as {2} ", flexValueFieldInfo.TableTempName, flexField.FieldName, randomField), true);

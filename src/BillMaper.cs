@@ -655,7 +655,7 @@ namespace Kingdee.BOS.App.IntegrationService
                 if (baseDataField == null)
                 {
                     // 除了基础资料，都视为普通字段
-                    flexFieldInfo.NomalField.Add(curFlexFld);
+                    flexFieldInfo.NormalField.Add(curFlexFld);
                     continue;
                 }
                 BaseDataFieldInfo baseDataInfo = FillBaseDataFields(flexValueField, baseDataField);

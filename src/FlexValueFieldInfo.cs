@@ -16,7 +16,7 @@ namespace Kingdee.BOS.App.IntegrationService
 		public RelatedFlexGroupField CurFlexValueField { get; set; }
 		public List<BaseDataFieldInfo> BaseDataInfoList { get; set; }
 		public List<string> SourceBillPKFields { get; set; }
-		public List<Field> NomalField { get; set; }
+		public List<Field> NormalField { get; set; }
 		public Dictionary<string, string> DestSourceDic { get; set; }
 		public Dictionary<string, string> LookupObjDestDic { get; set; }
 		public string SourceAlias { get; set; }
@@ -35,7 +35,7 @@ namespace Kingdee.BOS.App.IntegrationService
 			this.DestSourceDic = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			this.LookupObjDestDic = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			this.tempDic = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-			this.NomalField = new List<Field>();
+			this.NormalField = new List<Field>();
 			this.SourceBillPKFields = new List<string>();
 		}
 	}
