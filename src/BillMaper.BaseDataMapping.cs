@@ -29,7 +29,7 @@ namespace Kingdee.BOS.App.IntegrationService
         /// <param name="parentBaseDataInfo"></param>
         /// <param name="middleSourceTable"></param>
         /// <param name="middleDestTable"></param>
-        /// <param name="parentTabble"></param>
+        /// <param name="parentTable"></param>
         private void FillBaseDataInfos(EntryInfo entryInfo, TableInfo tbInfo,
             List<string> tempInnerJoinOns,
             List<string> sourceInnerJoinOns,
@@ -37,7 +37,7 @@ namespace Kingdee.BOS.App.IntegrationService
             List<string> schemaInnerJoins,
             BaseDataFieldInfo parentBaseDataInfo = null,
             string middleSourceTable = "",
-            string middleDestTable = "", string parentTabble = "")
+            string middleDestTable = "", string parentTable = "")
         {
             LookUpObject lk;//用于弹性域
             string keyField = "";//用于显示唯一标识
@@ -137,14 +137,14 @@ namespace Kingdee.BOS.App.IntegrationService
                 {
                     // Nested items need the parent's source table joined in the physical schema so
                     // that the parent alias exists. A parent with a source field was joined under
-                    // that alias already; otherwise it is joined to parentTabble, or to the entry
+                    // that alias already; otherwise it is joined to parentTable, or to the entry
                     // alias when that is empty.
                     schemaInnerJoins.Add(string.Format(
                         " inner join {0} {1} on {1}.{2} = {3}.{4} ",
                         parentBaseDataInfo.SourceTable,
                         parentBaseDataInfo.BaseDataTableTempName,
                         parentBaseDataInfo.SourceKeys,
-                        parentTabble == "" ? entryInfo.SourceAlias : parentTabble,
+                        parentTable == "" ? entryInfo.SourceAlias : parentTable,
                         parentBaseDataInfo.SourceField
                         ));
                 }
